@@ -1,0 +1,13 @@
+using System;
+using Pulse.IO;
+
+namespace Pulse {
+	/// <summary>
+	/// Links an activity to one destination it was delivered to.
+	/// </summary>
+	public class ActivityDelivery {
+		public Guid Id { get; set; }
+		public ActivityDestination To { get; set; }
+		public Guid ActivityId { get; set; }
+	}
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using Pulse.Data;
+
+
+namespace Pulse
+{
+    public class DomainSecurity
+    {
+        public DomainSecurity()
+        {
+            Id = Guid.NewGuid();
+            Members = new DomainSecurityMembers();
+        }
+
+        /// <summary>
+        /// Members get new internal Ids, not the row Ids; the principal is carried in PrincipleId.
+        /// </summary>
+        public static DomainSecurity CreateFrom(Pulse.Data.DomainSecurityRow row)
+        {
+            var domain = new DomainSecurity();
+            domain.Id = row.Id;
+            domain.DomainSecurityProviderId = row.DomainSecurityProviderId;
+            foreach (var a in row.Accounts)
+                domain.Members.Add(DomainSecurityMember.CreateFrom(a));
+            foreach (var g in row.Groups)
+                domain.Members.Add(DomainSecurityMember.CreateFrom(g));
+            return domain;
+        }
+
+        public Guid Id { get; set; }
+
+        public Guid? DomainSecurityProviderId { get; set; }
+
+        public DomainSecurityMembers Members { get; private set; }
+
+        /// <summary>
+        /// Access is granted when the account or any of the groups has a level at or above the one
+        /// requested. Members are keyed by their internal Id, not by PrincipleId, so the lookups
+        /// here use that key.
+        /// </summary>
+        public bool CanAccess(AccessLevel level, IEnumerable<Guid> groups, Guid account)
+        {
+            DomainSecurityMember member;
+            if (Members.TryGetValue(account, out member) && member.AccessLevel >= level)
+                return true;
+            // Groups must not be null; an empty sequence just means only the account is checked.
+            foreach(var group in groups)
+                if (Members.TryGetValue(group, out member) && member.AccessLevel >= level)
+                    return true;
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Indexed by the member's internal Id, so two members with the same principal can coexist.
+    /// </summary>
+    public class DomainSecurityMembers : IndexedCollection<Guid, DomainSecurityMember>
+    {
+        public DomainSecurityMembers()
+            : base(x => x.Id) { }
+    }
+
+    public abstract class DomainSecurityMember
+    {
+        public DomainSecurityMember()
+        {
+            Id = Guid.NewGuid();
+        }
+
+        /// <summary>
+        /// Always a fresh Guid at construction, unrelated to the account or group it refers to.
+        /// </summary>
+        internal Guid Id { get; set; }
+
+        public AccessLevel AccessLevel { get; set; }
+
+        public Guid PrincipleId { get; set; }
+
+        public static DomainSecurityMember CreateFrom(Pulse.Data.DomainSecurityAccountRow row)
+        {
+            // The Account and Group references stay null when built from rows; only PrincipleId
+            // identifies the principal.
+            var member = new DomainSecurityAccountMember(null, row.AccessLevel);
+            member.PrincipleId = row.AccountId;
+            return member;
+        }
+
+        public static DomainSecurityMember CreateFrom(Pulse.Data.DomainSecurityGroupRow row)
+        {
+            var member = new DomainSecurityGroupMember(null, row.AccessLevel);
+            member.PrincipleId = row.GroupId;
+            return member;
+        }
+    }
+
+    public class DomainSecurityGroupMember : DomainSecurityMember
+    {
+        public DomainSecurityGroupMember(Group group, AccessLevel level)
+        {
+            Group = group;
+            AccessLevel = level;
+        }
+
+        public DomainSecurityGroupMember() { }
+
+        public Group Group { get; set; }
+    }
+
+    public class DomainSecurityAccountMember : DomainSecurityMember
+    {
+        public DomainSecurityAccountMember(Account account, AccessLevel level)
+        {
+            Account = account;
+            AccessLevel = level;
+        }
+
+        public DomainSecurityAccountMember() { }
+
+        public Account Account { get; set; }
+    }
+}
