@@ -10,19 +10,15 @@ using System.Net.Mail;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web;
-using Nordetra;
 using Nordetra.Data;
 using Nordetra.Identity.Synchronization;
 using Nordetra.Scheduling;
 using Nordetra.Scheduling.Data;
 using Nordetra.Text;
-using Nordetra.Validation;
 using Pulse.Crypto;
 using Pulse.Data;
 using Pulse.IO;
 using Pulse.Resources;
-using Nordetra.Licensing;
-using Pulse.Rest;
 using Task = Nordetra.Scheduling.Data.Task;
 
 namespace Pulse
@@ -200,7 +196,7 @@ namespace Pulse
         private void awardBadge(Guid feedId, Guid accountId, Guid badgeId)
         {
             _database.CreateAccountBadge(new AccountBadgeRow(Guid.NewGuid(), accountId, badgeId));
-            _database.CreateBadgeRelatedActivity(new BadgeRelatedActivityRow(Guid.NewGuid(), badgeId, 0, accountId, null), feedId);
+            _database.CreateBadgeRelatedActivity(new BadgeRelatedActivityRow(Guid.NewGuid(), badgeId, 0, accountId, null), new[] { feedId });
         }
 
         #region Account Methods
@@ -497,7 +493,7 @@ namespace Pulse
                                     PulseContext old = PulseContext.Current;
                                     try
                                     {
-                                        PulseContext.SetCurrentContext(new PulseContext(new SecurityContext(pulseAccount)));
+                                        PulseContext.SetCurrentContext(new PulseContext(new SecurityContext(pulseAccount, false), null));
 
                                         using (Bitmap bitmap = (Bitmap)Image.FromStream(stream))
                                         {
@@ -1354,7 +1350,7 @@ namespace Pulse
                 {
                     _database.CreateAccountRelatedActivity(
                         new AccountRelatedActivityRow(System.Guid.NewGuid(), system.AccountId, null, 2, PulseContext.Current.SecurityContext.Account.Id, null),
-                        PulseContext.Current.FeedContext.MyFeed.FeedFilterId);
+                        new[] { PulseContext.Current.FeedContext.MyFeed.FeedFilterId });
                 }
             });
 

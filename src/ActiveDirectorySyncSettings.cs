@@ -1,5 +1,4 @@
 using System.ServiceModel;
-using Nordetra.Identity.Synchronization;
 using Pulse.Data;
 
 namespace Pulse

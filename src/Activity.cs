@@ -1,4 +1,3 @@
-using Nordetra;
 using System;
 using Pulse.Data;
 

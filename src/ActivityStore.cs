@@ -6,20 +6,13 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Caching;
 using System.Web.Security;
-using Nordetra;
 using Nordetra.Data;
 using Nordetra.Scheduling;
 using Nordetra.Scheduling.Data;
-using Nordetra.Linq;
-using Nordetra.Web.Resources;
 using Pulse.Data;
 using Pulse.IO;
-using Pulse.Localization;
-using Pulse.Web.Feeds;
 using Pulse.Text;
 using System.ServiceModel;
-using Pulse.Services;
-using Nordetra.Collections;
 using Pulse.Web.Utilities;
 
 namespace Pulse
@@ -179,9 +172,9 @@ namespace Pulse
 
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
                     new AccountStatsRow {
-                        AccountId = accountId,
-                        ActivityCount = 1, 
-                        TextCount = words.Length
+                        AccountId = accountId.Value,
+                        TotalPosts = 1, 
+                        TotalWords = words.Length
                     });
             });
 
@@ -258,7 +251,7 @@ namespace Pulse
                 }
 
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
-                    new AccountStatsRow { AccountId = accountId, ActivityCount = 1, TextCount = words.Length });
+                    new AccountStatsRow { AccountId = accountId.Value, TotalPosts = 1, TotalWords = words.Length });
             });
             this.Cache.InvalidateActivity(message.Id, false);
             return message.Id;
@@ -331,8 +324,8 @@ namespace Pulse
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
                     new AccountStatsRow {
                         AccountId = PulseContext.Current.SecurityContext.Account.Id,
-                        ActivityCount = 1, 
-                        TextCount = words.Length
+                        TotalPosts = 1, 
+                        TotalWords = words.Length
                     });
 
                 var sharedAccounts = new List<Account>(getOtherInvolvedAccounts(activity));
@@ -389,7 +382,7 @@ namespace Pulse
                 }
 
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
-                    new AccountStatsRow {AccountId = accountId, ActivityCount = 1});
+                    new AccountStatsRow {AccountId = accountId.Value, TotalPosts = 1});
             });
 
             return activity.Id;
@@ -469,7 +462,7 @@ namespace Pulse
 
                 if (videoId != null && _settingsStore.GetSettings().EnableVideoEncoding)
                 {
-                    var scheduleTask = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Encode Video", (int)PulseTaskTypes.EncodeVideo, DateTime.UtcNow, 
+                    var scheduleTask = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Encode Video", (int)PulseTaskType.EncodeVideo, DateTime.UtcNow, 
                         TimeSpan.Zero, true);
                     scheduleTask.ExtensionIds.Add("ActivityId", share.Id);
                     scheduleTask.ExtensionIds.Add("UserId", share.PostedBy.Id);
@@ -483,7 +476,7 @@ namespace Pulse
                     && videoId != null)
                 {
                     var scheduleTask = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Upload Data to CDN",
-                        (int)PulseTaskTypes.UploadToCdn,
+                        (int)PulseTaskType.UploadDataToCdn,
                         DateTime.UtcNow,
                         TimeSpan.Zero, true);
 
@@ -506,9 +499,9 @@ namespace Pulse
 
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
                     new AccountStatsRow {
-                        AccountId = accountId,
-                        ActivityCount = 1, 
-                        TextCount = words.Length
+                        AccountId = accountId.Value,
+                        TotalPosts = 1, 
+                        TotalWords = words.Length
                     });
             });
 
@@ -576,7 +569,7 @@ namespace Pulse
                 }
 
                     _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId, 
-                        new AccountStatsRow { AccountId = createdById, ActivityCount = 1, TextCount = words.Length });
+                        new AccountStatsRow { AccountId = createdById, TotalPosts = 1, TotalWords = words.Length });
             });
 
             return message.Id;
@@ -683,8 +676,8 @@ namespace Pulse
                     new AccountStatsRow
                     {
                         AccountId = accountId,
-                        ActivityCount = 1,
-                        TextCount = words.Length
+                        TotalPosts = 1,
+                        TotalWords = words.Length
                     });
             });
             return message.Id;
@@ -763,10 +756,10 @@ namespace Pulse
 
 
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
-                    new AccountStatsRow { AccountId = currentAccount.Id, ActivityCount = 1, CommentCount = 1 });
+                    new AccountStatsRow { AccountId = currentAccount.Id, TotalPosts = 1, TotalComments = 1 });
 
                 _accountStore.IncrementStats(authorFeed.FeedFilterId,
-                    new AccountStatsRow { AccountId = activity.PostedBy.Id, CommentIncomingCount = 1 });
+                    new AccountStatsRow { AccountId = activity.PostedBy.Id, TotalCommented = 1 });
 
                 try
                 {
@@ -794,12 +787,12 @@ namespace Pulse
             if (inReadLaterList)
             {
                 _database.DeliverActivity(activityId, 
-                    new [] {feedFilters.First(x => x.FeedType == (int)FeedFilterType.ReadLater).Id }); 
+                    new [] {feedFilters.First(x => x.FeedType == (int)FeedType.ReadItLater).Id }); 
             }
             else
             {
                 _database.UndeliverActivity(activityId,
-                    new[] { feedFilters.First(x => x.FeedType == (int)FeedFilterType.ReadLater).Id }); 
+                    new[] { feedFilters.First(x => x.FeedType == (int)FeedType.ReadItLater).Id }); 
             }
             
             _cache.InvalidateActivity(activityId, false);
@@ -867,10 +860,10 @@ namespace Pulse
                 }
 
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
-                    new AccountStatsRow { AccountId = account.Id, ActivityCount = 1, OutgoingLikesCount = 1 });
+                    new AccountStatsRow { AccountId = account.Id, TotalPosts = 1, TotalLikes = 1 });
 
                 _accountStore.IncrementStats(authorFeed.FeedFilterId,
-                    new AccountStatsRow { AccountId = activity.PostedBy.Id, IncomingLikesCount = 1 });
+                    new AccountStatsRow { AccountId = activity.PostedBy.Id, TotalLiked = 1 });
 
                 if (activity.Parent != null)
                     _cache.InvalidateActivity(activity.Parent.Id, false);
@@ -939,7 +932,7 @@ namespace Pulse
                 }
 
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
-                    new AccountStatsRow { AccountId = currentAccount.Id, ActivityCount = 1, QuestionCount = 1 });
+                    new AccountStatsRow { AccountId = currentAccount.Id, TotalPosts = 1, TotalQuestions = 1 });
             });
 
             return question.Id;
@@ -1011,7 +1004,7 @@ namespace Pulse
                 }
 
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
-                    new AccountStatsRow { AccountId = currentAccount.Id, ActivityCount = 1, AnswerCount = 1 });
+                    new AccountStatsRow { AccountId = currentAccount.Id, TotalPosts = 1, TotalAnswers = 1 });
             });
 
             _cache.InvalidateActivity(questionId, false);
@@ -1047,11 +1040,11 @@ namespace Pulse
 
 				//Do for the account counters
                 _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId,
-					new AccountStatsRow {AccountId = accountId, ActivityCount = 1, OutgoingVotesCount = 1});
+					new AccountStatsRow {AccountId = accountId, TotalPosts = 1, TotalVotes = 1});
 
                 //Do for the author's counters
                 _accountStore.IncrementStats(authorFeed.FeedFilterId,
-					new AccountStatsRow {AccountId = activity.PostedBy.Id, IncomingVotesCount = vote});
+					new AccountStatsRow {AccountId = activity.PostedBy.Id, TotalVoted = vote});
 			});
 
             _cache.InvalidateActivity(activityId, false);
@@ -1480,22 +1473,22 @@ namespace Pulse
             var badgeAwarded = results.BadgeActivities.Count(x => BadgeRelatedActivities.Awarded.Equals((BadgeRelatedActivities)x.ActivityType));
 
             return new ActivityStats(
-                activityCount: activityCount,
-                questionCount: questionCount,
-                answerCount: answerCount,
-                commentCount: results.Comments.Count,
-                likeCount: results.Likes.Count,
-                accountCreate: accountCreated,
-                pageCreate: pageCreated,
-                listCreate: listCreated,
-                accountFollow: accountFollowed,
-                pageFollow: pageFollowed,
-                listFollow: listFollowed,
-                accountUnfollow: accountUnfollowed,
-                pageUnfollow: pageUnfollowed,
-                listUnfollow: listUnfollowed,
+                messages: activityCount,
+                questions: questionCount,
+                answers: answerCount,
+                comments: results.Comments.Count,
+                likes: results.Likes.Count,
+                accountCreated: accountCreated,
+                pageCreated: pageCreated,
+                listCreated: listCreated,
+                accountFollowed: accountFollowed,
+                pageFollowed: pageFollowed,
+                listFollowed: listFollowed,
+                accountUnfollowed: accountUnfollowed,
+                pageUnfollowed: pageUnfollowed,
+                listUnfollowed: listUnfollowed,
                 badgeAwarded: badgeAwarded,
-                customActivityCount: customActivitiesCount);
+                customActivities: customActivitiesCount);
         }
 
         public List<Guid> FindActivities(Account account, string word, Guid? feedFilterId = null)
@@ -2567,7 +2560,7 @@ namespace Pulse
             if (_settingsStore.GetCdnConfigs().FirstOrDefault(x => x.ForDocument && !x.Disabled) != null)
             {
                 var scheduleTask = new Nordetra.Scheduling.Data.Task(Guid.NewGuid(), "Upload Data to CDN",
-                    (int)PulseTaskTypes.UploadToCdn, DateTime.UtcNow, TimeSpan.Zero, true);
+                    (int)PulseTaskType.UploadDataToCdn, DateTime.UtcNow, TimeSpan.Zero, true);
 
                 scheduleTask.ExtensionIds.Add("ActivityId", activityId);
                 _scheduler.Schedule(scheduleTask);

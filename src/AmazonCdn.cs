@@ -4,7 +4,6 @@ using System.IO;
 using System.ServiceModel;
 using Amazon;
 using Amazon.CloudFront;
-using Amazon.CloudFront.Model;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Pulse;

@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using Pulse.Data;
 
-using PublicResourceStrings = Pulse.Localization.PublicResourceStrings;
+using PublicResourceStrings = Pulse.PublicResourceStrings;
 
 //-----------------------------------------------------------------------------
 namespace Pulse

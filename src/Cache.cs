@@ -110,7 +110,7 @@ namespace Pulse
                 {
                     switch (_mode)
                     {
-                        case CacheMode.Size:
+                        case CacheMode.Lru:
                             // Removing inside this loop is allowed because OrderBy buffers every
                             // entry before yielding the first one. Size mode drops the entries
                             // with the fewest hits first.

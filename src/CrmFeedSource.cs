@@ -5,11 +5,7 @@ using System.Collections.Specialized;
 using System.Net;
 using Nordetra.ServiceModel.Channels.Crm;
 using System.Linq;
-using Nordetra.ServiceModel.Channels.Crm.CrmWebService;
 using Nordetra.Text;
-using Nordetra.ServiceModel.Channels.Crm.CrmMetadataService;
-using Nordetra.ServiceModel.Conversation;
-using Nordetra.ServiceModel;
 using System.Security.Principal;
 using System.Globalization;
 

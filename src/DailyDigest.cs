@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Net.Mail;
-using Nordetra.Net.Mail;
 using System.IO;
-using Nordetra.ServiceModel.Channels.Feed.Stream;
 using IOFile = System.IO.File;
+using Nordetra.Text;
 
 namespace Pulse
 	{

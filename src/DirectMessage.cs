@@ -41,7 +41,7 @@ namespace Pulse
             // are not carried and are set to 0.
             if(row.Files != null)
                 foreach (var f in row.Files)
-                m.Attachments.Add(new FileSummary(f.Id, f.FileName, f.ContentType, f.CreatedBy, f.PostedUtc, 0));
+                m.Attachments.Add(new FileSummary(f.Id, f.FileName, f.ContentType, f.CreatedBy, f.PostedUtc, 0, null));
             return m;
         }
 

@@ -4,13 +4,10 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using Pulse.Caching;
-using Pulse.Common;
 using Pulse.Web.Utilities;
 
 using Pulse.Data;
 using Nordetra.Data;
-using Pulse.Internal;
 using System.ServiceModel.Syndication;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
@@ -156,7 +153,7 @@ namespace Pulse
             Retry.SnapshotTransaction(delegate
             {
                 page = CreatePage(title, description, null, true, url, true, ExternalAccessLevel.None, externalKey, null, parentFeedId, entityType, checkAccess);
-                AddHyperlinkToFeedFilter(page.PrimaryFeedFilterId, MyFeed.Instance.FeedFilterId, url);
+                _database.IndexHyperlink(url);
             });
 
             return page;
@@ -632,7 +629,7 @@ namespace Pulse
                     if (isBrowsable)
                     {
                         this._database.CreatePageRelatedActivity(
-                            new PageRelatedActivityRow(Guid.NewGuid(), pageId, (int)DatabaseConstants.PageRelatedActivityVerbs.Create, PulseContext.Current.SecurityContext.Account.Id, null),
+                            new PageRelatedActivityRow(Guid.NewGuid(), pageId, (int)PageRelatedActivities.Created, PulseContext.Current.SecurityContext.Account.Id, null),
                             new Guid[] { PulseContext.Current.FeedContext.MyFeed.FeedFilterId });
                     }
                 }

@@ -10,7 +10,6 @@ using Pulse;
 using Pulse.Text;
 using System.Drawing.Imaging;
 using System.Drawing;
-using Nordetra.Html;
 using System.Text;
 
 namespace Pulse
@@ -106,13 +105,13 @@ namespace Pulse
 
 					_database.CreateFeedFilter(feedFilter);
 					_database.CreateSearchFeedFilter(Guid.NewGuid(), feedFilter.Id, words);
-					_database.CreateFeedSubscription(PulseContext.Current.SecurityContext.Account.Id, feedFilter.Id);
+					_database.CreateFeedSubscription(new FeedSubscriptionRow(Guid.NewGuid(), feedFilter.Id, PulseContext.Current.SecurityContext.Account.Id, false));
 				}
 				else
 				{
 					try
 					{
-						_database.CreateFeedSubscription(PulseContext.Current.SecurityContext.Account.Id, searchFeed.FeedFilterId);
+						_database.CreateFeedSubscription(new FeedSubscriptionRow(Guid.NewGuid(), searchFeed.FeedFilterId, PulseContext.Current.SecurityContext.Account.Id, false));
 					}
 					catch (DuplicateKeyException ex)
 					{
@@ -174,9 +173,9 @@ namespace Pulse
 
 			Retry.SnapshotTransaction(() =>
 			{
-				var subscription = _database.GetSearchFeedSubscription(PulseContext.Current.SecurityContext.Account.Id, words);
-				_database.UndeliverFeedSubscription(subscription.FeedFilterSubscription.Id);
-				_database.DeleteFeedSubscription(subscription.FeedFilterSubscription.Id);
+				var subscription = _database.GetFeedFilterSubscription(PulseContext.Current.SecurityContext.Account.Id, _database.GetSearchFeedFilter(words).FeedFilterId);
+				_database.UndeliverFeedSubscription(subscription.Id);
+				_database.DeleteFeedSubscription(subscription.Id);
 			});
 		}
 

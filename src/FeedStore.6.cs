@@ -1,17 +1,7 @@
-using Nordetra.Caching;
-using Nordetra.Collections;
 using Nordetra.Data;
 using Nordetra.Diagnostics;
-using Nordetra.Extensibility;
-using Nordetra.Extensions;
 using Pulse.Data;
-using Pulse.FeedCapabilities;
 using Pulse.IO;
-using Pulse.Net;
-using Pulse.Reporting;
-using Pulse.Security;
-using Pulse.Security.Identity;
-using Pulse.Storage;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -94,7 +84,7 @@ namespace Pulse
                     // enum comparison. The database grants and the own-feed check below are never
                     // consulted. A request for Observer or any level ordered above it passes, and
                     // one ordered below fails.
-                    bool value = accessLevel >= AccessLevel.Observer;
+                    bool value = accessLevel >= AccessLevel.Viewer;
 
                     return value;
                 }
@@ -193,7 +183,7 @@ namespace Pulse
 
                     // Same rule as the feed filter path: with a provider on a system feed, access
                     // depends only on whether the requested level is ordered at or above Observer.
-                    bool value = accessLevel >= AccessLevel.Observer;
+                    bool value = accessLevel >= AccessLevel.Viewer;
 
                     return value;
                 }
@@ -463,10 +453,10 @@ namespace Pulse
             {
                 // With an account id, only children that account subscribes to are listed. Without
                 // one, all children are listed.
-                return _database.ListFeedSubscribedChildren(feed.FeedId, accountId.Value).Select(x => Feed.CreateFrom(x)).ToList();
+                return _database.ListFeedSubscribedChildren(feed.FeedId, accountId.Value).Select(x => Feed.CreateFrom(x)).ToList<IFeed>();
             }
 
-            return _database.ListFeedChildren(feed.FeedId).Select(x => Feed.CreateFrom(x)).ToList();
+            return _database.ListFeedChildren(feed.FeedId).Select(x => Feed.CreateFrom(x)).ToList<IFeed>();
         }
 
         #endregion
@@ -483,7 +473,7 @@ namespace Pulse
             int totalCount = 0;
 
             // Get all the systems
-            List<SystemAccount> systems = _accountStore.ListSystems(out totalCount, EntityListViewType.Administration, includeFeeds: true);
+            List<SystemAccount> systems = _accountStore.ListSystems(out totalCount, EntityListViewType.All);
 
             // Update each source under that folder
             Retry.SnapshotTransaction(() =>
@@ -765,7 +755,7 @@ namespace Pulse
         {
             List<Account> members = new List<Account>();
 
-            List<AccountRow> accountRows = _database.ListConversationMembers(conversationId);
+            List<AccountRow> accountRows = _database.ListConversationMembers(conversationId).Cast<AccountRow>().ToList();
             foreach (var account in accountRows)
             {
                 members.Add(Account.CreateFrom(account));

@@ -27,7 +27,7 @@ namespace Pulse
 
             // The existing filter is found by the exact phrase text. A differently quoted phrase
             // with the same words creates a second filter.
-            var searchFeed = _database.ListSearchFeedFilters(PulseContext.Current.AccountContext.MyFeed.Id, phrase).FirstOrDefault();
+            var searchFeed = _database.GetSearchFeedFilter(words);
             if(searchFeed == null)
             {
                 // No search matching the identifier, so we will add it on demand for the current user.

@@ -1,13 +1,8 @@
 using Newtonsoft.Json;
-using Nordetra.Parsing.Atom;
 using Nordetra.Scheduling;
 using Nordetra.Scheduling.Data;
 using Pulse.Data;
 using Pulse.IO;
-using Pulse.Mail;
-using Pulse.Stream;
-using Pulse.Stream.Data;
-using Pulse.Stream.Data.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -18,10 +13,7 @@ using System.Web;
 using System.ServiceModel;
 using System.ServiceModel.Syndication;
 using System.ServiceModel.Channels;
-using Nordetra.Video.IO;
-using Nordetra.Deployment;
 using Nordetra.Data;
-using Nordetra.ServiceModel;
 
 namespace Pulse
 {
@@ -255,7 +247,7 @@ namespace Pulse
                 // ones.
                 Retry.SnapshotTransaction(new Action(delegate
                 {
-                    UserAccount user = _database.GetAccountByEmailAddress(emailAddress);
+                    UserAccount user = _accountStore.GetAccountByEmail(emailAddress);
                     if (user != null)
                     {
                         if (!CanAccess(AccessLevel.Viewer, target, user))
@@ -287,7 +279,7 @@ namespace Pulse
 
                         _database.CreateAccountInvite(Guid.NewGuid(), target.Id, PulseContext.Current.SecurityContext.Account.Id, user.Id);
                         
-                        _notificationStore.SendAccountNotification(NotificationType.AccountInviteNotification, user, target);
+                        _notificationStore.SendPageNotification(NotificationType.AccountInviteNotification, user, target, null);
                     }
                     else
                     {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Nordetra;
-using Nordetra.Data;
 using Pulse.Data;
 using System.Linq;
 using System.Web;

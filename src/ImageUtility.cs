@@ -3,14 +3,9 @@ using MongoDB.Bson;
 using System.Drawing;
 using System.Drawing.Imaging;
 using Pulse.Data;
-using Nordetra;
 using System.IO;
-using MongoDB.Driver.Builders;
-using MongoDB.Driver.GridFS;
-using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using Nordetra.Json;
 using System.Windows.Media.Imaging;
 using System.Windows.Media;
 using System.Windows;
@@ -291,9 +286,9 @@ namespace Pulse
                                         psi2.UseShellExecute = false;
                                         var p2 = Process.Start(psi2);
                                         p2.WaitForExit();
-                                        File.Delete(tmp);
-                                        var result = File.ReadAllBytes(tmp2);
-                                        File.Delete(tmp2);
+                                        System.IO.File.Delete(tmp);
+                                        var result = System.IO.File.ReadAllBytes(tmp2);
+                                        System.IO.File.Delete(tmp2);
                                         if (result.Length == 0)
                                         {
                                             throw new InvalidOperationException("Unable to encode jpeg");
@@ -452,7 +447,7 @@ namespace Pulse
                             var encoder = new BmpBitmapEncoder();
                             encoder.Frames.Add(resizedFrame);
                             // The BMP file must be fully written and closed before cjpeg reads it.
-                            using (var stream = File.Create(tmp))
+                            using (var stream = System.IO.File.Create(tmp))
                             {
                                 encoder.Save(stream);
                                 stream.Close();
@@ -466,9 +461,9 @@ namespace Pulse
                             psi2.WorkingDirectory = Path.GetDirectoryName(tmp);
                             var p2 = Process.Start(psi2);
                             p2.WaitForExit();
-                            File.Delete(tmp);
-                            var result = File.ReadAllBytes(tmp2);
-                            File.Delete(tmp2);
+                            System.IO.File.Delete(tmp);
+                            var result = System.IO.File.ReadAllBytes(tmp2);
+                            System.IO.File.Delete(tmp2);
                             if (result.Length == 0)
                             {
                                 throw new InvalidOperationException("Unable to encode jpeg");

@@ -1,14 +1,11 @@
-using Nordetra;
 using Nordetra.Diagnostics;
-using Nordetra.Parsing;
 using Nordetra.ServiceModel;
 using Nordetra.ServiceModel.Channels.Mail.Ews;
 using Nordetra.ServiceModel.Channels.Mail.Pop3;
 using Nordetra.ServiceModel.Channels.Mail.Sfs;
 using Nordetra.Text;
 using Pulse.Data;
-using Pulse.Web.Utilities.HtmlAgilityPack;
-using Pulse.Web.Utilities.HtmlAgilityPack.Util;
+using HtmlAgilityPack;
 using System;
 using System.Net;
 using System.Net.Mail;

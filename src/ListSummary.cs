@@ -4,10 +4,6 @@ using System.Data.SqlClient;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using Pulse.Data;
-using Nordetra;
-using Nordetra.ServiceModel;
-using Pulse.Cache;
-using Pulse.Instrumentation;
 
 namespace Pulse
 {

@@ -34,14 +34,14 @@ namespace Pulse {
                 var match = this.hashRegex.Match(phrase);
                 if (match.Success) {
                     sha1 = stringToByteArray(match.Groups["b"].Value);
-                    return transform(_db.FindLogRows(count: count, page: page, sha1: sha1, eventType: eventType),settings);
+                    return transform(_db.FindLogRows(count: count, page: page, hash: sha1, type: eventType),settings);
                 } else if (Guid.TryParse(phrase, out guid)) {
-                    return transform(_db.FindLogRows(count: count, page: page, itemId: guid, eventType:eventType), settings);
+                    return transform(_db.FindLogRows(count: count, page: page, id: guid, type: eventType), settings);
                 } else {
-                    return transform(_db.FindLogRowsFullText(count: count, page: page, search: phrase, eventType: eventType), settings);
+                    return transform(_db.FindLogRowsFullText(count: count, page: page, phrase: phrase, type: eventType), settings);
                 }
             } else {
-                return transform(_db.FindLogRows(count: count, page: page, eventType: eventType), settings);
+                return transform(_db.FindLogRows(count: count, page: page, type: eventType), settings);
             }
         }
 

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-using Nordetra.Parsing;
 using Nordetra.ServiceModel;
 using Nordetra.Text;
 

@@ -1,6 +1,5 @@
 using System;
 using Pulse.Data;
-using Nordetra.ServiceModel.Conversation;
 using System.Net.Mail;
 using System.Net;
 using Pulse.IO;
@@ -47,7 +46,7 @@ namespace Pulse
 			var mailMessageId = Guid.NewGuid();
 			this._db.CreateMailMessage(MailMessageRow.FromMailMessage(mailMessageId, message));
 
-			var t = new Task(Guid.NewGuid(), "send mail message", Tasks.Activity.SendQueuedMailMessage, DateTime.UtcNow, TimeSpan.Zero, true);
+			var t = new Task(Guid.NewGuid(), "send mail message", (int)PulseTaskType.SendEmail, DateTime.UtcNow, TimeSpan.Zero, true);
 			t.ExtensionIds.Add("MailMessageId", mailMessageId);
 			this._scheduler.Schedule(t);
 			}

@@ -7,7 +7,6 @@ using Nordetra.Identity.Synchronization;
 using System.ServiceModel;
 using System.Web.Security;
 
-using Nordetra.Net.Mail;
 using System.Web.Profile;
 
 

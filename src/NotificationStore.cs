@@ -5,16 +5,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Mail;
 using Nordetra.Text;
-using Nordetra.Text.Linq;
 using Pulse.Data;
 using Pulse.Text;
-using Nordetra;
 using Microsoft.Win32;
 using Nordetra.Scheduling.Data;
 using System.Reflection;
 using System.Xml;
-using Nordetra.Scheduling;
-using Nordetra.Identity.Synchronization.DomainModel;
 
 namespace Pulse
 {
@@ -62,7 +58,7 @@ namespace Pulse
             // The sender is always the account in the current security context, so calling this
             // outside a request with PulseContext set fails; the notification starts with a fresh
             // ID and a zero counter.
-            this.notify(new PageNotification(System.Guid.NewGuid(), to, type, referencedPage, referencedAccount, 0, DateTime.UtcNow, PulseContext.Current.SecurityContext.Account));
+            this.notify(new PageNotification(System.Guid.NewGuid(), to, type, referencedPage, referencedAccount, 0, DateTime.UtcNow, PulseContext.Current.SecurityContext.Account, false));
         }
 
         /// <summary>
@@ -80,7 +76,7 @@ namespace Pulse
                 referencedActivity.Parent = parentActivity;
             }
 
-            this.notify(new ActivityNotification(System.Guid.NewGuid(), to, type, referencedActivity, referencedAccount, 0, DateTime.UtcNow, PulseContext.Current.SecurityContext.Account));
+            this.notify(new ActivityNotification(System.Guid.NewGuid(), to, type, referencedActivity, referencedAccount, 0, DateTime.UtcNow, PulseContext.Current.SecurityContext.Account, false));
         }
 
         /// <summary>
@@ -90,7 +86,7 @@ namespace Pulse
         /// <param name="referencedList">The list detail that is being referenced by the notification.</param>
         public void SendListNotification(NotificationType type, Account to, ListDetail referencedList)
         {
-            this.notify(new ListNotification(System.Guid.NewGuid(), to, type, referencedList, 0, DateTime.UtcNow, PulseContext.Current.SecurityContext.Account));
+            this.notify(new ListNotification(System.Guid.NewGuid(), to, type, referencedList, 0, DateTime.UtcNow, PulseContext.Current.SecurityContext.Account, false));
         }
 
         /// <summary>
@@ -100,7 +96,7 @@ namespace Pulse
         /// <param name="referencedAccount">The account that is being referenced by the notification.</param>
         public void SendAccountNotification(NotificationType type, Account to, Account referencedAccount)
         {
-            this.notify(new AccountNotification(System.Guid.NewGuid(), to, type, referencedAccount, 0, DateTime.UtcNow, PulseContext.Current.SecurityContext.Account));
+            this.notify(new AccountNotification(System.Guid.NewGuid(), to, type, referencedAccount, 0, DateTime.UtcNow, PulseContext.Current.SecurityContext.Account, false));
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using DotNetOpenAuth.OpenId.RelyingParty;
 
 namespace Pulse
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq.Expressions;
-using Nordetra.Text.Linq;
 using Pulse.Data;
 
 namespace Pulse

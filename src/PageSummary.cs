@@ -1,9 +1,5 @@
 using System;
-using Nordetra.Parsing.ExpressionTree;
-using Nordetra.Parsing.ExpressionTree.Nodes;
 using Pulse.Data;
-using Pulse.Data.Parsing;
-using Pulse.Parsing;
 
 namespace Pulse
 {

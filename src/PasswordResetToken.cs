@@ -1,5 +1,4 @@
 using System;
-using Nordetra.Identity.Synchronization;
 
 namespace Pulse
 {

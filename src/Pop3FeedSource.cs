@@ -3,14 +3,9 @@ using System.Text.RegularExpressions;
 using System.Collections.Specialized;
 using Pulse;
 using Nordetra.ServiceModel;
-using Nordetra.ServiceModel.Conversation;
 using System.Net;
 using Nordetra.ServiceModel.Channels.Mail.Pop3;
 using System.Net.Mail;
-using Nordetra.Net.Mail;
-using Nordetra.ServiceModel.Channels.Crm;
-using Nordetra.Text;
-using Nordetra.ServiceModel.Channels.Crm.CrmWebService;
 using System.Globalization;
 
 namespace Pulse

@@ -1,6 +1,6 @@
 using System;
 using System.Web;
-using Neudesic.Identity.Synchronization;
+using Nordetra.Identity.Synchronization;
 
 namespace Pulse
 {

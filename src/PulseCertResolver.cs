@@ -1,6 +1,5 @@
 using System;
 using Pulse.Data;
-using Pulse.IO;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Pulse

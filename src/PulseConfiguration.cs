@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Reflection;
 using Microsoft.Win32;
 using System.Configuration;
-using Pulse.Authentication;
 
 namespace Pulse
 {

@@ -27,6 +27,7 @@ namespace Pulse
     public enum ActivityDeliveryState
     {
         Created = 1,
+        ReceivedMetadata = 2,
         Distributed = 25,
         Delivered = 100
     }

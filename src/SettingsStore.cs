@@ -712,12 +712,12 @@ namespace Pulse
 		/// </summary>
 		private void setScheduleTaskRunCleanupTask( TimeSpan cleanupFrequency )
 		{
-			Task task = _scheduler.GetTasks( ( int )PulseTaskType.CleanupScheduledRuns ).SingleOrDefault();
+			Task task = _scheduler.GetTasks( ( int )PulseTaskType.CleanupScheduledTaskRuns ).SingleOrDefault();
 			if ( task == null )
 			{
 				if ( cleanupFrequency != TimeSpan.Zero )
 				{
-					task = new Task( Guid.NewGuid(), "Cleanup ScheduledTaskRun table", ( int )PulseTaskType.CleanupScheduledRuns, DateTime.UtcNow, cleanupFrequency, true );
+					task = new Task( Guid.NewGuid(), "Cleanup ScheduledTaskRun table", ( int )PulseTaskType.CleanupScheduledTaskRuns, DateTime.UtcNow, cleanupFrequency, true );
 					_scheduler.Schedule( task );
 				}
 				return;
@@ -739,12 +739,12 @@ namespace Pulse
 		/// </summary>
 		private void setMessageArchiveTask( TimeSpan archiveFrequency )
 		{
-			Task task = _scheduler.GetTasks( ( int )PulseTaskType.MessageArchive ).SingleOrDefault();
+			Task task = _scheduler.GetTasks( ( int )PulseTaskType.ArchiveMessages ).SingleOrDefault();
 			if ( task == null )
 			{
 				if ( archiveFrequency != TimeSpan.Zero )
 				{
-					task = new Task( Guid.NewGuid(), "Message Archive Task", ( int )PulseTaskType.MessageArchive, DateTime.UtcNow, archiveFrequency, true );
+					task = new Task( Guid.NewGuid(), "Message Archive Task", ( int )PulseTaskType.ArchiveMessages, DateTime.UtcNow, archiveFrequency, true );
 					_scheduler.Schedule( task );
 				}
 				return;

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 
-using Nordetra.ServiceModel;
 using Nordetra.ServiceModel.Behaviors;
 using Nordetra.ServiceModel.Channels.Feed;
 using Nordetra.Text;

@@ -104,7 +104,7 @@ namespace Pulse
         /// compared with GivenName, or with DisplayName when that is blank, or with UserName when
         /// both are blank.
         /// </summary>
-        public bool Equals(Neudesic.Identity.Synchronization.UserInfo externalUser)
+        public bool Equals(Nordetra.Identity.Synchronization.UserInfo externalUser)
         {
             // Compare first name with the given name, falling back to the display name, then the user name
             if ((this.FirstName ?? string.Empty) != (!string.IsNullOrWhiteSpace(externalUser.GivenName) ? externalUser.GivenName :

@@ -5,7 +5,7 @@ using System.Data.Linq.Mapping;
 using System.Data.SqlClient;
 using System.Linq;
 using Pulse.Data;
-using Neudesic.Video.Service.Interface;
+using Nordetra.Video.Service.Interface;
 
 namespace Pulse
 {

@@ -2,7 +2,7 @@ using System;
 using System.Data.Linq;
 using System.Data.Linq.Mapping;
 using System.Data.SqlClient;
-using Neudesic.Video.Service.Interface;
+using Nordetra.Video.Service.Interface;
 
 namespace Pulse
 {

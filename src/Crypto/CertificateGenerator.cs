@@ -199,7 +199,7 @@ namespace Pulse.Crypto
         public static void ReadCert()
         {
             X509CertificateParser f = new X509CertificateParser();
-            f.ReadCertificate(File.ReadAllBytes("C:\\test2.cer"));
+            f.ReadCertificate(System.IO.File.ReadAllBytes("C:\\test2.cer"));
             Console.WriteLine("test");
         }
 

@@ -1,5 +1,4 @@
 using System;
-using Pulse.Extensions;
 
 namespace Pulse.Data
 {

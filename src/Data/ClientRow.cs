@@ -13,7 +13,7 @@ namespace Pulse.Data
         public string Url { get; set; }
         public bool IsApp { get; set; }
 
-        public ClientRow(Guid id, string name, string clientKey, string url, bool isApp)
+        public ClientRow(Guid id, string name, string clientKey, string url, bool isApp = false)
         {
             Id = id;
             Name = name;

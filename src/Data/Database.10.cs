@@ -3,12 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Collections.Generic;
 
-using Nordetra;
 using Nordetra.Data;
-using Nordetra.Synchronization;
-using Nordetra.Geography;
-using Pulse.Providers;
-using Pulse.ObjectModel;
 
 namespace Pulse.Data
 {

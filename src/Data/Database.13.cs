@@ -4,10 +4,7 @@ namespace Pulse.Data {
     using System.Data;
     using System.Data.SqlClient;
     using System.Security.Cryptography;
-    using Nordetra;
     using Nordetra.Data;
-    using Nordetra.Extensions;
-    using Pulse.Apps.Tasks;
 
     public partial class Database : IDatabase {
 
@@ -38,7 +35,7 @@ namespace Pulse.Data {
                 // SQL errors are rethrown through this.wrap so callers see the data layer's
                 // exception type instead of SqlException; other exception types pass through
                 // unchanged.
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -59,7 +56,7 @@ namespace Pulse.Data {
                 }
                 return idDatas;
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -82,7 +79,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch(SqlException ex){
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -99,7 +96,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -124,7 +121,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -151,7 +148,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -181,7 +178,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -203,7 +200,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -220,7 +217,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -242,7 +239,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -277,7 +274,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -295,7 +292,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -316,7 +313,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -355,7 +352,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -371,7 +368,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -390,7 +387,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -438,7 +435,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -468,7 +465,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
     
@@ -499,7 +496,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -529,7 +526,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -559,7 +556,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -589,7 +586,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -611,7 +608,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -634,7 +631,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -662,7 +659,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -685,7 +682,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -725,7 +722,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -749,7 +746,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -772,7 +769,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -786,7 +783,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -808,7 +805,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -829,7 +826,7 @@ namespace Pulse.Data {
                 }
                 return idDatas;
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 
@@ -851,7 +848,7 @@ namespace Pulse.Data {
                 }
                 return idDatas;
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -874,7 +871,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -897,7 +894,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion
@@ -919,7 +916,7 @@ namespace Pulse.Data {
                     }
                 }
             } catch (SqlException ex) {
-                throw this.wrap(ex);
+                throw wrap(ex);
             }
         }
 #endregion

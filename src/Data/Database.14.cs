@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Xml;
 using Nordetra.Data;
-using Nordetra.Parsing;
 
 namespace Pulse.Data
 {

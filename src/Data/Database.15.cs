@@ -7,20 +7,13 @@ using System.Web;
 
 using Newtonsoft.Json.Linq;
 
-using Nordetra;
 using Nordetra.Data;
-using Nordetra.ServiceModel.Data;
-using Nordetra.Identity.Synchronization;
-using Pulse.Nordetra.Sync;
 using System.Collections;
 using System.Web.Security;
 using System.Data;
-using Nordetra.ServiceModel.Channels.Feed;
 using System.ServiceModel.Syndication;
 using System.Security.Cryptography;
 using System.IO;
-using Nordetra.Scheduling;
-using Pulse.Data.ContentDelivery;
 namespace Pulse.Data
 {
     public partial class Database : IDatabase

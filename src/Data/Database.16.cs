@@ -3,16 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Collections.Concurrent;
-using Pulse.Common.Modeling;
-using Pulse.Common.Diagnostics;
-using Pulse.Common.Security;
-using Pulse.Common.Settings;
-using Pulse.Common.Storage;
-using Pulse.Common.Validation;
-using Pulse.Common.Messaging;
 using Nordetra.Diagnostics;
 using Pulse.Diagnostics;
-using Pulse.Caching;
 using Nordetra.Scheduling.Diagnostics;
 
 namespace Pulse.Data

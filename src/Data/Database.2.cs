@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Security.Cryptography;
-using Pulse.Streaming;
 
 namespace Pulse.Data
 {

@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using Nordetra.Configuration;
 using Nordetra.Data;
-using Pulse.Configuration;
-using Pulse.EntityModel;
-using Nordetra;
 using Pulse;
 
 namespace Pulse.Data

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
-using Nordetra.Collections;
 using Nordetra.Data;
 
 namespace Pulse.Data {
@@ -217,7 +216,7 @@ namespace Pulse.Data {
                 if (ignoreDeleted.HasValue) {
                     command.Parameters.AddWithValue("@IgnoreDeleted", ignoreDeleted.Value);
                 }
-            });
+            }, null);
         }
 
         /// <summary>

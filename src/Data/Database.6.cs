@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
-using Diag;
 using Nordetra.Data;
 #endregion
 
@@ -49,7 +48,7 @@ namespace Pulse.Data
             }
             catch (Exception e)
             {
-                Utility.HelpThrow(TraceEventType.Error, e);
+                Diag.Utility.HelpThrow(TraceEventType.Error, e);
                 throw;
             }
         }

@@ -5,14 +5,9 @@ using System.Data.SqlClient;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography.X509Certificates;
 using System.Web;
-using Pulse.Client;
-using Nordetra.Licensing;
 using Pulse.Data;
-using Nordetra;
 
 using SystemRow = Pulse.Data.SystemRow;
-using Pulse.Apps.Tasks;
-using ValidationException = Pulse.Data.ValidationException;
 
 namespace Pulse.Data
 {

@@ -5,16 +5,8 @@ using System.ServiceModel;
 using System.Data;
 
 using Pulse;
-using Pulse.Caching;
-using Pulse.Modeling;
 
-using Nordetra;
 using Nordetra.Data;
-using Nordetra.Configuration;
-using Nordetra.Modeling;
-using Nordetra.ServiceModel;
-using Nordetra.ServiceModel.Channels.Feed;
-using Nordetra.Identity.Synchronization;
 
 namespace Pulse.Data
 {

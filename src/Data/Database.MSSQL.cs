@@ -1,7 +1,5 @@
 using Microsoft.CSharp;
-using Nordetra;
 using Pulse.Data;
-using Pulse.Data.Interface;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;

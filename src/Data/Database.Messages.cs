@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Diagnostics.CodeAnalysis;
-using Nordetra.Transactions;
 using System.Data.SqlTypes;
-using Nordetra;
 
 // ReSharper disable InconsistentNaming
 

@@ -2,32 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Nordetra;
-using Nordetra.Configuration;
 using Nordetra.Data;
 using Pulse.Data;
 using System.Data;
 using System.Data.SqlClient;
-using Nordetra.Identity.Membership;
-using Nordetra.Identity.Synchronization;
-using Pulse.Search;
-using Pulse.Search.Mapping;
-using Pulse.Search.Parsing;
-using Nordetra.Identity.Membership.OAuth2;
-using Pulse.Events;
 using Pulse.Resources;
-using Nordetra.Scheduling;
 using Nordetra.Scheduling.Data;
-using Nordetra.IO;
-using Nordetra.Parsing;
-using Nordetra.Serialization;
-using Pulse.Web.Configuration.Telemetry;
 using System.Data.Common;
 using Microsoft.SqlServer.Server;
 using Pulse.Text;
-using Nordetra.Caching.Redis;
-using Pulse.Caching;
-using Pulse.IO;
 
 
 namespace Pulse.Data
@@ -397,7 +380,7 @@ namespace Pulse.Data
             Guid id = (Guid)reader["Id"];
             AccessLevel accessLevel = (AccessLevel)reader["AccessLevel"];
             // A null prefix means the account is read from unprefixed column names.
-            AccountRow accountRow = getAccountRow(reader, null);
+            AccountRow accountRow = (AccountRow)getAccountRow(reader, null);
             return new DomainSecurityAccountRow(id, accessLevel, accountRow);
         }
 
@@ -529,7 +512,7 @@ namespace Pulse.Data
             string hyperlinkTitle = reader["HyperlinkTitle"] as string;
             string hyperlinkDescription = reader["HyperlinkDescription"] as string;
             // Report rows read their account with the report-specific column layout.
-            AccountRow account = getReportAccountRow(reader);
+            AccountRow account = (AccountRow)getReportAccountRow(reader);
             var listRows = new List<ListRow>();
             var activityAssignments = new List<ActivityAssignmentRow>();
             // Report rows carry no per-viewer state: liked, followed and read-later are false, and
@@ -583,7 +566,7 @@ namespace Pulse.Data
             String hyperlinkLinkUrl = reader[(columnNamePrefix + "HyperlinkLinkUrl")] as string;
             String hyperlinkTitle = reader[(columnNamePrefix + "HyperlinkTitle")] as string;
             String hyperlinkDescription = reader[(columnNamePrefix + "HyperlinkDescription")] as string;
-            AccountRow account = getAccountRow(reader, (columnNamePrefix));
+            AccountRow account = (AccountRow)getAccountRow(reader, (columnNamePrefix));
             // The lists and assignments are read with the same prefix from the same row.
             var listRows = getListRows(reader, (columnNamePrefix));
             var activityAssignments = getActivityAssignmentRows(reader, (columnNamePrefix));
@@ -678,7 +661,7 @@ namespace Pulse.Data
             int totalComments = (int)reader[(columnNamePrefix + "TotalComments")];
             bool likedByCurrentAccount = (bool)reader[(columnNamePrefix + "LikedByCurrentAccount")];
             bool followedByCurrentAccount = (bool)reader[(columnNamePrefix + "FollowedByCurrentAccount")];
-            AccountRow account = getAccountRow(reader, columnNamePrefix);
+            AccountRow account = (AccountRow)getAccountRow(reader, columnNamePrefix);
             var listRows = getListRows(reader, columnNamePrefix);
             var activityAssignments = getActivityAssignmentRows(reader, columnNamePrefix);
             bool readLater = (bool)reader[(columnNamePrefix + "ReadLater")];

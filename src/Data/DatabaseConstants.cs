@@ -1,9 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using Pulse.Common.Messaging;
-using Pulse.Common.Modeling;
-using Pulse.Common.Models;
-using Pulse.Common.Security;
 
 namespace Pulse.Data
 {

@@ -3,7 +3,6 @@ namespace Pulse.Data
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Pulse.Dto;
     using System.Data.SqlClient;
     using System.Data;
     using System.Diagnostics;

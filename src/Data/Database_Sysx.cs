@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 
-using Nordetra.Data;
 using Pulse.Text;
 
 namespace Pulse.Data

@@ -1,9 +1,4 @@
 using System;
-using Pulse.Common.Models;
-using Pulse.Common.Extensions;
-using Pulse.Common.Validation;
-using Pulse.Common.Settings;
-using WebSchema = Pulse.Common.Models.Web;
 
 namespace Pulse.Data
 {

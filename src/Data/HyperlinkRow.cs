@@ -1,7 +1,4 @@
 using System;
-using Pulse.Common.Extensions;
-using Pulse.Common.Messaging;
-using WebSchema = Pulse.Common.Models.Web;
 
 namespace Pulse.Data
 {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Data.SqlTypes;
 using System.Data.Common;
 using System.Transactions;
-using Pulse.IO;
 using Nordetra.Diagnostics;
 using Pulse.Diagnostics;
 using Nordetra.Scheduling.Diagnostics;

@@ -1,5 +1,4 @@
 using System;
-using WebSchema = Pulse.Common.Models.Web;
 
 namespace Pulse.Data
 {

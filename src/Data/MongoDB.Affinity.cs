@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using MongoDB.Bson;
-using MongoDB.Driver;
 
 namespace Pulse.Data
 {
@@ -145,7 +144,7 @@ namespace Pulse.Data
                 // Votes count only when the activity type is Vote; a "votes" array on any other
                 // type is skipped.
                 if (BsonDocumentExtensions.ContainsNotNull(activityDoc, "type") &&
-                    activityDoc["type"].AsInt32 == (int) PulseDataTypes.CustomActivityType.Vote)
+                    activityDoc["type"].AsInt32 == (int) ActivityTypes.Vote)
                 {
                     if (BsonDocumentExtensions.ContainsNotNull(activityDoc, "votes"))
                     {

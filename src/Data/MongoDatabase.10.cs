@@ -276,7 +276,8 @@ namespace Pulse.Data {
                                doc["sequence"].AsInt64,
                                doc["totalUnreaderCount"].AsInt32,
                                doc["createdUtc"].AsDateTime,
-                               doc["createdBy"].AsGuid);
+                               doc["createdBy"].AsGuid,
+                               (doc.ContainsNotNull("clientId") ? doc["clientId"].AsNullableGuid : null));
     }
     public void CreateNotificationSetting(NotificationSettingRow row) {
       setNotificationSettings(row);

@@ -1,8 +1,6 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
-using Pulse.Data.Profiles;
-using Pulse.Sdk;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,7 +29,7 @@ namespace Pulse.Data
 				return (int)this.Activities.Count(Query.And(new IMongoQuery[]
 				{
 					Query.EQ("deleted", false),
-					Query.In("activityIds", deliveredActivityIdsByFeedFilterIds.ToBsonArray<Guid>())
+					Query.In("activityIds", deliveredActivityIdsByFeedFilterIds.ToBsonArray())
 				}));
 			}
 			return 0;
@@ -43,13 +41,13 @@ namespace Pulse.Data
 			{
 				Query.EQ("type", "user"),
 				Query.EQ("deleted", false),
-				Query.In("subscriptions.feedFilterId", feedFilterIds.ToBsonArray<Guid>())
+				Query.In("subscriptions.feedFilterId", feedFilterIds.ToBsonArray())
 			});
 		}
 
 		private QueryComplete getListFollowerQuery(IEnumerable<Guid> feedFilterIds)
 		{
-			return Query.In("feedFilters.feedFilterId", feedFilterIds.ToBsonArray<Guid>());
+			return Query.In("feedFilters.feedFilterId", feedFilterIds.ToBsonArray());
 		}
 
 		private int getUserFollowerCount(IEnumerable<Guid> feedFilterIds)
@@ -193,7 +191,7 @@ namespace Pulse.Data
 			{
 				Query.ElemMatch("groups", Query.And(new IMongoQuery[]
 				{
-					Query.In("groupId", groupIds.ToBsonArray<Guid>()),
+					Query.In("groupId", groupIds.ToBsonArray()),
 					Query.GTE("accessLevel", (int)minAccessLevel)
 				})),
 				Query.ElemMatch("accounts", Query.And(new IMongoQuery[]
@@ -211,7 +209,7 @@ namespace Pulse.Data
 		{
 			MongoCursor<BsonDocument> source = this.Feeds.Find(Query.And(new IMongoQuery[]
 			{
-				Query.In("filters.domainSecurityId", domainSecurityIds.ToBsonArray<Guid>()),
+				Query.In("filters.domainSecurityId", domainSecurityIds.ToBsonArray()),
 				Query.EQ("deleted", false)
 			}));
 			// Every filter of a matching feed is returned, not only the filter whose domain
@@ -251,7 +249,7 @@ namespace Pulse.Data
 			// counted.
 			if (enumerable != null && enumerable.Count<Guid>() > 0)
 			{
-				IEnumerable<Guid> first = from x in this.Pages.Find(Query.In("feedId", enumerable.ToBsonArray<Guid>()))
+				IEnumerable<Guid> first = from x in this.Pages.Find(Query.In("feedId", enumerable.ToBsonArray()))
 				select x["pageId"].AsGuid;
 				IEnumerable<Guid> second = from x in source
 				select x["pageId"].AsGuid;
@@ -377,7 +375,7 @@ namespace Pulse.Data
 			subscribedAccountIds.AddRange(this.getCustomerAccounts());
 			MongoCursor<BsonDocument> candidates = this.Accounts.Find(Query.And(new IMongoQuery[]
 			{
-				Query.NotIn("accountId", subscribedAccountIds.ToBsonArray<Guid>()),
+				Query.NotIn("accountId", subscribedAccountIds.ToBsonArray()),
 				Query.EQ("deleted", false),
 				Query.EQ("disabled", false)
 			}));

@@ -4,19 +4,10 @@ using System.Linq;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
-using Nordetra;
 using MongoDB.Driver.GridFS;
 using System.IO;
-using Pulse.Services;
 using System.Drawing.Imaging;
-using Pulse.Features.Groups.Serialization;
-using Nordetra.Extensions;
-using Pulse.Messages.Commands;
-using Pulse.Messages.Queries;
-using Pulse.Services.Messages;
-using Pulse.Services.Messages.Queries;
 using Nordetra.Data;
-using Pulse.Entities;
 
 namespace Pulse.Data
 {

@@ -89,7 +89,7 @@ namespace Pulse.Data
 
             foreach (var document in documents.Where(x => x != null))
             {
-                if (document["type"].AsInt32 == (int)ActivityTypes.Post)
+                if (document["type"].AsInt32 == (int)ActivityTypes.Message)
                 {
                     var messageRow = getMessageQueryRow(document);
                     relatedMetrics.Add(messageRow, metricsCounter++);

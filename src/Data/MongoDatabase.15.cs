@@ -11,7 +11,6 @@ namespace Pulse.Data
 	using MongoDB.Driver;
 	using MongoDB.Driver.Builders;
 	using Pulse;
-	using Nordetra;
 	using Nordetra.Data;
 	using protobuf = global::ProtoBuf;
 	using Pulse.Text;

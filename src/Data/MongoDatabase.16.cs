@@ -1,11 +1,7 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
-using Nordetra.Caching;
 using Nordetra.Data;
-using Pulse.Apps.Tasks;
-using Pulse.Security;
-using Pulse.Web.Contracts.Pulse;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,19 +1,12 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
-using MongoDB.Driver.Linq;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 
-using Nordetra;
-using Nordetra.Collections.Generic;
-using Nordetra.Data;
-using Nordetra.Diagnostics;
-using Nordetra.Scheduling.Diagnostics;
-using Nordetra.Security.Cryptography;
 using Pulse;
 using Pulse.Data;
 using Pulse.Diagnostics;

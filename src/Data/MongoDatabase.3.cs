@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Pulse.Client.Apps;
 using Nordetra.Data;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
@@ -12,13 +11,9 @@ using MongoDB.Driver;
 using MongoDB.Driver.Builders;
 using MongoDB.Driver.GridFS;
 using System.IO;
-using Pulse.Client;
-using Pulse.Client.ApplicationServices;
 using Nordetra.Diagnostics;
 using SystemConfigurationVersion = Nordetra.Diagnostics.ConfigurationVersion;
-using MongoDB.Driver.Linq;
 using TraceSource = Nordetra.Diagnostics.TraceSource;
-using Pulse.Client.Cloud.Caching;
 
 namespace Pulse.Data
 {

@@ -13,19 +13,8 @@ using MongoDB.Driver;
 using MongoDB.Driver.Builders;
 using MongoDB.Driver.GridFS;
 using Nordetra.Data;
-using Nordetra.Scheduling;
-using Nordetra.Scheduling.Client;
 using Newtonsoft.Json;
-using Pulse.Apps.Scheduling;
 using Pulse.Data;
-using Pulse.Data.Rows;
-using Pulse.Entities;
-using Pulse.Events;
-using Pulse.Geolocation;
-using Pulse.Messaging;
-using Pulse.Queues;
-using Pulse.Scheduling;
-using Pulse.Search;
 
 namespace Pulse.Data {
 	public partial class MongoDatabase : IDatabase {

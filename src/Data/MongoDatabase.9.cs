@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Neudesic;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
 using MongoDB.Bson;
-using Neudesic.Data;
+using Nordetra.Data;
 using MongoDB.Driver.GridFS;
 using System.IO;
-using Pulse.Client;
 
 namespace Pulse.Data
 {

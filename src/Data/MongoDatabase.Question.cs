@@ -10,10 +10,6 @@ namespace Pulse.Data
 {
     public partial class MongoDatabase : IDatabase
     {
-        /// <summary>
-        /// helper for private listQuestions()
-        /// </summary>
-        private enum QuestionQuery { None, Unanswered, ByAccount, Followed, Uncategorized };
 
         /// <summary>
         /// Get list of questions based on filters

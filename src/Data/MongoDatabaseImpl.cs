@@ -4,21 +4,11 @@ using System.Linq;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
-using MongoDB.Driver.GridFS;
-using MongoDB.Driver.Linq;
-using File = Pulse.IO.File;
 using System.Web.Security;
 using Newtonsoft.Json.Linq;
 using MongoDB.Bson.IO;
 using MongoDB.Bson.Serialization;
-using MongoDB.Driver.Wrappers;
-using Nordetra;
 using Nordetra.Data;
-using Nordetra.Identity.Synchronization;
-using Pulse.Data.System.Tasks;
-using Pulse.Environment;
-using Pulse.Integration.Pulse.Data;
-using Pulse.Integration.System.Tasks;
 using Pulse.IO;
 
 namespace Pulse.Data

@@ -13,15 +13,6 @@ namespace Pulse.Data
 {
 	public partial class MongoDatabase : IDatabase
 	{
-		private ISchedulingDatabase _schedulingDatabase;
-
-		// Collections
-		MongoCollection<BsonDocument> Groups { get { return PulseDatabase.GetCollection("groups"); } }
-		MongoCollection<BsonDocument> Activities { get { return PulseDatabase.GetCollection("activities"); } }
-		MongoCollection<BsonDocument> Pages { get { return PulseDatabase.GetCollection("pages"); } }
-		MongoCollection<BsonDocument> Files { get { return PulseDatabase.GetCollection("files"); } }
-		MongoGridFS GridFS { get { return PulseDatabase.GetGridFS(new MongoGridFSSettings { Root = "files" }); } }
-		MongoCollection<BsonDocument> Lists { get { return PulseDatabase.GetCollection("lists"); } }
 
 		public FileVersionRow GetFileVersionPart( Guid fileId, long rangeStart, long rangeEnd)
 		{
@@ -294,7 +285,7 @@ namespace Pulse.Data
 							var votes = getVotes(answer);
 
 							// Gets the list expertise object, or builds if it doesn't exist.
-							var listExpertiseRow = list.Find(x => x.FeedFilterId == listDoc["feedFilterId"].AsGuid && x.AccountId == answererId);
+							var listExpertiseRow = list.Find(x => x.Id == listDoc["listId"].AsGuid && x.AccountId == answererId);
 							if (listExpertiseRow == null)
 							{
 								listExpertiseRow = getListExpertiseRow(listDoc, answererId);

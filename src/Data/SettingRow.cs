@@ -17,7 +17,7 @@ namespace Pulse.Data {
 
         public SettingRow() { }
 
-        public SettingRow(Guid id, string value) {
+        public SettingRow(Guid id, string value = "") {
             Id = id;
             Value = value;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Nordetra.Diagnostics;
 
 namespace Pulse.Diagnostics
 {

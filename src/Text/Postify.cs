@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using Nordetra;
 
 namespace Pulse.Text {
     /// <summary>
