@@ -477,31 +477,6 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.ListSystemSubscriptionsByAccount");
 		}
 
-		public List<SystemRow> ListSystemsAll(out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListSystemsAll");
-		}
-
-		public List<SystemRow> ListSystemsByFollowedByMe(System.Guid currentAccountId, out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListSystemsByFollowedByMe");
-		}
-
-		public List<SystemRow> ListSystemsByMostActive(out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListSystemsByMostActive");
-		}
-
-		public List<SystemRow> ListSystemsByMostFollowed(out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListSystemsByMostFollowed");
-		}
-
-		public List<SystemRow> ListSystemsByNew(out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListSystemsByNew");
-		}
-
 		public TimelineQueryResults ListTimeline(DateTime startDate, DateTime endDate, System.Guid currentAccountId)
 		{
 			throw new NotImplementedException("MongoDatabase.ListTimeline");

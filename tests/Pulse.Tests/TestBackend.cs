@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using Pulse.Data;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Pulse.Tests
+{
+    /// <summary>
+    /// Starts the library as a host does: a connection string written through PulseConfiguration
+    /// into a registry folder of the tests' own, then Backend.Start().
+    /// </summary>
+    public static class TestBackend
+    {
+        static TestBackend()
+        {
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "pulse-tests-registry-" + Guid.NewGuid().ToString("N")));
+        }
+
+        public static string NewDatabase()
+        {
+            var connectionString = "mongodb://localhost/pulse_" + Guid.NewGuid().ToString("N");
+            DatabaseFactory.CreateDb(connectionString);
+            return connectionString;
+        }
+
+        public static string Start()
+        {
+            var connectionString = NewDatabase();
+            PulseConfiguration.Current.SetConnectionString(connectionString);
+            Backend.Start();
+            return connectionString;
+        }
+
+        public static void Stop()
+        {
+            if (Backend.Started) Backend.Stop();
+        }
+    }
+}
