@@ -1079,13 +1079,13 @@ namespace Pulse
 
         public UserAccount ValidateInternalLogin(string userName, string password)
         {
-            // The raw password is handed to the database validation. Stored passwords are hashed
-            // with PasswordUtility.OneWayEncrypt.
-            Guid? userAccountId = _database.ValidateLogin(userName, password);
-            if (!userAccountId.HasValue)
+            // Stored passwords are hashed with PasswordUtility.OneWayEncrypt, and validation gives
+            // the login's id, which the account's built-in link carries.
+            Guid? loginId = _database.ValidateLogin(userName, PasswordUtility.OneWayEncrypt(password));
+            if (!loginId.HasValue)
                 return null;
 
-            return (UserAccount)GetAccount(userAccountId.Value);
+            return GetLinkedAccount("AccountProvider/Id", loginId.Value.ToString(), DatabaseConstants.AuthenticationProviders.Builtin) as UserAccount;
         }
 
         /// <summary>

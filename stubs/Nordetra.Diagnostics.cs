@@ -18,8 +18,8 @@ namespace Nordetra.Diagnostics
 			Message = exception.Message;
 			StackTrace = exception.StackTrace;
 			CompleteDetail = exception.ToString();
-			using (var sha1 = SHA1.Create())
-				DetailHash = sha1.ComputeHash(Encoding.UTF8.GetBytes(Type + "\n" + StackTrace));
+			using (var md5 = MD5.Create())
+				DetailHash = md5.ComputeHash(Encoding.UTF8.GetBytes(Type + "\n" + StackTrace));
 			if (exception.InnerException != null) InnerExceptionData = new ExceptionData(exception.InnerException);
 		}
 

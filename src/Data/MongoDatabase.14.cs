@@ -321,8 +321,9 @@ namespace Pulse.Data
             doc["clientId"] = client.Id;
             doc["name"] = client.Name;
             doc["clientKey"] = client.ClientKey;
-            // The whole client document is replaced, so any field other than clientId, name and
-            // clientKey is lost.
+            doc["url"] = optional(client.Url);
+            doc["isApp"] = client.IsApp;
+            // The whole client document is replaced, so any field not set here is lost.
             var res = this.Clients.Update(Query.EQ("clientId", client.Id), Update.Replace(doc), SafeMode.True);
             if (res.DocumentsAffected < 1)
                 throw new ItemNotFoundException();

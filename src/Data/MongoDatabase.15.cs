@@ -59,6 +59,7 @@ namespace Pulse.Data
 			update.Set("cell", optional(user.Cell));
 			update.Set("emailAddress", optional(user.EmailAddress));
 			update.Set("department", optional(user.Department));
+			update.Set("defaultLanguage", optional(user.DefaultLanguage));
 			if (user.AllowImpersonation != null) update.Set("allowImpersonation", user.AllowImpersonation);
 
 			var res = Accounts.Update(Query.EQ("accountId", user.AccountId), update, SafeMode.True);

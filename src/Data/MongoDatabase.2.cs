@@ -389,8 +389,26 @@ namespace Pulse.Data
 
         private UserRow getUserRow(BsonDocument document)
         {
-            // Every call throws, so user accounts cannot be hydrated through getAccountRow.
-            throw new NotImplementedException("Need to add DefaultLanguage to User");
+            if (document == null)
+            {
+                return null;
+            }
+
+            return new UserRow(document["feedId"].AsGuid,
+                                document["userId"].AsGuid,
+                                document["accountId"].AsGuid,
+                                optionalString(document, "firstName"),
+                                optionalString(document, "lastName"),
+                                optionalString(document, "title"),
+                                optionalString(document, "phone"),
+                                optionalString(document, "cell"),
+                                optionalString(document, "location"),
+                                optionalString(document, "emailAddress"),
+                                optionalString(document, "department"),
+                                document["disabled"].AsBoolean,
+                                document["createdUtc"].ToUniversalTime(),
+                                optionalString(document, "defaultLanguage"),
+                                document.ContainsNotNull("allowImpersonation") ? document["allowImpersonation"].AsBoolean : (bool?)null);
         }
 
         #endregion
@@ -649,13 +667,12 @@ namespace Pulse.Data
                 return null;
             }
 
-            // The fourth and fifth arguments are always an empty string and false; they are not
-            // stored on the client document.
+            // Clients seeded without a url or isApp read as an empty url and not an app.
             return new ClientRow(clientDoc["clientId"].AsGuid,
                                  clientDoc["name"].AsString,
                                  clientDoc["clientKey"].AsString,
-                                 "",
-                                 false);
+                                 clientDoc.ContainsNotNull("url") ? clientDoc["url"].AsString : "",
+                                 clientDoc.ContainsNotNull("isApp") && clientDoc["isApp"].AsBoolean);
         }
 
         #endregion
@@ -722,9 +739,8 @@ namespace Pulse.Data
 
         /// <summary>
         /// Dispatches on the account's "type" string, which is compared case-sensitively. "system"
-        /// gives a SystemRow, and "user" reaches getUserRow, which always throws
-        /// NotImplementedException. Any other type, or a null document, gives null. The result is
-        /// typed as object, so callers must cast it.
+        /// gives a SystemRow, and "user" a UserRow. Any other type, or a null document, gives
+        /// null. The result is typed as object, so callers must cast it.
         /// </summary>
         private object getAccountRow(BsonDocument accountDoc)
         {

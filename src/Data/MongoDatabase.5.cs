@@ -273,6 +273,7 @@ namespace Pulse.Data
                 accountDoc["phone"] = optional(user.Phone);
                 accountDoc["cell"] = optional(user.Cell);
                 accountDoc["department"] = optional(user.Department);
+                accountDoc["defaultLanguage"] = optional(user.DefaultLanguage);
                 accountDoc["createdUtc"] = user.CreatedUtc;
                 accountDoc["disabled"] = user.Disabled;
                 accountDoc["deleted"] = false;

@@ -240,25 +240,26 @@ namespace Pulse.Data {
             // A null document means no account matched, and null is returned rather than a row of
             // zeros.
             if (document == null) return null;
+            var stats = document.GetValue("accountStats", new BsonDocument()).AsBsonDocument;
 
             return new AccountStatsRow(
                 null,
                 accountId,
-                document.Contains("accountStats.totalComments") ? document["accountStats.totalComments"].AsInt64 : 0L,
-                document.Contains("accountStats.totalCommented") ? document["accountStats.totalCommented"].AsInt64 : 0L,
-                document.Contains("accountStats.totalLikes") ? document["accountStats.totalLikes"].AsInt64 : 0L,
-                document.Contains("accountStats.totalLiked") ? document["accountStats.totalLiked"].AsInt64 : 0L,
-                document.Contains("accountStats.totalFirstFollows") ? document["accountStats.totalFirstFollows"].AsInt64 : 0L,
-                document.Contains("accountStats.totalFollows") ? document["accountStats.totalFollows"].AsInt64 : 0L,
-                document.Contains("accountStats.totalUnfollows") ? document["accountStats.totalUnfollows"].AsInt64 : 0L,
-                document.Contains("accountStats.totalFollowed") ? document["accountStats.totalFollowed"].AsInt64 : 0L,
-                document.Contains("accountStats.totalUnfollowed") ? document["accountStats.totalUnfollowed"].AsInt64 : 0L,
-                document.Contains("accountStats.totalWords") ? document["accountStats.totalWords"].AsInt64 : 0L,
-                document.Contains("accountStats.totalPosts") ? document["accountStats.totalPosts"].AsInt64 : 0L,
-                document.Contains("accountStats.totalQuestions") ? document["accountStats.totalQuestions"].AsInt64 : 0L,
-                document.Contains("accountStats.totalAnswers") ? document["accountStats.totalAnswers"].AsInt64 : 0L,
-                document.Contains("accountStats.totalVotes") ? document["accountStats.totalVotes"].AsInt64 : 0L,
-                document.Contains("accountStats.totalVoted") ? document["accountStats.totalVoted"].AsInt64 : 0L
+                stats.Contains("totalComments") ? stats["totalComments"].AsInt64 : 0L,
+                stats.Contains("totalCommented") ? stats["totalCommented"].AsInt64 : 0L,
+                stats.Contains("totalLikes") ? stats["totalLikes"].AsInt64 : 0L,
+                stats.Contains("totalLiked") ? stats["totalLiked"].AsInt64 : 0L,
+                stats.Contains("totalFirstFollows") ? stats["totalFirstFollows"].AsInt64 : 0L,
+                stats.Contains("totalFollows") ? stats["totalFollows"].AsInt64 : 0L,
+                stats.Contains("totalUnfollows") ? stats["totalUnfollows"].AsInt64 : 0L,
+                stats.Contains("totalFollowed") ? stats["totalFollowed"].AsInt64 : 0L,
+                stats.Contains("totalUnfollowed") ? stats["totalUnfollowed"].AsInt64 : 0L,
+                stats.Contains("totalWords") ? stats["totalWords"].AsInt64 : 0L,
+                stats.Contains("totalPosts") ? stats["totalPosts"].AsInt64 : 0L,
+                stats.Contains("totalQuestions") ? stats["totalQuestions"].AsInt64 : 0L,
+                stats.Contains("totalAnswers") ? stats["totalAnswers"].AsInt64 : 0L,
+                stats.Contains("totalVotes") ? stats["totalVotes"].AsInt64 : 0L,
+                stats.Contains("totalVoted") ? stats["totalVoted"].AsInt64 : 0L
             );
         }
 

@@ -447,6 +447,8 @@ namespace Pulse.Data
             doc["clientId"] = client.Id;
             doc["name"] = client.Name;
             doc["clientKey"] = client.ClientKey;
+            doc["url"] = optional(client.Url);
+            doc["isApp"] = client.IsApp;
 
             this.Clients.Insert(doc);
         }

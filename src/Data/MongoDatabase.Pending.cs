@@ -17,11 +17,6 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.CanViewMessageFileAttachment");
 		}
 
-		public void CleanLog(DateTime deleteBefore)
-		{
-			throw new NotImplementedException("MongoDatabase.CleanLog");
-		}
-
 		public System.Int64 CountNewMessagesForFeed(Guid currentAccountId, Guid feedId, Int64 lastSequence, ActivityFilter filter = ActivityFilter.All)
 		{
 			throw new NotImplementedException("MongoDatabase.CountNewMessagesForFeed");
@@ -52,44 +47,14 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.CreateActivity");
 		}
 
-		public void CreateClientGrant(ClientGrantRow clientGrant)
-		{
-			throw new NotImplementedException("MongoDatabase.CreateClientGrant");
-		}
-
 		public void CreateDirectMessageDelivery(DirectMessageDeliveryRow row)
 		{
 			throw new NotImplementedException("MongoDatabase.CreateDirectMessageDelivery");
 		}
 
-		public void CreateFileSource(Guid id, string name, string url, string entityTypes)
-		{
-			throw new NotImplementedException("MongoDatabase.CreateFileSource");
-		}
-
-		public void CreateVerb(VerbRow row)
-		{
-			throw new NotImplementedException("MongoDatabase.CreateVerb");
-		}
-
-		public void DeleteClientGrant(System.Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.DeleteClientGrant");
-		}
-
 		public void DeleteDeniedDomainSecurityAssociations(Guid id)
 		{
 			throw new NotImplementedException("MongoDatabase.DeleteDeniedDomainSecurityAssociations");
-		}
-
-		public void DeleteFileSource(Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.DeleteFileSource");
-		}
-
-		public void DeleteVerb(Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.DeleteVerb");
 		}
 
 		public bool FeedViewHasFeed(Guid feedViewId, Guid feedFilterId)
@@ -102,79 +67,14 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.FindChildPages");
 		}
 
-		public List<LogEntry> FindLogRows(int? count = default, int? page = default, byte[] hash = null, Guid? id = default, int? type = default)
-		{
-			throw new NotImplementedException("MongoDatabase.FindLogRows");
-		}
-
-		public List<LogEntry> FindLogRowsFullText(int? count = default, int? page = default, string phrase = null, int? type = default)
-		{
-			throw new NotImplementedException("MongoDatabase.FindLogRowsFullText");
-		}
-
 		public List<PageRow> FindSystemPages(System.Guid currentAccountId, string phrase, out Int32 rowsTotal, Nullable<System.Guid> accountId = default, Nullable<int> pagingSize = default, Nullable<int> currentPage = default, Nullable<System.Guid> entityTypeId = default)
 		{
 			throw new NotImplementedException("MongoDatabase.FindSystemPages");
 		}
 
-		public List<SystemRow> FindSystems(System.Guid currentAccountId, string phrase, out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.FindSystems");
-		}
-
-		public System.Collections.Generic.List<UserRow> FindUsers(Guid currentAccountId, string phrase, out System.Int32 rowsTotal, System.Nullable<bool> excludeUnregistered = default, System.Nullable<bool> includeCustomers = default, System.Nullable<bool> includeDisabledUser = default, System.Nullable<int> pagingSize = default, System.Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.FindUsers");
-		}
-
 		public void ForceSuggestedFeed(System.Guid feedViewId)
 		{
 			throw new NotImplementedException("MongoDatabase.ForceSuggestedFeed");
-		}
-
-		public object GetAccount(System.Guid id, System.Nullable<bool> ignoreDeleted = default)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAccount");
-		}
-
-		public AccountBadgeRow GetAccountBadge(System.Guid accountBadgeId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAccountBadge");
-		}
-
-		public object GetAccountByEmail(System.String emailAddress, System.Nullable<bool> includeDisabled = default)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAccountByEmail");
-		}
-
-		public object GetAccountByLogin(System.String username)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAccountByLogin");
-		}
-
-		public object GetAccountDeleted(System.Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAccountDeleted");
-		}
-
-		public AccountFollowerStatsRow GetAccountFollowerStats(Guid accountId, bool ownFeed)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAccountFollowerStats");
-		}
-
-		public AccountRelatedActivityRow GetAccountRelatedActivity(Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAccountRelatedActivity");
-		}
-
-		public AccountStatsRow GetAccountStatsByAccountId(Guid accountId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAccountStatsByAccountId");
-		}
-
-		public System.Int32 GetActiveUserCountTotal()
-		{
-			throw new NotImplementedException("MongoDatabase.GetActiveUserCountTotal");
 		}
 
 		public ActivityCommentRow GetActivityComment(System.Guid activityCommentId)
@@ -207,39 +107,9 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.GetActivityLike");
 		}
 
-		public AuthenticationProviderRow GetAuthenticationProvider(System.Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetAuthenticationProvider");
-		}
-
-		public BadgeRow GetBadge(System.Guid badgeId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetBadge");
-		}
-
-		public BadgeRelatedActivityRow GetBadgeRelatedActivity(System.Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetBadgeRelatedActivity");
-		}
-
-		public ClientGrantRow GetClientGrant(System.Guid clientId, System.Guid accountId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetClientGrant");
-		}
-
-		public ClientGrantRow GetClientGrant(System.Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetClientGrant");
-		}
-
 		public DirectMessageDeliveryRow GetDirectMessageDelivery(System.Guid directMessageId, System.Guid accountId)
 		{
 			throw new NotImplementedException("MongoDatabase.GetDirectMessageDelivery");
-		}
-
-		public DomainSecurityProviderRow GetDomainSecurityProvider(System.Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetDomainSecurityProvider");
 		}
 
 		public FeedRow GetFeed(System.Guid id, System.Nullable<bool> ignoreDeleted = default)
@@ -262,24 +132,9 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.GetFeedView");
 		}
 
-		public FileSourceRow GetFileSource(Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetFileSource");
-		}
-
 		public FileSummary GetFileSummary(Guid fileId)
 		{
 			throw new NotImplementedException("MongoDatabase.GetFileSummary");
-		}
-
-		public GroupRow GetGroupByName(string name)
-		{
-			throw new NotImplementedException("MongoDatabase.GetGroupByName");
-		}
-
-		public LogEntry GetLogEntry(Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetLogEntry");
 		}
 
 		public FeedRow GetParentFeed(Guid feedId)
@@ -292,26 +147,6 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.GetSubscribedActivityIdsByWords");
 		}
 
-		public String GetUserCustomApps(Guid accountId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetUserCustomApps");
-		}
-
-		public System.String GetUserNameByAccountId(System.Guid accountId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetUserNameByAccountId");
-		}
-
-		public VerbRow GetVerb(Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetVerb");
-		}
-
-		public VerbRow GetVerbByCode(String code)
-		{
-			throw new NotImplementedException("MongoDatabase.GetVerbByCode");
-		}
-
 		public System.Collections.Generic.List<System.Guid> ListActivityIdsByAuthor(System.Guid accountId, Guid currentAccountId, int pageSize, System.Nullable<long> afterRowIndex = default, FeedViewFilter view = FeedViewFilter.All, QuestionsActivityView questionFilter = QuestionsActivityView.Recent, TaskFilter taskFilter = TaskFilter.None, string tagIds = "", ActivityOrder order = ActivityOrder.None)
 		{
 			throw new NotImplementedException("MongoDatabase.ListActivityIdsByAuthor");
@@ -320,11 +155,6 @@ namespace Pulse.Data
 		public Dictionary<EntityTypeRow, long> ListChildrenByEntityType(Guid feedId)
 		{
 			throw new NotImplementedException("MongoDatabase.ListChildrenByEntityType");
-		}
-
-		public List<ClientRow> ListClientApps()
-		{
-			throw new NotImplementedException("MongoDatabase.ListClientApps");
 		}
 
 		public List<object> ListConversationMembers(Guid conversationId)
@@ -355,11 +185,6 @@ namespace Pulse.Data
 		public System.Collections.Generic.List<FeedViewRow> ListFeedViewsByType(Guid accountId, Int32 type)
 		{
 			throw new NotImplementedException("MongoDatabase.ListFeedViewsByType");
-		}
-
-		public List<FileSourceRow> ListFileSources()
-		{
-			throw new NotImplementedException("MongoDatabase.ListFileSources");
 		}
 
 		public System.Collections.Generic.List<ListRow> ListListsAll(out System.Int32 rowsTotal, System.Nullable<int> pagingSize = default, System.Nullable<int> currentPage = default)
@@ -472,11 +297,6 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.ListSubscribedMessageIdsForAccount");
 		}
 
-		public System.Collections.Generic.List<FeedFilterRow> ListSystemSubscriptionsByAccount(Guid accountId)
-		{
-			throw new NotImplementedException("MongoDatabase.ListSystemSubscriptionsByAccount");
-		}
-
 		public TimelineQueryResults ListTimeline(DateTime startDate, DateTime endDate, System.Guid currentAccountId)
 		{
 			throw new NotImplementedException("MongoDatabase.ListTimeline");
@@ -502,49 +322,9 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.ListUnreadNotificationsByClient");
 		}
 
-		public System.Collections.Generic.List<UserRow> ListUserByLocationByAccountId(System.Guid accountId, out System.Int32 rowsTotal, System.Nullable<bool> excludeUnregistered = default, System.Nullable<bool> includeCustomers = default, System.Nullable<bool> includeDisabledUser = default, System.Nullable<int> pagingSize = default, System.Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListUserByLocationByAccountId");
-		}
-
 		public List<object> ListUserFollowersByFeedFilterId(Guid feedFilterId)
 		{
 			throw new NotImplementedException("MongoDatabase.ListUserFollowersByFeedFilterId");
-		}
-
-		public System.Collections.Generic.List<UserRow> ListUsersAll(out Int32 rowsTotal, Nullable<bool> excludeUnregistered = default, Nullable<bool> includeCustomers = default, Nullable<bool> includeDisabledUser = default, Nullable<int> pagingSize = default, Nullable<int> currentPage = 0)
-		{
-			throw new NotImplementedException("MongoDatabase.ListUsersAll");
-		}
-
-		public System.Collections.Generic.List<UserRow> ListUsersByFollowedByMe(System.Guid currentAccountId, out Int32 rowsTotal, Nullable<bool> excludeUnregistered = default, Nullable<bool> includeCustomers = default, Nullable<bool> includeDisabledUser = default, Nullable<int> pagingSize = default, Nullable<int> currentPage = 0)
-		{
-			throw new NotImplementedException("MongoDatabase.ListUsersByFollowedByMe");
-		}
-
-		public System.Collections.Generic.List<UserRow> ListUsersByMostActive(out Int32 rowsTotal, Nullable<bool> excludeUnregistered = default, Nullable<bool> includeCustomers = default, Nullable<bool> includeDisabledUser = default, Nullable<int> pagingSize = default, Nullable<int> currentPage = 0)
-		{
-			throw new NotImplementedException("MongoDatabase.ListUsersByMostActive");
-		}
-
-		public System.Collections.Generic.List<UserRow> ListUsersByMostFollowed(out Int32 rowsTotal, Nullable<bool> excludeUnregistered = default, Nullable<bool> includeCustomers = default, Nullable<bool> includeDisabledUser = default, Nullable<int> pagingSize = default, Nullable<int> currentPage = 0)
-		{
-			throw new NotImplementedException("MongoDatabase.ListUsersByMostFollowed");
-		}
-
-		public System.Collections.Generic.List<UserRow> ListUsersByNew(out Int32 rowsTotal, Nullable<bool> excludeUnregistered = default, Nullable<bool> includeCustomers = default, Nullable<bool> includeDisabledUser = default, Nullable<int> pagingSize = default, Nullable<int> currentPage = 0)
-		{
-			throw new NotImplementedException("MongoDatabase.ListUsersByNew");
-		}
-
-		public void Log(Guid id, String source, TraceEventType eventType, Int32 eventId, TraceData traceData, PulseTraceData pulseTraceData, NordetraSchedulingTraceData schedulingTraceData)
-		{
-			throw new NotImplementedException("MongoDatabase.Log");
-		}
-
-		public void UpdateClientGrant(ClientGrantRow clientGrant)
-		{
-			throw new NotImplementedException("MongoDatabase.UpdateClientGrant");
 		}
 
 		public void UpdateDomainSecurity(System.Guid id, System.Nullable<System.Guid> domainSecurityProviderId)
@@ -557,19 +337,5 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.UpdateFileProcessingStatus");
 		}
 
-		public void UpdateFileSource(Guid id, string name, string url, string entityTypes)
-		{
-			throw new NotImplementedException("MongoDatabase.UpdateFileSource");
-		}
-
-		public void UpdateUserCustomApps(Guid accountId, String CustomApps)
-		{
-			throw new NotImplementedException("MongoDatabase.UpdateUserCustomApps");
-		}
-
-		public void UpdateVerb(VerbRow row)
-		{
-			throw new NotImplementedException("MongoDatabase.UpdateVerb");
-		}
 	}
 }

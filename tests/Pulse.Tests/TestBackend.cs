@@ -33,6 +33,21 @@ namespace Pulse.Tests
             return connectionString;
         }
 
+        /// <summary>
+        /// Sets the PulseContext as a host does for a request by this account.
+        /// </summary>
+        public static void SignIn(Account account, bool isAdministrator = false)
+        {
+            var feed = account == null ? null : new FeedContext(Backend.Current.Feeds.GetPrimaryAccountFeedFilter(account));
+            PulseContext.SetCurrentContext(new PulseContext(new SecurityContext(account, isAdministrator), feed));
+        }
+
+        public static UserAccount CreateUser(string first, string last, string login = null, string password = "secret")
+        {
+            return Backend.Current.Accounts.CreateUser(first, last, emailAddress: first.ToLowerInvariant() + "@example.org",
+                loginUserName: login, loginPassword: login == null ? null : password, accountProviderId: DatabaseConstants.AuthenticationProviders.Builtin);
+        }
+
         public static void Stop()
         {
             if (Backend.Started) Backend.Stop();
