@@ -414,7 +414,9 @@ namespace MongoDB.Driver
 		private static bool isOperatorDocument(BsonValue condition)
 		{
 			var doc = condition as BsonDocument;
-			return doc != null && doc.ElementCount > 0 && doc.GetElement(0).Name.StartsWith("$");
+			if (doc == null || doc.ElementCount == 0) return false;
+			var name = doc.GetElement(0).Name;
+			return name.StartsWith("$") && name != "$and" && name != "$or" && name != "$nor";
 		}
 
 		private static bool matchField(List<Candidate> found, BsonValue condition, out int[] positions)

@@ -31,5 +31,75 @@ namespace Pulse.Tests
             accounts.DisableAccount(ann.Id);
             Assert.Null(accounts.ValidateInternalLogin("ann", "second"));
         }
+
+        [Fact]
+        public void LookUpFindListUpdateDisableAndDeleteAccounts()
+        {
+            var accounts = Backend.Current.Accounts;
+            var ann = TestBackend.CreateUser("Ann", "Lee", "ann");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.SignIn(ann);
+
+            Assert.Equal("Ann", ((UserAccount)accounts.GetAccount(ann.Id)).FirstName);
+            Assert.Equal(bob.Id, accounts.GetAccountByEmail("BOB@example.org").Id);
+            Assert.Equal(ann.Id, accounts.GetAccountByLogin("ann").Id);
+            Assert.Throws<DuplicateUserException>(() => TestBackend.CreateUser("Bob", "Other"));
+
+            int total;
+            Assert.Equal(new[] { bob.Id }, accounts.FindUsers("sto", out total).Select(x => x.Id));
+            Assert.Equal(new[] { ann.Id, bob.Id }, accounts.ListUsers(out total).Select(x => x.Id));
+            Assert.Equal(new[] { bob.Id, ann.Id }, accounts.ListUsers(out total, EntityListViewType.New).Select(x => x.Id));
+            Assert.Equal(new[] { bob.Id }, accounts.ListUsers(out total, EntityListViewType.All, pagingSize: 1, currentPage: 1).Select(x => x.Id));
+            Assert.Equal(2, total);
+            Assert.Equal(new[] { ann.Id }, accounts.ListUsers(out total, EntityListViewType.All, excludeUnregistered: true).Select(x => x.Id));
+
+            bob.Title = "Engineer";
+            bob.DefaultLanguage = "de";
+            accounts.Update(bob);
+            var read = (UserAccount)accounts.GetAccount(bob.Id);
+            Assert.Equal("Engineer", read.Title);
+            Assert.Equal("de", read.DefaultLanguage);
+
+            accounts.DisableAccount(bob.Id);
+            Assert.Equal(new[] { ann.Id }, accounts.ListUsers(out total).Select(x => x.Id));
+            Assert.Equal(1, accounts.GetActiveUserCountTotal());
+            accounts.EnableAccount(bob.Id);
+            Assert.Equal(2, accounts.GetActiveUserCountTotal());
+
+            Assert.Throws<ForbiddenPulseException>(() => accounts.Delete(bob, Backend.Current.Feeds));
+            TestBackend.SignIn(ann, isAdministrator: true);
+            accounts.Delete(bob, Backend.Current.Feeds);
+            Assert.Null(accounts.GetAccount(bob.Id));
+            Assert.NotNull(accounts.GetAccount(bob.Id, false));
+        }
+
+        [Fact]
+        public void GroupsMembersAdministratorsAndTheHostSiteUrl()
+        {
+            var accounts = Backend.Current.Accounts;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.SignIn(ann);
+
+            var sales = accounts.CreateGroup("Sales", "The sales team");
+            Assert.Throws<DuplicateActionPulseException>(() => accounts.CreateGroup("Sales", "again"));
+            Assert.Equal(sales.Id, accounts.GetGroupByName("SALES").Id);
+
+            accounts.AddAccountToGroup(bob, sales);
+            Assert.True(accounts.IsInGroup(bob, sales));
+            Assert.Equal(new[] { bob.Id }, accounts.ListMembers(sales).Select(x => x.Id));
+            accounts.RemoveAccountFromGroup(bob, sales);
+            Assert.False(accounts.IsInGroup(bob, sales));
+
+            Assert.False(accounts.IsAdministrator(bob));
+            accounts.AddAccountToGroup(bob, accounts.GetGroup(DatabaseConstants.GroupIds.Administrators));
+            Assert.True(accounts.IsAdministrator(bob));
+
+            accounts.AddAccountToGroup(bob, sales);
+            Assert.Equal(Backend.Current.Settings.GetSettings().HostSiteUrl, accounts.GetHostSiteUrl(bob.Id));
+            accounts.SaveGroupSetting(sales.Id, "http://sales.example.org");
+            Assert.Equal("http://sales.example.org", accounts.GetGroupSettingByGroupId(sales.Id).HostSiteUrl);
+            Assert.Equal("http://sales.example.org", accounts.GetHostSiteUrl(bob.Id));
+        }
     }
 }
