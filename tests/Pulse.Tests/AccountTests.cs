@@ -101,5 +101,43 @@ namespace Pulse.Tests
             Assert.Equal("http://sales.example.org", accounts.GetGroupSettingByGroupId(sales.Id).HostSiteUrl);
             Assert.Equal("http://sales.example.org", accounts.GetHostSiteUrl(bob.Id));
         }
+
+        [Fact]
+        public void SystemAccountsWithTheirCertificates()
+        {
+            var accounts = Backend.Current.Accounts;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            TestBackend.SignIn(ann);
+            Assert.Throws<ForbiddenPulseException>(() => accounts.CreateSystem("CRM", "Customer records"));
+
+            accounts.AddAccountToGroup(ann, accounts.GetGroup(DatabaseConstants.GroupIds.Administrators));
+            var crm = accounts.CreateSystem("CRM", "Customer records");
+            Assert.Throws<DuplicateActionPulseException>(() => accounts.CreateSystem("CRM", "again"));
+            int total;
+            Assert.Equal(new[] { crm.Id }, accounts.ListSystems(out total).Select(x => x.Id));
+            Assert.Equal(new[] { crm.Id }, accounts.FindSystems("cr", out total).Select(x => x.Id));
+
+            // Mono refuses X509Certificate2.PrivateKey, which CertificateGenerator sets, so the
+            // certificate stored here is made without one.
+            Assert.Throws<PlatformNotSupportedException>(() => accounts.GenerateAndSetRootCertificate());
+            var generator = new Org.BouncyCastle.X509.X509V3CertificateGenerator();
+            var keys = new Org.BouncyCastle.Crypto.Generators.RsaKeyPairGenerator();
+            keys.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(new Org.BouncyCastle.Security.SecureRandom(), 1024));
+            var pair = keys.GenerateKeyPair();
+            generator.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.One);
+            generator.SetSubjectDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=CRM"));
+            generator.SetIssuerDN(new Org.BouncyCastle.Asn1.X509.X509Name("CN=CRM"));
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            generator.SetPublicKey(pair.Public);
+            var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(
+                generator.Generate(new Org.BouncyCastle.Crypto.Operators.Asn1SignatureFactory("SHA256WithRSA", pair.Private)).GetEncoded());
+
+            accounts.SetX509CertificateToCertificate(crm, certificate);
+            Assert.Equal(crm.Id, accounts.GetSystemByX509Thumbprint(certificate.Thumbprint).Id);
+            Assert.Equal(certificate.Thumbprint, accounts.GetSystemCertificate(crm).Thumbprint);
+            Assert.Equal(certificate.Thumbprint, new PulseCertResolver(accounts).FindCert(certificate.GetCertHash()).Thumbprint);
+            Assert.Throws<InvalidOperationException>(() => new PulseCertResolver(accounts).FindCert(new byte[20]));
+        }
     }
 }
