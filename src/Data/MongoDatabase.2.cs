@@ -844,7 +844,9 @@ namespace Pulse.Data
             return new AuthorizationTokenRow(tokenDoc["tokenId"].AsGuid,
                                             tokenDoc["accountId"].AsGuid,
                                             tokenDoc["clientId"].AsGuid,
-                                            tokenDoc["token"].AsString);
+                                            tokenDoc["token"].AsString,
+                                            tokenDoc["issuedUtc"].ToUniversalTime(),
+                                            tokenDoc.ContainsNotNull("expiration") ? tokenDoc["expiration"].ToUniversalTime() : (DateTime?)null);
         }
 
         #endregion

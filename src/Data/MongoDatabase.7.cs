@@ -381,6 +381,7 @@ namespace Pulse.Data
             doc["clientId"] = token.ClientId;
             doc["token"] = token.Token;
             doc["issuedUtc"] = token.IssuedUtc;
+            doc["expiration"] = token.Expiration.HasValue ? (BsonValue)token.Expiration.Value : BsonNull.Value;
 
             AuthorizationTokens.Insert(doc);
         }
