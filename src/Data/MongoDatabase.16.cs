@@ -217,10 +217,9 @@ namespace Pulse.Data
 
         public void UpdateAccountLastOnline(Guid accountId)
         {
-            // This only updates an existing record; no insert is done here, and no result is
-            // checked.
+            // The account's record is created on its first update; no result is checked.
             OnlineAccounts.Update(Query.EQ("accountId", accountId),
-                                  Update.Set("lastOnlineUtc", DateTime.UtcNow));
+                                  Update.Set("lastOnlineUtc", DateTime.UtcNow), UpdateFlags.Upsert);
         }
 
         public DateTime? GetAccountLastOnline(Guid accountId)

@@ -216,7 +216,7 @@ namespace Pulse.Data
         
         public List<VerbRow> ListVerbs()
         {
-            return null;
+            return Verbs.FindAll().Select(getVerbRow).ToList();
         }
 
         private static int tr(KeyValuePair<Guid, int> x)

@@ -464,6 +464,8 @@ namespace Pulse.Data
 
 		public void CreateFileSource(Guid id, string name, string url, string entityTypes)
 		{
+			if (FileSources.Count(Query.EQ("name", name ?? "")) > 0)
+				throw new DuplicateKeyException();
 			FileSources.Insert(new BsonDocument { { "fileSourceId", id }, { "name", name ?? "" }, { "url", url ?? "" }, { "entityTypes", entityTypes ?? "" } });
 		}
 

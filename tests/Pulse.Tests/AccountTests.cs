@@ -139,5 +139,79 @@ namespace Pulse.Tests
             Assert.Equal(certificate.Thumbprint, new PulseCertResolver(accounts).FindCert(certificate.GetCertHash()).Thumbprint);
             Assert.Throws<InvalidOperationException>(() => new PulseCertResolver(accounts).FindCert(new byte[20]));
         }
+
+        [Fact]
+        public void PresenceLanguageNotificationOptOutsAndCustomApps()
+        {
+            var accounts = Backend.Current.Accounts;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            TestBackend.SignIn(ann);
+
+            Assert.False(accounts.IsOnline(ann));
+            accounts.UpdateLastOnline();
+            Assert.True(accounts.IsOnline(ann));
+
+            accounts.SaveLanguageSetting(ann, "fr");
+            Assert.Equal("fr", ((UserAccount)accounts.GetAccount(ann.Id)).DefaultLanguage);
+
+            Assert.Null(accounts.GetNotificationSettingByAccountId(ann.Id));
+            accounts.SaveNotificationSetting(ann, false, true, false, false, false, false, false, false, false, true, false, false);
+            accounts.SaveNotificationSetting(ann, false, true, true, false, false, false, false, false, false, true, false, false);
+            var setting = accounts.GetNotificationSettingByAccountId(ann.Id);
+            Assert.True(setting.AnswerDisabled && setting.CommentDisabled && setting.DailyDigestDisabled);
+            Assert.False(setting.LikeDisabled);
+
+            Assert.Null(accounts.GetUserCustomApps(ann));
+            accounts.UpdateUserCustomApps(ann, "[\"planner\"]");
+            Assert.Equal("[\"planner\"]", accounts.GetUserCustomApps(ann));
+        }
+
+        [Fact]
+        public void ExternalSystemLinksEntityTypesVerbsAndFileSources()
+        {
+            var accounts = Backend.Current.Accounts;
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee", "ann");
+            TestBackend.SignIn(ann);
+
+            var provider = Guid.NewGuid();
+            var links = accounts.ListExternalSystemLinksForAccount(ann).Where(x => x.ExternalSystem != "Crm").ToList();
+            links.Add(new ExternalSystemLink("Crm", "contact-7", provider));
+            accounts.SetExternalSystemLinksForAccount(ann.Id, links);
+            Assert.Equal(ann.Id, accounts.GetLinkedAccount("Crm", "CONTACT-7", provider).Id);
+            accounts.SetExternalSystemLinksForAccount(ann.Id, links.Where(x => x.ExternalSystem != "Crm"));
+            Assert.Null(accounts.GetLinkedAccount("Crm", "contact-7", provider));
+            Assert.Equal(ann.Id, accounts.GetAccountByLogin("ann").Id);
+
+            var projectId = feeds.CreateEntityType("Project", "Projects", "project");
+            var project = feeds.GetEntityTypeByCode("project");
+            Assert.Equal(projectId, project.Id);
+            project.Name = "Programme";
+            feeds.UpdateEntityType(project);
+            Assert.Equal("Programme", feeds.GetEntityType(projectId).Name);
+            feeds.DeleteEntityType(project);
+            Assert.DoesNotContain(feeds.ListEntityTypes(), x => x.Id == projectId);
+            Assert.Throws<NotFoundPulseException>(() => feeds.DeleteEntityType(project));
+
+            var sourceId = feeds.CreateFileSource("Share", "http://files.example.org", "project");
+            Assert.Throws<DuplicateActionPulseException>(() => feeds.CreateFileSource("Share", "http://other.example.org", null));
+            var source = feeds.GetFileSource(sourceId);
+            source.Url = "http://share.example.org";
+            feeds.UpdateFileSource(source);
+            Assert.Equal("http://share.example.org", feeds.ListFileSources().Single().Url);
+            feeds.DeleteFileSource(source);
+            Assert.Empty(feeds.ListFileSources());
+
+            var database = Backend.Current.Database;
+            var verb = new VerbRow(Guid.NewGuid(), "approve", "approved", "approves", "approved", "approve", "approve");
+            database.CreateVerb(verb);
+            Assert.Throws<Nordetra.Data.DuplicateKeyException>(() => database.CreateVerb(verb));
+            Assert.Equal(verb.Id, database.GetVerbByCode("approve").Id);
+            verb.PastTense = "signed off";
+            database.UpdateVerb(verb);
+            Assert.Equal("signed off", database.ListVerbs().Single().PastTense);
+            database.DeleteVerb(verb.Id);
+            Assert.Null(database.GetVerb(verb.Id));
+        }
     }
 }
