@@ -137,7 +137,16 @@ namespace Pulse.Data
             new SettingRow(SettingId.SsoUrl),
             new SettingRow(SettingId.AuthenticationKey),
             new SettingRow(SettingId.AuthenticationPrivateKey),
-            new SettingRow(SettingId.WordFilter, "")
+            new SettingRow(SettingId.WordFilter, ""),
+            new SettingRow(SettingId.LyncApplicationName),
+            new SettingRow(SettingId.SmtpUseCloudSettings, "false"),
+            new SettingRow(SettingId.EnableVideoEncoding, "false"),
+            new SettingRow(SettingId.EncodingOptions),
+            new SettingRow(SettingId.TranscodingEngine, "Default"),
+            new SettingRow(SettingId.EnableGpuEncoding, "false"),
+            new SettingRow(SettingId.DefaultLaungage),
+            new SettingRow(SettingId.SupportedLanguages),
+            new SettingRow(SettingId.LogRetentionDays, "30")
         };
         /// <summary>
         /// Every counter starts at 1, so the first number handed out from a fresh database is 1 or
