@@ -68,6 +68,19 @@ namespace Pulse.Data
             new GroupRow(DatabaseConstants.GroupIds.Employees, "Employees", "Employees", isSystem: true)
         };
         /// <summary>
+        /// The badges that AccountStore awards; their shown names come from the string resources.
+        /// </summary>
+        private static readonly List<BadgeRow> defaultBadges = new List<BadgeRow>()
+        {
+            new BadgeRow(Pulse.Badges.FirstFollowCount, "First Follow", "Followed someone for the first time"),
+            new BadgeRow(Pulse.Badges.PostCount, "Prolific", "Posted 100 times"),
+            new BadgeRow(Pulse.Badges.FollowsCount, "Networker", "Follows 100 people"),
+            new BadgeRow(Pulse.Badges.FollowedCount, "Popular", "Followed by 100 people"),
+            new BadgeRow(Pulse.Badges.LikedCount, "Well Liked", "Posts liked 100 times"),
+            new BadgeRow(Pulse.Badges.CommentedCount, "Conversation Starter", "Posts commented on 100 times"),
+            new BadgeRow(Pulse.Badges.VotedCount, "Trusted Voice", "Answers voted for 100 times")
+        };
+        /// <summary>
         /// The description is Json.NET text with a "$type" entry naming the class to build, so that
         /// class name must stay resolvable in the Pulse assembly.
         /// </summary>

@@ -230,7 +230,8 @@ namespace Pulse.Data {
                     .Inc("accountStats.totalUnfollows", row.TotalUnfollows)
                     .Inc("accountStats.totalVoted", row.TotalVoted)
                     .Inc("accountStats.totalVotes", row.TotalVotes)
-                    .Inc("accountStats.totalWords", row.TotalWords)
+                    .Inc("accountStats.totalWords", row.TotalWords),
+                true
             );
 
             return getAccountStatsRow(result.ModifiedDocument, row.AccountId);

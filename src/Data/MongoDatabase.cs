@@ -29,7 +29,7 @@ namespace Pulse.Data
 			// FindAndModify increments and returns the post-update document, so the value returned
 			// is the counter after the increment; with a stored value of 4 the caller gets 5. The
 			// counter document must already exist, which is why CreateDatabase seeds the counters.
-			FindAndModifyResult result = Counters.FindAndModify(Query.EQ("name", counterName), SortBy.Ascending("name"), Update.Inc("value", 1L));
+			FindAndModifyResult result = Counters.FindAndModify(Query.EQ("name", counterName), SortBy.Ascending("name"), Update.Inc("value", 1L), true);
 			// A failed command is reported as a missing item rather than a driver error, so
 			// callers handle one exception type.
 			if (!result.Ok) throw new ItemNotFoundException();
@@ -56,6 +56,7 @@ namespace Pulse.Data
 			MongoDatabase db = new MongoDatabase(connectionString);
 			foreach (GroupRow r in defaultGroups) db.CreateGroup(r);
 			foreach (SettingRow r in defaultSettings) db.CreateSetting(r);
+			foreach (BadgeRow r in defaultBadges) db.CreateBadge(r);
 			foreach (AuthenticationProviderRow r in defaultAuthProviders) db.CreateAuthenticationProvider(r.Id, r.Settings);
 			foreach (FeedRow r in defaultFeeds) db.CreateFeed(r);
 			foreach (Nordetra.Scheduling.Data.Task t in defaultScheduledTasks) db._schedulingDatabase.CreateScheduledTask(t);

@@ -213,5 +213,24 @@ namespace Pulse.Tests
             database.DeleteVerb(verb.Id);
             Assert.Null(database.GetVerb(verb.Id));
         }
+
+        [Fact]
+        public void StatisticsAndBadges()
+        {
+            var accounts = Backend.Current.Accounts;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            TestBackend.SignIn(ann);
+            var feedId = PulseContext.Current.FeedContext.MyFeed.FeedFilterId;
+
+            accounts.IncrementStats(feedId, new AccountStatsRow(accountId: ann.Id, totalPosts: 99, totalWords: 7));
+            Assert.Empty(accounts.GetBadgesAwarded(ann));
+            accounts.IncrementStats(feedId, new AccountStatsRow(accountId: ann.Id, totalPosts: 1, totalFirstFollows: 1));
+            accounts.IncrementStats(feedId, new AccountStatsRow(accountId: ann.Id, totalPosts: 1));
+
+            var stats = Backend.Current.Database.GetAccountStatsByAccountId(ann.Id);
+            Assert.Equal(101, stats.TotalPosts);
+            Assert.Equal(7, stats.TotalWords);
+            Assert.Equal(new[] { "First Follow", "Prolific" }, accounts.GetBadgesAwarded(ann).Select(x => x.Name).OrderBy(x => x));
+        }
     }
 }
