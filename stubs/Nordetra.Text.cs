@@ -1,6 +1,7 @@
 // Stand-in for the outside Nordetra.Text library: the template engine that fills the mail and
 // notification templates. A placeholder is a name in square brackets, [Name]; a name that the
-// values don't hold is looked up as a localized string through the function the caller hands in.
+// values don't hold is looked up as a localized string through the function the caller hands in,
+// and is left empty when there is none.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -60,8 +61,7 @@ namespace Nordetra.Text
 				string value;
 				if (values == null || !values.TryGetValue(key, out value))
 				{
-					string localized = _localize == null ? null : (string)_localize(key);
-					return localized ?? match.Value;
+					return (_localize == null ? null : (string)_localize(key)) ?? "";
 				}
 				value = value ?? "";
 				if (encode != null && shouldEncode != null && shouldEncode(key)) return encode(value);

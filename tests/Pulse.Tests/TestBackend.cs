@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Pulse.Data;
 using Xunit;
 
@@ -46,6 +47,34 @@ namespace Pulse.Tests
         {
             return Backend.Current.Accounts.CreateUser(first, last, emailAddress: first.ToLowerInvariant() + "@example.org",
                 loginUserName: login, loginPassword: login == null ? null : password, accountProviderId: DatabaseConstants.AuthenticationProviders.Builtin);
+        }
+
+        /// <summary>
+        /// Points the settings at an SMTP listener and gives notifications a sender.
+        /// </summary>
+        public static void UseSmtp(SmtpListener smtp)
+        {
+            var settings = Backend.Current.Settings.GetSettings();
+            settings.SmtpHost = "127.0.0.1";
+            settings.SmtpPort = smtp.Port;
+            // Mono's SmtpClient refuses default credentials, which MailStore asks for when no
+            // password is set.
+            settings.SmtpUsername = "pulse";
+            settings.SmtpPassword = "smtp-secret";
+            settings.NotificationEmailConfig = new StaticNotificationEmailConfig { Email = "pulse@example.org", DisplayName = "Pulse" };
+            Backend.Current.Settings.Update(settings, Backend.Current.Feeds);
+        }
+
+        /// <summary>
+        /// Sends the queued mail messages as the worker does for each scheduled SendEmail task.
+        /// </summary>
+        public static void SendQueuedMail()
+        {
+            foreach (var task in Backend.Current.Scheduler.GetTasks((int)PulseTaskType.SendEmail).ToList())
+            {
+                Backend.Current.Mail.SendQueuedMailMessage(task.ExtensionIds["MailMessageId"], task);
+                Backend.Current.Scheduler.Unschedule(task);
+            }
         }
 
         public static void Stop()
