@@ -296,6 +296,15 @@ namespace Pulse.Data
 		/// <param name="feedSubscriptionId">The feed subscription id.</param>
 		public void DeliverFeedSubscription(Guid feedSubscriptionId)
 		{
+			// The followed filter's activities go into the follower's own primary filter, the
+			// stream its subscriptions are read from.
+			var accountDoc = Accounts.FindOne(Query.EQ("subscriptions.subscriptionId", feedSubscriptionId));
+			if (accountDoc == null) throw new ItemNotFoundException();
+			var subscription = getAccountSubscriptions(accountDoc).Single(x => x["subscriptionId"].AsGuid == feedSubscriptionId);
+			var stream = getPrimaryFeedFilter(getFeedDoc(accountDoc["feedId"].AsGuid));
+			if (stream.Id == subscription["feedFilterId"].AsGuid) return;
+			foreach (var delivery in ActivityDeliveries.Find(Query.EQ("feedFilterId", subscription["feedFilterId"].AsGuid)).ToList())
+				deliverActivityToFeedFilter(delivery["activityId"].AsGuid, stream.Id, delivery["activityPostedUtc"].ToUniversalTime(), delivery["sequence"].AsInt64, false);
 		}
 
 		/// <summary>
@@ -304,7 +313,15 @@ namespace Pulse.Data
 		/// <param name="feedSubscriptionId">The feed subscription id.</param>
 		public void UndeliverFeedSubscription(Guid feedSubscriptionId)
 		{
-			// do nothing
+			// Takes back what DeliverFeedSubscription delivered; the follower's own posts, which
+			// are primary deliveries, stay.
+			var accountDoc = Accounts.FindOne(Query.EQ("subscriptions.subscriptionId", feedSubscriptionId));
+			if (accountDoc == null) throw new ItemNotFoundException();
+			var subscription = getAccountSubscriptions(accountDoc).Single(x => x["subscriptionId"].AsGuid == feedSubscriptionId);
+			var stream = getPrimaryFeedFilter(getFeedDoc(accountDoc["feedId"].AsGuid));
+			if (stream.Id == subscription["feedFilterId"].AsGuid) return;
+			var activityIds = ActivityDeliveries.Find(Query.EQ("feedFilterId", subscription["feedFilterId"].AsGuid)).Select(x => x["activityId"].AsGuid).Distinct();
+			ActivityDeliveries.Remove(Query.And(Query.EQ("feedFilterId", stream.Id), Query.EQ("isPrimary", false), Query.In("activityId", activityIds.ToBsonArray())));
 		}
 
 		#endregion

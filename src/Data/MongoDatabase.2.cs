@@ -189,15 +189,14 @@ namespace Pulse.Data
         #region getFeedRow
         private FeedRow getFeedRow(BsonDocument document)
         {
-            // There is no null guard here, and the last three arguments are always null; this row
-            // carries only id, name, security and entity type.
+            // There is no null guard here; the parent, url and external key are optional.
             return new FeedRow(document["feedId"].AsGuid,
                             document["name"].AsString,
                             document["domainSecurityId"].AsGuid,
                             document["entityTypeId"].AsGuid,
-                            null,
-                            null,
-                            null);
+                            document.ContainsNotNull("parentFeedId") ? document["parentFeedId"].AsGuid : (Guid?)null,
+                            optionalString(document, "url"),
+                            optionalString(document, "externalKey"));
         }
         #endregion
 

@@ -150,6 +150,8 @@ namespace Pulse.Data {
 			f["domainSecurityId"] = feed.DomainSecurityId;
 			f["entityTypeId"] = feed.EntityTypeId;
 			f["parentFeedId"] = optional(feed.ParentFeedId);
+			f["url"] = optional(feed.Url);
+			f["externalKey"] = optional(feed.ExternalKey);
 
 			Feeds.Insert(f);
 		}

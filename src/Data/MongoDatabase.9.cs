@@ -557,7 +557,7 @@ namespace Pulse.Data
 
             for (int i = 0; i < feedFilters.Length; i++)
             {
-                var delivered = Activities.Count(Query.And(Query.EQ("activityId", activityId), Query.EQ("feedFilterId", feedFilters[i]))) > 0;
+                var delivered = ActivityDeliveries.Count(Query.And(Query.EQ("activityId", activityId), Query.EQ("feedFilterId", feedFilters[i]))) > 0;
 
                 if (delivered)
                 {
@@ -585,7 +585,7 @@ namespace Pulse.Data
         /// </summary>
         private void deliverActivityToFeedFilter(Guid activityId, Guid feedFilterId, DateTime activityPostedUtc, long sequence, bool notify)
         {
-            var delivered = Activities.Count(Query.And(Query.EQ("activityId", activityId), Query.EQ("feedFilterId", feedFilterId))) > 0;
+            var delivered = ActivityDeliveries.Count(Query.And(Query.EQ("activityId", activityId), Query.EQ("feedFilterId", feedFilterId))) > 0;
 
             if (delivered)
             {

@@ -47,36 +47,6 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.CreateActivity");
 		}
 
-		public void CreateDirectMessageDelivery(DirectMessageDeliveryRow row)
-		{
-			throw new NotImplementedException("MongoDatabase.CreateDirectMessageDelivery");
-		}
-
-		public void DeleteDeniedDomainSecurityAssociations(Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.DeleteDeniedDomainSecurityAssociations");
-		}
-
-		public bool FeedViewHasFeed(Guid feedViewId, Guid feedFilterId)
-		{
-			throw new NotImplementedException("MongoDatabase.FeedViewHasFeed");
-		}
-
-		public List<PageRow> FindChildPages(Guid feedId, Guid currentAccountId, string phrase, out int rowsTotal, Nullable<System.Guid> accountId = default, Nullable<int> pagingSize = default, Nullable<int> currentPage = default, Nullable<System.Guid> entityTypeId = default)
-		{
-			throw new NotImplementedException("MongoDatabase.FindChildPages");
-		}
-
-		public List<PageRow> FindSystemPages(System.Guid currentAccountId, string phrase, out Int32 rowsTotal, Nullable<System.Guid> accountId = default, Nullable<int> pagingSize = default, Nullable<int> currentPage = default, Nullable<System.Guid> entityTypeId = default)
-		{
-			throw new NotImplementedException("MongoDatabase.FindSystemPages");
-		}
-
-		public void ForceSuggestedFeed(System.Guid feedViewId)
-		{
-			throw new NotImplementedException("MongoDatabase.ForceSuggestedFeed");
-		}
-
 		public ActivityCommentRow GetActivityComment(System.Guid activityCommentId)
 		{
 			throw new NotImplementedException("MongoDatabase.GetActivityComment");
@@ -107,39 +77,9 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.GetActivityLike");
 		}
 
-		public DirectMessageDeliveryRow GetDirectMessageDelivery(System.Guid directMessageId, System.Guid accountId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetDirectMessageDelivery");
-		}
-
-		public FeedRow GetFeed(System.Guid id, System.Nullable<bool> ignoreDeleted = default)
-		{
-			throw new NotImplementedException("MongoDatabase.GetFeed");
-		}
-
-		public System.Int32 GetFeedAccountAccessLevel(System.Guid feedId, System.Guid accountId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetFeedAccountAccessLevel");
-		}
-
-		public FeedFilterRow GetFeedFilter(System.Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetFeedFilter");
-		}
-
-		public FeedViewRow GetFeedView(System.Guid id)
-		{
-			throw new NotImplementedException("MongoDatabase.GetFeedView");
-		}
-
 		public FileSummary GetFileSummary(Guid fileId)
 		{
 			throw new NotImplementedException("MongoDatabase.GetFileSummary");
-		}
-
-		public FeedRow GetParentFeed(Guid feedId)
-		{
-			throw new NotImplementedException("MongoDatabase.GetParentFeed");
 		}
 
 		public System.Collections.Generic.List<System.Guid> GetSubscribedActivityIdsByWords(Guid currentAccountId, System.Nullable<System.Guid> accountId, int pageSize, string[] words, System.Nullable<System.Guid> feedFilterId = default)
@@ -152,64 +92,9 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.ListActivityIdsByAuthor");
 		}
 
-		public Dictionary<EntityTypeRow, long> ListChildrenByEntityType(Guid feedId)
-		{
-			throw new NotImplementedException("MongoDatabase.ListChildrenByEntityType");
-		}
-
-		public List<object> ListConversationMembers(Guid conversationId)
-		{
-			throw new NotImplementedException("MongoDatabase.ListConversationMembers");
-		}
-
-		public System.Collections.Generic.List<DirectMessageDeliveryRow> ListDirectMessageDeliveries(System.Guid directMessageId)
-		{
-			throw new NotImplementedException("MongoDatabase.ListDirectMessageDeliveries");
-		}
-
 		public System.Guid[] ListDueTasks(System.DateTime date)
 		{
 			throw new NotImplementedException("MongoDatabase.ListDueTasks");
-		}
-
-		public List<FeedRow> ListFeedSubscribedChildren(Guid feedId, Guid accountId)
-		{
-			throw new NotImplementedException("MongoDatabase.ListFeedSubscribedChildren");
-		}
-
-		public System.Collections.Generic.List<System.Guid> ListFeedViewMemberAccountIds(System.Guid feedFilterId, FeedViewType feedViewType)
-		{
-			throw new NotImplementedException("MongoDatabase.ListFeedViewMemberAccountIds");
-		}
-
-		public System.Collections.Generic.List<FeedViewRow> ListFeedViewsByType(Guid accountId, Int32 type)
-		{
-			throw new NotImplementedException("MongoDatabase.ListFeedViewsByType");
-		}
-
-		public System.Collections.Generic.List<ListRow> ListListsAll(out System.Int32 rowsTotal, System.Nullable<int> pagingSize = default, System.Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListListsAll");
-		}
-
-		public System.Collections.Generic.List<ListRow> ListListsByFollowedByMe(System.Guid currentAccountId, out System.Int32 rowsTotal, System.Nullable<int> pagingSize = default, System.Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListListsByFollowedByMe");
-		}
-
-		public System.Collections.Generic.List<ListRow> ListListsByMostActive(out System.Int32 rowsTotal, System.Nullable<int> pagingSize = default, System.Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListListsByMostActive");
-		}
-
-		public System.Collections.Generic.List<ListRow> ListListsByMostFollowed(out System.Int32 rowsTotal, System.Nullable<int> pagingSize = default, System.Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListListsByMostFollowed");
-		}
-
-		public System.Collections.Generic.List<ListRow> ListListsByNew(out System.Int32 rowsTotal, System.Nullable<int> pagingSize = default, System.Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListListsByNew");
 		}
 
 		public System.Collections.Generic.List<System.Guid> ListMessageIdsForFeedFilter(System.Guid feedFilterId, System.Guid currentAccountId, int pageSize, System.Nullable<long> afterRowIndex = default, FeedViewFilter view = FeedViewFilter.All, QuestionsActivityView questionFilter = QuestionsActivityView.Recent, TaskFilter taskFilter = TaskFilter.None, string tagIds = "", ActivityOrder order = ActivityOrder.None)
@@ -257,41 +142,6 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.ListMessageIdsForTopNews");
 		}
 
-		public List<PageRow> ListPageFollowingByAccountId(Guid accountId, bool ownFeed, bool? systemPages)
-		{
-			throw new NotImplementedException("MongoDatabase.ListPageFollowingByAccountId");
-		}
-
-		public List<PageQueryRow> ListPagesAll(out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListPagesAll");
-		}
-
-		public List<PageQueryRow> ListPagesByFollowedByMe(System.Guid currentAccountId, out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListPagesByFollowedByMe");
-		}
-
-		public List<PageQueryRow> ListPagesByMostActive(out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListPagesByMostActive");
-		}
-
-		public List<PageQueryRow> ListPagesByMostFollowed(out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListPagesByMostFollowed");
-		}
-
-		public List<PageQueryRow> ListPagesByNew(out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListPagesByNew");
-		}
-
-		public List<PageQueryRow> ListPagesByOwnedByMe(System.Guid currentAccountId, out Int32 rowsTotal, Nullable<int> pagingSize = default, Nullable<int> currentPage = default)
-		{
-			throw new NotImplementedException("MongoDatabase.ListPagesByOwnedByMe");
-		}
-
 		public System.Collections.Generic.List<System.Guid> ListSubscribedMessageIdsForAccount(System.Guid accountId, System.Guid currentAccountId, int pageSize, System.Nullable<long> afterRowIndex = default, FeedViewFilter view = FeedViewFilter.All, QuestionsActivityView questionFilter = QuestionsActivityView.Recent, TaskFilter taskFilter = TaskFilter.None, string tagIds = "", ActivityOrder order = ActivityOrder.None)
 		{
 			throw new NotImplementedException("MongoDatabase.ListSubscribedMessageIdsForAccount");
@@ -302,34 +152,9 @@ namespace Pulse.Data
 			throw new NotImplementedException("MongoDatabase.ListTimeline");
 		}
 
-		public List<FeedRow> ListTopFeedChildren(Guid feedId, Guid entityTypeId, int count)
-		{
-			throw new NotImplementedException("MongoDatabase.ListTopFeedChildren");
-		}
-
-		public IEnumerable<Object> ListUndeliveredConversationMembers(Guid directMessageId)
-		{
-			throw new NotImplementedException("MongoDatabase.ListUndeliveredConversationMembers");
-		}
-
-		public System.Collections.Generic.List<DirectMessageRow> ListUndeliveredDirectMessages()
-		{
-			throw new NotImplementedException("MongoDatabase.ListUndeliveredDirectMessages");
-		}
-
 		public System.Collections.Generic.IDictionary<System.Guid, int> ListUnreadNotificationsByClient()
 		{
 			throw new NotImplementedException("MongoDatabase.ListUnreadNotificationsByClient");
-		}
-
-		public List<object> ListUserFollowersByFeedFilterId(Guid feedFilterId)
-		{
-			throw new NotImplementedException("MongoDatabase.ListUserFollowersByFeedFilterId");
-		}
-
-		public void UpdateDomainSecurity(System.Guid id, System.Nullable<System.Guid> domainSecurityProviderId)
-		{
-			throw new NotImplementedException("MongoDatabase.UpdateDomainSecurity");
 		}
 
 		public void UpdateFileProcessingStatus(Guid? fileId, Guid? fileVersionId, int processingStatus, string processingStatusText)

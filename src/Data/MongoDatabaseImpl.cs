@@ -228,7 +228,8 @@ namespace Pulse.Data
 
         public PageRow GetPageByUrl(string url)
         {
-            return getPageRow(Pages.FindOne(Query.EQ("url", url)));
+            var feedDoc = Feeds.FindOne(Query.And(Query.EQ("url", url), Query.EQ("deleted", false)));
+            return feedDoc == null ? null : getPageRow(Pages.FindOne(Query.EQ("feedId", feedDoc["feedId"].AsGuid)));
         }
 
         public void CreatePageInvite(Guid id, Guid pageId, Guid createdByAccountId, Guid accountId)
