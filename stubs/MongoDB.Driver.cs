@@ -392,7 +392,13 @@ namespace MongoDB.Driver
 				switch (element.Name)
 				{
 					case "$and":
-						ok = element.Value.AsBsonArray.All(q => { int[] p; var m = Matches(doc, q.AsBsonDocument, out p); found = found ?? p; return m; });
+						ok = element.Value.AsBsonArray.All(q =>
+						{
+							int[] p;
+							var m = Matches(doc, q.AsBsonDocument, out p);
+							if (found == null || found.Length == 0) found = p;
+							return m;
+						});
 						break;
 					case "$or":
 						ok = element.Value.AsBsonArray.Any(q => Matches(doc, q.AsBsonDocument, out found));

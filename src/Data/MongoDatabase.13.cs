@@ -474,10 +474,12 @@ namespace Pulse.Data
         }
         private BsonDocument getUserFeedDocument(Guid accountId)
         {
+            // The account's own feed is the one its document names.
+            var accountDoc = getAccountDoc(accountId);
+            if (accountDoc == null) return null;
             var queryList = new List<MongoDB.Driver.Builders.QueryComplete>();
-            queryList.Add(MongoDB.Driver.Builders.Query.EQ("feedKind", "list"));
             queryList.Add(MongoDB.Driver.Builders.Query.EQ("deleted", false));
-            queryList.Add(MongoDB.Driver.Builders.Query.EQ("accountId", accountId));
+            queryList.Add(MongoDB.Driver.Builders.Query.EQ("feedId", accountDoc["feedId"].AsGuid));
             return Feeds.FindOne(MongoDB.Driver.Builders.Query.And(queryList.ToArray()));
         }
     }

@@ -308,7 +308,9 @@ namespace Pulse.Data {
 		/// subscription that does not exist, therefore throws ItemNotFoundException.
 		/// </summary>
 		public void UpdateFeedSubscription(FeedSubscriptionRow subscription) {
-			var result = Accounts.Update(Query.And(Query.EQ("accountId", subscription.AccountId), Query.EQ("deleted", false), Query.EQ("subscriptions.feedFilterId", subscription.FeedFilterId)), Update.Set("subscriptions.$.enableNotifications", subscription.EnableNotifications), SafeMode.True);
+			// The subscription is found by its id; callers such as FeedStore.UpdateSubscription
+			// leave the account id empty.
+			var result = Accounts.Update(Query.And(Query.EQ("deleted", false), Query.EQ("subscriptions.subscriptionId", subscription.Id)), Update.Set("subscriptions.$.enableNotifications", subscription.EnableNotifications), SafeMode.True);
 			if (result.DocumentsAffected < 1L) {
 				throw new ItemNotFoundException();
 			}

@@ -35,7 +35,7 @@ namespace Pulse.Data
 		/// <summary>
 		/// Lists the accounts of one type in a browse view: All by name, New by creation, MostActive
 		/// by posts, MostFollowed by followers, FollowedByMe the accounts whose feeds the current
-		/// account follows. Pages are zero-based; rowsTotal counts every match.
+		/// account follows, itself left out. Pages are zero-based; rowsTotal counts every match.
 		/// </summary>
 		private List<BsonDocument> listAccounts(string type, IMongoQuery filter, EntityListViewType view, Guid? currentAccountId, out int rowsTotal, int? pagingSize, int? currentPage)
 		{
@@ -46,6 +46,7 @@ namespace Pulse.Data
 			{
 				var feedIds = getFeedsByFeedFilterIds(getAccountSubscribedFeedFilters(currentAccountId.Value)).Select(x => x["feedId"].AsGuid);
 				queries.Add(Query.In("feedId", feedIds.ToBsonArray()));
+				queries.Add(Query.NE("accountId", currentAccountId.Value));
 			}
 
 			var cursor = Accounts.Find(Query.And(queries.ToArray()));
@@ -266,9 +267,9 @@ namespace Pulse.Data
 		}
 
 		/// <summary>
-		/// Updates delivered to the account's feed and who follows it, then what the account
-		/// follows: user and system feeds, pages, saved searches and lists. Null when there is no
-		/// such account.
+		/// Updates delivered to the account's feed and who follows it (the account itself, which
+		/// follows its own feed, left out), then what the account follows: user and system feeds,
+		/// pages, saved searches and lists. Null when there is no such account.
 		/// </summary>
 		public AccountFollowerStatsRow GetAccountFollowerStats(Guid accountId, bool ownFeed)
 		{
@@ -285,7 +286,7 @@ namespace Pulse.Data
 
 			return new AccountFollowerStatsRow(
 				getUpdateCount(feedFilterIds),
-				getUserFollowerCount(feedFilterIds),
+				Accounts.Count(Query.And(getUserFollowerQuery(feedFilterIds), Query.NE("accountId", accountId))),
 				getListFollowerCount(feedFilterIds),
 				followedAccounts.Count(x => x["type"].AsString == "user"),
 				followedAccounts.Count(x => x["type"].AsString == "system"),

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Pulse.Data;
@@ -31,6 +32,10 @@ namespace Pulse.Tests
             var connectionString = NewDatabase();
             PulseConfiguration.Current.SetConnectionString(connectionString);
             Backend.Start();
+            // As an administrator would, let employees see public content.
+            var employees = Backend.Current.Accounts.GetGroup(DatabaseConstants.GroupIds.Employees);
+            employees.CanViewPublicContent = true;
+            Backend.Current.Accounts.Update(employees);
             return connectionString;
         }
 
@@ -40,13 +45,16 @@ namespace Pulse.Tests
         public static void SignIn(Account account, bool isAdministrator = false)
         {
             var feed = account == null ? null : new FeedContext(Backend.Current.Feeds.GetPrimaryAccountFeedFilter(account));
-            PulseContext.SetCurrentContext(new PulseContext(new SecurityContext(account, isAdministrator), feed));
+            var canViewPublicContent = account != null && Backend.Current.Accounts.CanViewPublicContent(account);
+            PulseContext.SetCurrentContext(new PulseContext(new SecurityContext(account, isAdministrator, canViewPublicContent), feed));
         }
 
         public static UserAccount CreateUser(string first, string last, string login = null, string password = "secret")
         {
-            return Backend.Current.Accounts.CreateUser(first, last, emailAddress: first.ToLowerInvariant() + "@example.org",
+            var user = Backend.Current.Accounts.CreateUser(first, last, emailAddress: first.ToLowerInvariant() + "@example.org",
                 loginUserName: login, loginPassword: login == null ? null : password, accountProviderId: DatabaseConstants.AuthenticationProviders.Builtin);
+            Backend.Current.Accounts.AddAccountToGroup(user, Backend.Current.Accounts.GetGroup(DatabaseConstants.GroupIds.Employees));
+            return user;
         }
 
         /// <summary>
@@ -75,6 +83,18 @@ namespace Pulse.Tests
                 Backend.Current.Mail.SendQueuedMailMessage(task.ExtensionIds["MailMessageId"], task);
                 Backend.Current.Scheduler.Unschedule(task);
             }
+        }
+
+        /// <summary>
+        /// A page the owner runs and employees may post to, made as the owner.
+        /// </summary>
+        public static Page CreatePage(string name, Account owner, bool employeesMayPost = true)
+        {
+            SignIn(owner);
+            var employees = Backend.Current.Accounts.GetGroup(DatabaseConstants.GroupIds.Employees);
+            var access = new List<PrincipalAccess> { new PrincipalAccess(owner, AccessLevel.Owner) };
+            if (employeesMayPost) access.Add(new PrincipalAccess(employees, AccessLevel.Contributor));
+            return Backend.Current.Feeds.CreatePage(name, "About " + name, null, access: new Access(access));
         }
 
         public static void Stop()
