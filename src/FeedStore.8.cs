@@ -25,8 +25,7 @@ namespace Pulse
 
             Guid feedFilterId;
 
-            // The existing filter is found by the exact phrase text. A differently quoted phrase
-            // with the same words creates a second filter.
+            // The existing filter is found by its words, as DeleteSearchFeed finds it.
             var searchFeed = _database.GetSearchFeedFilter(words);
             if(searchFeed == null)
             {
@@ -75,7 +74,7 @@ namespace Pulse
 
             try
             {
-                // The filter is looked up by parsed words, while creation looked it up by phrase.
+                // The filter is looked up by parsed words, as creation looks it up.
                 var searchFeedFilter = _database.GetSearchFeedFilter(words);
                 var feedSubscription = _database.GetFeedFilterSubscription(PulseContext.Current.SecurityContext.Account.Id, searchFeedFilter.FeedFilterId);
                 // Delivery is undone before the subscription row is removed, matching the reverse

@@ -192,7 +192,9 @@ namespace Pulse.Data
                 MongoDB.Driver.Builders.Query.In("feedFilterId", subscribedFeedFilters.ToBsonArray()),
                 MongoDB.Driver.Builders.Query.NE("search", BsonNull.Value)))));
 
-            return feedDocs.Select(x => getSearchFeedFilterRow(x)).ToList();
+            return feedDocs.SelectMany(x => getFeedFilters(x))
+                .Where(x => subscribedFeedFilters.Contains(x["feedFilterId"].AsGuid) && x.ContainsNotNull("search"))
+                .Select(x => getSearchFeedFilterRow(x)).ToList();
         }
 
         public List<SettingRow> ListSettings()

@@ -42,5 +42,26 @@ namespace Pulse.Tests
             Assert.False(feeds.IsFollowing(page));
             Assert.DoesNotContain(bob.FeedId, feeds.ListMySubscriptions().Select(x => x.FeedId));
         }
+
+        [Fact]
+        public void SavedSearchSubscriptions()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            TestBackend.SignIn(ann);
+
+            feeds.SubscribeToPhrase("rose garden");
+            Assert.True(feeds.IsFollowing("rose garden"));
+            Assert.Throws<DuplicateActionPulseException>(() => feeds.SubscribeToPhrase("rose garden"));
+            Assert.Equal(new[] { "rose garden" }, feeds.ListMySearchSubscriptions().Select(x => x.Phrase));
+            feeds.UnsubscribeFromPhrase("rose garden");
+            Assert.False(feeds.IsFollowing("rose garden"));
+
+            feeds.CreateSearchFeed("tulips");
+            Assert.True(feeds.IsFollowing("tulips"));
+            Assert.Throws<DuplicateActionPulseException>(() => feeds.CreateSearchFeed("tulips"));
+            feeds.DeleteSearchFeed("tulips");
+            Assert.False(feeds.IsFollowing("tulips"));
+        }
     }
 }
