@@ -29,14 +29,13 @@ namespace Pulse.Data
 		/// <param name="page">The page.</param>
 		public void UpdatePage(PageRow page)
 		{
+			// The page's feed, creation time and other fields stay as they are.
 			var pages = _database.GetCollection("pages");
-			BsonDocument doc = new BsonDocument();
-			doc["pageId"] = page.Id;
-			doc["name"] = page.Name;
-			if (page.Description != null) doc["description"] = page.Description;
-			doc["isBrowsable"] = page.IsBrowsable;
-			doc["externalAccessLevel"] = page.ExternalAccessLevel;
-			pages.Update(Query.EQ("pageId", page.Id), MongoDB.Driver.Builders.Update.Replace(doc));
+			pages.Update(Query.EQ("pageId", page.Id), MongoDB.Driver.Builders.Update
+				.Set("name", page.Name)
+				.Set("description", optional(page.Description))
+				.Set("isBrowsable", page.IsBrowsable)
+				.Set("externalAccessLevel", page.ExternalAccessLevel));
 		}
 
 		#endregion

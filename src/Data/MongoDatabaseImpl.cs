@@ -222,6 +222,7 @@ namespace Pulse.Data
             doc["isBrowsable"] = page.IsBrowsable;
             doc["externalAccessLevel"] = page.ExternalAccessLevel;
             doc["createdUtc"] = DateTime.UtcNow;
+            doc["deleted"] = false;
 
             Pages.Insert(doc);
         }

@@ -63,5 +63,51 @@ namespace Pulse.Tests
             feeds.DeleteSearchFeed("tulips");
             Assert.False(feeds.IsFollowing("tulips"));
         }
+
+        [Fact]
+        public void PagesCreateUpdateBrowseFindHierarchyUrlsAndDelete()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var garden = TestBackend.CreatePage("Gardening", ann);
+            Assert.Throws<DuplicateActionPulseException>(() => TestBackend.CreatePage("Gardening", ann));
+            var roses = TestBackend.CreatePage("Roses", bob);
+
+            TestBackend.SignIn(bob);
+            garden.Description = "Plants and soil";
+            Assert.Throws<ForbiddenPulseException>(() => feeds.UpdatePage(garden));
+            TestBackend.SignIn(ann);
+            feeds.UpdatePage(garden);
+            Assert.Equal("Plants and soil", feeds.GetPage(garden.Id).Description);
+
+            int total;
+            Assert.Equal(new[] { "Gardening", "Roses" }, feeds.ListPages(out total).Select(x => x.Name));
+            Assert.Equal(new[] { "Roses", "Gardening" }, feeds.ListPages(out total, view: EntityListViewType.New).Select(x => x.Name));
+            Assert.Equal(new[] { "Gardening" }, feeds.ListPages(out total, view: EntityListViewType.OwnedByMe).Select(x => x.Name));
+            Assert.Equal(new[] { "Gardening" }, feeds.ListPages(out total, view: EntityListViewType.FollowedByMe).Select(x => x.Name));
+            Assert.Equal(new[] { "Roses" }, feeds.ListPages(out total, 1, 1).Select(x => x.Name));
+            Assert.Equal(2, total);
+            Assert.Equal(new[] { "Roses" }, feeds.FindPages("ros", null, out total, 10, 0).Select(x => x.Name));
+
+            var climbing = feeds.CreatePage("Climbing roses", "", null, parentFeedId: roses.FeedId, access: new Access(new[] { new PrincipalAccess(ann, AccessLevel.Owner) }));
+            Assert.Equal(roses.FeedId, feeds.GetParentFeed(climbing.FeedId).FeedId);
+            TestBackend.SignIn(bob);
+            Assert.Equal(new[] { climbing.Id }, feeds.FindChildPages(roses, "", null, out total, 10, 0).Select(x => x.Id));
+
+            TestBackend.SignIn(bob, isAdministrator: true);
+            feeds.CreateOrUpdatePageForUrl(roses, "http://roses.example.org/", "Rose society", "A club", null, null);
+            var linked = feeds.GetPageByUrl("http://roses.example.org/");
+            Assert.Equal("Rose society", linked.Name);
+            feeds.CreateOrUpdatePageForUrl(roses, "http://roses.example.org/", "Rose Society", "The club", null, null);
+            Assert.Equal("The club", feeds.GetPageByUrl("http://roses.example.org/").Description);
+
+            TestBackend.SignIn(bob);
+            Assert.Throws<ForbiddenPulseException>(() => feeds.DeletePage(garden));
+            TestBackend.SignIn(ann);
+            feeds.DeletePage(garden);
+            Assert.Null(feeds.GetPage(garden.Id));
+            Assert.DoesNotContain("Gardening", feeds.ListPages(out total).Select(x => x.Name));
+        }
     }
 }
