@@ -109,5 +109,59 @@ namespace Pulse.Tests
             Assert.Null(feeds.GetPage(garden.Id));
             Assert.DoesNotContain("Gardening", feeds.ListPages(out total).Select(x => x.Name));
         }
+
+        [Fact]
+        public void AccessControlAndAccessRequests()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var secret = TestBackend.CreatePage("Board", ann, employeesMayPost: false);
+            var feed = feeds.GetFeed(secret.FeedId);
+
+            TestBackend.SignIn(bob);
+            Assert.False(feeds.CanAccess(AccessLevel.Viewer, secret));
+            Assert.Throws<ForbiddenPulseException>(() => feeds.SubscribeToPage(secret));
+            feeds.RequestAccess(feed);
+
+            TestBackend.SignIn(ann);
+            Assert.Equal(NotificationType.PageAccessRequestNotification,
+                Backend.Current.Activities.ListRecentNotifications(NotificationFilter.All).Notifications.Single().NotificationType);
+            Assert.Equal(new[] { ann.Id }, feeds.ListAccountsByAccessLevel(feed, AccessLevel.Owner).Select(x => x.Id));
+            var access = feeds.GetStreamAccess(secret);
+            access.PrincipalAccess.Add(new PrincipalAccess(bob, AccessLevel.Viewer));
+            feeds.UpdateAccess(secret, access);
+            Assert.True(feeds.CanAccess(AccessLevel.Viewer, secret, bob));
+            Assert.False(feeds.CanAccess(AccessLevel.Contributor, secret, bob));
+            Assert.Equal(new[] { bob.Id }, feeds.ListAccountsByAccessLevel(feed, AccessLevel.Viewer, true).Select(x => x.Id));
+        }
+
+        [Fact]
+        public void InvitesToPagesAcceptedAndDeclined()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var cy = TestBackend.CreateUser("Cy", "Moor");
+            var board = TestBackend.CreatePage("Board", ann, employeesMayPost: false);
+
+            TestBackend.SignIn(bob);
+            Assert.Throws<ForbiddenPulseException>(() => feeds.Invite(new[] { cy }, "come", board));
+
+            TestBackend.SignIn(ann);
+            feeds.Invite(new[] { bob, cy }, "Join the board", board);
+            Assert.True(feeds.CanAccess(AccessLevel.Contributor, board, bob));
+            Assert.Equal(new[] { bob.Id, cy.Id }, feeds.ListInvites(board).Select(x => x.Account.Id).OrderBy(x => x == bob.Id ? 0 : 1));
+
+            TestBackend.SignIn(bob);
+            var mine = feeds.ListInvites().Single();
+            feeds.AcceptInvite(mine);
+            Assert.True(feeds.ListInvites(board).Single(x => x.Account.Id == bob.Id).Accepted);
+
+            TestBackend.SignIn(cy);
+            feeds.DeleteInvite(feeds.ListInvites().Single());
+            TestBackend.SignIn(ann);
+            Assert.Equal(new[] { bob.Id }, feeds.ListInvites(board).Select(x => x.Account.Id));
+        }
     }
 }
