@@ -291,6 +291,9 @@ namespace Pulse.Data {
         }
 
         public void AddListFeedFilterMember(ListFeedFilterMemberRow member) {
+            // A feed filter is a member of a list once, as the list store expects.
+            if (Lists.Count(Query.And(Query.EQ("listId", member.ListId), Query.EQ("feedFilters.feedFilterId", member.FeedFilterId))) > 0)
+                throw new DuplicateKeyException();
             #region get feed-filter
             BsonDocument feedFilter = getFeedFilter(getFeedByFeedFilterId(member.FeedFilterId), member.FeedFilterId);
             #endregion

@@ -328,6 +328,10 @@ namespace Pulse.Data
 
         public void CreateList(ListRow list)
         {
+            // List names are unique, as the list store expects.
+            if (Lists.Count(Query.EQ("name", list.Name)) > 0)
+                throw new DuplicateKeyException();
+
             var doc = new BsonDocument();
 
             doc["listId"] = list.Id;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Pulse.Data;
 using Xunit;
@@ -162,6 +163,43 @@ namespace Pulse.Tests
             feeds.DeleteInvite(feeds.ListInvites().Single());
             TestBackend.SignIn(ann);
             Assert.Equal(new[] { bob.Id }, feeds.ListInvites(board).Select(x => x.Account.Id));
+        }
+
+        [Fact]
+        public void ListsCreateEditTreePhrasesAndDelete()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var garden = TestBackend.CreatePage("Gardening", bob);
+
+            TestBackend.SignIn(ann);
+            var plants = feeds.CreateList("Plants", "Green things", new List<Guid> { feeds.GetPrimaryPageFeedFilter(garden).FeedFilterId }, new List<string> { "rose garden" }, new List<Activity>());
+            Assert.Throws<DuplicateActionPulseException>(() => feeds.CreateList("Plants", "", new List<Guid>(), new List<string>(), new List<Activity>()));
+            var trees = feeds.CreateList("Trees", "", new List<Guid>(), new List<string>(), new List<Activity>());
+
+            var detail = feeds.GetList(plants.Id);
+            Assert.Contains(garden.FeedId, detail.Feeds.Select(x => x.FeedId));
+            Assert.Equal(new[] { "rose garden" }, detail.Searches);
+            feeds.ListSubscribeToPhrase(plants.Id, "tulips");
+            Assert.Throws<DuplicateActionPulseException>(() => feeds.ListSubscribeToPhrase(plants.Id, "tulips"));
+
+            detail = feeds.GetList(plants.Id);
+            detail.Description = "Everything green";
+            Assert.Throws<ForbiddenPulseException>(() => feeds.UpdateList(detail));
+            TestBackend.SignIn(ann, isAdministrator: true);
+            feeds.UpdateList(detail);
+            Assert.Equal("Everything green", feeds.GetListSummary(plants.Id).Description);
+
+            feeds.SetListParent(trees, plants);
+            Assert.Equal(plants.Id, feeds.GetListParent(trees).Id);
+            Assert.Equal(new[] { trees.Id }, feeds.ListListChildren(plants).Select(x => x.Id));
+            Assert.Throws<ValidationPulseException>(() => feeds.SetListParent(plants, trees));
+
+            int total;
+            Assert.Equal(new[] { "Plants", "Trees" }, feeds.ListLists(out total).Select(x => x.Name).OrderBy(x => x));
+            feeds.DeleteList(trees);
+            Assert.Equal(new[] { "Plants" }, feeds.ListLists(out total).Select(x => x.Name));
         }
     }
 }
