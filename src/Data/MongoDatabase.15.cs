@@ -641,10 +641,12 @@ namespace Pulse.Data
 
 		private List<DirectMessageRow> findDirectMessages(Guid currentAccountId, Guid? conversationId, string phrase, long? before, long? after, int pageSize)
 		{
+			// The messages are searched in every conversation the account belongs to, and only
+			// the matching ones are returned.
 			var queries = new List<QueryComplete>
 			{
 				Query.EQ("members.accountId", currentAccountId),
-				getCaseInsensitiveQuery("text", phrase)
+				getCaseInsensitiveQuery("directMessages.text", phrase)
 			};
 
 			if (conversationId.HasValue)
@@ -652,9 +654,10 @@ namespace Pulse.Data
 				queries.Add(Query.EQ("conversationId", conversationId.Value));
 			}
 
-			var convo = Conversations.FindOne(Query.And(queries.ToArray()));
-
-			return getDirectMessages(currentAccountId, before, after, pageSize, convo);
+			var pattern = new Regex("^" + Regex.Escape(phrase ?? ""), RegexOptions.IgnoreCase);
+			return Conversations.Find(Query.And(queries.ToArray()))
+				.SelectMany(convo => getDirectMessages(currentAccountId, before, after, int.MaxValue, convo).Where(x => pattern.IsMatch(x.Text ?? "")))
+				.OrderByDescending(x => x.Sequence).Take(pageSize).ToList();
 		}
 
 		#endregion

@@ -22,6 +22,10 @@ namespace Pulse.Data
                 if (conversationDoc.ContainsNotNull("directMessages"))
                 {
                     IEnumerable<BsonDocument> messages = conversationDoc["directMessages"].AsBsonArray.OfType<BsonDocument>();
+                    // Messages up to the member's hide marker stay hidden from it.
+                    var member = conversationDoc["members"].AsBsonArray.OfType<BsonDocument>().Single(x => x["accountId"].AsGuid == currentAccountId);
+                    var hideSequence = member.ContainsNotNull("hideSequence") ? member["hideSequence"].AsInt64 : 0L;
+                    messages = messages.Where(x => x["sequence"].AsInt64 > hideSequence);
                     if (before != null)
                         messages = messages.Where(x => x["sequence"].AsInt64 < (long)before);
                     if (after != null)

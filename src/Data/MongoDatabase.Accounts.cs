@@ -111,6 +111,14 @@ namespace Pulse.Data
 
 		#region Accounts
 
+		/// <summary>
+		/// The whole value equals the text, whatever its case.
+		/// </summary>
+		private static IMongoQuery getEqualsIgnoreCaseQuery(string fieldName, string value)
+		{
+			return Query.Matches(fieldName, new BsonRegularExpression("^" + System.Text.RegularExpressions.Regex.Escape(value ?? "") + "$", "i"));
+		}
+
 		public object GetAccount(Guid id, bool? ignoreDeleted = null)
 		{
 			var query = ignoreDeleted == false ? Query.EQ("accountId", id) : Query.And(Query.EQ("accountId", id), Query.EQ("deleted", false));
@@ -128,7 +136,7 @@ namespace Pulse.Data
 		/// </summary>
 		public object GetAccountByEmail(string emailAddress, bool? includeDisabled = null)
 		{
-			var queries = new List<IMongoQuery> { getCaseInsensitiveQuery("emailAddress", emailAddress ?? ""), Query.EQ("deleted", false) };
+			var queries = new List<IMongoQuery> { getEqualsIgnoreCaseQuery("emailAddress", emailAddress ?? ""), Query.EQ("deleted", false) };
 			if (includeDisabled == false) queries.Add(Query.EQ("disabled", false));
 			return getAccountRow(Accounts.FindOne(Query.And(queries.ToArray())));
 		}
@@ -138,7 +146,7 @@ namespace Pulse.Data
 		/// </summary>
 		public object GetAccountByLogin(string username)
 		{
-			var login = Logins.FindOne(getCaseInsensitiveQuery("userName", username ?? ""));
+			var login = Logins.FindOne(getEqualsIgnoreCaseQuery("userName", username ?? ""));
 			if (login == null) return null;
 			return getAccountRow(Accounts.FindOne(Query.And(
 				Query.EQ("deleted", false),
@@ -225,7 +233,7 @@ namespace Pulse.Data
 				rowsTotal = 0;
 				return new List<UserRow>();
 			}
-			var filter = Query.And(new[] { getCaseInsensitiveQuery("location", location), Query.NE("accountId", accountId), getUserFilter(excludeUnregistered, includeCustomers, includeDisabledUser) }.Where(x => x != null).ToArray());
+			var filter = Query.And(new[] { getEqualsIgnoreCaseQuery("location", location), Query.NE("accountId", accountId), getUserFilter(excludeUnregistered, includeCustomers, includeDisabledUser) }.Where(x => x != null).ToArray());
 			return listUsers(EntityListViewType.All, null, filter, out rowsTotal, pagingSize, currentPage);
 		}
 
@@ -318,7 +326,7 @@ namespace Pulse.Data
 
 		public GroupRow GetGroupByName(string name)
 		{
-			return getGroupRow(Groups.FindOne(getCaseInsensitiveQuery("name", name ?? "")));
+			return getGroupRow(Groups.FindOne(getEqualsIgnoreCaseQuery("name", name ?? "")));
 		}
 
 		public BadgeRow GetBadge(Guid badgeId)

@@ -37,6 +37,7 @@ namespace Pulse.Tests
         {
             var accounts = Backend.Current.Accounts;
             var ann = TestBackend.CreateUser("Ann", "Lee", "ann");
+            System.Threading.Thread.Sleep(20);
             var bob = TestBackend.CreateUser("Bob", "Stone");
             TestBackend.SignIn(ann);
 

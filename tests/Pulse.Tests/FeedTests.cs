@@ -73,6 +73,7 @@ namespace Pulse.Tests
             var bob = TestBackend.CreateUser("Bob", "Stone");
             var garden = TestBackend.CreatePage("Gardening", ann);
             Assert.Throws<DuplicateActionPulseException>(() => TestBackend.CreatePage("Gardening", ann));
+            System.Threading.Thread.Sleep(20);
             var roses = TestBackend.CreatePage("Roses", bob);
 
             TestBackend.SignIn(bob);
