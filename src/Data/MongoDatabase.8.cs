@@ -379,6 +379,7 @@ namespace Pulse.Data {
 				var f = new BsonDocument();
 				f["feedViewFeedFilterId"] = id;
 				f["feedFilterId"] = feedFilterId;
+				f["feedViewId"] = feedViewId;
 
 				var result = FeedViews.Update(Query.EQ("feedViewId", feedViewId), Update.Push("feedFilters", f), SafeMode.True);
 				if (result.DocumentsAffected < 1L) {

@@ -202,5 +202,46 @@ namespace Pulse.Tests
             feeds.DeleteList(trees);
             Assert.Equal(new[] { "Plants" }, feeds.ListLists(out total).Select(x => x.Name));
         }
+
+        [Fact]
+        public void FavoritesCustomViewsAndSuggestedFeeds()
+        {
+            var feeds = Backend.Current.Feeds;
+            var accounts = Backend.Current.Accounts;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var garden = TestBackend.CreatePage("Gardening", bob);
+            var gardenFilter = feeds.GetPrimaryPageFeedFilter(garden);
+
+            TestBackend.SignIn(ann);
+            feeds.SetIsFavorite(gardenFilter, true);
+            var favorites = feeds.ListFeedViewsByType(FeedViewType.Favorites).Single();
+            Assert.True(feeds.FeedViewHasFeed(favorites, gardenFilter));
+            feeds.SetIsFavorite(gardenFilter, false);
+            Assert.False(feeds.FeedViewHasFeed(favorites, gardenFilter));
+
+            var view = new FeedView(Guid.NewGuid(), "Mine", FeedViewType.View);
+            view.Feeds.Add(gardenFilter);
+            view.Feeds.Add(feeds.GetPrimaryAccountFeedFilter(bob));
+            feeds.CreateFeedView(view);
+            Assert.Throws<DuplicateActionPulseException>(() => feeds.CreateFeedView(new FeedView(Guid.NewGuid(), "Mine", FeedViewType.View)));
+            Assert.Equal(2, feeds.GetFeedView(view.Id).Feeds.Count);
+            Assert.Contains(feeds.ListFeedViews(), x => x.Name == "Mine");
+            feeds.DeleteFeedView(view);
+            Assert.Null(feeds.GetFeedView(view.Id));
+
+            TestBackend.SignIn(ann, isAdministrator: true);
+            var sales = accounts.CreateGroup("Sales", "");
+            var suggestion = new SuggestedFeed(Guid.NewGuid(), "Start here", sales.Id, false);
+            suggestion.Feeds.Add(gardenFilter);
+            feeds.CreateSuggestedFeed(suggestion);
+            Assert.Equal(new[] { "Start here" }, feeds.ListSuggestedFeeds(sales.Id).Select(x => x.Name));
+
+            var cy = TestBackend.CreateUser("Cy", "Moor");
+            accounts.AddAccountToGroup(cy, sales);
+            feeds.ForceSuggestedFeed(feeds.GetSuggestedFeed(suggestion.Id));
+            TestBackend.SignIn(cy);
+            Assert.True(feeds.IsFollowing(garden));
+        }
     }
 }
