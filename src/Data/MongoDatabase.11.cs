@@ -358,7 +358,7 @@ namespace Pulse.Data
 			// excluded from suggestions.
 			MongoCursor<BsonDocument> subscribedAccounts = this.Accounts.Find(Query.And(new IMongoQuery[]
 			{
-				Query.In("feedId", (IEnumerable<BsonValue>)feedsByFeedFilterIds),
+				Query.In("feedId", feedsByFeedFilterIds.Select(x => x["feedId"])),
 				Query.EQ("deleted", false)
 			}));
 			return (
@@ -387,9 +387,9 @@ namespace Pulse.Data
 				if (current.ContainsNotNull("type") && current["type"].AsString == "user" && current.ContainsNotNull("accountStats"))
 				{
 					BsonDocument bsonDocument = current["accountStats"].AsBsonDocument;
-					// Each of the six counters is read with AsInt64, so a stats field stored as a
-					// 32-bit int or missing throws instead of counting as zero.
-					long num = bsonDocument["totalPosts"].AsInt64 + bsonDocument["totalComments"].AsInt64 + bsonDocument["totalLikes"].AsInt64 + bsonDocument["totalQuestions"].AsInt64 + bsonDocument["totalAnswers"].AsInt64 + bsonDocument["totalVotes"].AsInt64;
+					// A counter an account has never had counts as zero.
+					Func<string, long> stat = name => bsonDocument.GetValue(name, 0L).ToInt64();
+					long num = stat("totalPosts") + stat("totalComments") + stat("totalLikes") + stat("totalQuestions") + stat("totalAnswers") + stat("totalVotes");
 					// The summed activity is scaled by the cached affinity with 0.1 passed as the
 					// fallback, and truncated to long; 200 actions at affinity 0.1 score 20.
 					dictionary[current["accountId"].AsGuid] = (long)((double)num * this.getCachedAccountAffinity(accountId, current["accountId"].AsGuid, 0.1));

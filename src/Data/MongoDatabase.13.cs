@@ -398,7 +398,7 @@ namespace Pulse.Data
         {
             var doc = AccountAffinityCache.FindOne(MongoDB.Driver.Builders.Query.And(MongoDB.Driver.Builders.Query.EQ("parentAccountId", parentAccountId),
                                                                             MongoDB.Driver.Builders.Query.EQ("childAccountId", childAccountId)));
-            if (!doc.ContainsNotNull("affinity"))
+            if (doc == null || !doc.ContainsNotNull("affinity"))
             {
                 return defaultAffinity;
             }

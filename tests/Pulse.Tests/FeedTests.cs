@@ -243,5 +243,27 @@ namespace Pulse.Tests
             TestBackend.SignIn(cy);
             Assert.True(feeds.IsFollowing(garden));
         }
+
+        [Fact]
+        public void ListInvitesAndFollowSuggestions()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var cy = TestBackend.CreateUser("Cy", "Moor");
+
+            TestBackend.SignIn(ann);
+            var plants = feeds.CreateList("Plants", "", new List<Guid>(), new List<string>(), new List<Activity>());
+            feeds.Invite(new[] { bob }, "Have a look", feeds.GetList(plants.Id));
+            TestBackend.SignIn(bob);
+            Assert.Equal(NotificationType.ListInviteNotification, Backend.Current.Activities.ListRecentNotifications(NotificationFilter.All).Notifications.Single().NotificationType);
+
+            feeds.SubscribeToAccount(cy);
+            TestBackend.SignIn(ann);
+            feeds.SubscribeToAccount(bob);
+            var suggested = Backend.Current.Accounts.ListAccountSuggestions().Select(x => x.Id).ToList();
+            Assert.DoesNotContain(ann.Id, suggested);
+            Assert.DoesNotContain(bob.Id, suggested);
+        }
     }
 }
