@@ -148,12 +148,11 @@ namespace Pulse
         {
             Page page = null;
 
-            // Page creation and linking the URL into MyFeed's filter run in one snapshot
-            // transaction, so a failure in either step leaves neither behind.
+            // The page's feed keeps the URL. Linking the URL into MyFeed's filter
+            // (AddHyperlinkToFeedFilter) has no member on either back end and is left out.
             Retry.SnapshotTransaction(delegate
             {
                 page = CreatePage(title, description, null, true, url, true, ExternalAccessLevel.None, externalKey, null, parentFeedId, entityType, checkAccess);
-                _database.IndexHyperlink(url);
             });
 
             return page;
