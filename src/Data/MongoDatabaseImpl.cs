@@ -260,6 +260,7 @@ namespace Pulse.Data
             doc["sequence"] = counter(CounterNames.Activity);
             doc["deleted"] = false;
             doc["sourceId"] = optional(row.SourceId);
+            doc["destinationFeedFilterId"] = feedFilters.Count() > 0 ? BsonValue.Create(feedFilters.First()) : BsonNull.Value;
 
             Activities.Insert(doc);
 
