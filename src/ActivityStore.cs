@@ -1996,7 +1996,8 @@ namespace Pulse
         {
             long sequence = Convert.ToInt64(since);
 
-            return 0;
+            return _database.CountNewMessagesForFeed(PulseContext.Current.SecurityContext.Account.Id,
+                _accountStore.GetAccount(accountId).FeedId, sequence);
         }
 
         public long CountNewActivitiesForStream(Account stream, string since, ActivityFilter filter = ActivityFilter.All)

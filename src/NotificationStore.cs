@@ -105,6 +105,7 @@ namespace Pulse
         /// <param name="notification">The notification to send.</param>
         public void Send(Notification notification)
         {
+            this.notify(notification);
         }
 
         /// <summary>
@@ -113,6 +114,8 @@ namespace Pulse
         /// <param name="notifications">The notifications to send.</param>
         public void Send(params Notification[] notifications)
         {
+            foreach (var notification in notifications)
+                this.notify(notification);
         }
 
         /// <summary>
@@ -121,6 +124,8 @@ namespace Pulse
         /// <param name="notifications">The notifications to send.</param>
         public void Send(IEnumerable<Notification> notifications)
         {
+            foreach (var notification in notifications)
+                this.notify(notification);
         }
 
         /// <summary>

@@ -283,14 +283,14 @@ namespace Pulse.Data
 		{
 			MongoCursor<BsonDocument> notifications = this.Notifications.Find(Query.And(new IMongoQuery[]
 			{
-				Query.EQ("accountId", ownerAccountId),
+				Query.EQ("ownerAccountId", ownerAccountId),
 				Query.EQ("isRead", false)
 			}));
 			int num = 0;
 			
 			if (notifications != null) {
 				// Notifications with no referenced activity always count as unread.
-				num += notifications.Count((BsonDocument x) => x["referencedActivityId"] == null);
+				num += notifications.Count((BsonDocument x) => !x.Contains("referencedActivityId"));
 
 				// Activity-linked notifications are counted once per distinct activity, and only
 				// while that activity is not deleted, so three notifications on one activity add
@@ -304,7 +304,7 @@ namespace Pulse.Data
 				var activities = from x in activityIds
 							   select this.getSingleActivityDoc(x);
 
-				num += activities.Count((BsonDocument x) => x["deleted"] == false);
+				num += activities.Count((BsonDocument x) => x != null && x["deleted"] == false);
 			}
 
 			return num;

@@ -200,9 +200,8 @@ namespace Pulse.Data {
         public bool AccountLikesActivity(Guid accountId, Guid activityId) {
             foreach (var location in activityLocations) {
                 if (Activities.Count(Query.And(
-                    Query.EQ(location.Query("likes.createdBy"), accountId),
                     Query.EQ(location.Query("activityId"), activityId),
-                    Query.EQ(location.Query("deleted"), true)
+                    Query.ElemMatch(location.Query("likes"), Query.And(Query.EQ("createdBy", accountId), Query.EQ("deleted", false)))
                     )) > 0) return true;
             }
             return false;

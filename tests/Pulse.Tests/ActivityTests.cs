@@ -34,7 +34,41 @@ namespace Pulse.Tests
             Assert.Equal(new[] { onPage, mine }, cache.ListActivitiesByAuthor(ann, ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Select(x => x.Id).Take(2));
 
             TestBackend.SignIn(bob);
+            Assert.Equal(1, activities.CountNewActivitiesForStream(garden, "0"));
+            Assert.Equal(1, activities.CountNewAccountActivitiesFromAllFeeds(ann.Id, cache.GetActivity(mine).Sequence.ToString()));
             Assert.Contains(mine, cache.ListMyActivitiesFromSubscriptions(ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Select(x => x.Id));
+        }
+
+        [Fact]
+        public void CommentLikeAndNotify()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+
+            TestBackend.SignIn(ann);
+            var post = activities.ShareText("Lunch at noon?");
+
+            TestBackend.SignIn(bob);
+            var comment = activities.AddComment(post, "Count me in [pulse.person:" + ann.Id + "]");
+            activities.CreateLike(post);
+            Assert.Throws<DuplicateActionPulseException>(() => activities.CreateLike(post));
+
+            var read = (TopLevelActivity)activities.GetActivityFull(post);
+            Assert.Equal(new[] { comment }, read.Comments.Select(x => x.Id));
+            Assert.Equal(new[] { bob.Id }, read.Likes.Select(x => x.PostedBy.Id));
+
+            TestBackend.SignIn(ann);
+            Assert.Equal(2, activities.GetUnreadNotificationCount());
+            var types = activities.ListRecentNotifications(NotificationFilter.All).Notifications.Select(x => x.NotificationType);
+            Assert.Contains(NotificationType.LikeNotification, types);
+            activities.ClearNotifications();
+            Assert.Equal(0, activities.GetUnreadNotificationCount());
+
+            TestBackend.SignIn(bob);
+            activities.DeleteLike(post, bob.Id);
+            Assert.Empty(((TopLevelActivity)activities.GetActivityFull(post)).Likes);
+            Assert.Throws<NoActionPulseException>(() => activities.DeleteLike(post, bob.Id));
         }
     }
 }
