@@ -2292,7 +2292,7 @@ namespace Pulse
                         to,
                         row.Title,
                         row.Text,
-						_accountStore.GetAccount(row.CreatedBy, true),
+						row.CompletedBy == null ? null : _accountStore.GetAccount(row.CompletedBy.Value, true),
                         row.CompletedUtc,
                         (Importance)row.Importance.Value,
                         row.DueUtc,

@@ -192,12 +192,12 @@ namespace Pulse.Data
 				Query.ElemMatch("groups", Query.And(new IMongoQuery[]
 				{
 					Query.In("groupId", groupIds.ToBsonArray()),
-					Query.GTE("accessLevel", (int)minAccessLevel)
+					Query.LTE("accessLevel", (int)minAccessLevel)
 				})),
 				Query.ElemMatch("accounts", Query.And(new IMongoQuery[]
 				{
 					Query.EQ("accountId", accountId),
-					Query.GTE("accessLevel", (int)minAccessLevel)
+					Query.LTE("accessLevel", (int)minAccessLevel)
 				}))
 			}));
 			return 

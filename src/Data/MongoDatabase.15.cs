@@ -198,11 +198,11 @@ namespace Pulse.Data
 			UpdateBuilder update = null;
 			if (completed)
 			{
-				update = MongoDB.Driver.Builders.Update.Set("completed", true).Set("completedUtc", DateTime.UtcNow);
+				update = MongoDB.Driver.Builders.Update.Set("completed", true).Set("completedUtc", DateTime.UtcNow).Set("completedBy", accountId);
 			}
 			else
 			{
-				update = MongoDB.Driver.Builders.Update.Unset("completed").Unset("completedUtc");
+				update = MongoDB.Driver.Builders.Update.Unset("completed").Unset("completedUtc").Unset("completedBy");
 			}
 			Activities.Update(Query.EQ("activityId", activityId), update);
 		}

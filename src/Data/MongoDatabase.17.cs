@@ -33,9 +33,9 @@ namespace Pulse.Data
             bool deleted = doc["deleted"].AsBoolean;
             DateTime postedUtc = doc["postedUtc"].AsDateTime;
             long sequence = doc["sequence"].AsInt64;
-            // The parent id and thread sequence come from the caller, not from the document, so
-            // the same stored child can be placed under whichever parent is rebuilding it.
-            Guid? ref_parentId = parentId;
+            // The parent id and thread sequence come from the caller, so the same stored child can
+            // be placed under whichever parent is rebuilding it; a top-level share names its own.
+            Guid? ref_parentId = parentId ?? (doc.ContainsNotNull("referencedActivityId") ? doc["referencedActivityId"].AsNullableGuid : null);
             int ref_threadSequence = threadSequence;
             string text = doc.ContainsNotNull("text") ? doc["text"].AsString : null;
             string html = doc.ContainsNotNull("html") ? doc["html"].AsString : null;
@@ -99,6 +99,10 @@ namespace Pulse.Data
                     serviceMessageId,
                     destinationUserAccessGrantId
             );
+
+            activityRow.VerbId = doc.ContainsNotNull("verbId") ? doc["verbId"].AsNullableGuid : null;
+            activityRow.SubjectEntityId = doc.ContainsNotNull("subjectEntityId") ? doc["subjectEntityId"].AsNullableGuid : null;
+            activityRow.DirectObjectEntityId = doc.ContainsNotNull("directObjectEntityId") ? doc["directObjectEntityId"].AsNullableGuid : null;
 
             // The sequence counter restarts at zero for each child group, so answers, votes,
             // history, comments and likes each number their own items 0, 1, 2 and so on. Two

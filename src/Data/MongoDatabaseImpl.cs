@@ -204,6 +204,7 @@ namespace Pulse.Data
             doc["totalUnreaderCount"] = row.TotalUnreaderCount;
             doc["createdUtc"] = row.CreatedUtc;
             doc["createdBy"] = row.CreatedByAccountId;
+            if (row.ClientId != null) doc["clientId"] = row.ClientId;
             Notifications.Insert(doc);
         }
 

@@ -70,5 +70,58 @@ namespace Pulse.Tests
             Assert.Empty(((TopLevelActivity)activities.GetActivityFull(post)).Likes);
             Assert.Throws<NoActionPulseException>(() => activities.DeleteLike(post, bob.Id));
         }
+
+        [Fact]
+        public void QuestionsAnswersAndVotes()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+
+            TestBackend.SignIn(ann);
+            Assert.Throws<ValidationPulseException>(() => activities.CreateQuestion(" ", null));
+            var question = activities.CreateQuestion("Where is the printer?", null);
+
+            TestBackend.SignIn(bob);
+            var answer = activities.CreateAnswer(question, "Second floor");
+            activities.CreateActivityVote(answer, true);
+            Assert.Throws<DuplicateActionPulseException>(() => activities.CreateActivityVote(answer, true));
+
+            TestBackend.SignIn(ann);
+            var read = (QuestionActivity)activities.GetActivityFull(question);
+            Assert.Equal(1, read.Answers.Single(x => x.Id == answer).TotalVotes);
+            Assert.Equal(new[] { question }, activities.GetUnansweredQuestionActivityIds().Concat(activities.GetQuestionActivityIds()).Distinct());
+            Assert.Empty(activities.GetUnansweredQuestionActivityIds());
+            Assert.Contains(NotificationType.AnswerNotification, activities.ListRecentNotifications(NotificationFilter.All).Notifications.Select(x => x.NotificationType));
+            Assert.Equal(question, activities.FindQuestions("printer").Single().Id);
+
+            TestBackend.SignIn(bob);
+            activities.DeleteActivityVote(answer);
+            Assert.Throws<NoActionPulseException>(() => activities.DeleteActivityVote(answer));
+        }
+
+        [Fact]
+        public void TasksAssignedAcceptedAndCompleted()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+
+            TestBackend.SignIn(ann);
+            var task = activities.ShareTask("Order toner", "Two boxes", Importance.High, DateTime.UtcNow.AddDays(-1));
+            activities.CreateActivityAssignments((TaskActivity)activities.GetActivityFull(task), ann, DateTime.UtcNow, new System.Collections.Generic.List<Account> { bob });
+            Assert.Equal(new[] { task }, activities.ListDueTasks(DateTime.UtcNow).Activities.Select(x => x.Id));
+
+            TestBackend.SignIn(bob);
+            activities.UpdateActivityAssignment(task, bob.Id, true);
+            Assert.Equal(0, activities.GetTaskCompletionPercentage(bob.Id));
+            activities.UpdateActivityTask(task, bob.Id, true);
+
+            var done = (TaskActivity)activities.GetActivityFull(task);
+            Assert.Equal(bob.Id, done.CompletedBy.Id);
+            Assert.True(done.ActivityAssignments.Single().Accepted);
+            Assert.Equal(100, activities.GetTaskCompletionPercentage(bob.Id));
+            Assert.Empty(activities.ListDueTasks(DateTime.UtcNow).Activities);
+        }
     }
 }
