@@ -201,7 +201,7 @@ namespace Pulse
                 sourceId);
 
             var parser = new WordParser();
-            var targetFeedId = feedId.HasValue ? feedId.Value : PulseContext.Current.SecurityContext.Account.FeedId;
+            var targetFeedId = feedId.HasValue ? feedId.Value : PulseContext.Current.FeedContext.MyFeed.FeedFilterId;
             var feed = _feedStore.GetFeedFilter(targetFeedId, AccessLevel.None);
             var isPublic = _feedStore.IsPublic(feed);
 

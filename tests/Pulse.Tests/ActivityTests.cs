@@ -123,5 +123,37 @@ namespace Pulse.Tests
             Assert.Equal(100, activities.GetTaskCompletionPercentage(bob.Id));
             Assert.Empty(activities.ListDueTasks(DateTime.UtcNow).Activities);
         }
+
+        [Fact]
+        public void ArticlesCustomActivitiesVerbsAndShares()
+        {
+            var activities = Backend.Current.Activities;
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var garden = TestBackend.CreatePage("Gardening", ann);
+            Backend.Current.Database.CreateVerb(new VerbRow(Guid.NewGuid(), "approve", "approved", "approves", "approved", "approve", "approve"));
+
+            TestBackend.SignIn(ann);
+            var article = activities.ShareArticle("Spring", "Bulbs go in now", "<p>Bulbs <script>x()</script>go in now</p>", sourceId: "crm:42");
+            var custom = activities.ShareCustomActivity("Closed a deal", referencedAccountId: bob.Id);
+            var verb = activities.ShareAction(ann, feeds.GetVerb("approve"), garden);
+            var share = activities.ShareActivity((TopLevelActivity)activities.GetActivityFull(article), "Worth a read", feeds.GetPrimaryPageFeedFilter(garden).FeedFilterId);
+
+            var read = (ShareArticleActivity)activities.GetActivityFull(article);
+            Assert.Equal("Spring", read.Title);
+            Assert.DoesNotContain("script", read.Html);
+            Assert.Equal(bob.Id, ((CustomActivity)activities.GetActivityFull(custom)).ReferencedAccount.Id);
+            Assert.Equal("approved", ((VerbActivity)activities.GetActivityFull(verb)).Verb.PastTense);
+            var shared = (ShareActivity)activities.GetActivityFull(share);
+            Assert.Equal(article, shared.Parent.Id);
+            Assert.Equal(garden.FeedId, shared.To.FeedId);
+
+            Assert.Equal(article, activities.GetSingleActivityBySourceId("crm:42").Id);
+            Assert.Null(activities.GetSingleActivityBySourceId("crm:43"));
+            var site = Backend.Current.Settings.GetSettings().SiteUrl.TrimEnd('/');
+            Assert.Equal(custom, activities.GetActivityByUrl(new Uri(site + "/streams/" + ann.FeedId + "/activities/" + custom)).Id);
+            Assert.Equal(article, activities.GetActivityByUrl(new Uri(site + "/streams/external/activities/crm:42")).Id);
+        }
     }
 }
