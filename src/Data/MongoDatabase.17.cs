@@ -215,7 +215,8 @@ namespace Pulse.Data
                 Query.EQ("activityId", activityId), 
                 Query.NE("destinationUserAccountId", BsonNull.Value)));
 
-            return doc.Where(x => x.ContainsNotNull("destinationUserAccountId")).Select(x => x["destinationUserAccountId"].AsGuid).Distinct().Select(x => GetAccount(x)).ToList();
+            return doc.Where(x => x.ContainsNotNull("destinationUserAccountId")
+                && getFeedFilter(getFeedByFeedFilterId(x["feedFilterId"].AsGuid), x["feedFilterId"].AsGuid).GetValue("feedType", 0) == (int)FeedType.ReadItLater).Select(x => x["destinationUserAccountId"].AsGuid).Distinct().Select(x => GetAccount(x)).ToList();
         }
         
         public List<VerbRow> ListVerbs()

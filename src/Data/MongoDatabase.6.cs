@@ -42,7 +42,7 @@ namespace Pulse.Data {
             // A request is started so the read and the replace run on one connection. A read on
             // the same connection sees the document in its current state.
             using (_database.RequestStart()) {
-                var query = Query.And(Query.EQ("activityId", task.Id), Query.EQ("type", "task"));
+                var query = Query.And(Query.EQ("activityId", task.Id), Query.EQ("type", ActivityTypes.Task));
                 var doc = Activities.FindOne(query);
                 if (doc == null) throw new ItemNotFoundException("UpdateTask: query failed");
                 doc["title"] = task.Title;

@@ -155,5 +155,45 @@ namespace Pulse.Tests
             Assert.Equal(custom, activities.GetActivityByUrl(new Uri(site + "/streams/" + ann.FeedId + "/activities/" + custom)).Id);
             Assert.Equal(article, activities.GetActivityByUrl(new Uri(site + "/streams/external/activities/crm:42")).Id);
         }
+
+        [Fact]
+        public void EditDeleteFollowReadLaterAndTag()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+
+            TestBackend.SignIn(ann);
+            var article = activities.ShareArticle("Spring", "Bulbs go in now", "<p>Bulbs</p>");
+            var task = activities.ShareTask("Order toner", "Two boxes", Importance.Medium, null);
+            var edited = (ShareArticleActivity)activities.GetActivityFull(article);
+            edited.Title = "Autumn";
+            activities.UpdateActivity(edited);
+            var editedTask = (TaskActivity)activities.GetActivityFull(task);
+            editedTask.Title = "Order paper";
+            activities.UpdateActivity(editedTask);
+            Assert.Equal("Autumn", ((ShareArticleActivity)activities.GetActivityFull(article)).Title);
+            var taskRead = (TaskActivity)activities.GetActivityFull(task);
+            Assert.Equal("Order paper", taskRead.Title);
+            Assert.Contains("Name.", taskRead.History.Select(x => x.Text));
+
+            TestBackend.SignIn(bob);
+            Assert.Throws<AccessDeniedPulseException>(() => activities.UpdateActivity(activities.GetActivityFull(article)));
+            Assert.Throws<ForbiddenPulseException>(() => activities.DeleteActivity(article));
+            activities.SubscribeToActivity(article);
+            activities.ReadLater(article, true);
+            activities.SetActivityLists(activities.GetActivityFull(article), new[] { "Seasons" });
+            var read = (TopLevelActivity)activities.GetActivityFull(article);
+            Assert.Contains(bob.Id, read.Followers.Select(x => x.Id));
+            Assert.Equal(new[] { bob.Id }, read.ReadLaterAccounts.Select(x => x.Id));
+            Assert.Equal("Seasons", read.Lists.Single().Name);
+            activities.UnsubscribeFromActivity(article);
+            Assert.Throws<NoActionPulseException>(() => activities.UnsubscribeFromActivity(article));
+
+            TestBackend.SignIn(ann);
+            activities.DeleteActivity(article);
+            Assert.Null(activities.GetActivityFull(article));
+            Assert.Throws<NotFoundPulseException>(() => activities.AddComment(article, "Late"));
+        }
     }
 }
