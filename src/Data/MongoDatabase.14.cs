@@ -160,7 +160,7 @@ namespace Pulse.Data
             Notifications.Remove(Query.In("referencedActivityId", activityIds.ToBsonArray()));
 
             //ActivityDeliveries
-            ActivityDeliveries.Remove(Query.In("activityid", activityIds.ToBsonArray()));
+            ActivityDeliveries.Remove(Query.In("activityId", activityIds.ToBsonArray()));
 
             // Files are selected by their own posting time, not by the activity they belong to.
             // This query result is enumerated twice, once for the GridFS ids and once for the file

@@ -195,5 +195,33 @@ namespace Pulse.Tests
             Assert.Null(activities.GetActivityFull(article));
             Assert.Throws<NotFoundPulseException>(() => activities.AddComment(article, "Late"));
         }
+
+        [Fact]
+        public void SearchTimelineArchiveAndExperts()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+
+            TestBackend.SignIn(ann);
+            var budget = activities.ShareText("Quarterly budget review");
+            activities.ShareText("Lunch at noon");
+            var question = activities.CreateQuestion("Who knows the budget tool?", null);
+            activities.SetActivityLists(activities.GetActivityFull(question), new[] { "Finance" });
+            Assert.Equal(new[] { question, budget }, activities.FindActivities(ann, "budget"));
+            Assert.Equal(new[] { question, budget }, activities.FindSubscribedActivities(ann, "budget"));
+            var days = activities.GetTimeline(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(2)).Days;
+            Assert.Equal(3, days.Single(x => x.Day == DateTime.Today).Total);
+
+            TestBackend.SignIn(bob);
+            activities.CreateActivityVote(activities.CreateAnswer(question, "Try the planner"), true);
+            Assert.Equal(bob.Id, Backend.Current.Reports.GetExpertsByTag("Finance").Single().User.Id);
+
+            activities.DeliverPendingActivities();
+            activities.RunArchive(TimeSpan.Zero);
+            TestBackend.SignIn(ann);
+            Assert.Empty(activities.ListRecentNotifications(NotificationFilter.All).Notifications);
+            Assert.Empty(activities.GetMyActivityIds());
+        }
     }
 }
