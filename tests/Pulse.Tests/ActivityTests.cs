@@ -223,5 +223,26 @@ namespace Pulse.Tests
             Assert.Empty(activities.ListRecentNotifications(NotificationFilter.All).Notifications);
             Assert.Empty(activities.GetMyActivityIds());
         }
+
+        [Fact]
+        public void PostingRulesAndPaging()
+        {
+            var activities = Backend.Current.Activities;
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var garden = TestBackend.CreatePage("Gardening", ann, employeesMayPost: false);
+            var settings = Backend.Current.Settings.GetSettings();
+            settings.WordFilter = "darn";
+            Backend.Current.Settings.Update(settings, feeds);
+
+            TestBackend.SignIn(bob);
+            Assert.Throws<ValidationPulseException>(() => activities.ShareText("Darn printer"));
+            Assert.Throws<ForbiddenPulseException>(() => activities.ShareText("Hello", feeds.GetPrimaryPageFeedFilter(garden).FeedFilterId));
+            var posts = Enumerable.Range(0, 26).Select(i => activities.ShareText("Post " + i)).ToList();
+            var mine = feeds.GetPrimaryAccountFeedFilter(bob);
+            Assert.Equal(25, activities.Cache.ListFeedActivities(mine, ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Count);
+            Assert.Equal(new[] { posts[0] }, activities.Cache.ListFeedActivities(mine, ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None, 1).Activities.Select(x => x.Id));
+        }
     }
 }
