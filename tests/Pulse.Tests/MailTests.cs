@@ -100,5 +100,35 @@ namespace Pulse.Tests
             Assert.Equal("Ann Lee started following you", mail.Subject);
             Assert.Contains("<p>Ann Lee started following you</p>", mail.Body);
         }
+
+        [Fact]
+        public void CommentAndDirectMessageMailAndTheDailyDigest()
+        {
+            var activities = Backend.Current.Activities;
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.UseSmtp(_smtp);
+
+            TestBackend.SignIn(ann);
+            var post = activities.ShareText("Lunch at noon?");
+            Assert.False(new DailyDigest(ann, DateTime.Now).HasItems);
+            TestBackend.SignIn(bob);
+            activities.AddComment(post, "Count me in");
+            TestBackend.SendQueuedMail();
+            var mail = _smtp.Messages.Single();
+            Assert.Equal("Bob Stone commented on your post", mail.Subject);
+            Assert.Contains("Count me in", mail.Body);
+
+            var conversation = feeds.GetConversation(new Account[] { bob, ann }, true);
+            feeds.Notify(conversation, feeds.CreateDirectMessage(conversation.Id, "See you there", new Guid[0], "Pulse"), ann);
+            TestBackend.SendQueuedMail();
+            Assert.Equal("Bob Stone sent you a message", _smtp.Messages.Last().Subject);
+
+            var digest = new DailyDigest(ann, DateTime.Now);
+            Assert.True(digest.HasItems);
+            Assert.Equal("Ann Lee's Pulse digest for " + DateTime.Now.ToString("D"), digest.Message.Subject);
+            Assert.Contains("Bob Stone commented on your post", digest.Message.Body);
+        }
     }
 }
