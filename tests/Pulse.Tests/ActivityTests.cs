@@ -244,5 +244,27 @@ namespace Pulse.Tests
             Assert.Equal(25, activities.Cache.ListFeedActivities(mine, ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Count);
             Assert.Equal(new[] { posts[0] }, activities.Cache.ListFeedActivities(mine, ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None, 1).Activities.Select(x => x.Id));
         }
+
+        [Fact]
+        public void AskToAnswerInvites()
+        {
+            var activities = Backend.Current.Activities;
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+
+            TestBackend.SignIn(ann);
+            var question = activities.GetActivityFull(activities.CreateQuestion("Where is the printer?", null));
+            feeds.Invite(new[] { bob }, null, "Any idea?", question);
+            var invite = feeds.ListInvites(question).Single();
+            Assert.Equal(bob.Id, invite.Account.Id);
+
+            TestBackend.SignIn(bob);
+            Assert.Contains(NotificationType.AskToAnswerNotification, activities.ListRecentNotifications(NotificationFilter.All).Notifications.Select(x => x.NotificationType));
+            feeds.AcceptInvite(invite);
+            Assert.True(feeds.ListInvites(question).Single().Accepted);
+            feeds.DeleteInvite(invite);
+            Assert.Empty(feeds.ListInvites(question));
+        }
     }
 }
