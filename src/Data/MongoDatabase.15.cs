@@ -563,6 +563,7 @@ namespace Pulse.Data
 			doc["from"] = row.FromAccountId;
 			doc["postedUtc"] = DateTime.UtcNow;
 			doc["via"] = row.Via;
+			if (row.Files != null) doc["fileIds"] = new BsonArray(row.Files.Where(x => x != null).Select(x => x.Id));
 
 			// calculate unique, temporal-ordered, number
 			doc["sequence"] = counter(CounterNames.DirectMessage);

@@ -67,6 +67,8 @@ namespace Pulse.Data
                 );
             // Every message row triggers one account lookup for its sender.
             directMessageRow.From = GetAccount(directMessageRow.FromAccountId, null);
+            if (directMessageDoc.ContainsNotNull("fileIds"))
+                directMessageRow.Files = directMessageDoc["fileIds"].AsBsonArray.Select(x => GetFile(x.AsGuid)).Where(x => x != null).ToArray();
 
             return directMessageRow;
         }

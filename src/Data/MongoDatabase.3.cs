@@ -773,7 +773,7 @@ namespace Pulse.Data
 			string contentType = fileDoc["contentType"].AsString;
 			Guid postedBy = fileDoc["createdBy"].AsGuid;
 			DateTime postedUtc = fileDoc["postedUtc"].AsDateTime;
-			string url = fileDoc["url"].AsString;
+			string url = optionalString(fileDoc, "url");
 			bool deleted = fileDoc["deleted"].AsBoolean;
 
 			// make the file row
@@ -810,7 +810,7 @@ namespace Pulse.Data
 			// The size is the stored GridFS length, not a count of the bytes read, so the data is
 			// never loaded.
 			long fileSize = dataInfo.Length;
-			string url = fileDoc["url"].AsString;
+			string url = optionalString(fileDoc, "url");
 			
 			// make the file row
 			return new FileSummary(fileId, filename, contentType, postedBy, postedUtc, fileSize, url);

@@ -56,6 +56,7 @@ namespace Pulse.Data
             fileInfoDoc["postedUtc"] = DateTime.UtcNow;
             fileInfoDoc["version"] = 0;
             fileInfoDoc["deleted"] = false;
+            fileInfoDoc["url"] = optional(file.Url);
 
             // The upload has to finish first, because its id is written into the metadata
             // document. If the insert fails, the GridFS data stays behind.

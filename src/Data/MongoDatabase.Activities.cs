@@ -4,6 +4,7 @@ using System.Linq;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Builders;
+using Nordetra.Data;
 
 namespace Pulse.Data
 {
@@ -147,6 +148,34 @@ namespace Pulse.Data
 			return new TimelineQueryResults(
 				days.Select(x => new TimelineDayRow(x.Key.DayOfYear, x.Key.Year, x.Count())),
 				days.Select(x => x.OrderByDescending(a => getComments(a).Count() + getLikes(a).Count()).ThenByDescending(getMaxSequence).First()["activityId"].AsGuid).ToList());
+		}
+
+		#endregion
+
+		#region Files
+
+		public FileSummary GetFileSummary(Guid fileId)
+		{
+			return getFileSummary(fileId);
+		}
+
+		/// <summary>
+		/// Members of a conversation may see the files its messages carry.
+		/// </summary>
+		public bool CanViewMessageFileAttachment(Guid fileId, Guid accountId)
+		{
+			return Conversations.Count(Query.And(Query.EQ("directMessages.fileIds", fileId), Query.EQ("members.accountId", accountId))) > 0;
+		}
+
+		/// <summary>
+		/// Sets the status of one version, or of every version of the file when no version is named.
+		/// </summary>
+		public void UpdateFileProcessingStatus(Guid? fileId, Guid? fileVersionId, int processingStatus, string processingStatusText)
+		{
+			var query = fileVersionId != null ? Query.EQ("fileDataId", fileVersionId.Value) : Query.EQ("fileId", fileId.Value);
+			var result = Files.Update(query, Update.Set("processingStatus", processingStatus).Set("processingStatusText", optional(processingStatusText)), UpdateFlags.Multi, SafeMode.True);
+			if (result.DocumentsAffected < 1)
+				throw new ItemNotFoundException();
 		}
 
 		#endregion

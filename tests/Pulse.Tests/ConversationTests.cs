@@ -58,5 +58,22 @@ namespace Pulse.Tests
             TestBackend.SignIn(ann);
             Assert.Equal(new[] { "Agenda?" }, feeds.ListDirectMessages(feeds.GetConversationByPage(page.Id).Id, null, null).Select(x => x.Text));
         }
+
+        [Fact]
+        public void FilesAttachedToDirectMessages()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var cy = TestBackend.CreateUser("Cy", "Moor");
+
+            TestBackend.SignIn(ann);
+            var file = feeds.CreateFile(new System.IO.MemoryStream(new byte[] { 1, 2, 3 }), "plan.txt", "text/plain");
+            var conversation = feeds.GetConversation(new Account[] { ann, bob }, true);
+            var message = feeds.CreateDirectMessage(conversation.Id, "The plan", new[] { file }, "Pulse");
+            Assert.Equal("plan.txt", message.Attachments.Single().FileName);
+            Assert.True(feeds.CanViewMessageFileAttachment(file, bob));
+            Assert.False(feeds.CanViewMessageFileAttachment(file, cy));
+        }
     }
 }
