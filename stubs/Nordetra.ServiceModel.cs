@@ -1,12 +1,18 @@
 // Stand-in for the outside Nordetra.ServiceModel library: the entity service clients through
-// which this project reads incoming mail, syndication feeds and CRM views, and the persistence
-// of a channel's state between polls.
+// which this project reads incoming mail and syndication feeds, and the persistence of a
+// channel's state between polls. POP3 and MIME are handed on to MailKit and MimeKit, RSS and Atom
+// to System.ServiceModel.Syndication. The Exchange and CRM clients are in files of their own.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Dynamic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Mime;
+using System.ServiceModel.Syndication;
+using System.Xml;
+using Nordetra.ServiceModel.Behaviors;
 using Nordetra.ServiceModel.Channels;
 
 namespace Nordetra.ServiceModel
@@ -91,6 +97,11 @@ namespace Nordetra.ServiceModel.Channels.Feed
 	{
 	}
 
+	/// <summary>
+	/// Reads an RSS or Atom feed over HTTP. Each query returns the items that came after the last
+	/// one seen, oldest first, and keeps the newest item's id and the response's ETag through the
+	/// behavior's persistence provider; an unchanged feed (304) gives nothing.
+	/// </summary>
 	public class FeedEntityServiceClient : EntityServiceClient
 	{
 		public FeedEntityServiceClient(string url, NetworkCredential credentials, object behavior)
@@ -102,96 +113,175 @@ namespace Nordetra.ServiceModel.Channels.Feed
 		public NetworkCredential Credentials { get; private set; }
 		public object Behavior { get; private set; }
 
+		private ChannelPersistenceProvider provider
+		{
+			get { var behavior = Behavior as PersistenceProviderBehavior; return behavior == null ? null : behavior.Provider; }
+		}
+
 		public IEnumerable<dynamic> Query() { return Query(null, null); }
-		public override IEnumerable<dynamic> Query(object entityType, object filter) { throw new NotImplementedException("Syndication feed client"); }
-		public override dynamic Fetch(object entityType, string id) { throw new NotImplementedException("Syndication feed client"); }
+
+		public override IEnumerable<dynamic> Query(object entityType, object filter)
+		{
+			var state = (provider == null ? null : provider.RetrieveState() as FeedState) ?? new FeedState();
+			var request = (HttpWebRequest)WebRequest.Create(Url);
+			if (Credentials != null) request.Credentials = Credentials;
+			if (!string.IsNullOrEmpty(state.LastEtag)) request.Headers[HttpRequestHeader.IfNoneMatch] = state.LastEtag;
+
+			SyndicationFeed feed;
+			string etag;
+			try
+			{
+				using (var response = (HttpWebResponse)request.GetResponse())
+				using (var reader = XmlReader.Create(response.GetResponseStream()))
+				{
+					etag = response.Headers[HttpResponseHeader.ETag];
+					feed = SyndicationFeed.Load(reader);
+				}
+			}
+			catch (WebException e)
+			{
+				var response = e.Response as HttpWebResponse;
+				if (response != null && response.StatusCode == HttpStatusCode.NotModified) return new List<dynamic>();
+				throw;
+			}
+
+			var items = feed.Items.Select(toItem).ToList();
+			var newItems = items.TakeWhile(x => (string)x.Id != state.LastId).Reverse().ToList();
+			if (provider != null && items.Count > 0)
+				provider.PersistState(new FeedState { LastId = (string)items[0].Id, LastEtag = etag });
+			return newItems;
+		}
+
+		private static dynamic toItem(SyndicationItem item)
+		{
+			IDictionary<string, object> values = new ExpandoObject();
+			var link = item.Links.Select(x => x.Uri.AbsoluteUri).FirstOrDefault();
+			var content = item.Content as TextSyndicationContent;
+			values["Id"] = item.Id ?? link;
+			values["Title"] = item.Title == null ? null : item.Title.Text;
+			values["PrimaryLink"] = link;
+			values["Content"] = content != null ? content.Text : item.Summary == null ? null : item.Summary.Text;
+			return values;
+		}
+
+		public override dynamic Fetch(object entityType, string id) { return Query().FirstOrDefault(x => (string)x.Id == id); }
 		public override void Delete(object entityType, string id) { throw new NotSupportedException("Feed items can't be deleted"); }
+	}
+}
+
+namespace Nordetra.ServiceModel.Channels.Mail
+{
+	/// <summary>
+	/// A MIME message as the mail clients hand it on: From, To, Sender and Subject, every other
+	/// header by its name, and the text bodies (plain before HTML) in BodyCollection.
+	/// </summary>
+	internal static class MailItem
+	{
+		private static string format(MimeKit.InternetAddressList list)
+		{
+			var mailbox = list.Mailboxes.FirstOrDefault();
+			return mailbox == null ? null : string.Format("{0} <{1}>", mailbox.Name, mailbox.Address);
+		}
+
+		public static dynamic From(MimeKit.MimeMessage message)
+		{
+			IDictionary<string, object> values = new ExpandoObject();
+			foreach (var header in message.Headers)
+				values[header.Field] = header.Value;
+			values.Remove("Sender");
+			values["From"] = format(message.From);
+			values["To"] = format(message.To);
+			if (message.Sender != null) values["Sender"] = string.Format("{0} <{1}>", message.Sender.Name, message.Sender.Address);
+			values["Subject"] = message.Subject;
+
+			var bodies = new ArrayList();
+			foreach (var part in message.BodyParts.OfType<MimeKit.TextPart>().Where(x => !x.IsAttachment).OrderBy(x => x.IsHtml))
+			{
+				var content = new MemoryStream();
+				part.Content.DecodeTo(content);
+				var contentType = new System.Net.Mime.ContentType(part.ContentType.MimeType);
+				if (part.ContentType.Charset != null) contentType.CharSet = part.ContentType.Charset;
+				bodies.Add(new MessageAttachment(part.FileName, contentType, content.ToArray()));
+			}
+			if (bodies.Count > 0) values["BodyCollection"] = bodies;
+			return values;
+		}
 	}
 }
 
 namespace Nordetra.ServiceModel.Channels.Mail.Pop3
 {
+	/// <summary>
+	/// Reads and deletes the messages of a POP3 mailbox ("pop3://host[:port]") through MailKit.
+	/// Ids are the messages' numbers in this session; deletions take effect on Close.
+	/// </summary>
 	public class Pop3EntityServiceClient : EntityServiceClient
 	{
-		public Pop3EntityServiceClient() { }
+		private MailKit.Net.Pop3.Pop3Client _client;
+
 		public Pop3EntityServiceClient(string url, NetworkCredential credentials, bool useSsl) { Url = url; Credentials = credentials; UseSsl = useSsl; }
 
 		public string Url { get; private set; }
 		public NetworkCredential Credentials { get; private set; }
 		public bool UseSsl { get; private set; }
 
-		public override IEnumerable<dynamic> Query(object entityType, object filter) { throw new NotImplementedException("POP3 client"); }
-		public override dynamic Fetch(object entityType, string id) { throw new NotImplementedException("POP3 client"); }
-		public override void Delete(object entityType, string id) { throw new NotImplementedException("POP3 client"); }
+		private MailKit.Net.Pop3.Pop3Client client
+		{
+			get
+			{
+				if (_client == null)
+				{
+					var uri = new Uri(Url);
+					_client = new MailKit.Net.Pop3.Pop3Client();
+					_client.Connect(uri.Host, uri.Port > 0 ? uri.Port : UseSsl ? 995 : 110,
+						UseSsl ? MailKit.Security.SecureSocketOptions.SslOnConnect : MailKit.Security.SecureSocketOptions.None);
+					_client.Authenticate(Credentials);
+				}
+				return _client;
+			}
+		}
+
+		public override IEnumerable<dynamic> Query(object entityType, object filter)
+		{
+			return Enumerable.Range(0, client.Count).Select(x => (dynamic)x.ToString()).ToList();
+		}
+
+		public override dynamic Fetch(object entityType, string id) { return MailItem.From(client.GetMessage(int.Parse(id))); }
+		public override void Delete(object entityType, string id) { client.DeleteMessage(int.Parse(id)); }
+
+		public override void Close()
+		{
+			if (_client == null) return;
+			_client.Disconnect(true);
+			_client.Dispose();
+			_client = null;
+		}
 	}
 }
 
 namespace Nordetra.ServiceModel.Channels.Mail.Sfs
 {
+	/// <summary>
+	/// Reads and deletes the .eml files of a pickup folder, given as a path or a file: URI. Ids are
+	/// the file names.
+	/// </summary>
 	public class SfsEntityServiceClient : EntityServiceClient
 	{
-		public SfsEntityServiceClient() { }
 		public SfsEntityServiceClient(string path) { Path = path; }
 
 		public string Path { get; private set; }
 
-		public override IEnumerable<dynamic> Query(object entityType, object filter) { throw new NotImplementedException("Pickup folder client"); }
-		public override dynamic Fetch(object entityType, string id) { throw new NotImplementedException("Pickup folder client"); }
-		public override void Delete(object entityType, string id) { throw new NotImplementedException("Pickup folder client"); }
-	}
-}
-
-namespace Nordetra.ServiceModel.Channels.Mail.Ews
-{
-	/// <summary>Stand-in for an Exchange Web Services client: no Exchange server can be had here.</summary>
-	public class EwsEntityServiceClient : EntityServiceClient
-	{
-		public EwsEntityServiceClient() { }
-		public EwsEntityServiceClient(string url, NetworkCredential credentials) { Url = url; Credentials = credentials; }
-
-		public string Url { get; private set; }
-		public NetworkCredential Credentials { get; private set; }
-
-		public override IEnumerable<dynamic> Query(object entityType, object filter) { throw new NotImplementedException("Exchange client"); }
-		public override dynamic Fetch(object entityType, string id) { throw new NotImplementedException("Exchange client"); }
-		public override void Delete(object entityType, string id) { throw new NotImplementedException("Exchange client"); }
-	}
-}
-
-namespace Nordetra.ServiceModel.Channels.Crm
-{
-	/// <summary>Stand-in for a Dynamics CRM client: no CRM server can be had here.</summary>
-	public class CrmEntityServiceClient : EntityServiceClient
-	{
-		public CrmEntityServiceClient() { }
-		public CrmEntityServiceClient(string url, string organizationName, NetworkCredential credentials) { Url = url; OrganizationName = organizationName; Credentials = credentials; }
-
-		public string Url { get; private set; }
-		public string OrganizationName { get; private set; }
-		public NetworkCredential Credentials { get; private set; }
-
-		public IEnumerable Query(string entityType, string filter) { throw new NotImplementedException("CRM client"); }
-		public override IEnumerable<dynamic> Query(object entityType, object filter) { throw new NotImplementedException("CRM client"); }
-		public override dynamic Fetch(object entityType, string id) { throw new NotImplementedException("CRM client"); }
-		public override void Delete(object entityType, string id) { throw new NotImplementedException("CRM client"); }
-	}
-
-	/// <summary>Stand-in for a Dynamics CRM Online client: no CRM server can be had here.</summary>
-	public class CrmOnlineClient
-	{
-		public CrmOnlineClient() { }
-		public CrmOnlineClient(string url, string stsUrl, string organizationName, string userName, string password)
+		private string folder
 		{
-			Url = url; StsUrl = stsUrl; OrganizationName = organizationName; UserName = userName; Password = password;
+			get { Uri uri; return Uri.TryCreate(Path, UriKind.Absolute, out uri) && uri.IsFile ? uri.LocalPath : Path; }
 		}
 
-		public string Url { get; private set; }
-		public string StsUrl { get; private set; }
-		public string OrganizationName { get; private set; }
-		public string UserName { get; private set; }
-		public string Password { get; private set; }
+		public override IEnumerable<dynamic> Query(object entityType, object filter)
+		{
+			return Directory.GetFiles(folder, "*.eml").OrderBy(x => x).Select(x => (dynamic)System.IO.Path.GetFileName(x)).ToList();
+		}
 
-		public IEnumerable Query(string entityType, string filter) { throw new NotImplementedException("CRM Online client"); }
-		public string[] GetColumnList(string entityType, string filter) { throw new NotImplementedException("CRM Online client"); }
+		public override dynamic Fetch(object entityType, string id) { return MailItem.From(MimeKit.MimeMessage.Load(System.IO.Path.Combine(folder, id))); }
+		public override void Delete(object entityType, string id) { File.Delete(System.IO.Path.Combine(folder, id)); }
 	}
 }

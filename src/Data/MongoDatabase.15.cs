@@ -35,7 +35,8 @@ namespace Pulse.Data
 				.Set("name", page.Name)
 				.Set("description", optional(page.Description))
 				.Set("isBrowsable", page.IsBrowsable)
-				.Set("externalAccessLevel", page.ExternalAccessLevel));
+				.Set("externalAccessLevel", page.ExternalAccessLevel)
+				.Set("emailAddress", optional(page.EmailAddress)));
 		}
 
 		#endregion

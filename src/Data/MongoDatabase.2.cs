@@ -216,7 +216,7 @@ namespace Pulse.Data
                                 document["createdUtc"].AsDateTime,
                                 document["isBrowsable"].AsBoolean,
                                 document["externalAccessLevel"].AsInt32, 
-                                null);
+                                optionalString(document, "emailAddress"));
         }
 
         private PageQueryRow getPageQueryRow(BsonDocument document)

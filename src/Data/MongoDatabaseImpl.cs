@@ -222,6 +222,7 @@ namespace Pulse.Data
             doc["description"] = optional(page.Description);
             doc["isBrowsable"] = page.IsBrowsable;
             doc["externalAccessLevel"] = page.ExternalAccessLevel;
+            doc["emailAddress"] = optional(page.EmailAddress);
             doc["createdUtc"] = DateTime.UtcNow;
             doc["deleted"] = false;
 

@@ -1,0 +1,47 @@
+// Stand-in for the Dynamics CRM clients of Nordetra.ServiceModel: no CRM server can be had here.
+// A view's records are whatever the caller puts in CrmRecords, newest first; both clients read
+// them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+
+namespace Nordetra.ServiceModel.Channels.Crm
+{
+	public static class CrmRecords
+	{
+		public static readonly List<IDictionary<string, object>> Items = new List<IDictionary<string, object>>();
+	}
+
+	public class CrmEntityServiceClient : EntityServiceClient
+	{
+		public CrmEntityServiceClient(string url, string organizationName, NetworkCredential credentials) { Url = url; OrganizationName = organizationName; Credentials = credentials; }
+
+		public string Url { get; private set; }
+		public string OrganizationName { get; private set; }
+		public NetworkCredential Credentials { get; private set; }
+
+		public IEnumerable Query(string entityType, string filter) { return CrmRecords.Items.ToList(); }
+		public override IEnumerable<dynamic> Query(object entityType, object filter) { return CrmRecords.Items.ToList<dynamic>(); }
+		public override dynamic Fetch(object entityType, string id) { throw new NotSupportedException("CRM records are read through a view"); }
+		public override void Delete(object entityType, string id) { throw new NotSupportedException("CRM records are read through a view"); }
+	}
+
+	public class CrmOnlineClient
+	{
+		public CrmOnlineClient(string url, string stsUrl, string organizationName, string userName, string password)
+		{
+			Url = url; StsUrl = stsUrl; OrganizationName = organizationName; UserName = userName; Password = password;
+		}
+
+		public string Url { get; private set; }
+		public string StsUrl { get; private set; }
+		public string OrganizationName { get; private set; }
+		public string UserName { get; private set; }
+		public string Password { get; private set; }
+
+		public IEnumerable Query(string entityType, string filter) { return CrmRecords.Items.ToList(); }
+		public string[] GetColumnList(string entityType, string filter) { return CrmRecords.Items.Take(1).SelectMany(x => x.Keys).ToArray(); }
+	}
+}
