@@ -191,7 +191,7 @@ namespace Pulse.Data {
 
 		/// <summary>
 		/// Source fields are stored directly on the filter element, so each filter holds at most
-		/// one source. Calling this again overwrites the existing source. "sourceState" is written
+		/// one source. Calling this again overwrites the existing source. "state" is written
 		/// only when it is non-null, so a null value keeps any earlier state.
 		/// </summary>
 		public void CreateFeedFilterSource(FeedFilterSourceRow source) {
@@ -199,7 +199,7 @@ namespace Pulse.Data {
 				.Set("filters.$.sourceType", source.SourceType)
 				.Set("filters.$.configuration", source.Configuration);
 			if (source.SourceState != null) {
-				x = x.Set("filters.$.sourceState", source.SourceState);
+				x = x.Set("filters.$.state", source.SourceState);
 			}
 
 			var result = Feeds.Update(Query.EQ("filters.feedFilterId", source.FeedFilterId), x, SafeMode.True);
@@ -217,7 +217,7 @@ namespace Pulse.Data {
 			Feeds.Update(Query.EQ("filters.feedFilterId", feedFilterId), Update.Unset("filters.$.feedFilterSourceId")
 				.Unset("filters.$.sourceType")
 				.Unset("filters.$.configuration")
-				.Unset("filters.$.sourceState"));
+				.Unset("filters.$.state"));
 		}
 
 		/// <summary>
@@ -256,7 +256,7 @@ namespace Pulse.Data {
 		}
 
 		public void UpdateFeedFilterSourceConfiguration(Guid feedFilterId, string sourceType, string configuration) {
-			var result = Feeds.Update(Query.EQ("filters.feedFilterId", feedFilterId), Update.Set("filters.$.sourceType", sourceType)
+			var result = Feeds.Update(Query.ElemMatch("filters", Query.And(Query.EQ("feedFilterId", feedFilterId), Query.Exists("feedFilterSourceId", true))), Update.Set("filters.$.sourceType", sourceType)
 				.Set("filters.$.configuration", configuration), SafeMode.True);
 
 			if (result.DocumentsAffected < 1L) {

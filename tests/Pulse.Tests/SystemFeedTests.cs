@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Nordetra.ServiceModel.Channels.Crm;
+using Pulse.Data;
+using Xunit;
+
+namespace Pulse.Tests
+{
+    public class SystemFeedTests : IDisposable
+    {
+        private readonly HttpListener _http = new HttpListener();
+        private readonly List<string> _items = new List<string>();
+        private readonly string _url;
+
+        public SystemFeedTests()
+        {
+            TestBackend.Start();
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            _url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/news.rss";
+            port.Stop();
+            _http.Prefixes.Add(_url.Substring(0, _url.LastIndexOf('/') + 1));
+            _http.Start();
+            new Thread(serve) { IsBackground = true }.Start();
+        }
+
+        public void Dispose() { TestBackend.Stop(); _http.Close(); CrmRecords.Items.Clear(); }
+
+        /// <summary>
+        /// Serves the items, newest first, as RSS with an ETag that changes with them.
+        /// </summary>
+        private void serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    var context = _http.GetContext();
+                    var etag = "\"" + _items.Count + "\"";
+                    if (context.Request.Headers["If-None-Match"] == etag)
+                        context.Response.StatusCode = 304;
+                    else
+                    {
+                        var rss = "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>News</title><link>http://example.org/</link><description>News</description>" +
+                            string.Concat(Enumerable.Range(0, _items.Count).Reverse().Select(i => "<item><guid>item-" + i + "</guid><title>" + _items[i] + "</title><link>http://example.org/" + i + "</link></item>")) +
+                            "</channel></rss>";
+                        var bytes = Encoding.UTF8.GetBytes(rss);
+                        context.Response.Headers["ETag"] = etag;
+                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    }
+                    context.Response.Close();
+                }
+            }
+            catch (HttpListenerException) { }
+            catch (ObjectDisposedException) { }
+        }
+
+        private static Page createSystemPage(string name, FeedSource source)
+        {
+            var accounts = Backend.Current.Accounts;
+            var admin = TestBackend.CreateUser("Ada" + name, "Admin");
+            accounts.AddAccountToGroup(admin, accounts.GetGroup(DatabaseConstants.GroupIds.Administrators));
+            TestBackend.SignIn(admin, true);
+            return Backend.Current.Feeds.CreatePage2(name, "From " + name, null, accounts.CreateSystem(name + " system", name), source);
+        }
+
+        /// <summary>
+        /// Polls the page's source and posts each update to the page, as the worker does for each
+        /// SystemFeedPoll task.
+        /// </summary>
+        private static List<string> poll(Page page)
+        {
+            var feeds = Backend.Current.Feeds;
+            var filter = feeds.GetPrimaryPageFeedFilter(page);
+            var task = Backend.Current.Scheduler.GetTasks((int)PulseTaskType.SystemFeedPoll).Single(x => x.ExtensionIds["FeedFilterId"] == filter.FeedFilterId);
+            var updates = ((PollingFeedSource)feeds.GetFeedSource(task.ExtensionIds["FeedFilterId"])).GetUpdates().ToList();
+            foreach (var update in updates)
+                Backend.Current.Activities.ShareText(update, filter.FeedFilterId);
+            return updates;
+        }
+
+        [Fact]
+        public void RssItemsArePostedToThePageOnce()
+        {
+            _items.AddRange(new[] { "Opening day", "New canteen" });
+            var page = createSystemPage("News", new SyndicationFeedSource(Backend.Current.Feeds) { Url = _url, PollPeriod = TimeSpan.FromMinutes(5), FeedFormat = "text" });
+
+            Assert.Equal(new[] { "Opening day http://example.org/0", "New canteen http://example.org/1" }, poll(page));
+            Assert.Empty(poll(page));
+            _items.Add("Parking");
+            Assert.Equal(new[] { "Parking http://example.org/2" }, poll(page));
+            Assert.Equal(3, Backend.Current.Activities.Cache.ListFeedActivities(Backend.Current.Feeds.GetPrimaryPageFeedFilter(page), ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Count);
+        }
+
+        [Fact]
+        public void MailboxAndCrmSourcesPostOnce()
+        {
+            using (var pop3 = new Pop3Listener())
+            {
+                pop3.Messages.Add("From: Ann Lee <ann@example.org>\r\nTo: news@example.org\r\nSubject: Hello\r\n\r\nFirst mail\r\n");
+                var mailPage = createSystemPage("Mailbox", new Pop3FeedSource(Backend.Current.Feeds) { Server = "127.0.0.1:" + pop3.Port, Username = "news", Password = "secret", PollPeriod = TimeSpan.FromMinutes(5) });
+                Assert.Contains("First mail", poll(mailPage).Single());
+                Assert.Empty(poll(mailPage));
+            }
+
+            CrmRecords.Items.Add(new Dictionary<string, object> { { "name", "Contoso deal" }, { "modifiedon", "2" } });
+            CrmRecords.Items.Add(new Dictionary<string, object> { { "name", "Fabrikam deal" }, { "modifiedon", "1" } });
+            var crmPage = createSystemPage("Deals", new CrmFeedSource(Backend.Current.Feeds) { Url = "http://crm.example.org", Version = CrmFeedSource.Versions.Crm4, ViewName = "Open deals", Template = "[name]", BookmarkField = "modifiedon", PollPeriod = TimeSpan.FromMinutes(5) });
+            Assert.Equal(new[] { "Contoso deal", "Fabrikam deal" }, poll(crmPage));
+            Assert.Empty(poll(crmPage));
+        }
+    }
+}
