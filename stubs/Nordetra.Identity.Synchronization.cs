@@ -1,7 +1,6 @@
 // Stand-in for the outside Nordetra.Identity.Synchronization library: the user, group and
 // relationship records that account providers hand to this project, and the provider interfaces.
-// The Windows and Active Directory providers are plain stand-ins over a directory held in memory
-// that the caller fills, since neither Windows accounts nor a domain can be had here.
+// The Windows and Active Directory providers are in Nordetra.Identity.Synchronization.Windows.cs.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -17,6 +16,7 @@ namespace Nordetra.Identity.Synchronization
 		{
 			Source = source; Id = id; UserName = userName; EmailAddress = emailAddress; GivenName = givenName; SurName = surName;
 			Title = title; Location = location; Phone = phone; CellPhone = cellPhone; DisplayName = displayName; Department = department;
+			QualifiedUserName = userName;
 		}
 
 		public IAccountProvider Source { get; set; }
@@ -87,88 +87,5 @@ namespace Nordetra.Identity.Synchronization
 	public interface IPhotoProvider
 	{
 		Stream GetPhoto(UserInfo user);
-	}
-
-	/// <summary>
-	/// Stand-in for a directory of accounts: users, groups, managers and photos held in memory and
-	/// filled by the caller. It answers the provider calls from what it holds.
-	/// </summary>
-	public abstract class DirectoryAccountProvider : ISyncAccountProvider, IPhotoProvider
-	{
-		private readonly List<UserInfo> users = new List<UserInfo>();
-		private readonly List<GroupInfo> groups = new List<GroupInfo>();
-		private readonly Dictionary<string, List<string>> members = new Dictionary<string, List<string>>();
-		private readonly Dictionary<string, string> managers = new Dictionary<string, string>();
-		private readonly Dictionary<string, byte[]> photos = new Dictionary<string, byte[]>();
-
-		protected DirectoryAccountProvider(Guid id) { Id = id; }
-
-		public Guid Id { get; set; }
-		public string Name { get; set; }
-		public Collection<GroupInfo> EmployeeGroups { get; } = new Collection<GroupInfo>();
-		public Collection<GroupInfo> CustomerGroups { get; } = new Collection<GroupInfo>();
-		public Collection<GroupInfo> AdministratorGroups { get; } = new Collection<GroupInfo>();
-
-		public UserInfo AddUser(UserInfo user, byte[] photo = null, string managerId = null)
-		{
-			user.Source = this;
-			users.RemoveAll(u => u.Id == user.Id);
-			users.Add(user);
-			if (photo != null) photos[user.Id] = photo;
-			if (managerId != null) managers[user.Id] = managerId;
-			return user;
-		}
-
-		public void RemoveUser(string id) { users.RemoveAll(u => u.Id == id); }
-
-		public GroupInfo AddGroup(GroupInfo group, params string[] memberIds)
-		{
-			groups.RemoveAll(g => g.Id == group.Id);
-			groups.Add(group);
-			members[group.Id] = memberIds.ToList();
-			return group;
-		}
-
-		public UserInfo GetUserById(string id) { return users.FirstOrDefault(u => u.Id == id); }
-		public UserInfo GetUserByName(string name) { return users.FirstOrDefault(u => string.Equals(u.UserName, name, StringComparison.OrdinalIgnoreCase)); }
-		public GroupInfo GetGroupById(string id) { return groups.FirstOrDefault(g => g.Id == id); }
-		public GroupInfo GetGroupByName(string name) { return groups.FirstOrDefault(g => string.Equals(g.Name, name, StringComparison.OrdinalIgnoreCase)); }
-		public IEnumerable<UserInfo> GetAllUsers() { return users.ToList(); }
-		public IEnumerable<GroupInfo> GetAllGroups() { return groups.ToList(); }
-		public IEnumerable<GroupInfo> GetGroups(UserInfo user) { return groups.Where(g => members[g.Id].Contains(user.Id)).ToList(); }
-
-		public IEnumerable<UserInfo> GetMembers(GroupInfo group)
-		{
-			List<string> ids;
-			return members.TryGetValue(group.Id, out ids) ? users.Where(u => ids.Contains(u.Id)).ToList() : new List<UserInfo>();
-		}
-
-		public IEnumerable<RelationshipInfo> GetRelationships(UserInfo user)
-		{
-			string manager;
-			return managers.TryGetValue(user.Id, out manager) ? new[] { new RelationshipInfo("manager", new[] { manager }) } : new RelationshipInfo[0];
-		}
-
-		public Stream GetPhoto(UserInfo user)
-		{
-			byte[] photo;
-			return photos.TryGetValue(user.Id, out photo) ? new MemoryStream(photo, false) : null;
-		}
-	}
-
-	/// <summary>Stand-in for the local Windows accounts of this machine, held in memory.</summary>
-	public class LocalWindowsAccountProvider : DirectoryAccountProvider
-	{
-		public LocalWindowsAccountProvider() : this(Guid.Empty) { }
-		public LocalWindowsAccountProvider(Guid id) : base(id) { }
-	}
-
-	/// <summary>Stand-in for an Active Directory domain, held in memory.</summary>
-	public class DomainWindowsAccountProvider : DirectoryAccountProvider
-	{
-		public DomainWindowsAccountProvider() : this(Guid.Empty, null) { }
-		public DomainWindowsAccountProvider(Guid id, DomainOptions options) : base(id) { Options = options; }
-
-		public DomainOptions Options { get; private set; }
 	}
 }

@@ -360,7 +360,7 @@ namespace Pulse.Data
 
             var relationships = getRelationshipRows(docs);
 
-            return relationships.Select(x => (object)GetAccount(x.ParentAccountId, null)).ToList();
+            return relationships.Where(x => x.ChildAccountId == accountId && x.RelationshipType == relationshipType).Select(x => (object)GetAccount(x.ParentAccountId, null)).ToList();
 
         }
 
@@ -369,7 +369,7 @@ namespace Pulse.Data
             var doc = Accounts.FindOne(Query.And(Query.EQ("accountId", accountId), Query.EQ("deleted", false), Query.EQ("disabled", false), Query.EQ("relationships.type", relationshipType)));
             var relationships = getRelationshipRows(doc);
 
-            return relationships.Select(x => (object)GetAccount(x.ChildAccountId, null)).ToList();
+            return relationships.Where(x => x.RelationshipType == relationshipType).Select(x => (object)GetAccount(x.ChildAccountId, null)).ToList();
         }
 
         public List<RelationshipRow> ListRelationshipsByChildAccountId(Guid childAccountId)
