@@ -1,5 +1,6 @@
 // Stand-in for a Couchbase server: no such server can be had here, so this key-value cache keeps
-// its values in this process's memory. Time-to-live values are kept as given; 0 never expires.
+// its values in this process's memory, one store for every client as one server would be.
+// Time-to-live values are kept as given; 0 never expires.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +9,7 @@ namespace Pulse.Caching
 {
 	public class CouchbaseKeyValueCache
 	{
-		private readonly Dictionary<string, Tuple<byte[], DateTime>> _values = new Dictionary<string, Tuple<byte[], DateTime>>();
+		private static readonly Dictionary<string, Tuple<byte[], DateTime>> _values = new Dictionary<string, Tuple<byte[], DateTime>>();
 
 		private static DateTime expiry(int ttl) { return ttl > 0 ? DateTime.UtcNow.AddSeconds(ttl) : DateTime.MaxValue; }
 

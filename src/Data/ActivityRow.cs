@@ -11,9 +11,6 @@ namespace Pulse.Data
     [ProtoContract]
     public class ActivityRow
     {
-        /// <summary>
-        /// Id and ReferencedAccountId both declare tag 28.
-        /// </summary>
         [ProtoMember(28)]
         public Guid Id;
 
@@ -98,10 +95,7 @@ namespace Pulse.Data
         [ProtoMember(27)]
         public Guid? ReferencedListId;
 
-        /// <summary>
-        /// The tag number here is the same as on Id.
-        /// </summary>
-        [ProtoMember(28)]
+        [ProtoMember(32)]
         public Guid? ReferencedAccountId { get; set; }
 
         [ProtoMember(29)]
