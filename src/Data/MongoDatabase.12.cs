@@ -423,7 +423,7 @@ namespace Pulse.Data
         {
             var docs = Files.Find(Query.And(
                 Query.EQ("fileId", fileId),
-                Query.EQ("deleted", false)));
+                Query.EQ("deleted", false))).SetSortOrder(SortBy.Descending("version"));
 
             return docs.Select(x => getFileVersionRow(x, false)).ToList();
         }

@@ -503,7 +503,7 @@ namespace Pulse.Data
 		/// <returns></returns>
 		public FileVersionRow GetFileVersion(Guid fileId, int version, bool includeData)
 		{
-			var doc = Files.FindOne(Query.EQ("fileId", fileId));
+			var doc = Files.FindOne(Query.And(Query.EQ("fileId", fileId), Query.EQ("version", version)));
 			return getFileVersionRow(doc, includeData);
 		}
 

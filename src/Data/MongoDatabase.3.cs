@@ -749,7 +749,7 @@ namespace Pulse.Data
 			int version = fileDoc["version"].AsInt32;
 
 			// make the file row
-			return new FileVersionRow(fileId, fileName, processingStatus, processingStatusText, contentType, createdBy, postedUtc, fileData, deleted, version, postedBy, postedUtc);
+			return new FileVersionRow(fileDoc["fileDataId"].AsGuid, fileName, processingStatus, processingStatusText, contentType, createdBy, postedUtc, fileData, deleted, version, postedBy, postedUtc) { Length = dataInfo.Length };
 		}
 
 		/// <summary>
