@@ -258,6 +258,7 @@ namespace Pulse.Data
             var fileInfo = GridFS.Upload(new MemoryStream(video.Data, false), video.FileName);
 
             doc["gridFSId"] = fileInfo.Id;
+            doc["dataLength"] = fileInfo.Length;
 
             Files.Insert(doc);
         }
@@ -290,6 +291,7 @@ namespace Pulse.Data
             var fileInfo = GridFS.Upload(new MemoryStream(video.Data, false), video.FileName);
 
             doc["gridFSId"] = fileInfo.Id;
+            doc["dataLength"] = fileInfo.Length;
 
             Files.Insert(doc);
         }
@@ -454,6 +456,7 @@ namespace Pulse.Data
                 var fileInfo = GridFS.Upload(new MemoryStream(data, false), fileName);
 
                 doc["gridFSId"] = fileInfo.Id;
+                doc["dataLength"] = fileInfo.Length;
 
                 Files.Insert(doc);
             }

@@ -168,7 +168,7 @@ namespace Pulse.Data
             var fileDocs = Files.Find(Query.LT("postedUtc", expirationDate));
             // GridFS content is deleted before the file documents that point to it. If this step
             // fails, the Files rows still hold their gridFSId and a later run can find them again.
-            GridFS.Delete(Query.In("_id", fileDocs.Select(x => x["gridFSId"].AsGuid).ToBsonArray()));
+            GridFS.Delete(Query.In("_id", new BsonArray(fileDocs.Select(x => x["gridFSId"]))));
             Files.Remove(Query.In("fileId", fileDocs.Select(x => x["fileId"].AsGuid).ToBsonArray()));
 
             Images.Remove(Query.LT("postedUtc", expirationDate));

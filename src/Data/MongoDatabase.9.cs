@@ -63,6 +63,7 @@ namespace Pulse.Data
             MongoGridFSFileInfo fileInfo = GridFS.Upload(new MemoryStream(file.Data, false), file.FileName);
 
             fileInfoDoc["gridFSId"] = fileInfo.Id;
+            fileInfoDoc["dataLength"] = fileInfo.Length;
 
             Files.Insert(fileInfoDoc);
         }

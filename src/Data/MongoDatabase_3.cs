@@ -16,16 +16,14 @@ namespace Pulse.Data
 
 		public FileVersionRow GetFileVersionPart( Guid fileId, long rangeStart, long rangeEnd)
 		{
-			// Find the latest version
-			var fileDoc = Files.Find(Query.EQ("fileId", fileId))
+			// Find the version
+			var fileDoc = Files.Find(Query.EQ("fileDataId", fileId))
 				.SetSortOrder(SortBy.Descending("version"))
 				.FirstOrDefault();
 
 			// Find the chunk and return it.
 			if (fileDoc != null)
 			{
-				// Only the newest version is served; the byte range always applies to the highest
-				// "version" of the file.
 				var gridFsFile = GridFS.FindOneById(fileDoc["gridFSId"].AsObjectId);
 
 				var fileLength = gridFsFile.Length;

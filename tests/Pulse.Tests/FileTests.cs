@@ -39,6 +39,8 @@ namespace Pulse.Tests
             feeds.GetFileInfo(file, out name, out type, out length, out versionId, out version);
             Assert.Equal(new object[] { "plan.txt", 10L, 1 }, new object[] { name, length, version });
             Assert.Equal("plan.txt", ((ShareFileActivity)activities.GetActivityFull(post)).FileName);
+            Assert.Equal("plan", Encoding.UTF8.GetString(feeds.GetFilePart(versionId, 6, 40).Data));
+            Assert.Throws<ArgumentOutOfRangeException>(() => feeds.GetFilePart(versionId, 11, 20));
 
             int total;
             Assert.Equal(2, activities.FindFiles("plan", ann, out total, 10, 0).Count);
