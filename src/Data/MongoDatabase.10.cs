@@ -89,6 +89,7 @@ namespace Pulse.Data {
       return getAvatar(doc["avatarImageId"].AsGuid, includeData);
     }
     public void SetListAvatar(System.Guid listId, ImageRow image) {
+      CreateImage(image);
       this.SetListAvatar(listId, image.Id);
     }
     public void SetListAvatar(System.Guid listId, System.Guid imageId) {
@@ -379,6 +380,7 @@ namespace Pulse.Data {
       return getPageAvatar(pageId, false);
     }
     public void SetPageAvatar(System.Guid pageId, ImageRow image) {
+      CreateImage(image);
       this.SetPageAvatar(pageId, image.Id);
     }
     public void SetPageAvatar(System.Guid pageId, System.Guid imageId) {
