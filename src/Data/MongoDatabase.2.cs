@@ -519,11 +519,10 @@ namespace Pulse.Data
                 return null;
             }
 
-            // title, description and linkUrl are all required strings. A missing or null value
-            // throws instead of becoming null.
+            // A link indexed before its metadata was read has no title or description yet.
             return new HyperlinkRow(doc["hyperlinkId"].AsGuid,
-                                    doc["title"].AsString,
-                                    doc["description"].AsString,
+                                    optionalString(doc, "title"),
+                                    optionalString(doc, "description"),
                                     doc["linkUrl"].AsString);
         }
 
