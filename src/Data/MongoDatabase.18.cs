@@ -90,7 +90,15 @@ namespace Pulse.Data
         };
         private static readonly List<FeedRow> defaultFeeds = new List<FeedRow>()
         {
-            new FeedRow(DatabaseConstants.FeedIds.Searches, "Searches", Guid.Empty, DatabaseConstants.EntityTypes.Search)
+            new FeedRow(DatabaseConstants.FeedIds.Searches, "Searches", Guid.Empty, DatabaseConstants.EntityTypes.Search),
+            new FeedRow(new Guid("{3D0F6E2B-9A47-4C1E-B8D5-6F2A0C9E4B71}"), "Pulse Worker", Guid.Empty, DatabaseConstants.EntityTypes.System)
+        };
+        /// <summary>
+        /// The worker's own account, which acts for scheduled tasks such as video transcoding.
+        /// </summary>
+        private static readonly List<SystemRow> defaultSystems = new List<SystemRow>()
+        {
+            new SystemRow(new Guid("{3D0F6E2B-9A47-4C1E-B8D5-6F2A0C9E4B71}"), DatabaseConstants.SystemIds.PulseWorker, DatabaseConstants.AccountIds.PulseWorker, "Pulse Worker", "Runs the scheduled tasks", DateTime.UtcNow, false)
         };
         /// <summary>
         /// The start times come from DateTime.UtcNow when this class is first touched, not when
@@ -111,7 +119,8 @@ namespace Pulse.Data
             new ClientRow(new Guid("{DA889A9F-368A-46B9-A097-E4693228D742}"), "Pulse iPhone Client", "{9C27FCAC-75BB-4690-9016-417ADBCFEFE9}", "http://www.vendor.example/pulse/clients/iphone"),
             new ClientRow(new Guid("{F04A19B9-7415-4A6E-A30D-229024192279}"), "Pulse Windows Mobile Client", "{D6B55573-76D3-4BCF-BAFA-7E1B4E34E902}", "http://www.vendor.example/pulse/clients/iphone"),
             new ClientRow(new Guid("{30E6DFA1-B5A3-4B2D-818A-22DA79898B3B}"), "Pulse SharePoint Client", "{07D2F1AC-50C5-4505-9E18-8B570DB216A3}", "http://www.vendor.example/pulse/clients/sharepoint"),
-            new ClientRow(new Guid("{BD593163-5111-435B-BC06-5C48C67EEA7B}"), "Pulse Crm Client", "{1A8A41E2-9B39-4FF8-AA8B-A730926008E6}", "http://www.vendor.example/pulse/clients/crm")
+            new ClientRow(new Guid("{BD593163-5111-435B-BC06-5C48C67EEA7B}"), "Pulse Crm Client", "{1A8A41E2-9B39-4FF8-AA8B-A730926008E6}", "http://www.vendor.example/pulse/clients/crm"),
+            new ClientRow(new Guid("{A69EB6CA-8253-4E2C-977A-28021E4F29B3}"), "Pulse Video Transcoder", "{A69EB6CA-8253-4E2C-977A-28021E4F29B3}", "http://www.vendor.example/pulse/clients/videotranscoder")
         };
         /// <summary>
         /// All values are stored as strings; the rows with no value are seeded empty and set later

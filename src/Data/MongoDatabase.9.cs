@@ -477,7 +477,7 @@ namespace Pulse.Data
             }
 
             // Only one attachment kind is stored, with precedence html, then image, then file,
-            // then hyperlink. A message that has html keeps none of the ids.
+            // then video, then hyperlink. A message that has html keeps none of the ids.
             if (message.Html != null)
             {
                 doc["html"] = message.Html;
@@ -489,6 +489,10 @@ namespace Pulse.Data
             else if (message.FileId.HasValue)
             {
                 doc["fileId"] = message.FileId;
+            }
+            else if (message.VideoId.HasValue)
+            {
+                doc["videoId"] = message.VideoId;
             }
             else if (message.HyperlinkId.HasValue)
             {

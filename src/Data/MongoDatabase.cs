@@ -59,6 +59,7 @@ namespace Pulse.Data
 			foreach (BadgeRow r in defaultBadges) db.CreateBadge(r);
 			foreach (AuthenticationProviderRow r in defaultAuthProviders) db.CreateAuthenticationProvider(r.Id, r.Settings);
 			foreach (FeedRow r in defaultFeeds) db.CreateFeed(r);
+			foreach (SystemRow r in defaultSystems) db.CreateSystem(r);
 			foreach (Nordetra.Scheduling.Data.Task t in defaultScheduledTasks) db._schedulingDatabase.CreateScheduledTask(t);
 			db.Counters.InsertBatch(defaultCounters);
 			foreach (ClientRow r in defaultClients) db.CreateClient(r);

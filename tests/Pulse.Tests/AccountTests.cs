@@ -115,7 +115,7 @@ namespace Pulse.Tests
             var crm = accounts.CreateSystem("CRM", "Customer records");
             Assert.Throws<DuplicateActionPulseException>(() => accounts.CreateSystem("CRM", "again"));
             int total;
-            Assert.Equal(new[] { crm.Id }, accounts.ListSystems(out total).Select(x => x.Id));
+            Assert.Contains(crm.Id, accounts.ListSystems(out total).Select(x => x.Id));
             Assert.Equal(new[] { crm.Id }, accounts.FindSystems("cr", out total).Select(x => x.Id));
 
             // Mono refuses X509Certificate2.PrivateKey, which CertificateGenerator sets, so the
