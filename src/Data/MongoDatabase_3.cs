@@ -79,7 +79,7 @@ namespace Pulse.Data
 			// UpdateFileDataCdnInfo has set one.
 			var cursor = Files.Find(Query.And(Query.EQ("fileId", fileRootId), Query.EQ("cdnId", BsonNull.Value)));
 
-			return cursor.Select(x => new FileVersionRow(x["fileDataId"].AsGuid, x["contentType"].AsString, x["fileName"].AsString)).ToList();
+			return cursor.Select(x => new FileVersionRow(x["fileDataId"].AsGuid, x["contentType"].AsString, x["filename"].AsString)).ToList();
 		}
 
 		public void UpdateFileDataCdnInfo(Guid fileVersionId, Guid cdnId, string cdnContentKey)
