@@ -49,6 +49,8 @@ namespace Pulse.Tests
             Assert.True(validator.IsValid("carl", "pw", out userId));
             Assert.Equal("partner-carl", userId);
             Assert.False(validator.IsValid("dee", "pw", out userId));
+            Backend.Current.Accounts.DisableAccount(ann.Id);
+            Assert.Null(Backend.Current.Accounts.ValidateInternalLogin("ann", "secret"));
             MSNPSharp.SingleSignOn.Accept = (user, password) => user == "dee";
             Assert.True(validator.IsValid("dee", "pw", out userId));
 
