@@ -1,0 +1,40 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace Pulse.Tests
+{
+    public class ReportTests : IDisposable
+    {
+        public ReportTests() { TestBackend.Start(); }
+        public void Dispose() { TestBackend.Stop(); }
+
+        [Fact]
+        public void UsageReports()
+        {
+            var reports = Backend.Current.Reports;
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var garden = TestBackend.CreatePage("Gardening", ann);
+            TestBackend.SignIn(ann);
+            var tulips = activities.ShareText("Tulips tulips everywhere", Backend.Current.Feeds.GetPrimaryPageFeedFilter(garden).FeedFilterId);
+            activities.ShareText("Tulips again");
+            TestBackend.SignIn(bob);
+            activities.AddComment(tulips, "Lovely");
+            activities.CreateLike(tulips);
+            Backend.Current.Feeds.SubscribeToAccount(ann);
+
+            var from = DateTime.UtcNow.AddDays(-1);
+            var to = DateTime.UtcNow.AddDays(1);
+            Assert.Equal(ann.Id, reports.GetMostActiveAccounts(from, to).First().AccountId);
+            Assert.Equal(garden.Id, reports.GetMostActivePages(from, to).Single().PageId);
+            Assert.Equal(ann.Id, reports.GetMostFollowedAccounts().First().AccountId);
+            Assert.Equal(tulips, reports.GetMostLikedActivities(from, to).Single().Id);
+            Assert.Equal(tulips, reports.GetMostCommentedActivities(from, to).Single().Id);
+            Assert.Equal("tulips", reports.GetTrendingWords(from, to).First().Word.ToLower());
+            Assert.NotEmpty(reports.GetSystemActivityByDate(from, to, ReportPeriod.Day));
+            Assert.NotEmpty(reports.GetUserCountByDate(from, to, ReportPeriod.Day));
+        }
+    }
+}
