@@ -452,9 +452,7 @@ namespace Pulse.Data
 			WordParser parser = new WordParser();
 			string[] words = parser.Parse(phrase);
 
-			var groups = getAllowedDomainSecurityForAccount(currentAccountId, AccessLevel.Viewer);
-			var filters = getAllowedFeedFilters(groups);
-			var activities = getDeliveredActivityIdsByFeedFilterIds(filters);
+			var activities = getViewableActivityIds(currentAccountId);
 
 			var docs = Activities.Find(Query.And(
 				Query.EQ("type", ActivityTypes.Question),
@@ -476,10 +474,7 @@ namespace Pulse.Data
 			var parser = new WordParser();
 			string[] words = parser.Parse(phrase);
 
-			var groups = getAllowedDomainSecurityForAccount(currentAccountId, AccessLevel.Viewer);
-			var filters = getAllowedFeedFilters(groups);
-
-			var activities = getDeliveredActivityIdsByFeedFilterIds(filters);
+			var activities = getViewableActivityIds(currentAccountId);
 
 			var docs = Activities.Find(Query.And(
 				Query.EQ("type", ActivityTypes.Message),

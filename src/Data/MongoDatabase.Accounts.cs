@@ -267,9 +267,9 @@ namespace Pulse.Data
 		public List<FeedFilterRow> ListSystemSubscriptionsByAccount(Guid accountId)
 		{
 			var subscribed = getAccountSubscribedFeedFilters(accountId).ToList();
-			var systemFeedIds = new HashSet<Guid>(Accounts.Find(Query.And(Query.EQ("type", "system"), Query.EQ("deleted", false))).Select(x => x["feedId"].AsGuid));
+			var systems = systemFeedIds();
 			return getFeedsByFeedFilterIds(subscribed)
-				.Where(feed => systemFeedIds.Contains(feed["feedId"].AsGuid))
+				.Where(feed => systems.Contains(feed["feedId"].AsGuid))
 				.SelectMany(feed => getFeedFilters(feed).Where(f => subscribed.Contains(f["feedFilterId"].AsGuid)).Select(f => getFeedFilterRow(f, feed["feedId"].AsGuid)))
 				.ToList();
 		}
@@ -285,11 +285,12 @@ namespace Pulse.Data
 			if (accountDoc == null) return null;
 
 			var feedFilterIds = getFeedFilters(getFeedDoc(accountDoc["feedId"].AsGuid)).Select(x => x["feedFilterId"].AsGuid).ToList();
-			var followedFeeds = getFeedsByFeedFilterIds(getAccountSubscribedFeedFilters(accountId)).Select(x => x["feedId"].AsGuid).Distinct().ToList();
+			var subscribed = getAccountSubscribedFeedFilters(accountId);
+			var followedFeeds = getFeedsByFeedFilterIds(subscribed).Select(x => x["feedId"].AsGuid).Distinct().ToList();
 			var followedAccounts = Accounts.Find(Query.And(Query.In("feedId", followedFeeds.ToBsonArray()), Query.EQ("deleted", false))).ToList();
 			int followingPages = Pages.Count(Query.And(Query.In("feedId", followedFeeds.ToBsonArray()), Query.EQ("deleted", false)));
 			int followingPhrases = followedFeeds.Count(x => x == DatabaseConstants.FeedIds.Searches) == 0 ? 0
-				: getAccountSubscribedFeedFilters(accountId).Count(x => getFeedByFeedFilterId(x)["feedId"].AsGuid == DatabaseConstants.FeedIds.Searches);
+				: subscribed.Count(x => getFeedByFeedFilterId(x)["feedId"].AsGuid == DatabaseConstants.FeedIds.Searches);
 			int followingLists = accountDoc.ContainsNotNull("listSubscriptions") ? accountDoc["listSubscriptions"].AsBsonArray.Count : 0;
 
 			return new AccountFollowerStatsRow(

@@ -105,11 +105,19 @@ namespace Pulse.Data
 			return Activities.Find(Query.And(queries.ToArray())).OrderByDescending(getMaxSequence);
 		}
 
+		/// <summary>
+		/// The activities delivered to feed filters the account may view.
+		/// </summary>
+		private IEnumerable<Guid> getViewableActivityIds(Guid accountId)
+		{
+			return getDeliveredActivityIdsByFeedFilterIds(getAllowedFeedFilters(getAllowedDomainSecurityForAccount(accountId, AccessLevel.Viewer)));
+		}
+
 		public List<Guid> GetActivityIdsByWords(Guid? accountId, int pageSize, string[] words, Guid? feedFilterId = null)
 		{
 			IEnumerable<Guid> visible = null;
 			if (accountId.HasValue)
-				visible = getDeliveredActivityIdsByFeedFilterIds(getAllowedFeedFilters(getAllowedDomainSecurityForAccount(accountId.Value, AccessLevel.Viewer))).ToList();
+				visible = getViewableActivityIds(accountId.Value).ToList();
 			if (feedFilterId.HasValue)
 			{
 				var inFilter = getDeliveredActivityIdsByFeedFilterIds(new[] { feedFilterId.Value });
@@ -122,7 +130,7 @@ namespace Pulse.Data
 		{
 			var subscribed = getDeliveredActivityIdsByFeedFilterIds(new[] { feedFilterId ?? getStreamFeedFilterId(accountId ?? currentAccountId) });
 			if (accountId == null)
-				subscribed = subscribed.Intersect(getDeliveredActivityIdsByFeedFilterIds(getAllowedFeedFilters(getAllowedDomainSecurityForAccount(currentAccountId, AccessLevel.Viewer))));
+				subscribed = subscribed.Intersect(getViewableActivityIds(currentAccountId));
 			return findByWords(words, subscribed.ToList()).Take(pageSize).Select(x => x["activityId"].AsGuid).ToList();
 		}
 

@@ -172,9 +172,7 @@ namespace Pulse.Data
 				default: rows = rows.OrderBy(x => x.PageRow.Name, StringComparer.OrdinalIgnoreCase); break;
 			}
 
-			var list = rows.ToList();
-			rowsTotal = list.Count;
-			return pagingSize.HasValue ? list.Skip(pagingSize.Value * (currentPage ?? 0)).Take(pagingSize.Value).ToList() : list;
+			return pageRows(rows.ToList(), out rowsTotal, pagingSize, currentPage);
 		}
 
 		public List<PageQueryRow> ListPagesAll(out int rowsTotal, int? pagingSize = null, int? currentPage = null)
@@ -222,8 +220,7 @@ namespace Pulse.Data
 					&& (!entityTypeId.HasValue || feedDoc["entityTypeId"].AsGuid == entityTypeId.Value)
 					&& (!accountId.HasValue || GetFeedAccountAccessLevel(page["feedId"].AsGuid, accountId.Value) <= (int)AccessLevel.Viewer);
 			}).OrderBy(x => x["name"].AsString, StringComparer.OrdinalIgnoreCase).Select(getPageRow).ToList();
-			rowsTotal = rows.Count;
-			return pagingSize.HasValue ? rows.Skip(pagingSize.Value * (currentPage ?? 0)).Take(pagingSize.Value).ToList() : rows;
+			return pageRows(rows, out rowsTotal, pagingSize, currentPage);
 		}
 
 		private HashSet<Guid> systemFeedIds()

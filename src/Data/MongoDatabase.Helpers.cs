@@ -56,6 +56,15 @@ namespace Pulse.Data
 		}
 
 		/// <summary>
+		/// One page of rows held in memory, from page zero, with the total before paging.
+		/// </summary>
+		private static List<T> pageRows<T>(List<T> rows, out int rowsTotal, int? pagingSize, int? currentPage)
+		{
+			rowsTotal = rows.Count;
+			return pagingSize.HasValue ? rows.Skip(pagingSize.Value * (currentPage ?? 0)).Take(pagingSize.Value).ToList() : rows;
+		}
+
+		/// <summary>
 		/// The feed filters the account's subscriptions follow.
 		/// </summary>
 		private IEnumerable<Guid> getAccountSubscribedFeedFilters(Guid accountId)
