@@ -1,8 +1,5 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using Pulse.Web.Utilities;
 using Xunit;
 
@@ -10,45 +7,27 @@ namespace Pulse.Tests
 {
     public class LinkTests : IDisposable
     {
-        private readonly HttpListener _http = new HttpListener();
+        private readonly LoopbackHttpServer _http;
         private readonly string _url;
 
         public LinkTests()
         {
             TestBackend.Start();
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            _url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/bulbs.html";
-            port.Stop();
-            _http.Prefixes.Add(_url.Substring(0, _url.LastIndexOf('/') + 1));
-            _http.Start();
-            new Thread(serve) { IsBackground = true }.Start();
+            _http = new LoopbackHttpServer(serve);
+            _url = _http.BaseUrl + "bulbs.html";
         }
 
-        public void Dispose() { TestBackend.Stop(); _http.Close(); }
+        public void Dispose() { TestBackend.Stop(); _http.Dispose(); }
 
-        private void serve()
+        private static void serve(HttpListenerContext context)
         {
-            try
+            if (context.Request.Url.AbsolutePath != "/bulbs.html")
+                context.Response.StatusCode = 404;
+            else
             {
-                while (true)
-                {
-                    var context = _http.GetContext();
-                    var page = context.Request.Url.AbsolutePath == "/bulbs.html"
-                        ? "<html><head><title>Spring &amp; bulbs</title><meta name=\"description\" content=\"When to plant\"></head><body><img src=\"missing.png\"></body></html>"
-                        : null;
-                    if (page == null) context.Response.StatusCode = 404;
-                    else
-                    {
-                        var bytes = Encoding.UTF8.GetBytes(page);
-                        context.Response.ContentType = "text/html; charset=utf-8";
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    }
-                    context.Response.Close();
-                }
+                context.Response.ContentType = "text/html; charset=utf-8";
+                LoopbackHttpServer.Write(context.Response, "<html><head><title>Spring &amp; bulbs</title><meta name=\"description\" content=\"When to plant\"></head><body><img src=\"missing.png\"></body></html>");
             }
-            catch (HttpListenerException) { }
-            catch (ObjectDisposedException) { }
         }
 
         [Fact]

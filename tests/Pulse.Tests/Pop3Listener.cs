@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 
 namespace Pulse.Tests
 {
@@ -13,62 +9,36 @@ namespace Pulse.Tests
     /// A minimal POP3 server on 127.0.0.1 over one mailbox: messages deleted in a session are
     /// removed when it quits.
     /// </summary>
-    public sealed class Pop3Listener : IDisposable
+    public sealed class Pop3Listener : LoopbackLineServer
     {
-        private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly List<string> Messages = new List<string>();
 
-        public Pop3Listener()
+        protected override void serve(StreamReader reader, StreamWriter writer)
         {
-            _listener.Start();
-            new Thread(accept) { IsBackground = true }.Start();
-        }
-
-        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
-
-        private void accept()
-        {
-            try
+            var deleted = new HashSet<int>();
+            writer.WriteLine("+OK ready");
+            string line;
+            while ((line = reader.ReadLine()) != null)
             {
-                while (true)
+                var parts = line.Split(' ');
+                var command = parts[0].ToUpperInvariant();
+                int number;
+                int.TryParse(parts.Length > 1 ? parts[1] : "", out number);
+                var live = Enumerable.Range(1, Messages.Count).Where(x => !deleted.Contains(x)).ToList();
+                if (command == "CAPA") writer.Write("+OK\r\nUSER\r\nUIDL\r\n.\r\n");
+                else if (command == "STAT") writer.WriteLine("+OK {0} {1}", live.Count, live.Sum(x => Messages[x - 1].Length));
+                else if (command == "LIST") writer.Write("+OK\r\n" + string.Concat(live.Select(x => x + " " + Messages[x - 1].Length + "\r\n")) + ".\r\n");
+                else if (command == "UIDL") writer.Write("+OK\r\n" + string.Concat(live.Select(x => x + " m" + x + "\r\n")) + ".\r\n");
+                else if (command == "RETR") writer.Write("+OK\r\n" + Messages[number - 1].Replace("\r\n.", "\r\n..") + "\r\n.\r\n");
+                else if (command == "DELE") { deleted.Add(number); writer.WriteLine("+OK"); }
+                else if (command == "QUIT")
                 {
-                    using (var client = _listener.AcceptTcpClient())
-                    using (var stream = client.GetStream())
-                    {
-                        var reader = new StreamReader(stream, Encoding.ASCII);
-                        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-                        var deleted = new HashSet<int>();
-                        writer.WriteLine("+OK ready");
-                        string line;
-                        while ((line = reader.ReadLine()) != null)
-                        {
-                            var parts = line.Split(' ');
-                            var command = parts[0].ToUpperInvariant();
-                            int number;
-                            int.TryParse(parts.Length > 1 ? parts[1] : "", out number);
-                            var live = Enumerable.Range(1, Messages.Count).Where(x => !deleted.Contains(x)).ToList();
-                            if (command == "CAPA") writer.Write("+OK\r\nUSER\r\nUIDL\r\n.\r\n");
-                            else if (command == "STAT") writer.WriteLine("+OK {0} {1}", live.Count, live.Sum(x => Messages[x - 1].Length));
-                            else if (command == "LIST") writer.Write("+OK\r\n" + string.Concat(live.Select(x => x + " " + Messages[x - 1].Length + "\r\n")) + ".\r\n");
-                            else if (command == "UIDL") writer.Write("+OK\r\n" + string.Concat(live.Select(x => x + " m" + x + "\r\n")) + ".\r\n");
-                            else if (command == "RETR") writer.Write("+OK\r\n" + Messages[number - 1].Replace("\r\n.", "\r\n..") + "\r\n.\r\n");
-                            else if (command == "DELE") { deleted.Add(number); writer.WriteLine("+OK"); }
-                            else if (command == "QUIT")
-                            {
-                                foreach (var x in deleted.OrderByDescending(x => x)) Messages.RemoveAt(x - 1);
-                                writer.WriteLine("+OK bye");
-                                break;
-                            }
-                            else writer.WriteLine("+OK");
-                        }
-                    }
+                    foreach (var x in deleted.OrderByDescending(x => x)) Messages.RemoveAt(x - 1);
+                    writer.WriteLine("+OK bye");
+                    break;
                 }
+                else writer.WriteLine("+OK");
             }
-            catch (SocketException) { }
-            catch (ObjectDisposedException) { }
-            catch (InvalidOperationException) { }
         }
-
-        public void Dispose() { _listener.Stop(); }
     }
 }

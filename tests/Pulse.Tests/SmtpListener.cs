@@ -52,20 +52,24 @@ namespace Pulse.Tests
     }
 
     /// <summary>
-    /// A minimal SMTP server on 127.0.0.1 that keeps every message it is sent.
+    /// A server on 127.0.0.1 that talks a line protocol with one client at a time.
     /// </summary>
-    public sealed class SmtpListener : IDisposable
+    public abstract class LoopbackLineServer : IDisposable
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-        public readonly List<ReceivedMail> Messages = new List<ReceivedMail>();
 
-        public SmtpListener()
+        protected LoopbackLineServer()
         {
             _listener.Start();
             new Thread(accept) { IsBackground = true }.Start();
         }
 
         public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
+
+        /// <summary>
+        /// Talks with one client until it quits.
+        /// </summary>
+        protected abstract void serve(StreamReader reader, StreamWriter writer);
 
         private void accept()
         {
@@ -75,26 +79,7 @@ namespace Pulse.Tests
                 {
                     using (var client = _listener.AcceptTcpClient())
                     using (var stream = client.GetStream())
-                    {
-                        var reader = new StreamReader(stream, Encoding.ASCII);
-                        var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
-                        writer.WriteLine("220 localhost");
-                        string line;
-                        while ((line = reader.ReadLine()) != null)
-                        {
-                            var command = line.ToUpperInvariant();
-                            if (command.StartsWith("DATA"))
-                            {
-                                writer.WriteLine("354 go ahead");
-                                var data = new StringBuilder();
-                                while ((line = reader.ReadLine()) != ".") data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
-                                lock (Messages) Messages.Add(ReceivedMail.Parse(data.ToString()));
-                                writer.WriteLine("250 queued");
-                            }
-                            else if (command.StartsWith("QUIT")) { writer.WriteLine("221 bye"); break; }
-                            else writer.WriteLine("250 ok");
-                        }
-                    }
+                        serve(new StreamReader(stream, Encoding.ASCII), new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" });
                 }
             }
             catch (SocketException) { }
@@ -103,5 +88,33 @@ namespace Pulse.Tests
         }
 
         public void Dispose() { _listener.Stop(); }
+    }
+
+    /// <summary>
+    /// A minimal SMTP server on 127.0.0.1 that keeps every message it is sent.
+    /// </summary>
+    public sealed class SmtpListener : LoopbackLineServer
+    {
+        public readonly List<ReceivedMail> Messages = new List<ReceivedMail>();
+
+        protected override void serve(StreamReader reader, StreamWriter writer)
+        {
+            writer.WriteLine("220 localhost");
+            string line;
+            while ((line = reader.ReadLine()) != null)
+            {
+                var command = line.ToUpperInvariant();
+                if (command.StartsWith("DATA"))
+                {
+                    writer.WriteLine("354 go ahead");
+                    var data = new StringBuilder();
+                    while ((line = reader.ReadLine()) != ".") data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
+                    lock (Messages) Messages.Add(ReceivedMail.Parse(data.ToString()));
+                    writer.WriteLine("250 queued");
+                }
+                else if (command.StartsWith("QUIT")) { writer.WriteLine("221 bye"); break; }
+                else writer.WriteLine("250 ok");
+            }
+        }
     }
 }

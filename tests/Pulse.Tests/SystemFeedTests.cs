@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using Nordetra.ServiceModel.Channels.Crm;
 using Pulse.Data;
 using Xunit;
@@ -13,51 +10,34 @@ namespace Pulse.Tests
 {
     public class SystemFeedTests : IDisposable
     {
-        private readonly HttpListener _http = new HttpListener();
         private readonly List<string> _items = new List<string>();
+        private readonly LoopbackHttpServer _http;
         private readonly string _url;
 
         public SystemFeedTests()
         {
             TestBackend.Start();
-            var port = new TcpListener(IPAddress.Loopback, 0);
-            port.Start();
-            _url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/news.rss";
-            port.Stop();
-            _http.Prefixes.Add(_url.Substring(0, _url.LastIndexOf('/') + 1));
-            _http.Start();
-            new Thread(serve) { IsBackground = true }.Start();
+            _http = new LoopbackHttpServer(serve);
+            _url = _http.BaseUrl + "news.rss";
         }
 
-        public void Dispose() { TestBackend.Stop(); _http.Close(); CrmRecords.Items.Clear(); }
+        public void Dispose() { TestBackend.Stop(); _http.Dispose(); CrmRecords.Items.Clear(); }
 
         /// <summary>
         /// Serves the items, newest first, as RSS with an ETag that changes with them.
         /// </summary>
-        private void serve()
+        private void serve(HttpListenerContext context)
         {
-            try
+            var etag = "\"" + _items.Count + "\"";
+            if (context.Request.Headers["If-None-Match"] == etag)
+                context.Response.StatusCode = 304;
+            else
             {
-                while (true)
-                {
-                    var context = _http.GetContext();
-                    var etag = "\"" + _items.Count + "\"";
-                    if (context.Request.Headers["If-None-Match"] == etag)
-                        context.Response.StatusCode = 304;
-                    else
-                    {
-                        var rss = "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>News</title><link>http://example.org/</link><description>News</description>" +
-                            string.Concat(Enumerable.Range(0, _items.Count).Reverse().Select(i => "<item><guid>item-" + i + "</guid><title>" + _items[i] + "</title><link>http://example.org/" + i + "</link></item>")) +
-                            "</channel></rss>";
-                        var bytes = Encoding.UTF8.GetBytes(rss);
-                        context.Response.Headers["ETag"] = etag;
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    }
-                    context.Response.Close();
-                }
+                context.Response.Headers["ETag"] = etag;
+                LoopbackHttpServer.Write(context.Response, "<?xml version=\"1.0\"?><rss version=\"2.0\"><channel><title>News</title><link>http://example.org/</link><description>News</description>" +
+                    string.Concat(Enumerable.Range(0, _items.Count).Reverse().Select(i => "<item><guid>item-" + i + "</guid><title>" + _items[i] + "</title><link>http://example.org/" + i + "</link></item>")) +
+                    "</channel></rss>");
             }
-            catch (HttpListenerException) { }
-            catch (ObjectDisposedException) { }
         }
 
         private static Page createSystemPage(string name, FeedSource source)
