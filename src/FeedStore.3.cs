@@ -778,6 +778,9 @@ namespace Pulse
 
             }
 
+            // The follower's first follow: it follows no main feed yet besides its own.
+            var firstFollowing = !_database.ListFeedSubscriptionsByAccount(accountId).Any(x => x.FeedType == (int)FeedType.Wall && x.FeedId != PulseContext.Current.FeedContext.MyFeed.FeedId);
+
             Guid? feedListId = null;
             var feedList = _database.GetListByFeedId(feed.FeedId);
             if (feedList != null)
@@ -788,6 +791,11 @@ namespace Pulse
             {
                 _database.CreateFeedSubscription(subscription);
                 _database.DeliverFeedSubscription(subscription.Id);
+                _accountStore.IncrementStats(PulseContext.Current.FeedContext.MyFeed.FeedFilterId, new AccountStatsRow(null, accountId, 0, 0, 0, 0, firstFollowing ? 1 : 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 0));
+                if (feedAccountId != null)
+                {
+                    _accountStore.IncrementStats(feedFilterId, new AccountStatsRow(null, feedAccountId.Value, 0, 0, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0));
+                }
                 _database.CreateAccountRelatedActivity(new AccountRelatedActivityRow(Guid.NewGuid(), accountId, feedAccountId, (int)ActivityType.Subscribed, accountId, null), new Guid[] { PulseContext.Current.FeedContext.MyFeed.FeedFilterId });
                 // The first-time-follow activity is only recorded for user accounts, because
                 // firstFollow is only set in the UserRow branch.

@@ -62,6 +62,7 @@ namespace MongoDB.Driver.Builders
 
 		public UpdateBuilder Set(string name, BsonValue value) { return Add("$set", name, value); }
 		public UpdateBuilder Inc(string name, long value) { return Add("$inc", name, value); }
+		public UpdateBuilder Inc(string name, int value) { return Add("$inc", name, value); }
 		public UpdateBuilder Unset(string name) { return Add("$unset", name, 1); }
 		public UpdateBuilder Push(string name, BsonValue value) { return Add("$push", name, value); }
 		public UpdateBuilder Pull(string name, BsonValue value) { return Add("$pull", name, value); }
@@ -75,6 +76,7 @@ namespace MongoDB.Driver.Builders
 
 		public static UpdateBuilder Set(string name, BsonValue value) { return new UpdateBuilder().Set(name, value); }
 		public static UpdateBuilder Inc(string name, long value) { return new UpdateBuilder().Inc(name, value); }
+		public static UpdateBuilder Inc(string name, int value) { return new UpdateBuilder().Inc(name, value); }
 		public static UpdateBuilder Unset(string name) { return new UpdateBuilder().Unset(name); }
 		public static UpdateBuilder Push(string name, BsonValue value) { return new UpdateBuilder().Push(name, value); }
 		public static UpdateBuilder Pull(string name, BsonValue value) { return new UpdateBuilder().Pull(name, value); }

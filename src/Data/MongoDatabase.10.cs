@@ -193,7 +193,7 @@ namespace Pulse.Data {
       return count;
     }
     /// <summary>
-    /// The result mixes row types. Each feed filter adds a ListFeedFilterMemberRow, plus a
+    /// The result mixes row types. Each feed filter adds a ListFeedFilterMemberRow, or a
     /// SearchFeedFilterRow when the filter has a search, and each activity adds a
     /// ListActivityMemberRow. The statistics methods pick these rows out by type with OfType.
     /// </summary>
@@ -206,9 +206,10 @@ namespace Pulse.Data {
           var feedFilterId = item["feedFilterId"].AsGuid;
           var feedDoc = getFeedByFeedFilterId(feedFilterId);
           var feedFilterDoc = getFeedFilter(feedDoc, feedFilterId);
-          list.Add(getListFeedFilterMemberRow(item, listRow.Id, getFeedFilterRow(feedFilterDoc, feedDoc["feedId"].AsGuid)));
           if (feedFilterDoc.Contains("search")) {
             list.Add(getSearchFeedFilterRow(feedFilterDoc));
+          } else {
+            list.Add(getListFeedFilterMemberRow(item, listRow.Id, getFeedFilterRow(feedFilterDoc, feedDoc["feedId"].AsGuid)));
           }
         }
       }

@@ -29,7 +29,7 @@ namespace Pulse.Data
 				return (int)this.Activities.Count(Query.And(new IMongoQuery[]
 				{
 					Query.EQ("deleted", false),
-					Query.In("activityIds", deliveredActivityIdsByFeedFilterIds.ToBsonArray())
+					Query.In("activityId", deliveredActivityIdsByFeedFilterIds.ToBsonArray())
 				}));
 			}
 			return 0;

@@ -40,12 +40,11 @@ namespace Pulse.Data
 
         public List<object> ListUserFollowingByAccountId(Guid accountId)
         {
-            // get feed filter ids for user
-            var feedDoc = getUserFeedDocument(accountId);
-            var feedFilterIds = getFeedFilters(feedDoc).Select(x => x["feedFilterId"].AsGuid);
+            // get the feeds the account follows
+            var followedFeeds = getFeedsByFeedFilterIds(getAccountSubscribedFeedFilters(accountId)).Select(x => x["feedId"].AsGuid);
 
-            // get all user accounts following the user feed
-            var accDocs = Accounts.Find(getUserFollowerQuery(feedFilterIds));
+            // get all user accounts whose feed it follows
+            var accDocs = Accounts.Find(Query.And(Query.EQ("type", "user"), Query.EQ("deleted", false), Query.In("feedId", followedFeeds.ToBsonArray())));
             return accDocs.Select(x => getAccountRow(x)).ToList();
         }
 

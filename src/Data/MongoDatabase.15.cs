@@ -242,7 +242,7 @@ namespace Pulse.Data
 				throw new ItemNotFoundException();
 			}
 
-			createActivityDelivery(history.Id, doc["postedUtc"].AsDateTime, doc["sequence"].AsInt64, feedFilters);
+			createActivityDelivery(history.Id, doc["postedUtc"].AsDateTime, doc["sequence"].AsInt64, withSearchFeedFilters(feedFilters, words, deliverToSearchSubscriptions));
 		}
 
 		/// <summary>

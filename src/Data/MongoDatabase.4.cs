@@ -380,14 +380,14 @@ namespace Pulse.Data
                 {
                     int totalFollows = 0;
 
-                    // totalFollows stays 0 unless it is stored as a 32-bit integer. A value stored
-                    // as Int64 or double reads as 0 even though the query sorted on it.
+                    // totalFollows is read whatever its number type: the stats counters are kept
+                    // as Int64.
                     if (x.ContainsNotNull("accountStats") && x["accountStats"].IsBsonDocument)
                     {
                         var accountStatsDoc = x["accountStats"].AsBsonDocument;
-                        if (accountStatsDoc != null && accountStatsDoc.ContainsNotNull("totalFollows") && accountStatsDoc["totalFollows"].IsInt32)
+                        if (accountStatsDoc != null && accountStatsDoc.ContainsNotNull("totalFollows") && accountStatsDoc["totalFollows"].IsNumeric)
                         {
-                            totalFollows = accountStatsDoc["totalFollows"].AsInt32;
+                            totalFollows = accountStatsDoc["totalFollows"].ToInt32();
                         }
 
                     }

@@ -35,7 +35,7 @@ namespace Pulse.Data {
             Activities.Insert(doc);
             // Delivery reads postedUtc and sequence back from the stored document, so it uses
             // exactly the values that were inserted.
-            createActivityDelivery(task.Id, doc["postedUtc"].AsDateTime, doc["sequence"].AsInt64, feedFilters);
+            createActivityDelivery(task.Id, doc["postedUtc"].AsDateTime, doc["sequence"].AsInt64, withSearchFeedFilters(feedFilters, words, deliverToSearchSubscriptions));
         }
 
         public void UpdateTask(TaskRow task, string[] words) {

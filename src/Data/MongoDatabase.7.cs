@@ -163,7 +163,7 @@ namespace Pulse.Data
                 message.Id,
                 doc["postedUtc"].AsDateTime,
                 doc["sequence"].AsInt64,
-                feedFilters);
+                withSearchFeedFilters(feedFilters, words, deliverToSearchSubscriptions));
 
         }
 
@@ -341,7 +341,7 @@ namespace Pulse.Data
                 answer.Id,
                 doc["postedUtc"].AsDateTime,
                 doc["sequence"].AsInt64,
-                feedFilters);
+                withSearchFeedFilters(feedFilters, words, deliverToSearchSubscriptions));
         }
         public void CreateAuthenticationProvider(
             Guid id, string settings)

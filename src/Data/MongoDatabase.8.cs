@@ -301,6 +301,7 @@ namespace Pulse.Data {
 				Query.EQ("filters.feedFilterId", subscription.FeedFilterId),
 				Update.Inc("filters.$.followers", 1)
 			);
+			followList(subscription.AccountId, subscription.FeedFilterId, true);
 		}
 
 		/// <summary>

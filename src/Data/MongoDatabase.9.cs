@@ -346,6 +346,7 @@ namespace Pulse.Data
             doc["updates"] = 0;
 
             Lists.Insert(doc);
+            Feeds.Update(Query.EQ("feedId", list.FeedId), Update.Set("feedKind", "list").Set("listId", list.Id));
         }
 
         public void DeleteListFeedFilterMember(ListFeedFilterMemberRow member)
@@ -374,7 +375,7 @@ namespace Pulse.Data
         {
             var account = getAccountDoc(accountId);
 
-            return getAccountListSubscriptions(account).Select(x => getListRow(x)).ToList();
+            return getAccountListSubscriptions(account).Select(x => getListRow(Lists.FindOne(Query.EQ("listId", x["listId"])))).ToList();
         }
 
         public void CreateListRelatedActivity(ListRelatedActivityRow row, Guid[] feedFilters)
@@ -514,7 +515,7 @@ namespace Pulse.Data
             // collection. Delivery rows are recognised by their feedFilterId field.
             Activities.Insert(doc);
 
-            createActivityDelivery(message.Id, doc["postedUtc"].AsDateTime, doc["sequence"].AsInt64, feedFilters);
+            createActivityDelivery(message.Id, doc["postedUtc"].AsDateTime, doc["sequence"].AsInt64, withSearchFeedFilters(feedFilters, words, deliverToSearchSubscriptions));
         }
 
         public void CreateCustomActivity(CustomActivityRow customActivity, string[] words, Guid[] feedFilters, bool deliverToSearchSubscriptions)
@@ -540,7 +541,7 @@ namespace Pulse.Data
 
             Activities.Insert(doc);
 
-            createActivityDelivery(customActivity.Id, doc["postedUtc"].AsDateTime, doc["sequence"].AsInt64, feedFilters);
+            createActivityDelivery(customActivity.Id, doc["postedUtc"].AsDateTime, doc["sequence"].AsInt64, withSearchFeedFilters(feedFilters, words, deliverToSearchSubscriptions));
         }
 
         /// <summary>
@@ -554,6 +555,19 @@ namespace Pulse.Data
             var activity = getInnerActivityDoc(row, activityId);
 
             createActivityDelivery(activityId, activity["postedUtc"].AsDateTime, activity["sequence"].AsInt64, feedFilters);
+        }
+
+        /// <summary>
+        /// The feed filters to deliver an activity to: the given ones, then, when it goes to search
+        /// subscriptions, each saved search or list phrase whose words the activity holds.
+        /// </summary>
+        private Guid[] withSearchFeedFilters(Guid[] feedFilters, string[] words, bool deliverToSearchSubscriptions)
+        {
+            if (!deliverToSearchSubscriptions || words == null) return feedFilters;
+            var held = new HashSet<string>(words, StringComparer.OrdinalIgnoreCase);
+            return feedFilters.Concat(getFeedFilters(getFeedDoc(DatabaseConstants.FeedIds.Searches))
+                .Where(x => x.ContainsNotNull("search") && x["search"]["words"].AsBsonArray.All(w => held.Contains(w.AsString)))
+                .Select(x => x["feedFilterId"].AsGuid)).Distinct().ToArray();
         }
 
         /// <summary>

@@ -287,7 +287,7 @@ namespace Pulse.Data
 			var feedFilterIds = getFeedFilters(getFeedDoc(accountDoc["feedId"].AsGuid)).Select(x => x["feedFilterId"].AsGuid).ToList();
 			var subscribed = getAccountSubscribedFeedFilters(accountId);
 			var followedFeeds = getFeedsByFeedFilterIds(subscribed).Select(x => x["feedId"].AsGuid).Distinct().ToList();
-			var followedAccounts = Accounts.Find(Query.And(Query.In("feedId", followedFeeds.ToBsonArray()), Query.EQ("deleted", false))).ToList();
+			var followedAccounts = Accounts.Find(Query.And(Query.In("feedId", followedFeeds.ToBsonArray()), Query.EQ("deleted", false), Query.NE("accountId", accountId))).ToList();
 			int followingPages = Pages.Count(Query.And(Query.In("feedId", followedFeeds.ToBsonArray()), Query.EQ("deleted", false)));
 			int followingPhrases = followedFeeds.Count(x => x == DatabaseConstants.FeedIds.Searches) == 0 ? 0
 				: subscribed.Count(x => getFeedByFeedFilterId(x)["feedId"].AsGuid == DatabaseConstants.FeedIds.Searches);

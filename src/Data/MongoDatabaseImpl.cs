@@ -227,6 +227,8 @@ namespace Pulse.Data
             doc["deleted"] = false;
 
             Pages.Insert(doc);
+            // The feed names what it belongs to, as the suggestions read it.
+            Feeds.Update(Query.EQ("feedId", page.FeedId), Update.Set("feedKind", "page").Set("pageId", page.Id));
         }
 
         public PageRow GetPageByUrl(string url)
@@ -294,7 +296,7 @@ namespace Pulse.Data
             createActivityDelivery(question.Id,
                 (DateTime)doc["postedUtc"],
                 (long)doc["sequence"],
-                feedFilters);
+                withSearchFeedFilters(feedFilters, words, deliverToSearchSubscriptions));
         }
 
         #region relationships

@@ -56,6 +56,19 @@ namespace Pulse.Data {
 		#endregion
 
 
+		/// <summary>
+		/// Following a list's feed follows the list: the account keeps it in its listSubscriptions
+		/// and the list counts its followers.
+		/// </summary>
+		private void followList(Guid accountId, Guid feedFilterId, bool follow) {
+			var feedDoc = Feeds.FindOne(Query.EQ("filters.feedFilterId", feedFilterId));
+			var listDoc = feedDoc == null ? null : Lists.FindOne(Query.EQ("feedId", feedDoc["feedId"]));
+			if (listDoc == null) return;
+			var listId = listDoc["listId"].AsGuid;
+			Accounts.Update(Query.EQ("accountId", accountId), follow ? Update.Push("listSubscriptions", new BsonDocument("listId", listId)) : Update.Pull("listSubscriptions", Query.EQ("listId", listId)));
+			Lists.Update(Query.EQ("listId", listId), Update.Inc("followers", follow ? 1 : -1));
+		}
+
 		public void DeleteFeedSubscription(Guid accountId, Guid feedFilterId) {
 			var query = Query.And(Query.EQ("accountId", accountId), Query.EQ("subscriptions.feedFilterId", feedFilterId));
 			var update = Update.Pull("subscriptions", Query.EQ("feedFilterId", feedFilterId));
@@ -67,6 +80,7 @@ namespace Pulse.Data {
 			query = Query.EQ("filters.feedFilterId", feedFilterId);
 			update = Update.Inc("filters.$.followers", -1);
 			Feeds.Update(query, update);
+			followList(accountId, feedFilterId, false);
 		}
 
 		public void DeleteFeedSubscription(Guid feedSubscriptionId) {
@@ -81,6 +95,7 @@ namespace Pulse.Data {
 			query = Query.EQ("filters.feedFilterId", subscription.FeedFilterId);
 			update = Update.Inc("filters.$.followers", -1);
 			Feeds.Update(query, update);
+			followList(subscription.AccountId, subscription.FeedFilterId, false);
 		}
 
 		public void DeleteMailMessage(Guid id) {
@@ -130,7 +145,7 @@ namespace Pulse.Data {
 
 		public void DeleteListActivityMember(ListActivityMemberRow member) {
 			var query = Query.EQ("listId", member.ListId);
-			var update = Update.Pull("activities", Query.EQ("activities.activityId", member.ActivityId));
+			var update = Update.Pull("activities", Query.EQ("activityId", member.ActivityId));
 			var result = Lists.Update(query, update, SafeMode.True);
 			if (result.DocumentsAffected < 1) {
 				throw new ItemNotFoundException();
@@ -292,6 +307,7 @@ namespace Pulse.Data {
 			doc["deleted"] = false;
 			doc["type"] = "system";
 			Accounts.Insert(doc);
+			Feeds.Update(Query.EQ("feedId", system.FeedId), Update.Set("feedKind", "account").Set("accountId", system.AccountId));
 		}
 		#endregion
 

@@ -187,6 +187,8 @@ namespace Pulse.Tests
             Assert.Contains(bob.Id, read.Followers.Select(x => x.Id));
             Assert.Equal(new[] { bob.Id }, read.ReadLaterAccounts.Select(x => x.Id));
             Assert.Equal("Seasons", read.Lists.Single().Name);
+            activities.SetActivityLists(read, new[] { "Harvest" });
+            Assert.Equal("Harvest", ((TopLevelActivity)activities.GetActivityFull(article)).Lists.Single().Name);
             activities.UnsubscribeFromActivity(article);
             Assert.Throws<NoActionPulseException>(() => activities.UnsubscribeFromActivity(article));
 

@@ -204,6 +204,147 @@ namespace Pulse.Tests
         }
 
         [Fact]
+        public void FollowingCountsTheFollowAndAwardsTheFirstFollowBadge()
+        {
+            var feeds = Backend.Current.Feeds;
+            var accounts = Backend.Current.Accounts;
+            var maya = TestBackend.CreateUser("Maya", "Berg");
+            var lena = TestBackend.CreateUser("Lena", "Voss");
+            var tomas = TestBackend.CreateUser("Tomas", "Kerr");
+
+            TestBackend.SignIn(maya);
+            feeds.SubscribeToAccount(tomas);
+            Assert.Equal(new[] { "First Follow" }, accounts.GetBadgesAwarded(maya).Select(x => x.Name));
+            Assert.Equal(1, Backend.Current.Database.GetAccountStatsByAccountId(maya.Id).TotalFollows);
+            Assert.Equal(1, Backend.Current.Database.GetAccountStatsByAccountId(tomas.Id).TotalFollowed);
+            int total;
+            Assert.Equal(tomas.Id, accounts.ListUsers(out total, EntityListViewType.MostFollowed).First().Id);
+            feeds.SubscribeToAccount(lena);
+            Assert.Single(accounts.GetBadgesAwarded(maya));
+        }
+
+        [Fact]
+        public void FollowingListsAndCountsTheAccountsFollowedButNotItself()
+        {
+            var feeds = Backend.Current.Feeds;
+            var maya = TestBackend.CreateUser("Maya", "Berg");
+            var lena = TestBackend.CreateUser("Lena", "Voss");
+            var tomas = TestBackend.CreateUser("Tomas", "Kerr");
+
+            TestBackend.SignIn(maya);
+            feeds.SubscribeToAccount(tomas);
+            feeds.SubscribeToAccount(lena);
+            Assert.Equal(new[] { lena.Id, tomas.Id }, feeds.ListUserFollowingForAccount(maya.Id).Select(x => x.Id).OrderBy(x => x == tomas.Id));
+            Assert.Empty(feeds.ListUserFollowingForAccount(tomas.Id));
+            Assert.Equal(2, Backend.Current.Accounts.GetAccountFollowerStats(maya.Id, false).FollowingUsers);
+            Assert.Equal(0, Backend.Current.Accounts.GetAccountFollowerStats(lena.Id, false).FollowingUsers);
+        }
+
+        [Fact]
+        public void UpdatesCountThePostsOnTheFeed()
+        {
+            var maya = TestBackend.CreateUser("Maya", "Berg");
+            TestBackend.SignIn(maya);
+            for (var i = 0; i < 3; i++) Backend.Current.Activities.ShareText("Post " + i);
+            Assert.Equal(3, Backend.Current.Accounts.GetAccountFollowerStats(maya.Id, false).Updates);
+        }
+
+        [Fact]
+        public void PostsReachSavedSearchesAndListPhrases()
+        {
+            var feeds = Backend.Current.Feeds;
+            var activities = Backend.Current.Activities;
+            var maya = TestBackend.CreateUser("Maya", "Berg");
+            var lena = TestBackend.CreateUser("Lena", "Voss");
+
+            TestBackend.SignIn(maya);
+            feeds.SubscribeToPhrase("solar panels");
+            var pests = feeds.CreateList("Pests", "", new List<Guid>(), new List<string> { "aphids" }, new List<Activity>());
+
+            TestBackend.SignIn(lena);
+            var solar = activities.ShareText("New Solar panels on the barn roof");
+            var aphids = activities.ShareText("Aphids on the roses again");
+            activities.ShareText("Solar eclipse tomorrow");
+            activities.DeliverPendingActivities();
+
+            TestBackend.SignIn(maya);
+            Assert.Equal(new[] { solar }, activities.Cache.ListMyActivitiesFromSubscriptions(ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Select(x => x.Id));
+            Assert.Equal(new[] { solar }, activities.FindSubscribedActivities(maya, "barn"));
+            Assert.Equal(new[] { aphids }, activities.Cache.ListListActivities(pests, ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Select(x => x.Id));
+        }
+
+        [Fact]
+        public void AListsFeedsAreItsPagesAndNotItsPhrases()
+        {
+            var feeds = Backend.Current.Feeds;
+            var maya = TestBackend.CreateUser("Maya", "Berg");
+            var orchard = TestBackend.CreatePage("Orchard", maya);
+            var berries = TestBackend.CreatePage("Berries", maya);
+
+            var fruit = feeds.CreateList("Fruit", "", new List<Guid> { feeds.GetPrimaryPageFeedFilter(orchard).FeedFilterId, feeds.GetPrimaryPageFeedFilter(berries).FeedFilterId }, new List<string> { "apples" }, new List<Activity>());
+            var detail = feeds.GetList(fruit.Id);
+            Assert.Equal(new[] { orchard.FeedId, berries.FeedId }.OrderBy(x => x), detail.Feeds.Select(x => x.FeedId).OrderBy(x => x));
+            Assert.Equal(new[] { "apples" }, detail.Searches);
+        }
+
+        [Fact]
+        public void AListOverAFeedWithPostsIsMadeAndUpdated()
+        {
+            var feeds = Backend.Current.Feeds;
+            var maya = TestBackend.CreateUser("Maya", "Berg");
+            var orchard = TestBackend.CreatePage("Orchard", maya);
+            var berries = TestBackend.CreatePage("Berries", maya);
+            Backend.Current.Activities.ShareText("Pruning day", feeds.GetPrimaryPageFeedFilter(orchard).FeedFilterId);
+            Backend.Current.Activities.ShareText("Picking day", feeds.GetPrimaryPageFeedFilter(berries).FeedFilterId);
+
+            var fruit = feeds.CreateList("Fruit", "", new List<Guid> { feeds.GetPrimaryPageFeedFilter(orchard).FeedFilterId }, new List<string>(), new List<Activity>());
+            var detail = feeds.GetList(fruit.Id);
+            detail.Feeds.Add(feeds.GetPrimaryPageFeedFilter(berries));
+            TestBackend.SignIn(maya, isAdministrator: true);
+            feeds.UpdateList(detail);
+            Assert.Equal(2, feeds.GetList(fruit.Id).Feeds.Count);
+        }
+
+        [Fact]
+        public void FollowedListsAreListedAndNoLongerSuggested()
+        {
+            var feeds = Backend.Current.Feeds;
+            var maya = TestBackend.CreateUser("Maya", "Berg");
+            var lena = TestBackend.CreateUser("Lena", "Voss");
+            TestBackend.SignIn(lena);
+            var fruit = feeds.CreateList("Fruit", "", new List<Guid>(), new List<string>(), new List<Activity>());
+            var pests = feeds.CreateList("Pests", "", new List<Guid>(), new List<string>(), new List<Activity>());
+
+            TestBackend.SignIn(maya);
+            var subscription = feeds.SubscribeToFeedFilter(feeds.GetPrimaryFeedFilter(feeds.GetFeedByStream(fruit)).FeedFilterId);
+            int total;
+            Assert.Equal(new[] { fruit.Id }, feeds.ListLists(out total, EntityListViewType.FollowedByMe).Select(x => x.Id));
+            Assert.Equal(fruit.Id, feeds.ListLists(out total, EntityListViewType.MostFollowed).First().Id);
+            Assert.Equal(new[] { fruit.Id }, feeds.ListListFollowingForAccount(maya.Id).Select(x => x.Id));
+            Assert.Equal(new[] { pests.Id }, Backend.Current.Accounts.ListListSuggestions().Select(x => x.Id));
+
+            feeds.Unsubscribe(subscription);
+            Assert.Empty(feeds.ListListFollowingForAccount(maya.Id));
+        }
+
+        [Fact]
+        public void ListFollowersAndPageSuggestionsFindTheirFeeds()
+        {
+            var feeds = Backend.Current.Feeds;
+            var maya = TestBackend.CreateUser("Maya", "Berg");
+            var lena = TestBackend.CreateUser("Lena", "Voss");
+            var orchard = TestBackend.CreatePage("Orchard", lena);
+            var berries = TestBackend.CreatePage("Berries", lena);
+            var fruit = feeds.CreateList("Fruit", "", new List<Guid>(), new List<string>(), new List<Activity>());
+
+            TestBackend.SignIn(maya);
+            feeds.SubscribeToPage(orchard);
+            feeds.SubscribeToFeedFilter(feeds.GetPrimaryFeedFilter(feeds.GetFeedByStream(fruit)).FeedFilterId);
+            Assert.Equal(new[] { maya.Id }, feeds.ListUserFollowersForList(fruit.Id).Select(x => x.Id));
+            Assert.Equal(new[] { berries.Id }, Backend.Current.Accounts.ListPageSuggestions().Select(x => x.Id));
+        }
+
+        [Fact]
         public void FavoritesCustomViewsAndSuggestedFeeds()
         {
             var feeds = Backend.Current.Feeds;
