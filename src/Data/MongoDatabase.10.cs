@@ -388,9 +388,9 @@ namespace Pulse.Data {
       Pages.Update(Query.EQ("pageId", pageId), Update.Set("avatarImageId", imageId));
     }
     public PageRow GetPageByExternalKey(string externalKey) {
-      // Pages marked deleted are never returned by external key.
-      var doc = Pages.FindOne(Query.And(Query.EQ("externalKey", externalKey), Query.EQ("deleted", false)));
-      return getPageRow(doc);
+      // The key is kept on the page's feed. Pages marked deleted are never returned by external key.
+      var feedDoc = Feeds.FindOne(Query.And(Query.EQ("externalKey", externalKey), Query.EQ("deleted", false)));
+      return feedDoc == null ? null : getPageRow(Pages.FindOne(Query.And(Query.EQ("feedId", feedDoc["feedId"]), Query.EQ("deleted", false))));
     }
   }
 }

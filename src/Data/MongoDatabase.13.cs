@@ -230,7 +230,7 @@ namespace Pulse.Data
 
             // The location queries are ORed, so a document matching at any location is returned.
             var activityDocument = Activities.Find(MongoDB.Driver.Builders.Query.Or(queries.ToArray()));
-            return getMessageQueryResultsFromDocuments(activityDocument);
+            return getMessageQueryResultsFromDocuments(activityDocument.Where(viewableBy(currentAccountId)));
         }
 
         public List<SystemFollowingRow> ListSystemFollowersByAccountId(Guid accountId)

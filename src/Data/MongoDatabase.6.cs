@@ -184,6 +184,14 @@ namespace Pulse.Data {
                 SafeMode.True
             );
             if (result.DocumentsAffected < 1) throw new ItemNotFoundException();
+            // The invitee follows the page from then on.
+            var invite = PageInvites.FindOne(Query.EQ("pageInviteId", id));
+            var feedFilterId = GetPrimaryFeedFilter(Pages.FindOne(Query.EQ("pageId", invite["pageId"]))["feedId"].AsGuid).Id;
+            if (GetFeedFilterSubscription(invite["accountId"].AsGuid, feedFilterId) == null) {
+                var subscription = new FeedSubscriptionRow(Guid.NewGuid(), feedFilterId, invite["accountId"].AsGuid, false);
+                CreateFeedSubscription(subscription);
+                DeliverFeedSubscription(subscription.Id);
+            }
         }
 
         public bool AccountHasFeedView(Guid accountId, Guid feedViewId) {

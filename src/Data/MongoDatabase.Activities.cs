@@ -106,11 +106,22 @@ namespace Pulse.Data
 		}
 
 		/// <summary>
-		/// The activities delivered to feed filters the account may view.
+		/// The activities posted to feed filters the account may view.
 		/// </summary>
 		private IEnumerable<Guid> getViewableActivityIds(Guid accountId)
 		{
-			return getDeliveredActivityIdsByFeedFilterIds(getAllowedFeedFilters(getAllowedDomainSecurityForAccount(accountId, AccessLevel.Viewer)));
+			return Activities.Find(Query.In("destinationFeedFilterId", getAllowedFeedFilters(getAllowedDomainSecurityForAccount(accountId, AccessLevel.Viewer)).ToBsonArray()))
+				.Select(x => x["activityId"].AsGuid);
+		}
+
+		/// <summary>
+		/// Whether the account may view a top-level activity: one posted to a feed filter it may
+		/// view, or to none.
+		/// </summary>
+		private Func<BsonDocument, bool> viewableBy(Guid accountId)
+		{
+			var allowed = new HashSet<Guid>(getAllowedFeedFilters(getAllowedDomainSecurityForAccount(accountId, AccessLevel.Viewer)));
+			return doc => !doc.ContainsNotNull("destinationFeedFilterId") || allowed.Contains(doc["destinationFeedFilterId"].AsGuid);
 		}
 
 		public List<Guid> GetActivityIdsByWords(Guid? accountId, int pageSize, string[] words, Guid? feedFilterId = null)
@@ -129,8 +140,7 @@ namespace Pulse.Data
 		public List<Guid> GetSubscribedActivityIdsByWords(Guid currentAccountId, Guid? accountId, int pageSize, string[] words, Guid? feedFilterId = null)
 		{
 			var subscribed = getDeliveredActivityIdsByFeedFilterIds(new[] { feedFilterId ?? getStreamFeedFilterId(accountId ?? currentAccountId) });
-			if (accountId == null)
-				subscribed = subscribed.Intersect(getViewableActivityIds(currentAccountId));
+			subscribed = subscribed.Intersect(getViewableActivityIds(currentAccountId));
 			return findByWords(words, subscribed.ToList()).Take(pageSize).Select(x => x["activityId"].AsGuid).ToList();
 		}
 

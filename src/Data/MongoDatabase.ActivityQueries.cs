@@ -67,7 +67,7 @@ namespace Pulse.Data
 		private List<Guid> pageActivityIds(IEnumerable<BsonDocument> docs, Guid currentAccountId, int pageSize, long? afterRowIndex, FeedViewFilter view,
 			QuestionsActivityView questionFilter, TaskFilter taskFilter, string tagIds, ActivityOrder order)
 		{
-			docs = docs.Where(x => inView(x, view));
+			docs = docs.Where(viewableBy(currentAccountId)).Where(x => inView(x, view));
 
 			if (view == FeedViewFilter.Questions)
 			{
@@ -227,7 +227,7 @@ namespace Pulse.Data
 		public List<Guid> ListMessageIdsForTopNews(Guid currentAccountId)
 		{
 			Func<BsonDocument, string, int> count = (doc, name) => doc.ContainsNotNull(name) ? doc[name].AsBsonArray.Count : 0;
-			return getDeliveredActivityDocs(new[] { getStreamFeedFilterId(currentAccountId) })
+			return getDeliveredActivityDocs(new[] { getStreamFeedFilterId(currentAccountId) }).Where(viewableBy(currentAccountId))
 				.OrderByDescending(x => count(x, "comments") + count(x, "likes") + count(x, "answers"))
 				.ThenByDescending(getMaxSequence)
 				.Select(x => x["activityId"].AsGuid).ToList();
@@ -247,7 +247,7 @@ namespace Pulse.Data
 		/// </summary>
 		private long countNew(IEnumerable<BsonDocument> docs, Guid currentAccountId, long lastSequence, ActivityFilter filter)
 		{
-			return docs.Count(x => getMaxSequence(x) > lastSequence && x["createdBy"].AsGuid != currentAccountId && inView(x, toView(filter)));
+			return docs.Where(viewableBy(currentAccountId)).Count(x => getMaxSequence(x) > lastSequence && x["createdBy"].AsGuid != currentAccountId && inView(x, toView(filter)));
 		}
 
 		public long CountNewMessagesForFeedFilter(Guid currentAccountId, Guid feedFilterId, long lastSequence, ActivityFilter filter = ActivityFilter.All)

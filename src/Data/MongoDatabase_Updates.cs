@@ -372,9 +372,10 @@ namespace Pulse.Data {
 			if (!string.IsNullOrEmpty(phrase))
 				queries.Add(getCaseInsensitiveQuery("name", phrase));
 
-			if (accountId.HasValue) {
-				var ids = getAllowedDomainSecurityForAccount(accountId.Value, AccessLevel.Viewer);
-			}
+			// Browsable pages, and the others whose feed the account may view.
+			var ids = getAllowedDomainSecurityForAccount(currentAccountId, AccessLevel.Viewer);
+			var feedIds = getFeedsByFeedFilterIds(getAllowedFeedFilters(ids)).Select(x => x["feedId"].AsGuid);
+			queries.Add(Query.Or(Query.EQ("isBrowsable", true), Query.In("feedId", feedIds.ToBsonArray())));
 
 			var query = Query.And(queries.ToArray());
 			var cursor = Pages.Find(query);

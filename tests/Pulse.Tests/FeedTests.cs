@@ -139,6 +139,63 @@ namespace Pulse.Tests
         }
 
         [Fact]
+        public void PostsOnAPrivatePageStayWithThoseWhoMaySeeIt()
+        {
+            var feeds = Backend.Current.Feeds;
+            var activities = Backend.Current.Activities;
+            var mira = TestBackend.CreateUser("Mira", "Holt");
+            var ines = TestBackend.CreateUser("Ines", "Roth");
+            var tomas = TestBackend.CreateUser("Tomas", "Kerr");
+            TestBackend.SignIn(mira);
+            var board = feeds.CreatePage("Budget Board", "", null, access: new Access(new List<PrincipalAccess> { new PrincipalAccess(mira, AccessLevel.Owner), new PrincipalAccess(ines, AccessLevel.Owner) }));
+            Assert.True(feeds.IsFollowing(board));
+            TestBackend.SignIn(tomas);
+            feeds.SubscribeToAccount(mira);
+
+            TestBackend.SignIn(ines);
+            var post = activities.ShareText("Budget for new hives: 1200 EUR", feeds.GetPrimaryPageFeedFilter(board).FeedFilterId);
+            activities.DeliverPendingActivities();
+
+            TestBackend.SignIn(mira);
+            Assert.Contains(post, activities.Cache.ListMyActivitiesFromSubscriptions(ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Select(x => x.Id));
+            Assert.Equal(new[] { post }, activities.FindActivities(mira, "hives"));
+
+            TestBackend.SignIn(tomas);
+            Assert.DoesNotContain(post, activities.GetFeedFilterActivityIds(feeds.GetPrimaryAccountFeedFilter(mira).FeedFilterId));
+            Assert.DoesNotContain(post, activities.GetMyActivityIds());
+            Assert.Empty(activities.FindActivities(tomas, "hives"));
+            Assert.Empty(Backend.Current.Database.ListSingleMessageActivities(post, tomas.Id).ActivityIndexes);
+            Assert.NotEmpty(Backend.Current.Database.ListSingleMessageActivities(post, mira.Id).ActivityIndexes);
+        }
+
+        [Fact]
+        public void FindingPagesLeavesOutHiddenPagesWithoutAccess()
+        {
+            var feeds = Backend.Current.Feeds;
+            var mira = TestBackend.CreateUser("Mira", "Holt");
+            var oskar = TestBackend.CreateUser("Oskar", "Lind");
+            TestBackend.SignIn(mira);
+            var open = feeds.CreatePage("Queen rearing basics", "", null);
+            var hidden = feeds.CreatePage("Queen rearing: Secret technique", "", null, isBrowsable: false, access: new Access(new[] { new PrincipalAccess(mira, AccessLevel.Owner) }));
+
+            int total;
+            Assert.Equal(2, feeds.FindPages("queen", null, out total, 10, 0).Count);
+            TestBackend.SignIn(oskar);
+            Assert.Equal(new[] { open.Id }, feeds.FindPages("queen", null, out total, 10, 0).Select(x => x.Id));
+        }
+
+        [Fact]
+        public void PagesAreFoundByTheirExternalKeyWhichStaysUnique()
+        {
+            var feeds = Backend.Current.Feeds;
+            var mira = TestBackend.CreateUser("Mira", "Holt");
+            TestBackend.SignIn(mira, isAdministrator: true);
+            var apples = feeds.CreatePage("Apples", "", null, externalKey: "wiki-apples");
+            Assert.Equal(apples.Id, feeds.GetPageByExternalKey("wiki-apples").Id);
+            Assert.Throws<DuplicateActionPulseException>(() => feeds.CreatePage("More apples", "", null, externalKey: "wiki-apples"));
+        }
+
+        [Fact]
         public void InvitesToPagesAcceptedAndDeclined()
         {
             var feeds = Backend.Current.Feeds;
@@ -157,8 +214,10 @@ namespace Pulse.Tests
 
             TestBackend.SignIn(bob);
             var mine = feeds.ListInvites().Single();
+            Assert.False(feeds.IsFollowing(board));
             feeds.AcceptInvite(mine);
             Assert.True(feeds.ListInvites(board).Single(x => x.Account.Id == bob.Id).Accepted);
+            Assert.True(feeds.IsFollowing(board));
 
             TestBackend.SignIn(cy);
             feeds.DeleteInvite(feeds.ListInvites().Single());
