@@ -1922,7 +1922,8 @@ namespace Pulse
             var rows = _database.ListTimeline(startDate, endDate, PulseContext.Current.SecurityContext.Account.Id);
             var returnValue = new Timeline();
             var highlights = rows.HighlightedPosts.Select(x => GetActivityFull(x)).ToList();
-            DateTime curDate = startDate;
+            // The day before the start, so that stepping a day fills the start day first.
+            DateTime curDate = startDate.AddDays(-1);
 
             foreach (var day in rows.Days)
             {

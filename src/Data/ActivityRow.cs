@@ -151,6 +151,7 @@ namespace Pulse.Data
             this.CompletedBy = completedBy;
             this.Importance = importance;
             this.ToFeedFilterId = toFeedFitlerId;
+            this.Source = source;
             this.ReferencedAccountId = referencedAccountId;
             this.ReferencedPageId = referencedPageId;
             this.ImageId = imageId;

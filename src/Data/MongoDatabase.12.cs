@@ -97,6 +97,7 @@ namespace Pulse.Data
         public List<ExpertRow> ListExpertsByTag(string tag)
         {
             var list = Lists.FindOne(Query.EQ("name", tag));
+            if (list == null) return new List<ExpertRow>();
             var activityIds = getListActivityIds(list);
             var accounts = new Dictionary<Guid, ExpertRow>();
             foreach (var activityId in activityIds)

@@ -151,8 +151,8 @@ namespace Pulse.Data
             // The activity documents themselves are not removed here. Only the notifications,
             // deliveries, files and images linked to them are cleared.
             var activityDocs = Activities.Find(Query.LT("postedUtc", expirationDate));
-            // The ids come from the activities and also from their nested comments, likes and
-            // answers, so notifications about replies are removed with their parent.
+            // The ids come from the activities and also from their nested comments, likes, history
+            // and answers, so notifications about replies are removed with their parent.
             var activityIds = getActivityIds(activityDocs);
 
             //Notifications
@@ -174,7 +174,7 @@ namespace Pulse.Data
         }
 
         /// <summary>
-        /// This walks two levels of nesting: activity, then comments, likes and answers, then the
+        /// This walks two levels of nesting: activity, then comments, likes, history and answers, then the
         /// comments and likes of each answer. Entries without a non-null activityId are skipped,
         /// and duplicate ids are kept.
         /// </summary>
@@ -195,6 +195,12 @@ namespace Pulse.Data
             res.AddRange(
                 docs.Where(x => x.ContainsNotNull("likes"))
                     .SelectMany(x => x["likes"].AsBsonArray.OfType<BsonDocument>())
+                    .Where(x => x.ContainsNotNull("activityId"))
+                    .Select(x => x["activityId"].AsGuid));
+
+            res.AddRange(
+                docs.Where(x => x.ContainsNotNull("history"))
+                    .SelectMany(x => x["history"].AsBsonArray.OfType<BsonDocument>())
                     .Where(x => x.ContainsNotNull("activityId"))
                     .Select(x => x["activityId"].AsGuid));
 
@@ -281,8 +287,9 @@ namespace Pulse.Data
          * ------------------------------------------------------------------ */
         public void SetMessageText(Guid id, string title, string text, string html)
         {
-            // Only the title, text and html are replaced. Deleted activities count as not found.
-            var result = Activities.Update(Query.And(Query.EQ("activityId", id), Query.EQ("deleted", false)), Update.Set("title", title).Set("text", text).Set("html", html), SafeMode.True);
+            // The title, text and html are replaced and the words indexed anew. Deleted activities count as not found.
+            var words = new Pulse.Text.WordParser().Parse(text + " " + title);
+            var result = Activities.Update(Query.And(Query.EQ("activityId", id), Query.EQ("deleted", false)), Update.Set("title", title).Set("text", text).Set("html", html).Set("keywords", keywords(words)), SafeMode.True);
             if (result.DocumentsAffected < 1)
                 throw new ItemNotFoundException();
         }

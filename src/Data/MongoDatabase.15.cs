@@ -230,6 +230,7 @@ namespace Pulse.Data
 			doc["sequence"] = counter(CounterNames.Activity);
 			doc["deleted"] = false;
 			doc["subType"] = (int)history.SubType;
+			doc["referencedAccountId"] = optional(history.ReferencedAccountId);
 			doc["destinationFeedFilterId"] = feedFilters.Count() > 0 ? BsonValue.Create(feedFilters.First()) : BsonNull.Value;
 
 			SafeModeResult res = Activities.Update(
@@ -259,7 +260,7 @@ namespace Pulse.Data
 			{
 				if (row["activityId"].AsGuid == activityHistoryId)
 				{
-					return getActivityHistoryRow(row, doc["activityId"].AsGuid, doc.Contains("referencedActivityId") ? doc["referencedActivityId"].AsNullableGuid : null);
+					return getActivityHistoryRow(row, doc["activityId"].AsGuid, row.ContainsNotNull("referencedAccountId") ? row["referencedAccountId"].AsNullableGuid : null);
 				}
 			}
 			return null;
@@ -280,7 +281,7 @@ namespace Pulse.Data
 			{
 				if (row["deleted"].AsBoolean == false)
 				{
-					list.Add(getActivityHistoryRow(row, historyId, doc.Contains("referencedActivityId") ? doc["referencedActivityId"].AsNullableGuid : null));
+					list.Add(getActivityHistoryRow(row, historyId, row.ContainsNotNull("referencedAccountId") ? row["referencedAccountId"].AsNullableGuid : null));
 				}
 			}
 			return list;
@@ -456,7 +457,7 @@ namespace Pulse.Data
 
 			var docs = Activities.Find(Query.And(
 				Query.EQ("type", ActivityTypes.Question),
-				Query.All("keywords", BsonArray.Create(words)),
+				Query.All("keywords", keywords(words)),
 				Query.In("activityId", activities.ToBsonArray())));
 
 			return docs.Select(x => getQuestionActivitySummaryRow(x)).ToList();
@@ -479,7 +480,7 @@ namespace Pulse.Data
 			var docs = Activities.Find(Query.And(
 				Query.EQ("type", ActivityTypes.Message),
 				Query.Exists("fileId", true),
-				Query.All("keywords", BsonArray.Create(words)),
+				Query.All("keywords", keywords(words)),
 				Query.In("activityId", activities.ToBsonArray())));
 
 			return docs.Select(x => getMessageQueryRow(x).Id).ToList();

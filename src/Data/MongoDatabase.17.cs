@@ -109,7 +109,7 @@ namespace Pulse.Data
             // children in different groups can share the same thread sequence.
             int ix = 0;
             // Children are appended group by group, so ChildActivities holds all answers first,
-            // then votes, history, comments and likes, each in the order its getter returns them.
+            // then votes, history, comments, likes and shares, each in the order its getter returns them.
             foreach (var childDoc in getAnswers(doc))
             {
                 var childActivity = getActivityRow(childDoc, ix++, doc["activityId"].AsGuid);
@@ -136,6 +136,13 @@ namespace Pulse.Data
 
             ix = 0;
             foreach (var childDoc in getLikes(doc))
+            {
+                activityRow.ChildActivities.Add(getActivityRow(childDoc, ix++, doc["activityId"].AsNullableGuid));
+            }
+
+            // Shares are activities of their own that reference this one.
+            ix = 0;
+            foreach (var childDoc in Activities.Find(Query.And(Query.EQ("type", ActivityTypes.Share), Query.EQ("referencedActivityId", doc["activityId"]))))
             {
                 activityRow.ChildActivities.Add(getActivityRow(childDoc, ix++, doc["activityId"].AsNullableGuid));
             }

@@ -65,10 +65,9 @@ namespace Pulse.Data
                         if (doc != null)
                         {
                             // An activity that matches in more than one location is kept only
-                            // once, so the same account's document is not listed twice and its
-                            // comments or likes are not counted twice.
+                            // once, so its comments or likes are not counted twice.
                             if (topActivities.
-                                Count(x => x["createdBy"].AsGuid == doc["createdBy"].AsGuid) == 0)
+                                Count(x => x["activityId"].AsGuid == doc["activityId"].AsGuid) == 0)
                             {
                                 topActivities.Add(doc);
                             }
@@ -244,7 +243,7 @@ namespace Pulse.Data
                     //get likes for pulse object
                     if (timeCheck(activityDoc["postedUtc"].AsDateTime))
                     {
-                        foreach (var like in getLikes(activityDoc))
+                        foreach (var like in getLikes(activityDoc).Where(x => !x["deleted"].AsBoolean))
                         {
                             activityComment.Increment(activityDoc["activityId"].AsGuid);
                         }
@@ -254,7 +253,7 @@ namespace Pulse.Data
                     {
                         if (timeCheck(answerDoc["postedUtc"].AsDateTime))
                         {
-                            foreach (var like in getLikes(answerDoc))
+                            foreach (var like in getLikes(answerDoc).Where(x => !x["deleted"].AsBoolean))
                             {
                                 activityComment.Increment(answerDoc["activityId"].AsGuid);
                             }

@@ -28,6 +28,7 @@ namespace Pulse.Data {
             // so the activity and its deliveries share one ordering value.
             doc["sequence"] = counter(CounterNames.Activity);
             doc["sourceId"] = optional(task.SourceId);
+            doc["keywords"] = keywords(words);
             // Only the first feed filter becomes the destination. An empty array stores BSON null
             // instead of failing on First().
             doc["destinationFeedFilterId"] = feedFilters.Count() > 0 ? BsonValue.Create(feedFilters.First()) : BsonNull.Value;
@@ -53,6 +54,7 @@ namespace Pulse.Data {
                 if (task.CompletedBy.HasValue) doc["completedBy"] = task.CompletedBy;
                 doc["createdBy"] = task.CreatedBy;
                 doc["postedUtc"] = task.PostedUtc;
+                doc["keywords"] = keywords(words);
                 // Each update draws a fresh sequence number, which moves the task to a new
                 // position in sequence order. postedUtc comes from the caller and is not reset.
                 doc["sequence"] = counter(CounterNames.Activity);

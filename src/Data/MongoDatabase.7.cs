@@ -138,7 +138,7 @@ namespace Pulse.Data
             doc["type"] = ActivityTypes.Comment;
             doc["sequence"] = counter(CounterNames.Activity);
             doc["deleted"] = false;
-            doc["keywords"] = BsonArray.Create(words);
+            doc["keywords"] = keywords(words);
             doc["destinationFeedFilterId"] = feedFilters.Count() > 0 ? BsonValue.Create(feedFilters.First()) : BsonNull.Value;
 
             var result = Activities.Update(
@@ -327,7 +327,7 @@ namespace Pulse.Data
             doc["createdBy"] = answer.CreatedBy;
             doc["sequence"] = counter(CounterNames.Activity);
             doc["deleted"] = false;
-            doc["keywords"] = BsonArray.Create(words);
+            doc["keywords"] = keywords(words);
             doc["destinationFeedFilterId"] = feedFilters.Count() > 0 ? BsonValue.Create(feedFilters.First()) : BsonNull.Value;
 
             var result = Activities.Update(

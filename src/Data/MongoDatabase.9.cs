@@ -506,7 +506,7 @@ namespace Pulse.Data
                 }
             }
 
-            doc["keywords"] = BsonArray.Create(words);
+            doc["keywords"] = keywords(words);
 
             doc["sourceId"] = optional(message.SourceId);
             doc["destinationFeedFilterId"] = feedFilters.Count() > 0 ? BsonValue.Create(feedFilters.First()) : BsonNull.Value;
@@ -530,7 +530,7 @@ namespace Pulse.Data
             doc["postedUtc"] = DateTime.UtcNow;
             doc["createdBy"] = customActivity.CreatedBy;
             doc["referencedAccountId"] = customActivity.ReferencedAccountId;
-            doc["keywords"] = BsonArray.Create(words);
+            doc["keywords"] = keywords(words);
 
             doc["type"] = ActivityTypes.Custom;
             doc["sequence"] = counter(CounterNames.Activity);

@@ -26,7 +26,7 @@ namespace Pulse.Data
 			doc["sequence"] = counter(CounterNames.Activity);
 			doc["deleted"] = false;
 			if (row.Text != null) doc["text"] = row.Text;
-			doc["keywords"] = BsonArray.Create(words);
+			doc["keywords"] = keywords(words);
 			if (row.ReferencedActivityId != null) doc["referencedActivityId"] = row.ReferencedActivityId;
 			if (row.VerbId != null) doc["verbId"] = row.VerbId;
 			if (row.SubjectEntityId != null) doc["subjectEntityId"] = row.SubjectEntityId;
@@ -94,12 +94,20 @@ namespace Pulse.Data
 		#region Search, tasks and timeline
 
 		/// <summary>
+		/// Words as they are indexed and asked for: in lower case, so that the two compare alike.
+		/// </summary>
+		private static BsonArray keywords(IEnumerable<string> words)
+		{
+			return BsonArray.Create((words ?? new string[0]).Select(x => x.ToLowerInvariant()).ToArray());
+		}
+
+		/// <summary>
 		/// Live top-level activities holding every word, itself or in a comment or answer, newest
 		/// first.
 		/// </summary>
 		private IEnumerable<BsonDocument> findByWords(string[] words, IEnumerable<Guid> activityIds)
 		{
-			var byWords = Query.Or(activityLocations.Select(l => (IMongoQuery)Query.All(l.Query("keywords"), BsonArray.Create(words))).ToArray());
+			var byWords = Query.Or(activityLocations.Select(l => (IMongoQuery)Query.All(l.Query("keywords"), keywords(words))).ToArray());
 			var queries = new List<IMongoQuery> { Query.EQ("deleted", false), byWords };
 			if (activityIds != null) queries.Add(Query.In("activityId", activityIds.ToBsonArray()));
 			return Activities.Find(Query.And(queries.ToArray())).OrderByDescending(getMaxSequence);

@@ -47,6 +47,21 @@ namespace Pulse.Data
             return getNotificationQueryResults(docs);
         }
 
+        /// <summary>
+        /// The notification types each filter shows; All shows every type.
+        /// </summary>
+        private static readonly Dictionary<NotificationFilter, NotificationType[]> filterTypes = new Dictionary<NotificationFilter, NotificationType[]>
+        {
+            { NotificationFilter.Mentions, new[] { NotificationType.MentionNotification, NotificationType.CommentMentionNotification, NotificationType.AnswerMentionNotification } },
+            { NotificationFilter.Tasks, new[] { NotificationType.TaskAssignedNotification, NotificationType.TaskAcceptedNotification, NotificationType.TaskDeclinedNotification, NotificationType.TaskCompletedNotification,
+                NotificationType.TaskFieldChangedNotification, NotificationType.TaskCreatedNotification, NotificationType.TaskUnassignedNotification, NotificationType.TaskReopenedNotification,
+                NotificationType.TaskReminderNotification, NotificationType.TaskPostNotification } },
+            { NotificationFilter.Answers, new[] { NotificationType.AnswerNotification, NotificationType.AskToAnswerNotification } },
+            { NotificationFilter.Comments, new[] { NotificationType.CommentNotification } },
+            { NotificationFilter.Invites, new[] { NotificationType.PageInviteNotification, NotificationType.AccountInviteNotification, NotificationType.ListInviteNotification } },
+            { NotificationFilter.Follows, new[] { NotificationType.GainedFollower, NotificationType.SubscribeNotification, NotificationType.FeedSubscriptionNotification } },
+        };
+
         public NotificationQueryResults ListRecentNotificationsByOwnerId(Guid ownerAccountId, NotificationFilter filter, Int32 pageSize, Boolean? isRead, Int64? afterSequence = null)
         {
             var queries = new List<QueryComplete>();
@@ -62,7 +77,11 @@ namespace Pulse.Data
                 queries.Add((QueryComplete)Query.GT("sequence", afterSequence.Value));
             }
 
-            var docs = Notifications.Find(Query.And(queries.ToArray()));
+            if (filter != NotificationFilter.All)
+                queries.Add(Query.In("notificationType", BsonArray.Create(filterTypes[filter].Select(x => (int)x).ToArray())));
+
+            // The newest pageSize notifications.
+            var docs = Notifications.Find(Query.And(queries.ToArray())).SetSortOrder(SortBy.Descending("sequence")).SetLimit(pageSize);
 
             return getNotificationQueryResults(docs);
         }

@@ -167,7 +167,7 @@ namespace Pulse.Data
 
             var words = filter["words"].AsBsonArray;
 
-            foreach (var x in Activities.Find(Query.All("keywords", words)))
+            foreach (var x in Activities.Find(Query.All("keywords", keywords(words.Select(x => x.AsString)))))
             {
                 deliverActivityToFeedFilter(x["activityId"].AsGuid, feedFilterId, x["postedUtc"].AsDateTime, x["sequence"].AsInt64, false);
             }
@@ -286,7 +286,7 @@ namespace Pulse.Data
             doc["createdBy"] = question.CreatedBy;
             doc["sequence"] = counter(CounterNames.Activity);
             doc["deleted"] = false;
-            doc["keywords"] = BsonArray.Create(words);
+            doc["keywords"] = keywords(words);
             doc["sourceId"] = optional(question.SourceId);
             // Only the first filter is recorded as the destination. With no filters the field is a
             // BSON null.

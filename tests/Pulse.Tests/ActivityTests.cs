@@ -125,6 +125,118 @@ namespace Pulse.Tests
         }
 
         [Fact]
+        public void AssigningATaskThatOthersFollowNamesTheAssignee()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var ines = TestBackend.CreateUser("Ines", "Roth");
+            var omar = TestBackend.CreateUser("Omar", "Said");
+
+            TestBackend.SignIn(ann);
+            var task = activities.ShareTask("Paint hives", "Before May", Importance.Medium, null);
+            TestBackend.SignIn(ines);
+            activities.SubscribeToActivity(task);
+            TestBackend.SignIn(ann);
+            activities.CreateActivityAssignments((TaskActivity)activities.GetActivityFull(task), ann, DateTime.UtcNow, new System.Collections.Generic.List<Account> { omar });
+
+            Assert.Equal(omar.Id, ((TaskActivity)activities.GetActivityFull(task)).History.Single(x => x.SubType == NotificationType.TaskAssignedNotification).ReferencedAccountId);
+            TestBackend.SignIn(ines);
+            Assert.Contains(NotificationType.TaskAssignedNotification, activities.ListRecentNotifications(NotificationFilter.All).Notifications.Select(x => x.NotificationType));
+        }
+
+        [Fact]
+        public void AnArticleKeepsItsSourceId()
+        {
+            var activities = Backend.Current.Activities;
+            TestBackend.SignIn(TestBackend.CreateUser("Ann", "Lee"));
+            var article = activities.ShareArticle("Hive 7", "Queen found", "<p>Queen found</p>", sourceId: "wiki:hive-7");
+            Assert.Equal("wiki:hive-7", activities.GetActivityFull(article).SourceId);
+        }
+
+        [Fact]
+        public void AReSharedArticleListsItsShares()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.SignIn(ann);
+            var article = activities.ShareArticle("Spring", "Bulbs go in now", "<p>Bulbs</p>");
+            TestBackend.SignIn(bob);
+            var share = activities.ShareActivity((TopLevelActivity)activities.GetActivityFull(article), "Worth a read", null);
+            Assert.Equal(new[] { share }, ((TopLevelActivity)activities.GetActivityFull(article)).Shares.Select(x => x.Id));
+        }
+
+        [Fact]
+        public void SearchFindsWhatIsWrittenNowInAnyCaseTasksIncluded()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            TestBackend.SignIn(ann);
+            var article = activities.ShareArticle("Spring", "Bulbs go in now", "<p>Bulbs</p>");
+            var edited = (ShareArticleActivity)activities.GetActivityFull(article);
+            edited.Text = "Seeds go in now";
+            activities.UpdateActivity(edited);
+            var post = activities.ShareText("Propolis harvest");
+            var task = activities.ShareTask("Order frames", "Twenty deep frames", Importance.Medium, null);
+
+            Assert.Empty(activities.FindActivities(ann, "bulbs"));
+            Assert.Equal(new[] { article }, activities.FindActivities(ann, "seeds"));
+            Assert.Equal(new[] { post }, activities.FindActivities(ann, "propolis"));
+            Assert.Equal(new[] { task }, activities.FindActivities(ann, "frames"));
+        }
+
+        [Fact]
+        public void ArchiveTakesTasksAndTheirNotificationsToo()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.SignIn(ann);
+            var task = activities.ShareTask("Order toner", "Two boxes", Importance.High, null);
+            TestBackend.SignIn(bob);
+            activities.SubscribeToActivity(task);
+            TestBackend.SignIn(ann);
+            activities.CreateActivityAssignments((TaskActivity)activities.GetActivityFull(task), ann, DateTime.UtcNow, new System.Collections.Generic.List<Account> { bob });
+            activities.DeliverPendingActivities();
+            TestBackend.SignIn(bob);
+            Assert.NotEmpty(activities.ListRecentNotifications(NotificationFilter.All).Notifications);
+
+            activities.RunArchive(TimeSpan.Zero);
+            Assert.Empty(activities.ListRecentNotifications(NotificationFilter.All).Notifications);
+            TestBackend.SignIn(ann);
+            Assert.Empty(activities.GetMyActivityIds());
+        }
+
+        [Fact]
+        public void NotificationsListedByFilterAndPageSize()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee", "ann");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.SignIn(ann);
+            var post = activities.ShareText("Lunch at noon?");
+            TestBackend.SignIn(bob);
+            activities.AddComment(post, "Count me in");
+            activities.ShareText("Ask @ann about lunch");
+
+            TestBackend.SignIn(ann);
+            Assert.Equal(2, activities.ListRecentNotifications(NotificationFilter.All).Notifications.Count);
+            Assert.Equal(NotificationType.CommentNotification, activities.ListRecentNotifications(NotificationFilter.Comments).Notifications.Single().NotificationType);
+            Assert.Equal(NotificationType.MentionNotification, activities.ListRecentNotifications(NotificationFilter.All, pageSize: 1).Notifications.Single().NotificationType);
+        }
+
+        [Fact]
+        public void TheTimelineStartsOnItsFirstDay()
+        {
+            var activities = Backend.Current.Activities;
+            TestBackend.SignIn(TestBackend.CreateUser("Ann", "Lee"));
+            activities.ShareText("Hello");
+            var start = DateTime.Today.AddDays(-3);
+            Assert.Equal(new[] { start, start.AddDays(1), start.AddDays(2), DateTime.Today, DateTime.Today.AddDays(1) },
+                activities.GetTimeline(start, DateTime.Today.AddDays(2)).Days.Select(x => x.Day));
+        }
+
+        [Fact]
         public void ArticlesCustomActivitiesVerbsAndShares()
         {
             var activities = Backend.Current.Activities;

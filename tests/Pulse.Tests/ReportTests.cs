@@ -36,5 +36,36 @@ namespace Pulse.Tests
             Assert.NotEmpty(reports.GetSystemActivityByDate(from, to, ReportPeriod.Day));
             Assert.NotEmpty(reports.GetUserCountByDate(from, to, ReportPeriod.Day));
         }
+
+        [Fact]
+        public void LikesAndCommentsCountOnEveryPostAndWithdrawnLikesNot()
+        {
+            var reports = Backend.Current.Reports;
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.SignIn(ann);
+            var first = activities.ShareText("First post");
+            var second = activities.ShareText("Second post");
+            TestBackend.SignIn(bob);
+            foreach (var post in new[] { first, second })
+            {
+                activities.CreateLike(post);
+                activities.AddComment(post, "Nice");
+            }
+            activities.DeleteLike(second, bob.Id);
+
+            var from = DateTime.UtcNow.AddDays(-1);
+            var to = DateTime.UtcNow.AddDays(1);
+            Assert.Equal(2, reports.GetMostCommentedAccounts(from, to).Single().Count);
+            Assert.Equal(new[] { first }, reports.GetMostLikedActivities(from, to).Select(x => x.Id));
+        }
+
+        [Fact]
+        public void ATagThatDoesNotExistHasNoExperts()
+        {
+            TestBackend.SignIn(TestBackend.CreateUser("Ann", "Lee"));
+            Assert.Empty(Backend.Current.Reports.GetExpertsByTag("Beekeeping"));
+        }
     }
 }
