@@ -85,7 +85,7 @@ namespace Pulse
                     var FileDataPart = Backend.Current.Feeds.GetFilePart(FileVersion.Id, filePosition, filePosition + partSize);
                     
                     // Part numbers start at 1, as S3 multipart upload requires.
-                    for (int i = 1; filePosition <= FileDataPart.Length;i++ )
+                    for (int i = 1; filePosition < FileDataPart.Length;i++ )
                     {
                         // Upload next part.
                         Stream FileMemoryStream = new MemoryStream(FileDataPart.Data);

@@ -21,9 +21,10 @@ namespace Pulse
             var domain = new DomainSecurity();
             domain.Id = row.Id;
             domain.DomainSecurityProviderId = row.DomainSecurityProviderId;
-            foreach (var a in row.Accounts)
+            // A row read without its members, or deserialized from empty arrays, holds none.
+            foreach (var a in row.Accounts ?? new DomainSecurityAccountRow[0])
                 domain.Members.Add(DomainSecurityMember.CreateFrom(a));
-            foreach (var g in row.Groups)
+            foreach (var g in row.Groups ?? new DomainSecurityGroupRow[0])
                 domain.Members.Add(DomainSecurityMember.CreateFrom(g));
             return domain;
         }
@@ -35,18 +36,16 @@ namespace Pulse
         public DomainSecurityMembers Members { get; private set; }
 
         /// <summary>
-        /// Access is granted when the account or any of the groups has a level at or above the one
-        /// requested. Members are keyed by their internal Id, not by PrincipleId, so the lookups
-        /// here use that key.
+        /// Access is granted when the account or any of the groups has the level requested or a
+        /// lower one, which grants more. Members are keyed by their internal Id, so they are
+        /// matched by PrincipleId.
         /// </summary>
         public bool CanAccess(AccessLevel level, IEnumerable<Guid> groups, Guid account)
         {
-            DomainSecurityMember member;
-            if (Members.TryGetValue(account, out member) && member.AccessLevel >= level)
-                return true;
             // Groups must not be null; an empty sequence just means only the account is checked.
-            foreach(var group in groups)
-                if (Members.TryGetValue(group, out member) && member.AccessLevel >= level)
+            var principals = new HashSet<Guid>(groups) { account };
+            foreach (var member in Members)
+                if (principals.Contains(member.PrincipleId) && member.AccessLevel <= level)
                     return true;
             return false;
         }

@@ -144,6 +144,7 @@ namespace Pulse
                 {
                     Activity= x.Activity, 
                     Sequence = x.Sequence,
+                    DomainSecurityId = x.DomainSecurityId,
                 }));
             }
             // Uses Add, not Set, for this list, as for subscriptions and activity children, so
@@ -194,8 +195,7 @@ namespace Pulse
 
             /// <summary>
             /// Record layout: 16 bytes of Activity Guid, then 8 bytes of Sequence in BitConverter's
-            /// native byte order, 24 bytes in all. DomainSecurityId isn't stored, so a read-back
-            /// delivery always has Guid.Empty there.
+            /// native byte order, then 16 bytes of DomainSecurityId, 40 bytes in all.
             /// </summary>
             public void ReadBytes(Stream s)
             {
@@ -205,10 +205,14 @@ namespace Pulse
                 var sequenceBytes = new byte[8];
                 s.Read(sequenceBytes, 0, sequenceBytes.Length);
 
+                var securityBytes = new byte[16];
+                s.Read(securityBytes, 0, securityBytes.Length);
+
                 this.Value = new CachedActivityDelivery()
                 {
                     Activity = new Guid(activityBytes),
                     Sequence = BitConverter.ToInt64(sequenceBytes, 0),
+                    DomainSecurityId = new Guid(securityBytes),
                 };
             }
 
@@ -218,6 +222,9 @@ namespace Pulse
                 s.Write(bytes, 0, bytes.Length);
 
                 bytes = BitConverter.GetBytes(this.Value.Sequence);
+                s.Write(bytes, 0, bytes.Length);
+
+                bytes = this.Value.DomainSecurityId.ToByteArray();
                 s.Write(bytes, 0, bytes.Length);
             }
         }

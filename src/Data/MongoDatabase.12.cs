@@ -233,6 +233,8 @@ namespace Pulse.Data
                 gridFSStream.Seek(0, SeekOrigin.End); // Seek to end of stream
                 gridFSStream.Write(dataToAppend, 0, dataToAppend.Length);
             }
+            // The stored length grows with the data, as range reads return it.
+            Files.Update(Query.EQ("fileDataId", file["fileDataId"]), Update.Set("dataLength", file["dataLength"].ToInt64() + dataToAppend.Length));
         }
 
         public void CreateVideo(VideoRow video)

@@ -783,10 +783,10 @@ namespace Pulse.Data
 		private FileSummary getFileSummary(Guid fileId)
 		{
 			// Deleted files are excluded here, so a deleted file gives null just like a missing
-			// one.
-			BsonDocument fileDoc = Files.FindOne(Query.And(
+			// one. The newest version is the one summed up.
+			BsonDocument fileDoc = Files.Find(Query.And(
 				Query.EQ("deleted", false),
-				Query.EQ("fileId", fileId)));
+				Query.EQ("fileId", fileId))).SetSortOrder(SortBy.Descending("version")).FirstOrDefault();
 
 			return getFileSummary(fileDoc);
 		}

@@ -59,8 +59,9 @@ namespace Pulse.Data
             fileInfoDoc["url"] = optional(file.Url);
 
             // The upload has to finish first, because its id is written into the metadata
-            // document. If the insert fails, the GridFS data stays behind.
-            MongoGridFSFileInfo fileInfo = GridFS.Upload(new MemoryStream(file.Data, false), file.FileName);
+            // document. If the insert fails, the GridFS data stays behind. A linked file has no
+            // data and stores none.
+            MongoGridFSFileInfo fileInfo = GridFS.Upload(new MemoryStream(file.Data ?? new byte[0], false), file.FileName);
 
             fileInfoDoc["gridFSId"] = fileInfo.Id;
             fileInfoDoc["dataLength"] = fileInfo.Length;

@@ -49,5 +49,25 @@ namespace Pulse.Tests
             Assert.Equal("Cached", cache.GetActivityData(post).Text);
             Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => cache.GetActivityData(Guid.NewGuid()));
         }
+
+        [Fact]
+        public void SubscribedActivitiesAreTheOnesTheSecurityRowsLetTheUserSee()
+        {
+            var cache = new PulseCache();
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            TestBackend.SignIn(ann);
+            var feed = Backend.Current.Feeds.GetPrimaryAccountFeedFilter(ann);
+            var allUsers = new DomainSecurityRow(Guid.NewGuid(), null) { Groups = new[] { new DomainSecurityGroupRow { Id = Guid.NewGuid(), AccessLevel = AccessLevel.Viewer, GroupId = DatabaseConstants.GroupIds.AllUsers } } };
+            var stored = Backend.Current.Database.GetDomainSecurity(Backend.Current.Database.GetFeed(ann.FeedId).DomainSecurityId);
+            cache.SetDomainSecurity(new PulseCache.CachedDomainSecurity { Value = allUsers });
+            cache.SetDomainSecurity(new PulseCache.CachedDomainSecurity { Value = stored });
+            cache.SetUserGroups(ann, new[] { DatabaseConstants.GroupIds.AllUsers });
+            cache.SetAccountSubscriptions(ann, new[] { feed.FeedFilterId });
+
+            var posts = Enumerable.Range(0, 4).Select(x => Backend.Current.Activities.ShareText("Post " + x)).ToList();
+            foreach (var post in posts) cache.SetActivityData(Backend.Current.Database.GetActivityFull(post));
+            cache.SetFeedDeliveries(feed, posts.Select((x, i) => new CachedActivityDelivery(x, i) { DomainSecurityId = i < 3 ? allUsers.Id : stored.Id }));
+            Assert.Equal(posts.Take(3).Reverse(), cache.GetSubscribedActivities(ann, 0, 10).Select(x => x.Id));
+        }
     }
 }

@@ -63,5 +63,26 @@ namespace Pulse.Tests
             settings.DeleteCdn(new Guid(cdn.Id));
             Assert.Empty(settings.GetCdnConfigs());
         }
+
+        [Fact]
+        public void FilesAndVideosGoToTheCdnWholeAndOnce()
+        {
+            var feeds = Backend.Current.Feeds;
+            TestBackend.SignIn(TestBackend.CreateUser("Ann", "Lee"), isAdministrator: true);
+            Backend.Current.Settings.CreateCdn(new AmazonCdn { Id = Guid.NewGuid().ToString(), Name = "Files", ForDocument = true, S3BucketName = "pulse-files", AwsAccessKey = "access", AwsSecretKey = "secret",
+                CloudFrontDomainName = "files.example.org", CloudFrontPrivateKey = privateKey(), CloudFrontKeyPairId = "KP1", CloudFrontLinkExpirationUnit = "Minutes", CloudFrontLinkExpirationAmount = "30" });
+            var config = Backend.Current.Settings.GetCdnConfigs().Single();
+            var file = feeds.CreateFile(new MemoryStream(new byte[5 << 20]), "Exact.bin", "application/octet-stream");
+            var video = feeds.CreateVideo(new MemoryStream(new byte[(11 << 20) / 2]), "hives.mov", "video/quicktime");
+
+            foreach (var post in new[] { Backend.Current.Activities.ShareText("A file", fileId: file), Backend.Current.Activities.ShareText("A video", videoId: video) })
+            {
+                config.FileVersionRows = feeds.ListFileVersionsToUploadToCdn(post);
+                config.UploadFileToCdn();
+            }
+            Func<Guid, long> uploaded = id => new FileInfo(Path.Combine(Amazon.AwsStandIn.Folder, "pulse-files", feeds.GetFileCdnInfo(id).CdnContentKey)).Length;
+            Assert.Equal(5L << 20, uploaded(file));
+            Assert.Equal((11L << 20) / 2, uploaded(video));
+        }
     }
 }

@@ -49,6 +49,25 @@ namespace Pulse.Tests
         }
 
         [Fact]
+        public void AFileUpdatedTwiceShowsItsNewestNameAndLinkedFilesAreKept()
+        {
+            var feeds = Backend.Current.Feeds;
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            TestBackend.SignIn(ann);
+            var file = feeds.CreateFile(text("a,b"), "seeds.csv", "text/csv");
+            var post = activities.ShareText("Seed list", fileId: file);
+            activities.UpdateFile(file, post, "seeds-v2.csv", "text/csv", text("a,b,c"));
+            activities.UpdateFile(file, post, "seeds-final.csv", "text/csv", text("a,b,c,d"));
+            Assert.Equal("seeds-final.csv", ((ShareFileActivity)activities.GetActivityFull(post)).FileName);
+            Assert.Equal("seeds-final.csv", Backend.Current.Files.Get(file, false).FileName);
+
+            var link = new LinkedFile(Guid.NewGuid(), "site", "text/html", DateTime.UtcNow, ann, "http://example.org/");
+            Backend.Current.Files.Create(link);
+            Assert.Equal("http://example.org/", ((LinkedFile)Backend.Current.Files.Get(link.Id, false)).Url);
+        }
+
+        [Fact]
         public void FileStoreKeepsDataAndLinks()
         {
             var files = Backend.Current.Files;
