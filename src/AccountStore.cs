@@ -1566,14 +1566,13 @@ namespace Pulse
 
             Settings settings = _settingsStore.GetSettings();
             string fromDisplayName = PulseContext.Current.SecurityContext.Account.DisplayName;
-            // One register code is shared by every address in this call, so each invite row stores
-            // the same key.
-            string registerCode = Guid.NewGuid().ToString();
             DynamicTemplate subjectTemplate = NotificationStore.GetTemplateSection("InviteMessage", "email", "subject");
             DynamicTemplate registerBodyTemplate = NotificationStore.GetTemplateSection("InviteMessage", "email", "registerBody");
 
             foreach (string emailAddress in emailAddresses)
             {
+                // Each address gets its own register code, so each invite row stores its own key.
+                string registerCode = Guid.NewGuid().ToString();
                 // Each address gets its own transaction. A failure part way leaves the earlier
                 // accounts and invites in place, and their mail already queued.
                 Retry.SnapshotTransaction(() =>

@@ -1696,7 +1696,7 @@ namespace Pulse
                         {
                             return new PageNotification(
                                 notification.Id,
-                                PulseContext.Current.SecurityContext.Account,
+                                _accountStore.GetAccount(notification.OwnerAccountId, true),
                                 notification.NotificationType,
                                 page,
                                 account,
@@ -1721,7 +1721,7 @@ namespace Pulse
                         {
                             return new ActivityNotification(
                                 notification.Id,
-                                PulseContext.Current.SecurityContext.Account,
+                                _accountStore.GetAccount(notification.OwnerAccountId, true),
                                 notification.NotificationType,
                                 activity,
                                 referencedAccount,
@@ -1739,7 +1739,7 @@ namespace Pulse
                         {
                             return new AccountNotification(
                                 notification.Id,
-                                PulseContext.Current.SecurityContext.Account,
+                                _accountStore.GetAccount(notification.OwnerAccountId, true),
                                 notification.NotificationType,
                                 account,
                                 notification.Sequence,
@@ -1757,7 +1757,7 @@ namespace Pulse
                         {
                             return new ListNotification(
                                 notification.Id,
-                                PulseContext.Current.SecurityContext.Account,
+                                _accountStore.GetAccount(notification.OwnerAccountId, true),
                                 notification.NotificationType,
                                 list,
                                 notification.Sequence,

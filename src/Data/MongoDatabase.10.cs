@@ -305,6 +305,7 @@ namespace Pulse.Data {
       settings["inviteDisabled"] = row.InviteDisabled;
       settings["dailyDigestDisabled"] = row.DailyDigestDisabled;
       settings["taskDisabled"] = row.TaskDisabled;
+      settings["directMessageDisabled"] = row.DirectMessageDisabled;
 
       // Safe mode is needed so that DocumentsAffected is reported. An update that matches no live
       // account is surfaced as ItemNotFoundException.
@@ -351,7 +352,8 @@ namespace Pulse.Data {
                     doc["askDisabled"].AsBoolean,
                     doc["inviteDisabled"].AsBoolean,
                     doc["dailyDigestDisabled"].AsBoolean,
-                    doc["taskDisabled"].AsBoolean);
+                    doc["taskDisabled"].AsBoolean,
+                    doc.ContainsNotNull("directMessageDisabled") && doc["directMessageDisabled"].AsBoolean);
       }
 
       return null;

@@ -84,5 +84,50 @@ namespace Pulse.Tests
             Assert.Contains("Couldn't find the group in Pulse.", _smtp.Messages[0].Body);
             Assert.Contains("Could not find the correct notification.", _smtp.Messages[1].Body);
         }
+
+        [Fact]
+        public void AReplyToAnotherMembersNotificationIsRefused()
+        {
+            var activities = Backend.Current.Activities;
+            var kim = TestBackend.CreateUser("Kim", "Park");
+            var lena = TestBackend.CreateUser("Lena", "Voss");
+            TestBackend.UseSmtp(_smtp);
+            receiveMailAs(IncomingMailType.Pop3, "127.0.0.1:" + _pop3.Port);
+            TestBackend.SignIn(kim);
+            var post = activities.ShareText("Lunch at noon?");
+            TestBackend.SignIn(lena);
+            activities.AddComment(post, "Count me in");
+            TestBackend.SignIn(kim);
+            var notification = activities.ListRecentNotifications(NotificationFilter.All).Notifications.Single();
+            Assert.Equal(kim.Id, activities.GetNotification(notification.Id).To.Id);
+
+            _pop3.Messages.Add(mail("lena@example.org", "notification+" + EmailGuidEncoding.FromGuid(notification.Id) + "@pulse.example.org", "Me too"));
+            new IncomingMailPoller().Poll();
+            Assert.Equal(new[] { "Count me in" }, ((TopLevelActivity)activities.GetActivityFull(post)).Comments.Select(x => x.Text));
+        }
+
+        [Fact]
+        public void AReplyQuotingTheReferenceLineToAFixedAddressBecomesAComment()
+        {
+            var activities = Backend.Current.Activities;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.UseSmtp(_smtp);
+            receiveMailAs(IncomingMailType.Pop3, "127.0.0.1:" + _pop3.Port);
+            var settings = Backend.Current.Settings.GetSettings();
+            settings.NotificationEmailConfig = new StaticNotificationEmailConfig { Email = "pulse@example.org", DisplayName = "Pulse" };
+            Backend.Current.Settings.Update(settings, Backend.Current.Feeds);
+            TestBackend.SignIn(ann);
+            var post = activities.ShareText("Lunch at noon?");
+            TestBackend.SignIn(bob);
+            activities.AddComment(post, "Count me in");
+            TestBackend.SendQueuedMail();
+
+            var reference = System.Text.RegularExpressions.Regex.Match(_smtp.Messages.Single().Body, @"[^>]*Reference[^<]*").Value;
+            _pop3.Messages.Add(mail("ann@example.org", "pulse@example.org", "Sounds good\r\n\r\nOn Mon, Pulse wrote:\r\n> Count me in\r\n> " + reference));
+            new IncomingMailPoller().Poll();
+            TestBackend.SignIn(ann);
+            Assert.Equal(new[] { "Count me in", "Sounds good" }, ((TopLevelActivity)activities.GetActivityFull(post)).Comments.Select(x => x.Text));
+        }
     }
 }

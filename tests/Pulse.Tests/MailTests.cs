@@ -40,6 +40,23 @@ namespace Pulse.Tests
         }
 
         [Fact]
+        public void EachInvitedAddressGetsItsOwnCode()
+        {
+            var accounts = Backend.Current.Accounts;
+            TestBackend.SignIn(TestBackend.CreateUser("Ann", "Lee"));
+            TestBackend.UseSmtp(_smtp);
+            accounts.InviteUsers(new[] { "sam@example.org", "tara@example.org" }, "Join us");
+            TestBackend.SendQueuedMail();
+
+            Assert.Equal(2, _smtp.Messages.Count());
+            foreach (var mail in _smtp.Messages)
+            {
+                var code = System.Text.RegularExpressions.Regex.Match(mail.Body, "code=([0-9a-f-]{36})").Groups[1].Value;
+                Assert.Equal(mail.To, ((UserAccount)accounts.AcceptInvite(code)).EmailAddress);
+            }
+        }
+
+        [Fact]
         public void ImportUsersFromCsvWithAndWithoutInvites()
         {
             var accounts = Backend.Current.Accounts;
@@ -129,6 +146,24 @@ namespace Pulse.Tests
             Assert.True(digest.HasItems);
             Assert.Equal("Ann Lee's Pulse digest for " + DateTime.Now.ToString("D"), digest.Message.Subject);
             Assert.Contains("Bob Stone commented on your post", digest.Message.Body);
+        }
+
+        [Fact]
+        public void ADirectMessageIsNotMailedToWhoOptedOut()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            TestBackend.UseSmtp(_smtp);
+            TestBackend.SignIn(ann);
+            Backend.Current.Accounts.SaveNotificationSetting(ann, false, false, false, false, false, false, false, false, false, false, false, true);
+            Assert.True(Backend.Current.Accounts.GetNotificationSettingByAccountId(ann.Id).DirectMessageDisabled);
+
+            TestBackend.SignIn(bob);
+            var conversation = feeds.GetConversation(new Account[] { bob, ann }, true);
+            feeds.Notify(conversation, feeds.CreateDirectMessage(conversation.Id, "See you there", new Guid[0], "Pulse"), ann);
+            TestBackend.SendQueuedMail();
+            Assert.Empty(_smtp.Messages);
         }
     }
 }
