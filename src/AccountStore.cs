@@ -125,7 +125,7 @@ namespace Pulse
                 sinceUtc = DateTime.UtcNow.AddMinutes(-1);
 
             var list = new List<Account>();
-            foreach (AccountRow row in _database.ListOnlineFollowedAccounts(account.Id, sinceUtc.Value))
+            foreach (object row in _database.ListOnlineFollowedAccounts(account.Id, sinceUtc.Value))
             {
                 list.Add(Account.CreateFrom(row));
             }
@@ -1943,10 +1943,7 @@ namespace Pulse
                 }
 
                 // remember this manager is part of the org chart already, and add it to the chart
-                if (parentOrgItem.Manager != null)
-                {
-                    currentChart.Add(parentOrgItem.Manager.Account.Id);
-                }
+                currentChart.Add(parentOrgItem.Account.Id);
 
                 parentOrgItem.DirectReports.Add(currentItem);
                 currentItem = parentOrgItem;

@@ -755,7 +755,7 @@ namespace Pulse
         {
             List<Account> members = new List<Account>();
 
-            List<AccountRow> accountRows = _database.ListConversationMembers(conversationId).Cast<AccountRow>().ToList();
+            var accountRows = _database.ListConversationMembers(conversationId);
             foreach (var account in accountRows)
             {
                 members.Add(Account.CreateFrom(account));

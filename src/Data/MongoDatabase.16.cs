@@ -215,8 +215,10 @@ namespace Pulse.Data
 
         public object[] ListOnlineFollowedAccounts(Guid accountId, DateTime since)
         {
-            // Any account seen since the given time is returned, each resolved through GetAccount.
-            return OnlineAccounts.Find(Query.GTE("lastOnlineUtc", since))
+            // The followed accounts seen since the given time, each resolved through GetAccount.
+            var followed = getFeedsByFeedFilterIds(getAccountSubscribedFeedFilters(accountId)).Select(x => x["feedId"].AsGuid);
+            var followedIds = Accounts.Find(Query.And(Query.In("feedId", followed.ToBsonArray()), Query.NE("accountId", accountId))).Select(x => x["accountId"].AsGuid);
+            return OnlineAccounts.Find(Query.And(Query.GTE("lastOnlineUtc", since), Query.In("accountId", followedIds.ToBsonArray())))
                 .Select(x => GetAccount(x["accountId"].AsGuid, null))
                 .ToArray();
         }
@@ -293,6 +295,8 @@ namespace Pulse.Data
 
         public void CreateEntityType(Guid id, string name, string pluralName, string code, bool isSystem)
         {
+            // Codes are unique.
+            if (EntityTypes.Count(Query.EQ("code", code)) > 0) throw new DuplicateKeyException();
             var entityTypeDoc = new BsonDocument
             {
                 {"entityTypeId", id},
@@ -313,6 +317,8 @@ namespace Pulse.Data
 
         public void DeleteEntityType(Guid id)
         {
+            // A type that a feed uses stays.
+            if (Feeds.Count(Query.And(Query.EQ("entityTypeId", id), Query.EQ("deleted", false))) > 0) throw new ConstraintViolationException();
             var result = EntityTypes.Remove(Query.EQ("entityTypeId", id), SafeMode.True);
             if (result.DocumentsAffected < 1) throw new ItemNotFoundException();
         }

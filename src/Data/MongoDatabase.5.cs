@@ -311,9 +311,9 @@ namespace Pulse.Data
 
         public AccountLinkRow GetAccountLink(string externalSystem, string externalSystemKey, Guid authenticationProviderId, bool includeDisabled = false)
         {
-            // The key is escaped so that regex metacharacters in external keys match literally;
-            // matching is case-insensitive.
-            var keyPattern = externalSystemKey != null ? Regex.Escape(externalSystemKey) : externalSystemKey;
+            // The key is escaped so that regex metacharacters in external keys match literally,
+            // and anchored so that it matches the whole key; matching is case-insensitive.
+            var keyPattern = externalSystemKey != null ? "^" + Regex.Escape(externalSystemKey) + "$" : externalSystemKey;
             var queryList = new List<QueryComplete> {
             Query.EQ("deleted", false),
             Query.EQ("accountLinks.externalSystem", externalSystem),

@@ -371,7 +371,10 @@ namespace Pulse.Data
             var doc = Accounts.FindOne(Query.And(Query.EQ("accountId", accountId), Query.EQ("deleted", false), Query.EQ("disabled", false), Query.EQ("relationships.type", relationshipType)));
             var relationships = getRelationshipRows(doc);
 
-            return relationships.Where(x => x.RelationshipType == relationshipType).Select(x => (object)GetAccount(x.ChildAccountId, null)).ToList();
+            // Disabled or deleted children are left out, as a disabled parent is.
+            return relationships.Where(x => x.RelationshipType == relationshipType &&
+                    Accounts.Count(Query.And(Query.EQ("accountId", x.ChildAccountId), Query.EQ("deleted", false), Query.EQ("disabled", false))) > 0)
+                .Select(x => (object)GetAccount(x.ChildAccountId, null)).ToList();
         }
 
         public List<RelationshipRow> ListRelationshipsByChildAccountId(Guid childAccountId)

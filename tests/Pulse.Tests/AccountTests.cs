@@ -168,6 +168,34 @@ namespace Pulse.Tests
         }
 
         [Fact]
+        public void LinkedAccountsMatchTheWholeKey()
+        {
+            var accounts = Backend.Current.Accounts;
+            var first = TestBackend.CreateUser("Ravi", "Nair", "rnair2");
+            var second = TestBackend.CreateUser("Rani", "Nair", "rnair");
+            Assert.Equal(second.Id, accounts.GetAccountByLogin("rnair").Id);
+
+            TestBackend.SignIn(first);
+            var provider = Guid.NewGuid();
+            accounts.SetExternalSystemLinksForAccount(first.Id, new[] { new ExternalSystemLink("HR", "emp-4217", provider) });
+            accounts.SetExternalSystemLinksForAccount(second.Id, new[] { new ExternalSystemLink("HR", "emp-42", provider) });
+            Assert.Equal(second.Id, accounts.GetLinkedAccount("HR", "EMP-42", provider).Id);
+        }
+
+        [Fact]
+        public void EntityTypeCodesAreUniqueAndATypeInUseStays()
+        {
+            var feeds = Backend.Current.Feeds;
+            TestBackend.SignIn(TestBackend.CreateUser("Ann", "Lee"), isAdministrator: true);
+            feeds.CreateEntityType("Drill", "Drills", "DRILL");
+            Assert.Throws<DuplicateActionPulseException>(() => feeds.CreateEntityType("Drill rig", "Drill rigs", "DRILL"));
+            var drill = feeds.GetEntityTypeByCode("DRILL");
+            feeds.CreatePage("Rig 7", "", null, entityType: drill);
+            Assert.Throws<InUsePulseException>(() => feeds.DeleteEntityType(drill));
+            Assert.NotNull(feeds.GetEntityTypeByCode("DRILL"));
+        }
+
+        [Fact]
         public void ExternalSystemLinksEntityTypesVerbsAndFileSources()
         {
             var accounts = Backend.Current.Accounts;

@@ -42,6 +42,26 @@ namespace Pulse.Tests
         }
 
         [Fact]
+        public void OnlineFollowedAccountsAndConversationMembers()
+        {
+            var feeds = Backend.Current.Feeds;
+            var ann = TestBackend.CreateUser("Ann", "Lee");
+            var bob = TestBackend.CreateUser("Bob", "Stone");
+            var cy = TestBackend.CreateUser("Cy", "Moor");
+            foreach (var user in new[] { bob, cy })
+            {
+                TestBackend.SignIn(user);
+                Backend.Current.Accounts.UpdateLastOnline();
+            }
+
+            TestBackend.SignIn(ann);
+            feeds.SubscribeToAccount(bob);
+            Assert.Equal(new[] { bob.Id }, Backend.Current.Accounts.GetOnlineFollowedAccounts(ann).Select(x => x.Id));
+            var conversation = feeds.GetConversation(new Account[] { ann, bob }, true);
+            Assert.Equal(new[] { ann.Id, bob.Id }.OrderBy(x => x), feeds.GetConversationMember(conversation.Id).Select(x => x.Id).OrderBy(x => x));
+        }
+
+        [Fact]
         public void GroupChatOfAPage()
         {
             var feeds = Backend.Current.Feeds;

@@ -93,6 +93,28 @@ namespace Pulse.Tests
             Assert.Equal("Engineer", ((UserAccount)accounts.GetAccount(bob.Id)).Title);
         }
 
+        [Fact]
+        public void DisabledReportsLeaveTheOrgChartAndAReportingRingEndsIt()
+        {
+            var accounts = Backend.Current.Accounts;
+            var directory = LocalWindowsAccountProvider.Machine;
+            directory.AddUser(new UserInfo(null, "S-1", "lena", "lena@example.org", "Lena", "Voss", null, null, null, null, "Lena Voss", null), managerId: "S-3");
+            directory.AddUser(new UserInfo(null, "S-2", "nina", "nina@example.org", "Nina", "Berg", null, null, null, null, "Nina Berg", null), managerId: "S-1");
+            directory.AddUser(new UserInfo(null, "S-3", "uwe", "uwe@example.org", "Uwe", "Roth", null, null, null, null, "Uwe Roth", null), managerId: "S-1");
+            directory.AddUser(new UserInfo(null, "S-4", "sam", "sam@example.org", "Sam", "Kerr", null, null, null, null, "Sam Kerr", null), managerId: "S-1");
+            directory.AddGroup(new GroupInfo("G-1", "Staff"), "S-1", "S-2", "S-3", "S-4");
+            useProviders(new LocalWindowsAuthenticationProviderDescription { Id = Guid.NewGuid(), Name = "Windows", EmployeeGroups = "Staff" });
+            accounts.EnableSyncTask(true);
+            runSync();
+            directory.RemoveUser("S-2");
+            runSync();
+
+            var lena = accounts.GetAccountByEmail("lena@example.org");
+            var sam = accounts.GetAccountByEmail("sam@example.org");
+            Assert.DoesNotContain(accounts.GetAccountByEmail("nina@example.org", true).Id, accounts.GetRelatedAccounts(RelationshipTypes.DirectReport, lena).Select(x => x.Id));
+            Assert.Equal(sam.Id, accounts.GetOrgChart(sam).Head.DirectReports.Single().DirectReports.Single().Account.Id);
+        }
+
         /// <summary>
         /// Synchronizes with the providers that support it and records the run, as the worker does
         /// for the account sync task.
