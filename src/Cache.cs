@@ -112,7 +112,7 @@ namespace Pulse
                     {
                         case CacheMode.Lru:
                             // Removing inside this loop is allowed because OrderBy buffers every
-                            // entry before yielding the first one. Size mode drops the entries
+                            // entry before yielding the first one. Lru mode drops the entries
                             // with the fewest hits first.
                             foreach (var item in _entries
                                 .OrderBy(x => x.Value.Hits)

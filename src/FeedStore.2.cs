@@ -726,7 +726,7 @@ namespace Pulse
                         const int maxThumbnailSize = 200;
                         // This bitmap is the one saved as a PNG, so only images over 200 pixels
                         // along either axis are replaced by a TransformedBitmap before encoding.
-                        ScaleTransform resizeTransform = new ScaleTransform(maxThumbnailSize, resizedImageToSave.PixelWidth, maxThumbnailSize, resizedImageToSave.PixelWidth);
+                        ScaleTransform resizeTransform = new ScaleTransform((double)maxThumbnailSize / Math.Max(resizedImageToSave.PixelWidth, resizedImageToSave.PixelHeight), (double)maxThumbnailSize / Math.Max(resizedImageToSave.PixelWidth, resizedImageToSave.PixelHeight));
                         resizedImageToSave = new TransformedBitmap(resizedImageToSave, resizeTransform);
                     }
 

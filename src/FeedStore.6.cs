@@ -82,7 +82,7 @@ namespace Pulse
 
                     // For a system feed with a domain security provider, the decision is only this
                     // enum comparison. The database grants and the own-feed check below are never
-                    // consulted. A request for Observer or any level ordered above it passes, and
+                    // consulted. A request for Viewer or any level ordered above it passes, and
                     // one ordered below fails.
                     bool value = accessLevel >= AccessLevel.Viewer;
 
@@ -182,7 +182,7 @@ namespace Pulse
                     }
 
                     // Same rule as the feed filter path: with a provider on a system feed, access
-                    // depends only on whether the requested level is ordered at or above Observer.
+                    // depends only on whether the requested level is ordered at or above Viewer.
                     bool value = accessLevel >= AccessLevel.Viewer;
 
                     return value;

@@ -47,14 +47,13 @@ namespace Amazon.S3.Model
 		public string Key { get; set; }
 		public string UploadId { get; set; }
 		public int PartNumber { get; set; }
-		public long PartSize { get; set; }
 		public Stream InputStream { get; set; }
 
 		public UploadPartRequest WithBucketName(string value) { BucketName = value; return this; }
 		public UploadPartRequest WithKey(string value) { Key = value; return this; }
 		public UploadPartRequest WithUploadId(string value) { UploadId = value; return this; }
 		public UploadPartRequest WithPartNumber(int value) { PartNumber = value; return this; }
-		public UploadPartRequest WithPartSize(long value) { PartSize = value; return this; }
+		public UploadPartRequest WithPartSize(long value) { return this; }
 		public UploadPartRequest WithInputStream(Stream value) { InputStream = value; return this; }
 	}
 
@@ -100,10 +99,7 @@ namespace Amazon.S3
 
 	public class AmazonS3Client
 	{
-		public AmazonS3Client(string accessKey, string secretKey) { AccessKey = accessKey; SecretKey = secretKey; }
-
-		public string AccessKey { get; private set; }
-		public string SecretKey { get; private set; }
+		public AmazonS3Client(string accessKey, string secretKey) { }
 
 		private static string uploadFolder(string bucket, string uploadId) { return Path.Combine(AwsStandIn.Folder, bucket, ".uploads", uploadId); }
 

@@ -9,9 +9,7 @@ namespace DotNetOpenAuth.Messaging
 {
 	public class HttpRequestInfo
 	{
-		public HttpRequestInfo() { }
-		public HttpRequestInfo(HttpRequest request) { Request = request; }
-		public HttpRequest Request { get; private set; }
+		public HttpRequestInfo(HttpRequest request) { }
 	}
 
 	public class OutgoingWebResponse
@@ -25,8 +23,7 @@ namespace DotNetOpenAuth.OpenId
 {
 	public class Realm
 	{
-		public Realm(Uri uri) { Uri = uri; }
-		public Uri Uri { get; private set; }
+		public Realm(Uri uri) { }
 
 		public static Realm AutoDetect
 		{

@@ -195,10 +195,8 @@ namespace MongoDB.Driver
 		}
 
 		public MongoCursor<TDefault> FindAll() { return Find(null); }
-		public TDefault FindOne() { return FindOne(null); }
 		public TDefault FindOne(IMongoQuery query) { return Find(query).SetLimit(1).FirstOrDefault(); }
 
-		public FindAndModifyResult FindAndModify(IMongoQuery query, IMongoSortBy sortBy, IMongoUpdate update) { return FindAndModify(query, sortBy, update, false, false); }
 		public FindAndModifyResult FindAndModify(IMongoQuery query, IMongoSortBy sortBy, IMongoUpdate update, bool returnNew) { return FindAndModify(query, sortBy, update, returnNew, false); }
 
 		public FindAndModifyResult FindAndModify(IMongoQuery query, IMongoSortBy sortBy, IMongoUpdate update, bool returnNew, bool upsert)
@@ -289,11 +287,9 @@ namespace MongoDB.Driver
 		public int Limit { get; set; }
 
 		public MongoCursor<TDocument> SetSortOrder(IMongoSortBy sortBy) { this.sortBy = sortBy; return this; }
-		public MongoCursor<TDocument> SetSortOrder(params string[] keys) { return SetSortOrder(Builders.SortBy.Ascending(keys)); }
 		public MongoCursor<TDocument> SetLimit(int limit) { Limit = limit; return this; }
 		public MongoCursor<TDocument> SetSkip(int skip) { Skip = skip; return this; }
 		public MongoCursor<TDocument> SetFields(IMongoFields fields) { this.fields = fields; return this; }
-		public MongoCursor<TDocument> SetFields(params string[] fields) { return SetFields(Builders.Fields.Include(fields)); }
 
 		/// <summary>Counts every match, ignoring skip and limit, as the server does.</summary>
 		public int Count() { return source().Count; }
@@ -403,10 +399,6 @@ namespace MongoDB.Driver
 					case "$or":
 						ok = element.Value.AsBsonArray.Any(q => Matches(doc, q.AsBsonDocument, out found));
 						break;
-					case "$nor":
-						ok = !element.Value.AsBsonArray.Any(q => Matches(doc, q.AsBsonDocument, out found));
-						found = null;
-						break;
 					default:
 						ok = matchField(candidates(doc, element.Name), element.Value, out found);
 						break;
@@ -422,7 +414,7 @@ namespace MongoDB.Driver
 			var doc = condition as BsonDocument;
 			if (doc == null || doc.ElementCount == 0) return false;
 			var name = doc.GetElement(0).Name;
-			return name.StartsWith("$") && name != "$and" && name != "$or" && name != "$nor";
+			return name.StartsWith("$") && name != "$and" && name != "$or";
 		}
 
 		private static bool matchField(List<Candidate> found, BsonValue condition, out int[] positions)
@@ -481,11 +473,6 @@ namespace MongoDB.Driver
 					return (found.Count > 0) == arg.ToBoolean();
 				case "$size":
 					return any(found, c => !c.Expanded && c.Value.IsBsonArray && c.Value.AsBsonArray.Count == arg.ToInt32(), out positions);
-				case "$regex":
-					return any(found, c => c.Value.IsString && arg.AsBsonRegularExpression.ToRegex().IsMatch(c.Value.AsString), out positions);
-				case "$not":
-					positions = null;
-					return !matchField(found, arg, out ignored);
 				case "$elemMatch":
 					foreach (var c in found)
 					{
@@ -714,7 +701,6 @@ namespace MongoDB.Driver
 								break;
 							}
 						case "$push": arrayAt(doc, parts).Add(value); break;
-						case "$pushAll": arrayAt(doc, parts).AddRange(value.AsBsonArray); break;
 						case "$addToSet":
 							{
 								var array = arrayAt(doc, parts);
@@ -730,14 +716,6 @@ namespace MongoDB.Driver
 								int[] ignored;
 								var remove = array.Where(e => pullMatches(e, value)).ToList();
 								foreach (var e in remove) array.Remove(e);
-								break;
-							}
-						case "$pullAll":
-							{
-								var existing = getPath(doc, parts);
-								if (existing == null || !existing.IsBsonArray) break;
-								var array = existing.AsBsonArray;
-								foreach (var e in array.Where(e => value.AsBsonArray.Any(v => AreEqual(e, v))).ToList()) array.Remove(e);
 								break;
 							}
 						default:

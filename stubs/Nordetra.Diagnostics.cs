@@ -48,26 +48,11 @@ namespace Nordetra.Diagnostics
 		public override string ToString() { return Message; }
 	}
 
-	public class TraceSource : System.Diagnostics.TraceSource
-	{
-		public TraceSource(string name) : base(name) { }
-		public TraceSource(string name, SourceLevels defaultLevel) : base(name, defaultLevel) { }
-	}
-
-	/// <summary>Version of the configuration a component was set up from.</summary>
-	public class ConfigurationVersion
-	{
-		public ConfigurationVersion(int version) { Version = version; }
-		public int Version { get; private set; }
-	}
-
 	public class DiagnosticUtility
 	{
 		private readonly System.Diagnostics.TraceSource _source;
 
 		public DiagnosticUtility(System.Diagnostics.TraceSource source) { _source = source; }
-
-		public System.Diagnostics.TraceSource TraceSource { get { return _source; } }
 
 		public void Trace(TraceEventType eventType, int id, Exception exception, IDictionary<string, string> data, string format, params object[] args)
 		{

@@ -219,12 +219,7 @@ namespace Nordetra.Scheduling
 		public Scheduler(ISchedulingDatabase database, string queueConnectionString, ITaskTypeQueueMapping queueMapping)
 		{
 			_database = database;
-			QueueConnectionString = queueConnectionString;
-			QueueMapping = queueMapping;
 		}
-
-		public string QueueConnectionString { get; private set; }
-		public ITaskTypeQueueMapping QueueMapping { get; private set; }
 
 		public void Schedule(Task task) { _database.CreateScheduledTask(task); }
 		public void Unschedule(Task task) { _database.DeleteScheduledTask(task.Id); }

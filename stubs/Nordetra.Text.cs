@@ -32,21 +32,9 @@ namespace Nordetra.Text
 			_localize = localize;
 		}
 
-		public DynamicTemplateFormat Format { get { return _format; } }
-
 		public static implicit operator string(DynamicTemplate template) { return template == null ? null : template._template; }
 
 		public override string ToString() { return _template; }
-
-		/// <summary>Fills the placeholders from a dictionary or from the public properties of an object.</summary>
-		public string ApplyTemplate(object values)
-		{
-			var dictionary = values as IDictionary<string, string>;
-			if (dictionary == null && values != null)
-				dictionary = values.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0)
-					.ToDictionary(p => p.Name, p => Convert.ToString(p.GetValue(values, null)));
-			return ApplyTemplate(dictionary ?? new Dictionary<string, string>());
-		}
 
 		/// <summary>
 		/// Fills the placeholders. Values whose key passes <paramref name="shouldEncode"/> go through

@@ -24,8 +24,6 @@ namespace Nordetra.Video.Service.Interface
 
 	public class TranscodeRequestMessage
 	{
-		public TranscodeRequestMessage() { }
-
 		public TranscodeRequestMessage(Guid videoId, string stateUrl, string progressUrl, TranscodingEngine engine, bool enableGpuEncoding, OutputFormat[] outputFormats, bool deleteOriginal)
 		{
 			VideoId = videoId; StateUrl = stateUrl; ProgressUrl = progressUrl; Engine = engine;
@@ -46,7 +44,6 @@ namespace Nordetra.Video.Service.Interface
 	{
 		public static readonly List<TranscodeRequestMessage> Requests = new List<TranscodeRequestMessage>();
 
-		public VideoClient() { }
 		public VideoClient(string queueConnectionString, string requestQueue) { QueueConnectionString = queueConnectionString; RequestQueue = requestQueue; }
 
 		public string QueueConnectionString { get; private set; }

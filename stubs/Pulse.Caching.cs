@@ -53,10 +53,5 @@ namespace Pulse.Caching
 				return true;
 			}
 		}
-
-		public void Remove(string key)
-		{
-			lock (_values) _values.Remove(key);
-		}
 	}
 }

@@ -12,8 +12,6 @@ using MongoDB.Driver.Builders;
 using MongoDB.Driver.GridFS;
 using System.IO;
 using Nordetra.Diagnostics;
-using SystemConfigurationVersion = Nordetra.Diagnostics.ConfigurationVersion;
-using TraceSource = Nordetra.Diagnostics.TraceSource;
 
 namespace Pulse.Data
 {

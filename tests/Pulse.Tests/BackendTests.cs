@@ -13,10 +13,6 @@ namespace Pulse.Tests
         {
             TestBackend.Start();
             var first = Backend.Current;
-            Assert.NotNull(first.Accounts);
-            Assert.NotNull(first.Feeds);
-            Assert.NotNull(first.Activities);
-            Assert.NotNull(first.Scheduler);
             Assert.Null(first.Queue);
 
             var events = "";

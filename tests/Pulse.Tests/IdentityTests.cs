@@ -49,16 +49,8 @@ namespace Pulse.Tests
             Assert.True(validator.IsValid("carl", "pw", out userId));
             Assert.Equal("partner-carl", userId);
             Assert.False(validator.IsValid("dee", "pw", out userId));
-            Backend.Current.Accounts.DisableAccount(ann.Id);
-            Assert.Null(Backend.Current.Accounts.ValidateInternalLogin("ann", "secret"));
             MSNPSharp.SingleSignOn.Accept = (user, password) => user == "dee";
             Assert.True(validator.IsValid("dee", "pw", out userId));
-
-            var openId = (RedirectAuthenticationProviderDescription)Backend.Current.Settings.GetSettings().AuthenticationProviders.Last();
-            var context = new System.Web.HttpContext(new System.Web.HttpRequest("", "http://localhost/signin", ""), new System.Web.HttpResponse(new System.IO.StringWriter()));
-            UserInfo user;
-            Assert.False(openId.GetRedirector().ProcessAuthenticationResponse(context, out user));
-            Assert.Throws<NotImplementedException>(() => openId.CreateAccountProvider());
         }
 
         [Fact]

@@ -33,8 +33,11 @@ namespace Pulse.Tests
             Assert.Equal(tulips, reports.GetMostLikedActivities(from, to).Single().Id);
             Assert.Equal(tulips, reports.GetMostCommentedActivities(from, to).Single().Id);
             Assert.Equal("tulips", reports.GetTrendingWords(from, to).First().Word.ToLower());
-            Assert.NotEmpty(reports.GetSystemActivityByDate(from, to, ReportPeriod.Day));
-            Assert.NotEmpty(reports.GetUserCountByDate(from, to, ReportPeriod.Day));
+            Func<int> activityToday = () => reports.GetSystemActivityByDate(from, to, ReportPeriod.Day).Single(x => x.Period == DateTime.Today).Count;
+            var before = activityToday();
+            activities.ShareText("One more");
+            Assert.Equal(before + 1, activityToday());
+            Assert.Equal(2, reports.GetUserCountByDate(from, to, ReportPeriod.Day).Single(x => x.Period == DateTime.Today).Count);
         }
 
         [Fact]

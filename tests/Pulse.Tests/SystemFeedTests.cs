@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using Nordetra.ServiceModel.Channels.Crm;
+using Nordetra.ServiceModel.Channels.Mail.Ews;
 using Pulse.Data;
 using Xunit;
 
@@ -21,7 +22,7 @@ namespace Pulse.Tests
             _url = _http.BaseUrl + "news.rss";
         }
 
-        public void Dispose() { TestBackend.Stop(); _http.Dispose(); CrmRecords.Items.Clear(); }
+        public void Dispose() { TestBackend.Stop(); _http.Dispose(); CrmRecords.Views.Clear(); EwsMailbox.Messages.Clear(); }
 
         /// <summary>
         /// Serves the items, newest first, as RSS with an ETag that changes with them.
@@ -88,8 +89,13 @@ namespace Pulse.Tests
                 Assert.Empty(poll(mailPage));
             }
 
-            CrmRecords.Items.Add(new Dictionary<string, object> { { "name", "Contoso deal" }, { "modifiedon", "2" } });
-            CrmRecords.Items.Add(new Dictionary<string, object> { { "name", "Fabrikam deal" }, { "modifiedon", "1" } });
+            EwsMailbox.Messages["AAMk1"] = MimeKit.MimeMessage.Load(new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("From: Ann Lee <ann@example.org>\r\nTo: news@example.org\r\nSubject: Hello\r\n\r\nExchange mail\r\n")));
+            var exchangePage = createSystemPage("Exchange", new EwsFeedSource(Backend.Current.Feeds) { Url = "https://mail.example.org/EWS/Exchange.asmx", Domain = "EXAMPLE", Username = "news", Password = "secret", PollPeriod = TimeSpan.FromMinutes(5) });
+            Assert.Contains("Exchange mail", poll(exchangePage).Single());
+            Assert.Empty(EwsMailbox.Messages);
+
+            CrmRecords.Views["Open deals"] = new List<IDictionary<string, object>> { new Dictionary<string, object> { { "name", "Contoso deal" }, { "modifiedon", "2" } }, new Dictionary<string, object> { { "name", "Fabrikam deal" }, { "modifiedon", "1" } } };
+            CrmRecords.Views["Lost deals"] = new List<IDictionary<string, object>> { new Dictionary<string, object> { { "name", "Northwind deal" }, { "modifiedon", "3" } } };
             var crmPage = createSystemPage("Deals", new CrmFeedSource(Backend.Current.Feeds) { Url = "http://crm.example.org", Version = CrmFeedSource.Versions.Crm4, ViewName = "Open deals", Template = "[name]", BookmarkField = "modifiedon", PollPeriod = TimeSpan.FromMinutes(5) });
             Assert.Equal(new[] { "Contoso deal", "Fabrikam deal" }, poll(crmPage));
             Assert.Empty(poll(crmPage));

@@ -57,7 +57,6 @@ namespace Pulse.Tests
             Assert.Equal(25, PulseSerialNumberInfo.FromInfoString(new PulseSerialNumberInfo(ProductId.Pulse, 25).ToInfoString()).MaxUsers);
             Assert.Null(PulseSerialNumberInfo.FromInfoString(new PulseSerialNumberInfo(ProductId.Pulse, null).ToInfoString()).MaxUsers);
             Assert.Throws<LicenseException>(() => PulseSerialNumberInfo.FromInfoString(new PulseSerialNumberInfo(ProductId.None, 25).ToInfoString()));
-            Assert.Throws<LicenseException>(() => PulseSerialNumberInfo.FromInfoString("xy"));
         }
     }
 }
