@@ -205,13 +205,21 @@ namespace Pulse.Data
 				select x["domainSecurityId"].AsGuid;
 		}
 
-		private IEnumerable<Guid> getAllowedFeedFilters(IEnumerable<Guid> domainSecurityIds)
+		/// <summary>
+		/// The live feeds that hold a filter under one of the domain securities.
+		/// </summary>
+		private MongoCursor<BsonDocument> getAllowedFeeds(IEnumerable<Guid> domainSecurityIds)
 		{
-			MongoCursor<BsonDocument> source = this.Feeds.Find(Query.And(new IMongoQuery[]
+			return this.Feeds.Find(Query.And(new IMongoQuery[]
 			{
 				Query.In("filters.domainSecurityId", domainSecurityIds.ToBsonArray()),
 				Query.EQ("deleted", false)
 			}));
+		}
+
+		private IEnumerable<Guid> getAllowedFeedFilters(IEnumerable<Guid> domainSecurityIds)
+		{
+			MongoCursor<BsonDocument> source = getAllowedFeeds(domainSecurityIds);
 			// Every filter of a matching feed is returned, not only the filter whose domain
 			// security matched.
 			return source.SelectMany((BsonDocument x) => x["filters"].AsBsonArray).OfType<BsonDocument>().Select((BsonDocument x) => x["feedFilterId"].AsGuid);

@@ -40,12 +40,9 @@ namespace Pulse.Data
 
         public List<object> ListUserFollowingByAccountId(Guid accountId)
         {
-            // get the feeds the account follows
-            var followedFeeds = getFeedsByFeedFilterIds(getAccountSubscribedFeedFilters(accountId)).Select(x => x["feedId"].AsGuid);
-
             // get all user accounts whose feed it follows
-            var accDocs = Accounts.Find(Query.And(Query.EQ("type", "user"), Query.EQ("deleted", false), Query.In("feedId", followedFeeds.ToBsonArray())));
-            return accDocs.Select(x => getAccountRow(x)).ToList();
+            int rowsTotal;
+            return listAccounts("user", null, EntityListViewType.FollowedByMe, accountId, out rowsTotal, null, null).Select(x => getAccountRow(x)).ToList();
         }
 
         public List<UserRow> ListUsers(Guid? currentAccountId, out int rowsTotal, string view = "all", bool? excludeUnregistered = null, bool? includeCustomers = null, bool? includeDisabledUser = null, int? pagingSize = null, int? currentPage = null)
@@ -174,57 +171,13 @@ namespace Pulse.Data
         }
 
         /// <summary>
-        /// This walks two levels of nesting: activity, then comments, likes, history and answers, then the
-        /// comments and likes of each answer. Entries without a non-null activityId are skipped,
-        /// and duplicate ids are kept.
+        /// The ids of the activities and of everything held inside them: comments, likes, history
+        /// and answers, with the comments and likes of each answer. Entries without a non-null
+        /// activityId are skipped, and duplicate ids are kept.
         /// </summary>
         private IEnumerable<Guid> getActivityIds(IEnumerable<MongoDB.Bson.BsonDocument> docs)
         {
-            var res = new List<Guid>();
-
-            //first level
-            res.AddRange(docs.Where(x => x.ContainsNotNull("activityId")).Select(x => x["activityId"].AsGuid));
-
-            //second level
-            res.AddRange(
-                docs.Where(x => x.ContainsNotNull("comments"))
-                    .SelectMany(x => x["comments"].AsBsonArray.OfType<BsonDocument>())
-                    .Where(x => x.ContainsNotNull("activityId"))
-                    .Select(x => x["activityId"].AsGuid));
-
-            res.AddRange(
-                docs.Where(x => x.ContainsNotNull("likes"))
-                    .SelectMany(x => x["likes"].AsBsonArray.OfType<BsonDocument>())
-                    .Where(x => x.ContainsNotNull("activityId"))
-                    .Select(x => x["activityId"].AsGuid));
-
-            res.AddRange(
-                docs.Where(x => x.ContainsNotNull("history"))
-                    .SelectMany(x => x["history"].AsBsonArray.OfType<BsonDocument>())
-                    .Where(x => x.ContainsNotNull("activityId"))
-                    .Select(x => x["activityId"].AsGuid));
-
-            // Answers are gathered once and reused for the three following lookups, because each
-            // answer can carry its own activityId, comments and likes.
-            var answers = docs.Where(x => x.ContainsNotNull("answers")).SelectMany(x => x["answers"].AsBsonArray.OfType<BsonDocument>());
-
-            res.AddRange(answers
-                        .Where(x => x.ContainsNotNull("activityId"))
-                        .Select(x => x["activityId"].AsGuid));
-
-            res.AddRange(
-                answers.Where(x => x.ContainsNotNull("comments"))
-                       .SelectMany(x => x["comments"].AsBsonArray.OfType<BsonDocument>())
-                       .Where(x => x.ContainsNotNull("activityId"))
-                       .Select(x => x["activityId"].AsGuid));
-
-            res.AddRange(
-                answers.Where(x => x.ContainsNotNull("likes"))
-                       .SelectMany(x => x["likes"].AsBsonArray.OfType<BsonDocument>())
-                       .Where(x => x.ContainsNotNull("activityId"))
-                       .Select(x => x["activityId"].AsGuid));
-
-            return res;
+            return docs.SelectMany(selfAndChildren).Where(x => x.ContainsNotNull("activityId")).Select(x => x["activityId"].AsGuid).ToList();
         }
 
         /* Avatar functions

@@ -216,8 +216,7 @@ namespace Pulse.Data
         public object[] ListOnlineFollowedAccounts(Guid accountId, DateTime since)
         {
             // The followed accounts seen since the given time, each resolved through GetAccount.
-            var followed = getFeedsByFeedFilterIds(getAccountSubscribedFeedFilters(accountId)).Select(x => x["feedId"].AsGuid);
-            var followedIds = Accounts.Find(Query.And(Query.In("feedId", followed.ToBsonArray()), Query.NE("accountId", accountId))).Select(x => x["accountId"].AsGuid);
+            var followedIds = Accounts.Find(followedByQuery(accountId)).Select(x => x["accountId"].AsGuid);
             return OnlineAccounts.Find(Query.And(Query.GTE("lastOnlineUtc", since), Query.In("accountId", followedIds.ToBsonArray())))
                 .Select(x => GetAccount(x["accountId"].AsGuid, null))
                 .ToArray();

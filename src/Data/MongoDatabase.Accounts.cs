@@ -43,11 +43,7 @@ namespace Pulse.Data
 			if (filter != null) queries.Add(filter);
 
 			if (view == EntityListViewType.FollowedByMe)
-			{
-				var feedIds = getFeedsByFeedFilterIds(getAccountSubscribedFeedFilters(currentAccountId.Value)).Select(x => x["feedId"].AsGuid);
-				queries.Add(Query.In("feedId", feedIds.ToBsonArray()));
-				queries.Add(Query.NE("accountId", currentAccountId.Value));
-			}
+				queries.Add(followedByQuery(currentAccountId.Value));
 
 			var cursor = Accounts.Find(Query.And(queries.ToArray()));
 			rowsTotal = cursor.Count();
@@ -75,6 +71,15 @@ namespace Pulse.Data
 			}
 
 			return cursor.ToList();
+		}
+
+		/// <summary>
+		/// The accounts whose feeds the account follows, itself left out.
+		/// </summary>
+		private IMongoQuery followedByQuery(Guid accountId)
+		{
+			var feedIds = getFeedsByFeedFilterIds(getAccountSubscribedFeedFilters(accountId)).Select(x => x["feedId"].AsGuid);
+			return Query.And(Query.In("feedId", feedIds.ToBsonArray()), Query.NE("accountId", accountId));
 		}
 
 		private List<SystemRow> listSystems(EntityListViewType view, Guid? currentAccountId, out int rowsTotal, int? pagingSize, int? currentPage)

@@ -374,7 +374,7 @@ namespace Pulse.Data {
 
 			// Browsable pages, and the others whose feed the account may view.
 			var ids = getAllowedDomainSecurityForAccount(currentAccountId, AccessLevel.Viewer);
-			var feedIds = getFeedsByFeedFilterIds(getAllowedFeedFilters(ids)).Select(x => x["feedId"].AsGuid);
+			var feedIds = getAllowedFeeds(ids).Select(x => x["feedId"].AsGuid);
 			queries.Add(Query.Or(Query.EQ("isBrowsable", true), Query.In("feedId", feedIds.ToBsonArray())));
 
 			var query = Query.And(queries.ToArray());
