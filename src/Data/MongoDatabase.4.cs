@@ -110,7 +110,7 @@ namespace Pulse.Data
 
                 if (type == ActivityTypes.Like)
                 {
-                    foreach (var like in getLikes(activityDoc))
+                    foreach (var like in getLikes(activityDoc).Where(x => !x["deleted"].AsBoolean))
                     {
                         if (timeCheck(like["postedUtc"].AsDateTime))
                         {
@@ -119,7 +119,7 @@ namespace Pulse.Data
                     }
                     foreach (var answerDoc in getAnswers(activityDoc))
                     {
-                        foreach (var like in getLikes(answerDoc))
+                        foreach (var like in getLikes(answerDoc).Where(x => !x["deleted"].AsBoolean))
                         {
                             if (timeCheck(like["postedUtc"].AsDateTime))
                             {
@@ -368,25 +368,25 @@ namespace Pulse.Data
                 Query.EQ("deleted", false),
                 Query.EQ("disabled", false),
                 Query.In("type", BsonArray.Create(new string[] { "user", "system" })),
-                Query.Exists("accountStats.totalFollows", true),
-                Query.NE("accountStats.totalFollows", BsonNull.Value)
+                Query.Exists("accountStats.totalFollowed", true),
+                Query.NE("accountStats.totalFollowed", BsonNull.Value)
             }));
             // Sorting and the limit of 20 are applied on the server, so only the top documents are
             // transferred.
-            var accountCursorSorted = accountCursor.SetSortOrder(SortBy.Descending("accountStats.totalFollows")).SetLimit(20);
+            var accountCursorSorted = accountCursor.SetSortOrder(SortBy.Descending("accountStats.totalFollowed")).SetLimit(20);
             return accountCursorSorted.Select(
                 x =>
                 {
                     int totalFollows = 0;
 
-                    // totalFollows is read whatever its number type: the stats counters are kept
-                    // as Int64.
+                    // totalFollowed, the followers, is read whatever its number type: the stats
+                    // counters are kept as Int64.
                     if (x.ContainsNotNull("accountStats") && x["accountStats"].IsBsonDocument)
                     {
                         var accountStatsDoc = x["accountStats"].AsBsonDocument;
-                        if (accountStatsDoc != null && accountStatsDoc.ContainsNotNull("totalFollows") && accountStatsDoc["totalFollows"].IsNumeric)
+                        if (accountStatsDoc != null && accountStatsDoc.ContainsNotNull("totalFollowed") && accountStatsDoc["totalFollowed"].IsNumeric)
                         {
-                            totalFollows = accountStatsDoc["totalFollows"].ToInt32();
+                            totalFollows = accountStatsDoc["totalFollowed"].ToInt32();
                         }
 
                     }

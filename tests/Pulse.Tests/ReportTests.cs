@@ -29,7 +29,9 @@ namespace Pulse.Tests
             var to = DateTime.UtcNow.AddDays(1);
             Assert.Equal(ann.Id, reports.GetMostActiveAccounts(from, to).First().AccountId);
             Assert.Equal(garden.Id, reports.GetMostActivePages(from, to).Single().PageId);
-            Assert.Equal(ann.Id, reports.GetMostFollowedAccounts().First().AccountId);
+            Backend.Current.Feeds.SubscribeToPage(garden);
+            var mostFollowed = reports.GetMostFollowedAccounts().First();
+            Assert.Equal(new object[] { ann.Id, 1 }, new object[] { mostFollowed.AccountId, mostFollowed.Count });
             Assert.Equal(tulips, reports.GetMostLikedActivities(from, to).Single().Id);
             Assert.Equal(tulips, reports.GetMostCommentedActivities(from, to).Single().Id);
             Assert.Equal("tulips", reports.GetTrendingWords(from, to).First().Word.ToLower());
@@ -61,6 +63,7 @@ namespace Pulse.Tests
             var from = DateTime.UtcNow.AddDays(-1);
             var to = DateTime.UtcNow.AddDays(1);
             Assert.Equal(2, reports.GetMostCommentedAccounts(from, to).Single().Count);
+            Assert.Equal(1, reports.GetMostLikedAccounts(from, to).Single().Count);
             Assert.Equal(new[] { first }, reports.GetMostLikedActivities(from, to).Select(x => x.Id));
         }
 
