@@ -282,6 +282,14 @@ namespace Pulse.Data
 			return new List<BsonDocument>();
 		}
 
+		/// <summary>
+		/// The likes that stand: withdrawn likes keep their element with deleted set.
+		/// </summary>
+		private IEnumerable<BsonDocument> getStandingLikes(BsonDocument parent)
+		{
+			return getLikes(parent).Where(x => !x["deleted"].AsBoolean);
+		}
+
 		private IEnumerable<BsonDocument> getAnswers(BsonDocument questionDoc)
 		{
 			// UX bugfix: sometimes doc was found and answers array does not exist

@@ -110,7 +110,7 @@ namespace Pulse.Data
 
                 if (type == ActivityTypes.Like)
                 {
-                    foreach (var like in getLikes(activityDoc).Where(x => !x["deleted"].AsBoolean))
+                    foreach (var like in getStandingLikes(activityDoc))
                     {
                         if (timeCheck(like["postedUtc"].AsDateTime))
                         {
@@ -119,7 +119,7 @@ namespace Pulse.Data
                     }
                     foreach (var answerDoc in getAnswers(activityDoc))
                     {
-                        foreach (var like in getLikes(answerDoc).Where(x => !x["deleted"].AsBoolean))
+                        foreach (var like in getStandingLikes(answerDoc))
                         {
                             if (timeCheck(like["postedUtc"].AsDateTime))
                             {
@@ -243,7 +243,7 @@ namespace Pulse.Data
                     //get likes for pulse object
                     if (timeCheck(activityDoc["postedUtc"].AsDateTime))
                     {
-                        foreach (var like in getLikes(activityDoc).Where(x => !x["deleted"].AsBoolean))
+                        foreach (var like in getStandingLikes(activityDoc))
                         {
                             activityComment.Increment(activityDoc["activityId"].AsGuid);
                         }
@@ -253,7 +253,7 @@ namespace Pulse.Data
                     {
                         if (timeCheck(answerDoc["postedUtc"].AsDateTime))
                         {
-                            foreach (var like in getLikes(answerDoc).Where(x => !x["deleted"].AsBoolean))
+                            foreach (var like in getStandingLikes(answerDoc))
                             {
                                 activityComment.Increment(answerDoc["activityId"].AsGuid);
                             }
