@@ -350,7 +350,7 @@ namespace Pulse.Data
                     }
                     if (type == ActivityTypes.Like)
                     {
-                        foreach (var like in getLikes(doc))
+                        foreach (var like in getStandingLikes(doc))
                         {
                             fileComment.Increment(doc["activityId"].AsGuid);
                         }
@@ -420,8 +420,8 @@ namespace Pulse.Data
             List<StorageUsageRow> storageUsages = new List<StorageUsageRow>();
             while (currentDate < endDate)
             {
-                var fileCursor = Files.Find(Query.LTE("postedUtc", endDate));
-                var imageCursor = Images.Find(Query.LTE("postedUtc", endDate.Value));
+                var fileCursor = Files.Find(Query.LT("postedUtc", currentDate.AddDays(1)));
+                var imageCursor = Images.Find(Query.LT("postedUtc", currentDate.AddDays(1)));
                 var fileClam = GridFS.Find(Query.In("_id", fileCursor.Select(x => x["gridFSId"].AsObjectId).ToBsonArray()));
                 var imageClam = GridFS.Find(Query.In("_id", imageCursor.Select(x => x["gridFSId"].AsObjectId).ToBsonArray()));
                 // Sizes come from the GridFS length of each stored file, summed as bytes into a

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -19,7 +20,7 @@ namespace Pulse.Tests
             var garden = TestBackend.CreatePage("Gardening", ann);
             TestBackend.SignIn(ann);
             var tulips = activities.ShareText("Tulips tulips everywhere", Backend.Current.Feeds.GetPrimaryPageFeedFilter(garden).FeedFilterId);
-            activities.ShareText("Tulips again");
+            activities.ShareText("Tulips again", fileId: Backend.Current.Feeds.CreateFile(new MemoryStream(new byte[5]), "bulbs.bin", "application/octet-stream"));
             TestBackend.SignIn(bob);
             activities.AddComment(tulips, "Lovely");
             activities.CreateLike(tulips);
@@ -40,6 +41,7 @@ namespace Pulse.Tests
             activities.ShareText("One more");
             Assert.Equal(before + 1, activityToday());
             Assert.Equal(2, reports.GetUserCountByDate(from, to, ReportPeriod.Day).Single(x => x.Period == DateTime.Today).Count);
+            Assert.Equal(new[] { 0L, 5L }, reports.GetStorageUsageByDate(DateTime.Today.AddDays(-1), DateTime.Today.AddDays(1)).Select(x => x.FileSize));
         }
 
         [Fact]
@@ -50,8 +52,9 @@ namespace Pulse.Tests
             var ann = TestBackend.CreateUser("Ann", "Lee");
             var bob = TestBackend.CreateUser("Bob", "Stone");
             TestBackend.SignIn(ann);
-            var first = activities.ShareText("First post");
-            var second = activities.ShareText("Second post");
+            Func<Guid> file = () => Backend.Current.Feeds.CreateFile(new MemoryStream(new byte[1]), "notes.bin", "application/octet-stream");
+            var first = activities.ShareText("First post", fileId: file());
+            var second = activities.ShareText("Second post", fileId: file());
             TestBackend.SignIn(bob);
             foreach (var post in new[] { first, second })
             {
@@ -65,6 +68,7 @@ namespace Pulse.Tests
             Assert.Equal(2, reports.GetMostCommentedAccounts(from, to).Single().Count);
             Assert.Equal(1, reports.GetMostLikedAccounts(from, to).Single().Count);
             Assert.Equal(new[] { first }, reports.GetMostLikedActivities(from, to).Select(x => x.Id));
+            Assert.Equal(new[] { first }, reports.GetMostLikedFileShares(from, to).Select(x => x.Id));
         }
 
         [Fact]
