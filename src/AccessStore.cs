@@ -72,7 +72,7 @@ namespace Pulse
             }
 
             var xmlKey = Convert.FromBase64String(publicKey);
-            var key = '|' + resource + '|' + DateTime.UtcNow + '|' + type;
+            var key = '|' + resource + '|' + DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) + '|' + type;
             var data = accountKey + key;
             using (var rsa = new RSACryptoServiceProvider())
             {
@@ -119,7 +119,7 @@ namespace Pulse
 
         public void GenerateAuthenticationKeys(out string publicKey, out string privateKey)
         {
-            using (var rsa = new RSACryptoServiceProvider())
+            using (var rsa = new RSACryptoServiceProvider(2048))
             {
                 byte[] publicXmlKey = rsa.ExportCspBlob(false);
                 byte[] privateXmlKey = rsa.ExportCspBlob(true);
@@ -252,7 +252,7 @@ namespace Pulse
 					else
 					{
 						expirationDateTime = DateTime.UtcNow.AddMinutes(DefaultExpirationMinutes);
-						token.Expiration = DefaultExpirationMinutes;
+						token.Expiration = DefaultExpirationMinutes * 60;
 					}
 				}
                 _database.CreateAuthorizationToken(new Data.AuthorizationTokenRow(Guid.NewGuid(), user.Id, client.Id, token.Value, DateTime.UtcNow, expirationDateTime));

@@ -31,6 +31,7 @@ namespace Pulse.Tests
 
             var expired = access.GetAccessToken("planner-key", ann, true, TimeSpan.FromSeconds(-1));
             Assert.False(access.GetAccountForToken(expired.Value, out account, out client));
+            Assert.Equal(3600, access.GetAccessToken("planner-key", ann, true).Expiration);
 
             Assert.Equal(AppPermission.None, access.GetMyPermission(app));
             access.SetMyPermission(app, AppPermission.ViewProfile | AppPermission.ReadPublicPosts);
