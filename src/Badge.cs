@@ -21,7 +21,15 @@ public class Badge
 
 	public Badge(Guid id, string name, string originalName, string description)
 	{
-		var badgeType = GetBadgeType(id);
+		var badgeType = "";
+		try
+		{
+			badgeType = GetBadgeType(id);
+		}
+		catch (NotFoundPulseException)
+		{
+			// Not a resources-stored badge; the locally-stored values are used as given
+		}
         Id = id;
         Name = name;
         Description = description;
