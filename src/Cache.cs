@@ -38,7 +38,7 @@ namespace Pulse
                 set { _value = value; } 
             }
 
-            public DateTime LastAccessed { get; private set; }
+            public DateTime LastAccessed { get; set; }
             public TimeSpan TimeTillExpiration { get; private set; }
             public DateTime Added { get; private set; }
             public long Hits;
@@ -235,6 +235,7 @@ namespace Pulse
                     }
                     else
                     {
+                        entry.LastAccessed = DateTime.UtcNow;
                         Interlocked.Increment(ref entry.Hits);
                         Interlocked.Increment(ref _hits);
                         return entry.Value;
