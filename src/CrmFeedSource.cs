@@ -167,6 +167,7 @@ namespace Pulse
 				new PulseCrmFeedPersistenceProvider(this.FeedStore, this.Id);
 			string state = (string)persistenceProvider.RetrieveState();
 			bool first = true;
+			string newState = null;
 			var template = new DynamicTemplate(this.Template);
 			System.Collections.IEnumerable result;
 			if(client == null)
@@ -196,6 +197,7 @@ namespace Pulse
 				catch (Exception ex)
 					{
 					Console.WriteLine(ex.ToString());
+					throw;
 					}
 				if (!string.IsNullOrEmpty(BookmarkField))
 					{
@@ -206,7 +208,7 @@ namespace Pulse
 						}
 					if (first)
 						{
-						persistenceProvider.PersistState(lastUpdate);
+						newState = lastUpdate;
 						}
 					}
 				if (update != null)
@@ -214,6 +216,10 @@ namespace Pulse
 					yield return update;
 					}
 				first = false;
+				}
+			if (newState != null)
+				{
+				persistenceProvider.PersistState(newState);
 				}
 			}
 		}
