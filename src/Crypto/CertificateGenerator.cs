@@ -110,6 +110,13 @@ namespace Pulse.Crypto
             // The extended key usage limits the certificate to server authentication.
             generator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(KeyPurposeID.IdKPServerAuth));
 
+            // add the subject alternative name extension
+            if (!string.IsNullOrEmpty(subjectAlternativeName))
+                generator.AddExtension(
+                    X509Extensions.SubjectAlternativeName,
+                    false,
+                    new GeneralNames(new GeneralName(GeneralName.Rfc822Name, subjectAlternativeName)));
+
             // we first do a self signed certificate
             var workaroundCert = generator.Generate(keypair.Private);
 
@@ -128,8 +135,8 @@ namespace Pulse.Crypto
             //privatekey
             RsaPrivateCrtKeyParameters privateKey = (RsaPrivateCrtKeyParameters)keypair.Private;
 
-            // Both generator methods use the same machine-wide container name, so each import
-            // overwrites the key stored there by the previous call.
+            // Root keys use a fixed machine-wide container name, so each root import overwrites
+            // the root key stored there by the previous call.
             CspParameters csp = new CspParameters();
             csp.KeyContainerName = "PulseKeyContainer";
             csp.Flags = CspProviderFlags.UseMachineKeyStore;
@@ -254,6 +261,13 @@ namespace Pulse.Crypto
                 false,
                 new SubjectKeyIdentifierStructure(keypair.Public));
 
+            // add the subject alternative name extension
+            if (!string.IsNullOrEmpty(subjectAlternativeName))
+                generator.AddExtension(
+                    X509Extensions.SubjectAlternativeName,
+                    false,
+                    new GeneralNames(new GeneralName(GeneralName.Rfc822Name, subjectAlternativeName)));
+
             // finally the signing key for the certificate itself
             var cert = generator.Generate(DotNetUtilities.GetKeyPair(rootCertificate.PrivateKey).Private);
             // The encoded certificate holds no private key, so the key is attached below in the
@@ -264,7 +278,7 @@ namespace Pulse.Crypto
             RsaPrivateCrtKeyParameters privateKey = (RsaPrivateCrtKeyParameters)keypair.Private;
 
             CspParameters csp = new CspParameters();
-            csp.KeyContainerName = "PulseKeyContainer";
+            csp.KeyContainerName = "PulseKeyContainer-" + Guid.NewGuid().ToString("N");
             csp.Flags = CspProviderFlags.UseMachineKeyStore;
 
             RSACryptoServiceProvider rsaCryptoServiceProvider = new RSACryptoServiceProvider(csp);
