@@ -68,19 +68,19 @@ namespace Pulse
 						{
 						// mention is an account
 						Account account = (Account)o;
-						linkText = string.Format("<a class='name' href='{0}' rel='{2}'>{3}</a>", _settings.SiteUrl + "/streams/" + account.FeedId + "/activities", key, account.Id, account.DisplayName);
+						linkText = string.Format("<a class='name' href='{0}' rel='{2}'>{3}</a>", _settings.SiteUrl + "/streams/" + account.FeedId + "/activities", key, account.Id, System.Net.WebUtility.HtmlEncode(account.DisplayName));
 						}
 					else if (o is Page)
 						{
 						// mention is a page
 						Page page = (Page)o;
-						linkText = string.Format("<a class='name' href='{0}' rel='{2}'>{3}</a>", _settings.SiteUrl + "/streams/" + page.FeedId + "/activities", key, page.Id, page.Name);
+						linkText = string.Format("<a class='name' href='{0}' rel='{2}'>{3}</a>", _settings.SiteUrl + "/streams/" + page.FeedId + "/activities", key, page.Id, System.Net.WebUtility.HtmlEncode(page.Name));
 						}
 					else if (o is ShareFileActivity)
 						{
 						// mention is a file
 						ShareFileActivity file = (ShareFileActivity)o;
-						linkText = string.Format("<a class='name' href='{0}/{2}/activities/{3}' rel='{2}'>{4}</a>", _settings.SiteUrl + "/streams/" + file.To.FeedId + "/activities/" + file.Id, key, file.To.FeedId, file.Id, file.FileName);
+						linkText = string.Format("<a class='name' href='{0}/{2}/activities/{3}' rel='{2}'>{4}</a>", _settings.SiteUrl + "/streams", key, file.To.FeedId, file.Id, System.Net.WebUtility.HtmlEncode(file.FileName));
 						}
 
 					return linkText;
