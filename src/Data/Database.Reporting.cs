@@ -409,12 +409,9 @@ namespace Pulse.Data
                 using (var cmd = new SqlCommand("Report_Trending_Words", connection))
                 {
                     cmd.CommandType = CommandType.StoredProcedure;
-                    // Sent as strings in the current culture's short date format, so the time of
-                    // day is dropped. For example, 14:30 on a given day becomes just that day. The
-                    // procedure must parse the string according to the SQL Server session's date
-                    // settings.
-                    cmd.Parameters.AddWithValue("@startDate", startDate.ToShortDateString());
-                    cmd.Parameters.AddWithValue("@endDate", endDate.ToShortDateString());
+                    // Sent as date values, including the time of day, as in the other reports.
+                    cmd.Parameters.AddWithValue("@startDate", startDate);
+                    cmd.Parameters.AddWithValue("@endDate", endDate);
                     cmd.Parameters.AddWithValue("@timeZoneOffset", timeZoneOffset);
 
                     using (var r = cmd.ExecuteReader())
