@@ -55,9 +55,9 @@ namespace Pulse.Data
                     {
                         command.CommandType = CommandType.StoredProcedure;
                         command.Parameters.AddWithValue("@rolename", "db_owner");
-                        // In this method the member passed to sp_addrolemember is the login name
-                        // itself, not the user PulseWeb created just above.
-                        command.Parameters.AddWithValue("@membername", userName);
+                        // The role is granted to the database user PulseWeb created just above,
+                        // not to the login name.
+                        command.Parameters.AddWithValue("@membername", "PulseWeb");
                         command.ExecuteNonQuery();
                     }
                 }
