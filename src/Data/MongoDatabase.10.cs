@@ -27,9 +27,9 @@ namespace Pulse.Data {
       if (doc != null) {
         // The database query only proves that some link in the array matches each field on its
         // own, so the row is filtered again here so that all fields match on the same link.
-        // SingleOrDefault throws if two links on the group match, so each system/key/provider
-        // triple is expected to be unique.
-        return getGroupLinkRows(doc).SingleOrDefault(x => (x.ExternalSystem == externalSystem) && (x.ExternalSystemKey == externalSystemKey) && ((x.AuthenticationProviderId == authenticationProviderId) || (authenticationProviderId == DatabaseConstants.AuthenticationProviders.Any)));
+        // With the Any sentinel several links on the group may match, and the first one is
+        // returned.
+        return getGroupLinkRows(doc).FirstOrDefault(x => (x.ExternalSystem == externalSystem) && (x.ExternalSystemKey == externalSystemKey) && ((x.AuthenticationProviderId == authenticationProviderId) || (authenticationProviderId == DatabaseConstants.AuthenticationProviders.Any)));
       }
 
       return null;
@@ -58,8 +58,8 @@ namespace Pulse.Data {
       var doc = Groups.FindOne(Query.EQ("groupId", groupId));
 
       // A group document without both fields is treated as having no settings. A missing group
-      // document throws here, because doc is dereferenced without a null check.
-      if (doc.ContainsNotNull("groupSettingId") && doc.ContainsNotNull("hostSiteUrl")) {
+      // document also yields null.
+      if (doc != null && doc.ContainsNotNull("groupSettingId") && doc.ContainsNotNull("hostSiteUrl")) {
         return getGroupSettingRow(doc);
       }
 
@@ -224,8 +224,8 @@ namespace Pulse.Data {
     }
     public ListRow GetListParent(System.Guid listId) {
       var doc = Lists.FindOne(Query.EQ("listId", listId));
-      // Contains checks only that the key exists, so a stored null parent would fail at AsGuid.
-      if (doc.Contains("listParentId")) {
+      // A missing list or a missing or null parent id yields null.
+      if (doc != null && doc.ContainsNotNull("listParentId")) {
         return getListRow(Lists.FindOne(Query.EQ("listId", doc["listParentId"].AsGuid)));
       }
       return null;
