@@ -174,7 +174,8 @@ namespace Pulse.Data
                     var feedFilterDocs = getFeedFilters(feedDoc);
                     foreach (var feedFilterDoc in feedFilterDocs)
                     {
-                        result.Add(getFeedFilterRow(feedFilterDoc, feedDoc["feedId"].AsGuid));
+                        if (feedFilterIds.Contains(feedFilterDoc["feedFilterId"].AsGuid))
+                            result.Add(getFeedFilterRow(feedFilterDoc, feedDoc["feedId"].AsGuid));
                     }
                 }
             }
@@ -183,7 +184,7 @@ namespace Pulse.Data
 
         public List<FeedFilterRow> ListFeedSubscriptionsByAccountForAccount(Guid accountId, Guid forAccountId)
         {
-            var feedIds = getAccountSubscribedFeedFilters(forAccountId);
+            var feedIds = getAccountSubscribedFeedFilters(accountId);
             var result = new List<FeedFilterRow>();
             foreach (var feedId in feedIds)
             {

@@ -30,6 +30,7 @@ namespace Pulse.Tests
             var followed = feeds.ListMySubscriptions().Select(x => x.FeedId).ToList();
             Assert.Contains(bob.FeedId, followed);
             Assert.Contains(page.FeedId, followed);
+            Assert.Single(followed, bob.FeedId);
             Assert.Equal(1, accounts.GetAccountFollowerStats(bob.Id, false).FollowerUsers);
             int total;
             Assert.Equal(new[] { bob.Id }, accounts.ListUsers(out total, EntityListViewType.FollowedByMe).Select(x => x.Id));
