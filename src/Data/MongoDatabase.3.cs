@@ -497,7 +497,7 @@ namespace Pulse.Data
 			};
 
 			// Fill out Last* fields.
-			if(doc.ContainsNotNull("directMessages"))
+			if(doc.ContainsNotNull("directMessages") && doc["directMessages"].AsBsonArray.Count > 0)
 			{
 				// We order it descending becuase we want the most recent.  Sequence is ascending as time passes.
 				directMessageDocs = doc["directMessages"].AsBsonArray.OfType<BsonDocument>().OrderByDescending(x => x["sequence"].AsInt64);
