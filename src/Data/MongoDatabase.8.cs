@@ -376,7 +376,7 @@ namespace Pulse.Data {
 		}
 
 		public void CreateFeedViewMember(Guid id, Guid feedViewId, Guid feedFilterId) {
-			if (FeedViews.Count(Query.And(Query.EQ("feedViewId", feedViewId), Query.ElemMatch("feedFilters", Query.And(Query.EQ("feedFilterId", feedFilterId), Query.EQ("feedViewFeedId", id))))) < 1) {
+			if (FeedViews.Count(Query.And(Query.EQ("feedViewId", feedViewId), Query.ElemMatch("feedFilters", Query.And(Query.EQ("feedFilterId", feedFilterId), Query.EQ("feedViewFeedFilterId", id))))) < 1) {
 				var f = new BsonDocument();
 				f["feedViewFeedFilterId"] = id;
 				f["feedFilterId"] = feedFilterId;
