@@ -50,9 +50,9 @@ namespace Pulse.Data
                 deliveries.SetLimit(pageSize.Value);
             }
 
-            // Sorting is ascending only when beforeSequence is set, even if afterRowIndex decided
-            // the filter.
-            if (beforeSequence.HasValue)
+            // Sorting is ascending only when afterRowIndex decided the filter, so the limit keeps
+            // the deliveries nearest the cursor.
+            if (afterRowIndex.HasValue)
             {
                 deliveries.SetSortOrder(SortBy.Ascending("sequence"));
             }
