@@ -467,7 +467,8 @@ namespace MongoDB.Driver
 					positions = null;
 					return !matchOperator(found, "$in", arg, out ignored);
 				case "$all":
-					return any(found, c => !c.Expanded && c.Value.IsBsonArray && arg.AsBsonArray.All(v => c.Value.AsBsonArray.Any(e => equalsOrMatches(e, v))), out positions);
+					positions = null;
+					return arg.AsBsonArray.All(v => any(found, c => equalsOrMatches(c.Value, v), out ignored));
 				case "$exists":
 					positions = null;
 					return (found.Count > 0) == arg.ToBoolean();

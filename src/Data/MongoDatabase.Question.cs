@@ -41,7 +41,7 @@ namespace Pulse.Data
             {
                 // A question counts as unanswered if it has no answers field, an empty answers
                 // array, or only deleted answers.
-                queries.Add(Query.Or(Query.Exists("answers", false), Query.Size("answers", 0), Query.All("answers.deleted", true)));
+                queries.Add(Query.Or(Query.Exists("answers", false), Query.Size("answers", 0), Query.NE("answers.deleted", false)));
             }
             // Apply "createdBy==accountId" only for the ByAccount queryType
             else if (queryType == QuestionQuery.ByAccount && accountId.HasValue)
@@ -55,18 +55,10 @@ namespace Pulse.Data
                 queries.Add(Query.EQ("subscriptions", accountId.Value));
             }
 
-            // Paging backwards sorts ascending by sequence, so the rows nearest the cursor come
-            // first.
+            // Rows sort descending by sequence, so when paging backwards the rows nearest the
+            // cursor come first.
             var activities = Activities.Find(Query.And(queries.ToArray())).SetLimit(pageSize);
-
-            if (beforeSequence != null)
-            {
-                activities.SetSortOrder(SortBy.Ascending("sequence"));
-            }
-            else
-            {
-                activities.SetSortOrder(SortBy.Descending("sequence"));
-            }
+            activities.SetSortOrder(SortBy.Descending("sequence"));
 
             return getMessageQueryResultsFromDocuments(activities);
         }

@@ -86,6 +86,8 @@ namespace Pulse.Tests
             var answer = activities.CreateAnswer(question, "Second floor");
             activities.CreateActivityVote(answer, true);
             Assert.Throws<DuplicateActionPulseException>(() => activities.CreateActivityVote(answer, true));
+            activities.DeleteActivity(activities.CreateAnswer(question, "Ask Ann"));
+            Assert.Empty(Backend.Current.Database.ListPreviousUnansweredQuestions(ann.Id, 10).ActivityIndexes);
 
             TestBackend.SignIn(ann);
             var read = (QuestionActivity)activities.GetActivityFull(question);
