@@ -27,19 +27,19 @@ namespace Pulse.Data
 
             // comments
             if (activity.ContainsNotNull("comments")) {
-                // Max throws on an empty sequence, so a comments array that is present but holds
-                // no documents throws here. The same holds for likes and history.
-                max = Math.Max(max, activity["comments"].AsBsonArray.OfType<BsonDocument>().Max(x => x["sequence"].AsInt64));
+                // An array that is present but holds no documents falls back to the current max.
+                // The same holds for likes and history.
+                max = Math.Max(max, activity["comments"].AsBsonArray.OfType<BsonDocument>().Select(x => x["sequence"].AsInt64).DefaultIfEmpty(max).Max());
             }
 
             // likes
             if (activity.ContainsNotNull("likes")) {
-                max = Math.Max(max, activity["likes"].AsBsonArray.OfType<BsonDocument>().Max(x => x["sequence"].AsInt64));
+                max = Math.Max(max, activity["likes"].AsBsonArray.OfType<BsonDocument>().Select(x => x["sequence"].AsInt64).DefaultIfEmpty(max).Max());
             }
 
             // history
             if (activity.ContainsNotNull("history")) {
-                max = Math.Max(max, activity["history"].AsBsonArray.OfType<BsonDocument>().Max(x => x["sequence"].AsInt64));
+                max = Math.Max(max, activity["history"].AsBsonArray.OfType<BsonDocument>().Select(x => x["sequence"].AsInt64).DefaultIfEmpty(max).Max());
             }
 
             // answers
@@ -181,7 +181,9 @@ namespace Pulse.Data
             endDate = this.convertToLocalTime(endDate);
 
             // get the account name
-            var account = (UserRow)this.GetAccount(accountId);
+            var account = this.GetAccount(accountId);
+            string firstName = account is UserRow ? ((UserRow)account).FirstName : (account is SystemRow ? ((SystemRow)account).Name : null);
+            string lastName = account is UserRow ? ((UserRow)account).LastName : null;
 
             var activityDocs = new List<BsonDocument>();
             foreach (var actLoc in this.activityLocations) {
@@ -268,7 +270,7 @@ namespace Pulse.Data
                 // The bounds are half-open, start inclusive and end exclusive, so an activity on a
                 // period boundary counts once, in the later period. Periods with no activity still
                 // produce a row with a count of zero.
-                acctActivity.Add(new AccountActivityRow(accountId, account.FirstName, account.LastName, currentPeriodStart, adates.Count(x => x >= currentPeriodStart && x < currentPeriodEnd)));
+                acctActivity.Add(new AccountActivityRow(accountId, firstName, lastName, currentPeriodStart, adates.Count(x => x >= currentPeriodStart && x < currentPeriodEnd)));
 
                 // advance to the next period
                 currentPeriodStart = currentPeriodEnd;
