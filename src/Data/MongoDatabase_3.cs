@@ -135,7 +135,7 @@ namespace Pulse.Data
 				{
 					// Only version 0 of a video is considered; files count any version that is
 					// ready and has no CDN id yet.
-					if (Files.Count(Query.And(Query.EQ(fileIdProperty, activityDoc[fileIdProperty].AsGuid), Query.EQ("version", 0), Query.EQ("processingStatus", FileProcessingStatusType.Ready), Query.EQ("cdnId", BsonNull.Value))) == 0)
+					if (Files.Count(Query.And(Query.EQ("fileId", activityDoc[fileIdProperty].AsGuid), Query.EQ("version", 0), Query.EQ("processingStatus", FileProcessingStatusType.Ready), Query.EQ("cdnId", BsonNull.Value))) == 0)
 					{
 						continue;
 					}
@@ -168,7 +168,7 @@ namespace Pulse.Data
 		public void DeleteFile(Guid fileId)
 		{
 			// Do a soft-delete.
-			var result = Files.Update(Query.And(Query.EQ("fileId", fileId), Query.EQ("deleted", false)), Update.Set("deleted", true), SafeMode.True);
+			var result = Files.Update(Query.And(Query.EQ("fileId", fileId), Query.EQ("deleted", false)), Update.Set("deleted", true), UpdateFlags.Multi, SafeMode.True);
 			if (result.DocumentsAffected < 1)
 				throw new ItemNotFoundException();
 		}

@@ -46,6 +46,10 @@ namespace Pulse.Tests
             Assert.Equal(2, activities.FindFiles("plan", ann, out total, 10, 0).Count);
             TestBackend.SignIn(bob);
             Assert.Equal(new[] { post }, activities.FindFiles("plan", bob, out total, 10, 0).Select(x => x.Id));
+
+            TestBackend.SignIn(ann);
+            Backend.Current.Files.Delete(Backend.Current.Files.Get(file, false));
+            Assert.Empty(Backend.Current.Files.ListFileVersions(file));
         }
 
         [Fact]
