@@ -67,7 +67,7 @@ namespace Pulse
             else
             {
                 //try to find the access in the cache
-                string key = user.Id + ":" + externalKey + ":" + url;
+                string key = Id + ":" + entityTypeId + ":" + user.Id + ":" + externalKey + ":" + url;
                 try
                 {
                     // A cache miss comes back as KeyNotFoundException and drops through to a fresh
