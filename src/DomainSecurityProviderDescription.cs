@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.ComponentModel;
 using Newtonsoft.Json;
@@ -13,8 +14,8 @@ namespace Pulse
     public abstract class DomainSecurityProviderDescription
     {
         /// <summary>
-        /// Type.GetType returns null for an assembly that cannot be found, so the array may contain
-        /// null entries.
+        /// Type.GetType returns null for an assembly that cannot be found, so null entries are
+        /// removed from the array.
         /// </summary>
         private static Type[] KnownTypes()
         {
@@ -22,7 +23,7 @@ namespace Pulse
             {
                 Type.GetType("Pulse.SharePoint.SharePointDomainSecurityProviderDescription, Pulse.SharePoint"),
                 Type.GetType("Pulse.MSCrm.MSCrmDomainSecurityProviderDescription, Pulse.MSCrm")
-            };
+            }.Where(t => t != null).ToArray();
         }
         public abstract void Decrypt(Func<string, string> hash);
 

@@ -187,12 +187,12 @@ namespace Pulse
                 if (ConfigurationManager.AppSettings["DomainSecurityProviders"] == null)
                 {
                     // Type.GetType yields null here if the named assembly is not present, so
-                    // entries may be null.
+                    // null entries are removed.
                     return new[]
                                {
                                    Type.GetType("Pulse.SharePoint.SharePointDomainSecurityProviderDescription, Pulse.SharePoint"),
                                    Type.GetType("Pulse.MSCrm.MSCrmDomainSecurityProviderDescription, Pulse.MSCrm")
-                               };
+                               }.Where(t => t != null).ToArray();
                 }
                 else
                 {
