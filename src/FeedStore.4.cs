@@ -928,18 +928,14 @@ namespace Pulse
 
 			if (image != null)
 			{
-				using (var stream1 = new MemoryStream(image.Data, true))
-				{
-
-					return new Bitmap(stream1);
-				}
+				// The stream stays open for the lifetime of the bitmap, as GDI+ requires.
+				var stream1 = new MemoryStream(image.Data, true);
+				return new Bitmap(stream1);
 			}
 
-			using (var stream2 = new MemoryStream(Resources.Resource.EmptyProfile, true))
-			{
-				Bitmap bitmap = new Bitmap(stream2);
-				return bitmap;
-			}
+			var stream2 = new MemoryStream(Resources.Resource.EmptyProfile, true);
+			Bitmap bitmap = new Bitmap(stream2);
+			return bitmap;
 
 		}
 
