@@ -66,7 +66,7 @@ namespace Pulse
                 {
                     // Activities are checked against the feed they were sent to, not the list. The
                     // caller must be able to view that destination.
-                    var feed = _database.GetFeedFilter(activity.To.FeedId);
+                    var feed = _database.GetFeedFilter(activity.To.FeedFilterId);
                     if (!CanAccess(AccessLevel.Viewer, feed))
                         throw new AccessDeniedPulseException();
 

@@ -261,6 +261,11 @@ namespace Pulse.Tests
             Assert.Equal(new[] { "Plants", "Trees" }, feeds.ListLists(out total).Select(x => x.Name).OrderBy(x => x));
             feeds.DeleteList(trees);
             Assert.Equal(new[] { "Plants" }, feeds.ListLists(out total).Select(x => x.Name));
+
+            TestBackend.SignIn(ann);
+            var oak = Backend.Current.Activities.ShareText("An old oak");
+            var reading = feeds.CreateList("Reading", "", new List<Guid>(), new List<string>(), new List<Activity> { Backend.Current.Activities.GetActivityFull(oak) });
+            Assert.Equal(new[] { oak }, feeds.GetList(reading.Id).Activities);
         }
 
         [Fact]
