@@ -45,6 +45,12 @@ namespace Pulse
             _index.Add(new KeyValuePair<K, T>(_indexer.Invoke(item), item));
         }
 
+        protected override void ClearItems()
+        {
+            base.ClearItems();
+            _index.Clear();
+        }
+
         /// <summary>
         /// Throws KeyNotFoundException for an unknown key. Use TryGetValue to avoid this.
         /// </summary>
