@@ -26,9 +26,11 @@ namespace Pulse
 
             EntityServiceClient client = GetClient();
 
+            try
+            {
             IEnumerable<dynamic> messageIds = client.Query(null, null);
             // The method is an iterator, so each message is fetched, deleted and yielded only as
-            // the caller advances, and the client is closed only if enumeration runs to the end.
+            // the caller advances, and the client is closed when enumeration ends or is disposed.
             foreach (string messageId in messageIds)
             {
                 dynamic message = client.Fetch(null, messageId);
@@ -65,7 +67,11 @@ namespace Pulse
                 client.Delete(null, messageId);
                 yield return result;
             }
-            client.Close();
+            }
+            finally
+            {
+                client.Close();
+            }
         }
     }
 }
