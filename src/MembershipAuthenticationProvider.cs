@@ -191,9 +191,9 @@ namespace Pulse
 
             if (bSuccess)
             {
-                // Dereferences the lookup directly, so a user who validates but has no profile
-                // causes a NullReferenceException here.
-                userId = GetUserByName(userName).Id;
+                // Takes the id from the membership user key, the same value UserInfo carries, so a
+                // user who validates but has no profile still gets an id.
+                userId = Membership.GetUser(userName).ProviderUserKey.ToString();
                 return bSuccess;
             }
 
