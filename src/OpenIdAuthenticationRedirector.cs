@@ -22,7 +22,7 @@ namespace Pulse {
         public bool ProcessAuthenticationResponse(HttpContext context, out UserInfo userInfo)
         {
             IAuthenticationResponse response = _openId.GetResponse(new HttpRequestInfo(context.Request));
-            if (response.Status == AuthenticationStatus.Authenticated)
+            if (response != null && response.Status == AuthenticationStatus.Authenticated)
             {
                 ClaimsResponse claims = response.GetExtension<ClaimsResponse>();
                 string identifier = response.ClaimedIdentifier.ToString();
