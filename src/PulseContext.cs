@@ -41,10 +41,12 @@ namespace Pulse
                 {
                     OperationContext.Current.IncomingMessageProperties["PulseContext"] = value;
                 }
-                
-                // This runs in every case, so the thread-static field also holds the value set
-                // during HTTP or WCF calls.
-                PulseContext._current = value;
+                else
+                {
+                    // This runs only when neither host context exists, so the thread-static field
+                    // never holds a value set during HTTP or WCF calls.
+                    PulseContext._current = value;
+                }
             }
         }
 
