@@ -1095,7 +1095,7 @@ namespace Pulse
 				var apiHost = new Uri(siteUri.Scheme + "://api." + siteUri.Host);
 				// The trailing slash keeps the last path segment when "services/public" is
 				// resolved against this; without it the segment would be replaced.
-				var appRoot = new Uri(apiHost, siteUri.AbsolutePath + "/");
+				var appRoot = new Uri(apiHost, siteUri.AbsolutePath.TrimEnd('/') + "/");
 				var serviceRoot = new Uri(appRoot, "services/public");
 				return serviceRoot.ToString();
 			}

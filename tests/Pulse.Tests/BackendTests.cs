@@ -59,6 +59,7 @@ namespace Pulse.Tests
             var store = Backend.Current.Settings;
             var settings = store.GetSettings();
             Assert.Equal("http://localhost", settings.SiteUrl);
+            Assert.Equal("http://api.localhost/services/public", settings.ApiUrl);
 
             settings.IncomingMailTaskFrequency = TimeSpan.FromMinutes(5);
             settings.MessageArchiveTaskFrequency = TimeSpan.FromDays(1);
