@@ -494,7 +494,7 @@ namespace Pulse
 				} );
 			}
 
-			if (settings.DomainSecurityProvidersDirty)
+			if (settings.DomainSecurityProvidersDirty || settings.AuthenticationPrivateKeyDirty)
 			{
 				Retry.SnapshotTransaction(() =>
 				{
