@@ -18,6 +18,9 @@ namespace Pulse.Text
             text = HttpUtility.HtmlEncode(text);
             if (text == null) return null;
             return _linkMatch.Replace(text, new MatchEvaluator(match => {
+                // A link under a script scheme stays plain text.
+                if (Regex.IsMatch(match.Value, @"^(javascript|vbscript|data):", RegexOptions.IgnoreCase))
+                    return match.Value;
                 var anchorTag = string.Format("<a target='_blank' href='{0}$0'>$0</a>", match.Value.Contains("://") ? string.Empty : "http://");
                 var result = match.Result(anchorTag);
                 return result;
