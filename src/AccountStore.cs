@@ -269,14 +269,14 @@ namespace Pulse
 
                 foreach (var filter in filters)
                 {
-                    // Only filter types 1 and 2 are renamed here. Other filters keep their
-                    // descriptions.
-                    if (filter.FeedType == 1)
+                    // Only the top news and deliveries filters are renamed here. Other filters keep
+                    // their descriptions.
+                    if (filter.FeedType == (int)FeedType.TopNews)
                     {
                         _database.UpdateFeedFilterName(filter.Id, feedName, "Top News");
 
                     }
-                    else if (filter.FeedType == 2)
+                    else if (filter.FeedType == (int)FeedType.Deliveries)
                     {
                         _database.UpdateFeedFilterName(filter.Id, feedName, "Deliveries");
                     }

@@ -124,7 +124,7 @@ namespace Pulse.Data
 				.SetFields(Fields.Include("activityId", fileIdProperty))
 				.Distinct();
 
-			var tasks = _schedulingDatabase.GetTasksByType(13);
+			var tasks = _schedulingDatabase.GetTasksByType((int)PulseTaskType.UploadDataToCdn);
 
 			foreach (var activityDoc in activities)
 			{
@@ -155,9 +155,9 @@ namespace Pulse.Data
 					continue;
 
 
-				// Type 13 must match the type passed to GetTasksByType above, or the duplicate
+				// The task type must match the type passed to GetTasksByType above, or the duplicate
 				// check will not see the tasks created here.
-				var task = new Task(Guid.NewGuid(), true, "Upload Data to CDN", 13, DateTime.UtcNow, DateTime.UtcNow, TimeSpan.Zero, true,
+				var task = new Task(Guid.NewGuid(), true, "Upload Data to CDN", (int)PulseTaskType.UploadDataToCdn, DateTime.UtcNow, DateTime.UtcNow, TimeSpan.Zero, true,
 					new System.Collections.Generic.Dictionary<string, Guid> { { "activityId", activityDoc["activityId"].AsGuid } });
 
 				_schedulingDatabase.CreateScheduledTask(task);
