@@ -158,8 +158,8 @@ namespace Pulse.Data
             // Paging happens on the delivered ids before documents load, so a page can hold fewer
             // rows than pageSize when some ids match no live activity.
             var activityIds = getDeliveredActivityIdsByFeedFilterId(feedFilterId, pageSize, afterRowIndex: afterRowIndex);
-            var fatcivityDocs = getActivityDocsByIds(activityIds, null);
-            return getMessageQueryResultsFromDocuments(fatcivityDocs);
+            var activityDocs = getActivityDocsByIds(activityIds, null);
+            return getMessageQueryResultsFromDocuments(activityDocs);
         }
         
         private IEnumerable<Guid> getListFeedFilterIds(BsonDocument listDoc)
@@ -237,9 +237,9 @@ namespace Pulse.Data
         {
             var account = getAccountDoc(accountId);
             // Throws when the account document lacks "feedId".
-            var fatcivityDocument = getFeedDoc(account["feedId"].AsGuid);
-            var primaryFeedFilter = getPrimaryFeedFilterDoc(fatcivityDocument);
-            var feedFilterRow = getFeedFilterRow(primaryFeedFilter, fatcivityDocument["feedId"].AsGuid);
+            var feedDocument = getFeedDoc(account["feedId"].AsGuid);
+            var primaryFeedFilter = getPrimaryFeedFilterDoc(feedDocument);
+            var feedFilterRow = getFeedFilterRow(primaryFeedFilter, feedDocument["feedId"].AsGuid);
 
             var accountsCollection = Accounts.Find(
                                         MongoDB.Driver.Builders.Query.And

@@ -34,8 +34,8 @@ namespace Pulse.Data
                     // Newest messages come first. With both before and after set, only sequences
                     // strictly between them are paged. For example, before=10 and after=5 gives 9,
                     // 8, 7, 6 when pageSize is 4 or more.
-                    return messages.OrderByDescending(x => (long)x["sequence"].AsInt64).Take(pageSize)
-                                   .Select(x => getDirectMessageRow(x, currentAccountId, (Guid)conversationDoc["conversationId"].AsGuid, lastReadSequence))
+                    return messages.OrderByDescending(x => x["sequence"].AsInt64).Take(pageSize)
+                                   .Select(x => getDirectMessageRow(x, currentAccountId, conversationDoc["conversationId"].AsGuid, lastReadSequence))
                                    .ToList();
                 }
             }
@@ -266,7 +266,7 @@ namespace Pulse.Data
         public void ForceSuggestedFeedsForAccount(Guid accountId)
         {
             // This query is lazy and is only enumerated when ToBsonArray runs below.
-            var groupIds = listGroupsByAccount(accountId).Select(x => (Guid)x["groupId"].AsGuid);
+            var groupIds = listGroupsByAccount(accountId).Select(x => x["groupId"].AsGuid);
 
             var subscribedFeedFilterIds = this.getAccountSubscribedFeedFilters(accountId);
 
