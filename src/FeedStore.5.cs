@@ -490,8 +490,8 @@ namespace Pulse
         public List<ListExpertiseSummary> ListListExpertiseByAccount(Guid accountId)
         {
             List<ListExpertiseSummary> list = new List<ListExpertiseSummary>();
-            var linExpertise = _database.ListListExpertiseByAccount(accountId);
-            foreach (ListExpertiseRow cur in linExpertise)
+            var listExpertise = _database.ListListExpertiseByAccount(accountId);
+            foreach (ListExpertiseRow cur in listExpertise)
                 list.Add(Pulse.ListExpertiseSummary.CreateFrom(cur));
 
             return list;

@@ -26,14 +26,14 @@ namespace Pulse
 			// Rank starts at 1 and counts up in row order, so it is only meaningful if
 			// ListExpertsByTag returns rows already sorted. For example, the third row gets rank
 			// 3.
-			int iR = 1;
+			int rank = 1;
 			List<ExpertRow> rows = _database.ListExpertsByTag(tag);
 			foreach (ExpertRow row in rows)
 			{
 				// The cast throws InvalidCastException if Account.CreateFrom returns any account
 				// type other than UserAccount.
-				experts.Add(new Expertise(iR, row.Votes, row.Answers, (UserAccount) Account.CreateFrom(row.User)));
-				iR++;
+				experts.Add(new Expertise(rank, row.Votes, row.Answers, (UserAccount) Account.CreateFrom(row.User)));
+				rank++;
 			}
 
 			return experts;

@@ -153,10 +153,10 @@ namespace Pulse.Data
 			return new UserRow((Guid)reader[columnNamePrefix + "AccountFeedId"], (Guid)reader[columnNamePrefix + "UserId"], (Guid)reader[columnNamePrefix + "AccountId"], reader[columnNamePrefix + "UserFirstName"] as string, reader[columnNamePrefix + "UserLastName"] as string, reader[columnNamePrefix + "UserTitle"] as string, reader[columnNamePrefix + "UserPhone"] as string, reader[columnNamePrefix + "UserCell"] as string, reader[columnNamePrefix + "UserLocation"] as string, reader[columnNamePrefix + "UserEmailAddress"] as string, reader[columnNamePrefix + "UserDepartment"] as string, reader.HasColumn(columnNamePrefix + "Disabled") && (bool)reader[columnNamePrefix + "Disabled"], DateTime.SpecifyKind((DateTime)reader[columnNamePrefix + "AccountCreatedUtc"], DateTimeKind.Utc), reader[columnNamePrefix + "UserDefaultLanguage"] as string, allowImpersonation);
 		}
 
-		private object getCdnRow(SqlDataReader reader, string columeNamePrefix = null)
+		private object getCdnRow(SqlDataReader reader, string columnNamePrefix = null)
 		{
 			// ToString on a DBNull gives an empty string, so a NULL Name or Config does not throw.
-			return new CdnRow((Guid)reader[columeNamePrefix + "Id"], reader[columeNamePrefix + "Name"].ToString(), reader[columeNamePrefix + "Config"].ToString(), (Guid)reader[columeNamePrefix + "CreatedBy"], DateTime.SpecifyKind((DateTime)reader[columeNamePrefix + "PostedUtc"], DateTimeKind.Utc), (bool)reader[columeNamePrefix + "Disabled"], (bool)reader[columeNamePrefix + "ForVideo"], (bool)reader[columeNamePrefix + "ForDocument"]);
+			return new CdnRow((Guid)reader[columnNamePrefix + "Id"], reader[columnNamePrefix + "Name"].ToString(), reader[columnNamePrefix + "Config"].ToString(), (Guid)reader[columnNamePrefix + "CreatedBy"], DateTime.SpecifyKind((DateTime)reader[columnNamePrefix + "PostedUtc"], DateTimeKind.Utc), (bool)reader[columnNamePrefix + "Disabled"], (bool)reader[columnNamePrefix + "ForVideo"], (bool)reader[columnNamePrefix + "ForDocument"]);
 		}
 
 		private UserRow getReportUserRow(SqlDataReader reader)

@@ -544,7 +544,6 @@ namespace Pulse.Data
             bool followedByCurrentAccount = (bool)reader[(columnNamePrefix + "FollowedByCurrentAccount")];
             Guid destinationFeedId = (Guid)reader["DestinationFeedId"]; ;
             string destinationFeedFilterName = reader["DestinationFeedFilterName"] as string;
-            Guid dactivityId = activityId;
             string title = reader[(columnNamePrefix + "Title")] as string;
             string text = reader[(columnNamePrefix + "Text")] as string;
             string html = reader[(columnNamePrefix + "Html")] as string;
@@ -570,7 +569,7 @@ namespace Pulse.Data
             // The lists and assignments are read with the same prefix from the same row.
             var listRows = getListRows(reader, (columnNamePrefix));
             var activityAssignments = getActivityAssignmentRows(reader, (columnNamePrefix));
-            return new MessageQueryRow(destinationFeedId, destinationFeedFilterId, destinationFeedFilterName, dactivityId,
+            return new MessageQueryRow(destinationFeedId, destinationFeedFilterId, destinationFeedFilterName, activityId,
                 title, text, html,
                 hyperlinkThumbnailId, hyperlinkId, fileId, imageId, videoId, fileName, fileContentType, accountId, sourceId,
                 postedUtc, sequence, totalLikes, totalComments, hyperlinkLinkUrl, hyperlinkTitle, hyperlinkDescription,

@@ -12,7 +12,7 @@ namespace Pulse.Data
         /// </summary>
         private List<BsonDocument> getActivityDocsByIds(IEnumerable<Guid> activityIds, Action<List<MongoDB.Driver.Builders.QueryComplete>, ActivityLocation> callback = null)
         {
-            var factivities = new List<BsonDocument>();
+            var activityDocs = new List<BsonDocument>();
 
             foreach (var location in activityLocations)
             {
@@ -36,9 +36,9 @@ namespace Pulse.Data
                             // copy found is kept, so the order of activityLocations decides which
                             // document is used. This check scans the whole list each time, so its
                             // cost grows with the square of the result size.
-                            if (factivities.Count(x => x["activityId"].AsGuid == doc["activityId"].AsGuid) == 0)
+                            if (activityDocs.Count(x => x["activityId"].AsGuid == doc["activityId"].AsGuid) == 0)
                             {
-                                factivities.Add(doc);
+                                activityDocs.Add(doc);
                             }
                         }
                     }
@@ -46,7 +46,7 @@ namespace Pulse.Data
             }
             // Documents come back ordered by getMaxSequence, highest first, rather than in the
             // order of the locations that found them.
-            return factivities.OrderByDescending(x => getMaxSequence(x)).ToList();
+            return activityDocs.OrderByDescending(x => getMaxSequence(x)).ToList();
         }
         private BsonDocument getSingleActivityDoc(Guid activityId)
         {
@@ -373,8 +373,8 @@ namespace Pulse.Data
             MongoDB.Driver.Builders.Query.EQ("answers.createdBy", accountId)),
             MongoDB.Driver.Builders.Query.EQ("deleted", false)));
 
-            foreach (var activtyDoc in activityDocs)
-                cache.IncludeActivity(activtyDoc);
+            foreach (var activityDoc in activityDocs)
+                cache.IncludeActivity(activityDoc);
 
             // Activities are fed in first, then followed users, and only then is Calculate run,
             // before Rows is read.

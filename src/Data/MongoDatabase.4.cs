@@ -422,11 +422,11 @@ namespace Pulse.Data
             {
                 var fileCursor = Files.Find(Query.LT("postedUtc", currentDate.AddDays(1)));
                 var imageCursor = Images.Find(Query.LT("postedUtc", currentDate.AddDays(1)));
-                var fileClam = GridFS.Find(Query.In("_id", fileCursor.Select(x => x["gridFSId"].AsObjectId).ToBsonArray()));
-                var imageClam = GridFS.Find(Query.In("_id", imageCursor.Select(x => x["gridFSId"].AsObjectId).ToBsonArray()));
+                var storedFiles = GridFS.Find(Query.In("_id", fileCursor.Select(x => x["gridFSId"].AsObjectId).ToBsonArray()));
+                var storedImages = GridFS.Find(Query.In("_id", imageCursor.Select(x => x["gridFSId"].AsObjectId).ToBsonArray()));
                 // Sizes come from the GridFS length of each stored file, summed as bytes into a
                 // long.
-                storageUsages.Add(new StorageUsageRow(currentDate, fileClam.Sum(x => x.Length), imageClam.Sum(x => x.Length)));
+                storageUsages.Add(new StorageUsageRow(currentDate, storedFiles.Sum(x => x.Length), storedImages.Sum(x => x.Length)));
                 currentDate = currentDate.AddDays(1);
             }
             return storageUsages;
