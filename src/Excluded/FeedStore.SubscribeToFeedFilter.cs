@@ -1,5 +1,6 @@
-// The void SubscribeToFeedFilter(Guid) repeats the member of that name in FeedStore.3.cs, whose
-// Subscription-returning form its callers need; this copy is kept here and left out of the build.
+// The void SubscribeToFeedFilter(Guid) repeats the member of that name in
+// FeedStore.PagesAndSubscriptions.cs, whose Subscription-returning form its callers need; this copy
+// is kept here and left out of the build.
 using System;
 using System.IO;
 using System.Linq;
