@@ -788,9 +788,11 @@ namespace Pulse.Data
                 using (SqlConnection conn = getConnection())
                 using (SqlCommand cmd = new SqlCommand("GroupLink_Delete", conn))
                 {
+                    if (!this.ListGroupLinksForGroup(groupId).Exists(l => l.Id == groupLinkId))
+                        throw new ItemNotFoundException();
                     cmd.CommandType = CommandType.StoredProcedure;
-                    // Only the link id reaches the procedure; groupId is accepted but never sent,
-                    // so the delete does not check that the link belongs to that group.
+                    // Only the link id reaches the procedure, so the link is first looked up among
+                    // the group's own links.
                     cmd.Parameters.AddWithValue("@Id", groupLinkId);
                     // Zero affected rows means no link had that id, which is reported as
                     // ItemNotFoundException; this check relies on the procedure not suppressing
