@@ -375,7 +375,7 @@ namespace Pulse.Data
             // video share the new thumbnail.
             var result = Files.Update(
                 Query.EQ("fileId", videoId),
-                Update.Set("thumbnailImageId", imageId), SafeMode.True);
+                Update.Set("thumbnailImageId", imageId), UpdateFlags.Multi, SafeMode.True);
 
             if (result.DocumentsAffected < 1)
                 throw new ItemNotFoundException();

@@ -28,6 +28,9 @@ namespace Pulse.Tests
             Assert.Equal("frames", Encoding.ASCII.GetString(feeds.GetVideo(video, 4, null, "Video_Web").Data));
             Assert.Equal("original", Encoding.ASCII.GetString(feeds.GetVideo(video, 0, 8, "Video_iPad").Data));
             Assert.Throws<NotFoundPulseException>(() => feeds.GetVideo(Guid.NewGuid(), null, null));
+            var thumbnail = Guid.NewGuid();
+            feeds.UpdateVideoThumbImageId(video, thumbnail);
+            Assert.Equal(thumbnail, feeds.GetVideo(video, null, null, "Video_Web").ThumbImageId);
 
             var post = activities.ShareText("Tulips in bloom", videoId: video);
             Assert.Equal(new[] { post }, feeds.GetActivityIdsByVideoId(video));
