@@ -2617,8 +2617,7 @@ namespace Pulse
                 return null;
             }
 
-            X509Certificate2 cert = new X509Certificate2(row.X509Certificate, "password", X509KeyStorageFlags.Exportable);
-            return cert;
+            return new X509Certificate2(row.X509Certificate, "password", X509KeyStorageFlags.Exportable);
         }
 
         public NotificationSetting GetNotificationSettingByAccount(UserAccount userAccount)

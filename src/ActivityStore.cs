@@ -1540,8 +1540,7 @@ namespace Pulse
 
         public List<Guid> GetTopNewsActivityIds()
         {
-            var activityIds = _database.ListMessageIdsForTopNews(PulseContext.Current.SecurityContext.Account.Id);
-            return activityIds;
+            return _database.ListMessageIdsForTopNews(PulseContext.Current.SecurityContext.Account.Id);
         }
 
         public List<Guid> GetFeedViewActivityIds(FeedView view, int page = 0, ActivityFilter filter = ActivityFilter.All, TaskFilter taskFilter = TaskFilter.MyTasks, string tagIds = "", ActivityOrder order = ActivityOrder.None)

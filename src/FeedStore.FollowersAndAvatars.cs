@@ -934,8 +934,7 @@ namespace Pulse
 			}
 
 			var stream2 = new MemoryStream(Resources.Resource.EmptyProfile, true);
-			Bitmap bitmap = new Bitmap(stream2);
-			return bitmap;
+			return new Bitmap(stream2);
 
 		}
 

@@ -118,8 +118,7 @@ namespace Pulse
                 PixelFormats.Default);           // Default pixel format
             drawingContext.Close();
             resizedImage.Render(drawingVisual);
-            BitmapFrame resizedFrame = BitmapFrame.Create(resizedImage);
-            return resizedFrame;
+            return BitmapFrame.Create(resizedImage);
 
         }
 

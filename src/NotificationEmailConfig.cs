@@ -61,8 +61,7 @@ namespace Pulse
                 return null;
             try
             {
-                var ret = (NotificationEmailConfig)JsonConvert.DeserializeObject(input, serializerSettings);
-                return ret;
+                return (NotificationEmailConfig)JsonConvert.DeserializeObject(input, serializerSettings);
             }
             catch (InvalidCastException ex)
             {

@@ -82,8 +82,7 @@ namespace Pulse
             else if (mentionText.StartsWith("@"))
             {
                 // Support @mentions
-                var user = accountStore.GetLinkedAccount("AccountProvider/Name", mentionText.TrimStart(new char[] { '@' }), DatabaseConstants.AuthenticationProviders.Any) as UserAccount;
-                return user;
+                return accountStore.GetLinkedAccount("AccountProvider/Name", mentionText.TrimStart(new char[] { '@' }), DatabaseConstants.AuthenticationProviders.Any) as UserAccount;
             }
             return null;
         }
@@ -111,8 +110,7 @@ namespace Pulse
             else if (mentionText.StartsWith("[pulse.external:", StringComparison.InvariantCultureIgnoreCase))
             {
                 var id = mentionText.Split(new char[] { '[', ':', ']' })[2];
-                var page = feedStore.GetPageByExternalKey(id);
-                return page;
+                return feedStore.GetPageByExternalKey(id);
             }
             return null;
         }
@@ -129,8 +127,7 @@ namespace Pulse
                 Guid activityId;
                 if (Guid.TryParse(id, out activityId))
                 {
-                    var activity = (ShareFileActivity)activityStore.GetSingleActivity(activityId, true, ignoreDeleted);
-                    return activity;
+                    return (ShareFileActivity)activityStore.GetSingleActivity(activityId, true, ignoreDeleted);
                 }
             }
             return null;

@@ -431,8 +431,7 @@ namespace Pulse.Data
                         {
                             if (reader.Read())
                             {
-                                var video = this.getFileVersionPartRow(reader);
-                                return video;
+                                return this.getFileVersionPartRow(reader);
                             }
                             return null;
                         }
@@ -495,8 +494,7 @@ namespace Pulse.Data
                         {
                             if (reader.Read())
                             {
-                                var fileVersion = this.GetFileVersionCdnInfoRow(reader);
-                                return fileVersion;
+                                return this.GetFileVersionCdnInfoRow(reader);
                             }
                             return null;
                         }

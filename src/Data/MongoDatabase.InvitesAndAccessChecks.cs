@@ -148,15 +148,13 @@ namespace Pulse.Data {
         public List<ActivityInviteRow> ListActivityInvitesByAccountId(Guid accountId)
         {
             var cursor = ActivityInvites.Find(Query.EQ("accountId", accountId));
-            var list = cursor.Select(x => getActivityInviteRow(x)).ToList();
-            return list;
+            return cursor.Select(x => getActivityInviteRow(x)).ToList();
         }
 
         public List<ActivityInviteRow> ListActivityInvitesByActivityId(Guid activityId)
         {
             var cursor = ActivityInvites.Find(Query.EQ("activityId", activityId));
-            var list = cursor.Select(x => getActivityInviteRow(x)).ToList();
-            return list;
+            return cursor.Select(x => getActivityInviteRow(x)).ToList();
         }
 
         public void AcceptInvite(Guid id) {

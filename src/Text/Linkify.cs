@@ -22,8 +22,7 @@ namespace Pulse.Text
                 if (Regex.IsMatch(match.Value, @"^(javascript|vbscript|data):", RegexOptions.IgnoreCase))
                     return match.Value;
                 var anchorTag = string.Format("<a target='_blank' href='{0}$0'>$0</a>", match.Value.Contains("://") ? string.Empty : "http://");
-                var result = match.Result(anchorTag);
-                return result;
+                return match.Result(anchorTag);
             }));
         }
 
