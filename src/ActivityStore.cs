@@ -1140,7 +1140,7 @@ namespace Pulse
             var origActivity = GetSingleActivity(activityId);
             var newActivity = (TaskActivity)GetSingleActivity(activityId);
 
-            if (!((TaskActivity)newActivity).ActivityAssignments.Any(x => x.AssignedToAccount.Id == PulseContext.Current.SecurityContext.Account.Id && x.Accepted == true))
+            if (!newActivity.ActivityAssignments.Any(x => x.AssignedToAccount.Id == PulseContext.Current.SecurityContext.Account.Id && x.Accepted == true))
             {
                 var historyId=Guid.NewGuid();
                 if (accepted)
@@ -1203,7 +1203,7 @@ namespace Pulse
                 var share = (TaskActivity)GetSingleActivity(activityId);
 
                 //If the current account has an assignment for the activity, mark it as accepted.
-                if (((TaskActivity)share).ActivityAssignments.Any(x => x.AssignedToAccount.Id == PulseContext.Current.SecurityContext.Account.Id))
+                if (share.ActivityAssignments.Any(x => x.AssignedToAccount.Id == PulseContext.Current.SecurityContext.Account.Id))
                     UpdateActivityAssignment(activityId, true);
 
                 foreach (var otherAccount in getOtherInvolvedAccounts((TaskActivity)activity))

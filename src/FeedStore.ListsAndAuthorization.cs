@@ -313,12 +313,12 @@ namespace Pulse
             var forest = new List<Guid>();
             foreach (var item in this.ListListFollowersForAccount(account.Id))
             {
-                var tnListSummary = this.GetTreeNode((ListSummary)item, false);
+                var tnListSummary = this.GetTreeNode(item, false);
                 // Lists are compared by root id, so two followed lists in the same hierarchy share
                 // one entry instead of producing two.
                 if (!forest.Any(x => x.Equals(tnListSummary.Tree.Root.Value.Id)))
                 {
-                    tn.Add(this.GetTreeNode((ListSummary)item, false));
+                    tn.Add(this.GetTreeNode(item, false));
                     forest.Add(tnListSummary.Tree.Root.Value.Id);
                 }
                 else
@@ -337,10 +337,10 @@ namespace Pulse
             var forest = new List<Guid>();
             foreach (var item in this.ListListFollowersForPage(page.Id))
             {
-                var tnListSummary = this.GetTreeNode((ListSummary)item, false);
+                var tnListSummary = this.GetTreeNode(item, false);
                 if (!forest.Any(x => x.Equals(tnListSummary.Tree.Root.Value.Id)))
                 {
-                    tn.Add(this.GetTreeNode((ListSummary)item, false));
+                    tn.Add(this.GetTreeNode(item, false));
                     forest.Add(tnListSummary.Tree.Root.Value.Id);
                 }
                 else
@@ -359,10 +359,10 @@ namespace Pulse
             var forest = new List<Guid>();
             foreach (var item in this.ListListFollowersForPage(page.Id))
             {
-                var tnListSummary = this.GetTreeNode((ListSummary)item, false);
+                var tnListSummary = this.GetTreeNode(item, false);
                 if (!forest.Any(x => x.Equals(tnListSummary.Tree.Root.Value.Id)))
                 {
-                    tn.Add(this.GetTreeNode((ListSummary)item, false));
+                    tn.Add(this.GetTreeNode(item, false));
                     forest.Add(tnListSummary.Tree.Root.Value.Id);
                 }
                 else

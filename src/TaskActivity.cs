@@ -102,7 +102,7 @@ namespace Pulse {
                 if (this.DueUtc == null) {
                     return false;
                 }
-                TimeSpan timeUntilDue = (TimeSpan)(this.DueUtc.Value - DateTime.UtcNow);
+                TimeSpan timeUntilDue = this.DueUtc.Value - DateTime.UtcNow;
                 return (timeUntilDue.TotalDays < 0);
             }
         }
@@ -131,7 +131,7 @@ namespace Pulse {
                 return ("");
             }
 
-            TimeSpan timeUntilDue = (TimeSpan)(this.DueUtc.Value - DateTime.UtcNow);
+            TimeSpan timeUntilDue = this.DueUtc.Value - DateTime.UtcNow;
 
             if (timeUntilDue.TotalDays < 0) {
                 string dueString = "s";

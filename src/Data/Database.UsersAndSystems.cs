@@ -253,7 +253,7 @@ namespace Pulse.Data
                     {
                         if (reader.Read())
                         {
-                            return (int)reader.GetInt32(0);
+                            return reader.GetInt32(0);
                         }
                         return 0;
                     }
