@@ -616,9 +616,9 @@ namespace Pulse
 
                     if (source is PollingFeedSource)
                     {
-                        // Only the scheduler tasks returned for argument 1 are searched; a polling
-                        // task registered elsewhere would keep its old period.
-                        var tasks = _scheduler.GetTasks(1);
+                        // Only the system feed polling tasks are searched; a polling task
+                        // registered elsewhere would keep its old period.
+                        var tasks = _scheduler.GetTasks((int)PulseTaskType.SystemFeedPoll);
 
                         // Polling tasks are matched to this feed by the "FeedFilterId" extension
                         // id; every matching task gets the new poll period, so a feed with several
@@ -644,7 +644,7 @@ namespace Pulse
         {
             // SingleOrDefault throws when more than one task carries this FeedFilterId, while
             // SetFeedSource above updates every match.
-            var tasks = _scheduler.GetTasks(1);
+            var tasks = _scheduler.GetTasks((int)PulseTaskType.SystemFeedPoll);
 
             var task = tasks.Where(x => x.ExtensionIds.ContainsKey("FeedFilterId") && x.ExtensionIds["FeedFilterId"] == feedFilterId).SingleOrDefault();
 
