@@ -203,11 +203,11 @@ namespace Pulse.Data
 		{
 			try
 			{
+				if (!this.ListAccountLinksForAccount(accountId).Exists(l => l.Id == accountLinkId))
+					throw new ItemNotFoundException();
 				using (var cnx = this.getConnection())
 				using (var cmd = new SqlCommand("AccountLink_Delete", cnx))
 				{
-					if (!this.ListAccountLinksForAccount(accountId).Exists(l => l.Id == accountLinkId))
-						throw new ItemNotFoundException();
 					cmd.CommandType = CommandType.StoredProcedure;
 					cmd.Parameters.AddWithValue("@Id", accountLinkId);
 					// Only the link id is sent to the procedure, so the row count reflects a match

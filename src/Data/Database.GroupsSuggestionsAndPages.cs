@@ -785,11 +785,11 @@ namespace Pulse.Data
         {
             try
             {
+                if (!this.ListGroupLinksForGroup(groupId).Exists(l => l.Id == groupLinkId))
+                    throw new ItemNotFoundException();
                 using (SqlConnection conn = getConnection())
                 using (SqlCommand cmd = new SqlCommand("GroupLink_Delete", conn))
                 {
-                    if (!this.ListGroupLinksForGroup(groupId).Exists(l => l.Id == groupLinkId))
-                        throw new ItemNotFoundException();
                     cmd.CommandType = CommandType.StoredProcedure;
                     // Only the link id reaches the procedure, so the link is first looked up among
                     // the group's own links.
