@@ -111,11 +111,7 @@ namespace Pulse.Crypto
             generator.AddExtension(X509Extensions.ExtendedKeyUsage, false, new ExtendedKeyUsage(KeyPurposeID.IdKPServerAuth));
 
             // add the subject alternative name extension
-            if (!string.IsNullOrEmpty(subjectAlternativeName))
-                generator.AddExtension(
-                    X509Extensions.SubjectAlternativeName,
-                    false,
-                    new GeneralNames(new GeneralName(GeneralName.Rfc822Name, subjectAlternativeName)));
+            addSubjectAlternativeName(generator, subjectAlternativeName);
 
             // we first do a self signed certificate
             var workaroundCert = generator.Generate(keypair.Private);
@@ -262,11 +258,7 @@ namespace Pulse.Crypto
                 new SubjectKeyIdentifierStructure(keypair.Public));
 
             // add the subject alternative name extension
-            if (!string.IsNullOrEmpty(subjectAlternativeName))
-                generator.AddExtension(
-                    X509Extensions.SubjectAlternativeName,
-                    false,
-                    new GeneralNames(new GeneralName(GeneralName.Rfc822Name, subjectAlternativeName)));
+            addSubjectAlternativeName(generator, subjectAlternativeName);
 
             // finally the signing key for the certificate itself
             var cert = generator.Generate(DotNetUtilities.GetKeyPair(rootCertificate.PrivateKey).Private);
@@ -300,6 +292,16 @@ namespace Pulse.Crypto
             certificate.PrivateKey = rsaCryptoServiceProvider;
 
             return certificate;
+        }
+
+        // The name is an e-mail address, so it goes in as an RFC 822 name.
+        private static void addSubjectAlternativeName(X509V3CertificateGenerator generator, string subjectAlternativeName)
+        {
+            if (!string.IsNullOrEmpty(subjectAlternativeName))
+                generator.AddExtension(
+                    X509Extensions.SubjectAlternativeName,
+                    false,
+                    new GeneralNames(new GeneralName(GeneralName.Rfc822Name, subjectAlternativeName)));
         }
 
         // Generator for Public-Private key pair
