@@ -468,7 +468,7 @@ namespace MongoDB.Driver
 					return !matchOperator(found, "$in", arg, out ignored);
 				case "$all":
 					positions = null;
-					return arg.AsBsonArray.All(v => any(found, c => equalsOrMatches(c.Value, v), out ignored));
+					return arg.AsBsonArray.All(v => matchOperator(found, "$eq", v, out ignored));
 				case "$exists":
 					positions = null;
 					return (found.Count > 0) == arg.ToBoolean();
