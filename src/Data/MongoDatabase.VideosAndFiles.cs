@@ -167,7 +167,7 @@ namespace Pulse.Data
             // subscriptions field would fail at AsBsonArray.
             if (accountDoc.Contains("subscriptions"))
             {
-                var feedFilterIds = accountDoc["subscriptions"].AsBsonArray.Select(x => x.AsBsonDocument["feedFilterId"].AsGuid);
+                var feedFilterIds = accountDoc["subscriptions"].AsBsonArray.Select(x => x.AsBsonDocument["feedFilterId"].AsGuid).ToList();
                 var feedDocs = Feeds.Find(Query.And(Query.EQ("deleted", false), Query.In("filters.feedFilterId", feedFilterIds.ToBsonArray())));
                 foreach (var feedDoc in feedDocs)
                 {
