@@ -53,8 +53,7 @@ namespace Pulse
 		{
 			userId = null;			
 			Guid? accountId;
-			if ((accountId = _database.ValidateLogin(userName, PasswordUtility.OneWayEncrypt(password))) != null ||
-				(accountId = _database.ValidateLogin(userName, password)) != null)
+			if ((accountId = _database.ValidateLogin(userName, PasswordUtility.OneWayEncrypt(password))) != null)
 			{								
 				userId = accountId.ToString();
 				return true;

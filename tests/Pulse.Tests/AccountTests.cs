@@ -27,6 +27,8 @@ namespace Pulse.Tests
             Assert.Equal(ann.Id, accounts.GetLinkedAccount("AccountProvider/Id", userId, DatabaseConstants.AuthenticationProviders.Builtin).Id);
             Assert.False(validator.IsValid("ann", "wrong", out userId));
             Assert.Null(userId);
+            // The stored hash is no password.
+            Assert.False(validator.IsValid("ann", PasswordUtility.OneWayEncrypt("second"), out userId));
 
             accounts.DisableAccount(ann.Id);
             Assert.Null(accounts.ValidateInternalLogin("ann", "second"));
