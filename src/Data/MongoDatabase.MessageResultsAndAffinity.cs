@@ -268,7 +268,7 @@ namespace Pulse.Data
                     var docs = Feeds.Find(
                                             MongoDB.Driver.Builders.Query.And(
                                                                             MongoDB.Driver.Builders.Query.EQ("deleted", false),
-                                                                            MongoDB.Driver.Builders.Query.EQ("filters.feedFilterId", subscribedFeedFilters.ToBsonArray()),
+                                                                            MongoDB.Driver.Builders.Query.EQ("filters.feedFilterId", item),
                                                                             MongoDB.Driver.Builders.Query.EQ("feedKind", "account")
                                                                               )                       
                                                                           );

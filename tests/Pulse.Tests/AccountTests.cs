@@ -119,6 +119,8 @@ namespace Pulse.Tests
             int total;
             Assert.Contains(crm.Id, accounts.ListSystems(out total).Select(x => x.Id));
             Assert.Equal(new[] { crm.Id }, accounts.FindSystems("cr", out total).Select(x => x.Id));
+            Backend.Current.Feeds.SubscribeToFeedFilter(Backend.Current.Feeds.GetPrimaryAccountFeedFilter(crm).FeedFilterId);
+            Assert.Equal(new[] { crm.Id }, ((MongoDatabase)Backend.Current.Database).ListSystemFollowingByAccountId(ann.Id).Select(x => ((SystemRow)x.Account).AccountId));
 
             // Mono refuses X509Certificate2.PrivateKey, which CertificateGenerator sets, so the
             // certificate stored here is made without one.
