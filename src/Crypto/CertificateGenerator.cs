@@ -141,18 +141,18 @@ namespace Pulse.Crypto
 
             RSAParameters rsaParams = new RSAParameters();
 
-            // The CSP needs fixed-width fields: 64 bytes for each prime-sized value and 128 bytes
-            // for D, which matches the 1024-bit keys from generateKeyPair. A key of any other size
+            // The CSP needs fixed-width fields: 128 bytes for each prime-sized value and 256 bytes
+            // for D, which matches the 2048-bit keys from generateKeyPair. A key of any other size
             // breaks this padding.
             rsaParams.Modulus = privateKey.Modulus.ToByteArrayUnsigned();
-            rsaParams.P = ensureLength(privateKey.P.ToByteArrayUnsigned(), 64);
-            rsaParams.Q = ensureLength(privateKey.Q.ToByteArrayUnsigned(), 64);
-            rsaParams.DP = ensureLength(privateKey.DP.ToByteArrayUnsigned(), 64);
-            rsaParams.DQ = ensureLength(privateKey.DQ.ToByteArrayUnsigned(), 64);
-            rsaParams.InverseQ = ensureLength(privateKey.QInv.ToByteArrayUnsigned(), 64);
-            // D can have leading zero bytes. For example, a 127-byte value is left-padded to 128
+            rsaParams.P = ensureLength(privateKey.P.ToByteArrayUnsigned(), 128);
+            rsaParams.Q = ensureLength(privateKey.Q.ToByteArrayUnsigned(), 128);
+            rsaParams.DP = ensureLength(privateKey.DP.ToByteArrayUnsigned(), 128);
+            rsaParams.DQ = ensureLength(privateKey.DQ.ToByteArrayUnsigned(), 128);
+            rsaParams.InverseQ = ensureLength(privateKey.QInv.ToByteArrayUnsigned(), 128);
+            // D can have leading zero bytes. For example, a 255-byte value is left-padded to 256
             // bytes.
-            rsaParams.D = ensureLength(privateKey.Exponent.ToByteArrayUnsigned(), 128);
+            rsaParams.D = ensureLength(privateKey.Exponent.ToByteArrayUnsigned(), 256);
             // The public exponent is kept at its minimal length, for example 65537 becomes the 3
             // bytes 01 00 01.
             rsaParams.Exponent = trimLeadingZeros(privateKey.PublicExponent.ToByteArrayUnsigned());
@@ -277,14 +277,14 @@ namespace Pulse.Crypto
 
             RSAParameters rsaParams = new RSAParameters();
 
-            // The same 1024-bit fixed-width layout as in GenerateX509RootCertificate applies here.
+            // The same 2048-bit fixed-width layout as in GenerateX509RootCertificate applies here.
             rsaParams.Modulus = privateKey.Modulus.ToByteArrayUnsigned();
-            rsaParams.P = ensureLength(privateKey.P.ToByteArrayUnsigned(), 64);
-            rsaParams.Q = ensureLength(privateKey.Q.ToByteArrayUnsigned(), 64);
-            rsaParams.DP = ensureLength(privateKey.DP.ToByteArrayUnsigned(), 64);
-            rsaParams.DQ = ensureLength(privateKey.DQ.ToByteArrayUnsigned(), 64);
-            rsaParams.InverseQ = ensureLength(privateKey.QInv.ToByteArrayUnsigned(), 64);
-            rsaParams.D = ensureLength(privateKey.Exponent.ToByteArrayUnsigned(), 128);
+            rsaParams.P = ensureLength(privateKey.P.ToByteArrayUnsigned(), 128);
+            rsaParams.Q = ensureLength(privateKey.Q.ToByteArrayUnsigned(), 128);
+            rsaParams.DP = ensureLength(privateKey.DP.ToByteArrayUnsigned(), 128);
+            rsaParams.DQ = ensureLength(privateKey.DQ.ToByteArrayUnsigned(), 128);
+            rsaParams.InverseQ = ensureLength(privateKey.QInv.ToByteArrayUnsigned(), 128);
+            rsaParams.D = ensureLength(privateKey.Exponent.ToByteArrayUnsigned(), 256);
             rsaParams.Exponent = trimLeadingZeros(privateKey.PublicExponent.ToByteArrayUnsigned());
 
 
@@ -310,8 +310,8 @@ namespace Pulse.Crypto
             //To generate keys use the RsaKeyPairGenerator class
             RsaKeyPairGenerator generator = new RsaKeyPairGenerator();
 
-            //To initialize the RsaKeyPairGenerator, here we are generating key of 1024 bit strength.
-            generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            //To initialize the RsaKeyPairGenerator, here we are generating key of 2048 bit strength.
+            generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
 
             //Generates Key Pair
             AsymmetricCipherKeyPair cipher = generator.GenerateKeyPair();
