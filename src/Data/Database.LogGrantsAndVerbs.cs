@@ -322,9 +322,7 @@ namespace Pulse.Data
 			{
 				using (SqlConnection connection = getConnection())
 				{
-					// Executes the Verb_Create procedure with no parameters and reads its result
-					// set as the verb list.
-					using (SqlCommand command = new SqlCommand("Verb_Create", connection))
+					using (SqlCommand command = new SqlCommand("Verb_List", connection))
 					{
 						command.CommandType = CommandType.StoredProcedure;
 
