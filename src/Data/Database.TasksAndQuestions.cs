@@ -35,12 +35,12 @@ namespace Pulse.Data
                         command.ExecuteNonQuery();
                     }
 
-                    // Word indexing and the index delete run on the same connection and
+                    // The index delete and word indexing run on the same connection and
                     // transaction as the update. A failure in either one rolls back the task
-                    // change as well.
-                    indexActivityWords(task.Id, words, connection, transaction);
-
+                    // change as well. The old entries go first, so the fresh ones stay.
                     DeleteActivityWordIndex(task.Id, connection, transaction);
+
+                    indexActivityWords(task.Id, words, connection, transaction);
 
                     transaction.Commit();
                 }
