@@ -198,7 +198,7 @@ namespace Pulse.Data
 			};
 			// The comment's Id becomes the activity's Id. GetActivityComment looks it up with that
 			// same value.
-			CreateActivity(activity, words, feedFilters);
+			CreateActivity(activity, words, feedFilters, deliverToSearchSubscriptions);
 		}
 
 		/// <summary>

@@ -498,6 +498,14 @@ namespace Pulse.Data
         /// <param name="row"></param>
         public void CreateActivity(ActivityRow row, string[] words, Guid[] feedFilters)
         {
+            CreateActivity(row, words, feedFilters, true);
+        }
+
+        /// <summary>
+        /// Search subscriptions receive the activity only when deliverToSearchSubscriptions is set.
+        /// </summary>
+        void CreateActivity(ActivityRow row, string[] words, Guid[] feedFilters, bool deliverToSearchSubscriptions)
+        {
             try
             {
                 using (SqlConnection cn = getConnection())
@@ -550,7 +558,7 @@ namespace Pulse.Data
                     List<Guid> addedFilterWords = indexActivityWords(row.Id, words, cn, tran);
                     // The returned list is converted to an array, so an empty list becomes an
                     // empty array, not null.
-                    deliverActivity(row.Id, feedFilters, cn, tran, addedFilterWords.ToArray());
+                    deliverActivity(row.Id, feedFilters, cn, tran, deliverToSearchSubscriptions ? addedFilterWords.ToArray() : new Guid[0]);
                     tran.Commit();
                 }
             }
