@@ -161,9 +161,9 @@ namespace Pulse.Data
 
         public List<HyperlinkThumbnailRow> ListHyperlinkThumbnails(Guid hyperlinkId)
         {
-            // Each matched hyperlink document is mapped as though it were a thumbnail. A hyperlink
-            // document without thumbnailId makes the indexer throw.
-            return Hyperlinks.Find(Query.EQ("hyperlinkId", hyperlinkId)).Select(x => getHyperlinkThumbnailRow(x, hyperlinkId)).ToList();
+            // The thumbnails are held in the hyperlink's thumbnails array, which a hyperlink
+            // without any lacks.
+            return Hyperlinks.Find(Query.EQ("hyperlinkId", hyperlinkId)).Where(x => x.ContainsNotNull("thumbnails")).SelectMany(x => x["thumbnails"].AsBsonArray.OfType<BsonDocument>()).Select(x => getHyperlinkThumbnailRow(x, hyperlinkId)).ToList();
         }
 
         public HyperlinkRow GetHyperlink(Guid hyperlinkId)

@@ -44,6 +44,12 @@ namespace Pulse.Tests
             Assert.Equal(_url, link.LinkUrl);
             Assert.Null(link.ThumbnailId);
             Assert.Equal("Worth a read", link.Text);
+
+            var thumbnailUrl = _url + "spring.png";
+            Assert.Null(((ShareLinkActivity)activities.GetActivityFull(activities.ShareLink("Again", _url, thumbnailUrl))).ThumbnailId);
+            var thumbnail = new Pulse.Data.HyperlinkThumbnailRow(Guid.NewGuid(), Backend.Current.Database.IndexHyperlink(_url), Guid.NewGuid(), thumbnailUrl, 20, 20);
+            Backend.Current.Database.CreateHyperlinkThumbnail(thumbnail);
+            Assert.Equal(thumbnail.Id, ((ShareLinkActivity)activities.GetActivityFull(activities.ShareLink("Once more", _url, thumbnailUrl))).ThumbnailId);
         }
     }
 }
