@@ -572,9 +572,8 @@ namespace Pulse.Data
         }
 
         /// <summary>
-        /// Each filter is checked and delivered in array order. If the activity is already
-        /// delivered to any filter, the method returns at once, so filters after that one are not
-        /// delivered or counted.
+        /// Each filter is checked and delivered in array order. A filter that already has the
+        /// activity is skipped, and the filters after it are still delivered and counted.
         /// </summary>
         public void createActivityDelivery(Guid activityId, DateTime activityPostedUtc, long sequence, params Guid[] feedFilters)
         {
@@ -586,7 +585,7 @@ namespace Pulse.Data
 
                 if (delivered)
                 {
-                    return;
+                    continue;
                 }
 
                 // Only the first filter (i == 0) gets the flag passed as true. This matches the

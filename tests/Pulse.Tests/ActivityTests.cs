@@ -296,6 +296,10 @@ namespace Pulse.Tests
             Assert.Throws<ForbiddenPulseException>(() => activities.DeleteActivity(article));
             activities.SubscribeToActivity(article);
             activities.ReadLater(article, true);
+            // A filter that has the article already is passed over, and the next one still gets it.
+            var bobFeed = Backend.Current.Feeds.GetPrimaryAccountFeedFilter(bob);
+            Backend.Current.Database.DeliverActivity(article, Backend.Current.Feeds.GetPrimaryAccountFeedFilter(ann).FeedFilterId, bobFeed.FeedFilterId);
+            Assert.Contains(article, activities.Cache.ListFeedActivities(bobFeed, ActivityFilter.All, QuestionsActivityView.Recent, TaskFilter.None).Activities.Select(x => x.Id));
             activities.SetActivityLists(activities.GetActivityFull(article), new[] { "Seasons" });
             var read = (TopLevelActivity)activities.GetActivityFull(article);
             Assert.Contains(bob.Id, read.Followers.Select(x => x.Id));
