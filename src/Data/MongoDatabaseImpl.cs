@@ -33,7 +33,7 @@ namespace Pulse.Data
             doc["notify"] = notify;
             doc["state"] = state;
             doc["activityPostedUtc"] = activityPostedUtc;
-            doc["delivered"] = false;
+            doc["delivered"] = delivered;
 
             doc["feedFilterName"] = feedDoc["name"].AsString;
             doc["feedFilterIsPublic"] = (feedDoc.ContainsNotNull("isPublic") ? feedDoc["isPublic"] : BsonNull.Value);
