@@ -142,7 +142,9 @@ namespace Pulse.Data {
       return null;
     }
     public ListFollowerStatsRow GetListFollowerStats(System.Guid listId) {
-      var members = GetListMembers(GetList(listId));
+      var listRow = GetList(listId);
+      if (listRow == null) return null;
+      var members = GetListMembers(listRow);
       return new ListFollowerStatsRow(
                   getListUpdateCount(listId, members),
                   getListFollowerUserCount(listId),

@@ -266,6 +266,7 @@ namespace Pulse.Tests
             var oak = Backend.Current.Activities.ShareText("An old oak");
             var reading = feeds.CreateList("Reading", "", new List<Guid>(), new List<string>(), new List<Activity> { Backend.Current.Activities.GetActivityFull(oak) });
             Assert.Equal(new[] { oak }, feeds.GetList(reading.Id).Activities);
+            Assert.Null(feeds.GetListFollowerStats(Guid.NewGuid()));
         }
 
         [Fact]
