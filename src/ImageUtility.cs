@@ -278,7 +278,7 @@ namespace Pulse
                                         // Progressive JPEG goes through the external cjpeg tool
                                         // using temporary files. An empty output file is treated
                                         // as a failed encode.
-                                        var tmp = Path.GetTempFileName() + ".bmp";
+                                        var tmp = Path.GetTempFileName();
                                         bmp.Save(tmp, ImageFormat.Bmp);
                                         var tmp2 = Path.GetTempFileName();
                                         var psi2 = new ProcessStartInfo(Path.Combine(PulseConfiguration.Current.UtilitiesFolder, "libjpeg\\cjpeg.exe"), string.Format(@"-progressive -quality {2} ""{0}"" ""{1}""", tmp, tmp2, PulseConfiguration.Current.JpegQuality));
@@ -442,7 +442,7 @@ namespace Pulse
                         }
                         else
                         {
-                            var tmp = Path.GetTempFileName() + ".bmp";
+                            var tmp = Path.GetTempFileName();
                             var encoder = new BmpBitmapEncoder();
                             encoder.Frames.Add(resizedFrame);
                             // The BMP file must be fully written and closed before cjpeg reads it.

@@ -12,7 +12,8 @@ namespace Pulse.Tests
         public ImageTests()
         {
             TestBackend.Start();
-            // Progressive JPEG needs the cjpeg tool of the utilities folder, which this host hasn't.
+            // Progressive JPEG needs the cjpeg tool of a utilities folder, which only
+            // ImagesResizedAndConverted sets up.
             Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Nordetra\Pulse", "ProgressiveJpeg", "false");
         }
         public void Dispose() { TestBackend.Stop(); }
@@ -72,6 +73,21 @@ namespace Pulse.Tests
             var jpeg = picture(ImageFormat.Jpeg, 20, 20);
             Assert.Same(jpeg, ImageUtility.SaveImageGdi(jpeg, out type));
             Assert.Throws<ArgumentException>(() => ImageUtility.SaveImageGdi(new byte[] { 1, 2, 3 }, out type, 10, 10, "auto"));
+
+            // A utilities folder whose cjpeg takes its input and output files as the library
+            // names them, over Debian's cjpeg; a progressive encode leaves no temporary file.
+            // Mono starts libjpeg\cjpeg.exe from the libjpeg folder.
+            var utilities = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "pulse-utilities-" + Guid.NewGuid().ToString("N"))).FullName;
+            var cjpeg = Path.Combine(Directory.CreateDirectory(Path.Combine(utilities, "libjpeg")).FullName, "cjpeg.exe");
+            System.IO.File.WriteAllText(cjpeg, "#!/bin/sh\nexec cjpeg \"$1\" \"$2\" \"$3\" -outfile \"$5\" \"$4\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + cjpeg + "\"").WaitForExit();
+            Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Nordetra\Pulse", "UtilitiesLocation", utilities);
+            Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Nordetra\Pulse", "ProgressiveJpeg", "true");
+            var before = new HashSet<string>(Directory.GetFiles(Path.GetTempPath()));
+            var progressive = ImageUtility.SaveImageGdi(picture(ImageFormat.Jpeg, 40, 40), out type, 20, 20, "image/jpeg", true);
+            Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Nordetra\Pulse", "ProgressiveJpeg", "false");
+            Assert.Equal(new Size(20, 20), size(progressive));
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath()), x => !before.Contains(x));
         }
     }
 }
