@@ -88,6 +88,7 @@ namespace Pulse.Tests
             Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\Software\Nordetra\Pulse", "ProgressiveJpeg", "false");
             Assert.Equal(new Size(20, 20), size(progressive));
             Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath()), x => !before.Contains(x));
+            Directory.Delete(utilities, true);
         }
     }
 }
