@@ -791,7 +791,7 @@ namespace Pulse
             }
 
             // The view check also applies to a conversation created just above.
-            if (!conversation.CanView())
+            if (conversation != null && !conversation.CanView())
             {
                 throw new AccessDeniedPulseException();
             }
@@ -816,7 +816,7 @@ namespace Pulse
                 // A conversation created here is returned without the view check below.
                 return CreateConversation(id, members);
             }
-            if (!c.CanView())
+            if (c != null && !c.CanView())
             {
                 throw new AccessDeniedPulseException();
             }

@@ -39,6 +39,7 @@ namespace MongoDB.Driver.Builders
 
 		public static QueryComplete And(params IMongoQuery[] queries)
 		{
+			if (queries.Length == 0) throw new System.ArgumentOutOfRangeException("queries", "And needs at least one query.");
 			return new QueryComplete(new BsonDocument("$and", new BsonArray(queries.Where(q => q != null).Select(q => q.Document))));
 		}
 
@@ -55,8 +56,9 @@ namespace MongoDB.Driver.Builders
 
 		internal UpdateBuilder Add(string op, string name, BsonValue value)
 		{
+			if (value == null) throw new System.ArgumentNullException("value", "A null value must be passed as BsonNull.Value.");
 			if (!Document.Contains(op)) Document[op] = new BsonDocument();
-			Document[op].AsBsonDocument[name] = value ?? BsonNull.Value;
+			Document[op].AsBsonDocument[name] = value;
 			return this;
 		}
 

@@ -440,6 +440,8 @@ namespace MongoDB.Driver
 
 		private static bool equalsOrMatches(BsonValue value, BsonValue expected)
 		{
+			if (expected.IsBsonRegularExpression && expected.AsBsonRegularExpression.Options.Any(c => "imxs".IndexOf(c) < 0))
+				throw new MongoException("Invalid flag in regex options: " + expected.AsBsonRegularExpression.Options);
 			if (expected.IsBsonRegularExpression && value.IsString)
 				return expected.AsBsonRegularExpression.ToRegex().IsMatch(value.AsString);
 			return AreEqual(value, expected);

@@ -302,7 +302,7 @@ namespace Pulse.Data
         {
             // The positional $ changes only the first filter in the matched feed whose
             // feedFilterId equals the given one.
-            var res = Feeds.Update(Query.And(Query.EQ("filters.feedFilterId", feedFilterId), Query.EQ("deleted", false)), Update.Set("filters.$.name", name).Set("filters.$.description", description), SafeMode.True);
+            var res = Feeds.Update(Query.And(Query.EQ("filters.feedFilterId", feedFilterId), Query.EQ("deleted", false)), Update.Set("filters.$.name", name).Set("filters.$.description", optional(description)), SafeMode.True);
             if (res.DocumentsAffected < 1)
                 throw new ItemNotFoundException();
         }

@@ -82,7 +82,7 @@ namespace Pulse.Data
 		public Guid? ValidateLogin(string userName, string password)
 		{
 			string pattern = "^" + Regex.Escape(userName ?? string.Empty) + "$";
-			BsonDocument login = Logins.FindOne(Query.And(Query.Matches("userName", new BsonRegularExpression(pattern, "/i")), Query.EQ("password", password)));
+			BsonDocument login = Logins.FindOne(Query.And(Query.Matches("userName", new BsonRegularExpression(pattern, "i")), Query.EQ("password", password)));
 			if (login == null) return null;
 			return login["loginId"].AsGuid;
 		}
@@ -388,9 +388,10 @@ namespace Pulse.Data
 			string tagIds = "")
 		{
 			// get the relevant feed for the account
+			IEnumerable<Guid> deliveredActivityIds = null;
 			if (feedFilterId != null)
 			{
-				getDeliveredActivityIdsByFeedFilterId(feedFilterId.Value);
+				deliveredActivityIds = getDeliveredActivityIdsByFeedFilterId(feedFilterId.Value);
 			}
 			else
 			{
@@ -425,6 +426,13 @@ namespace Pulse.Data
 				var activityIds = getListActivityIds(list);
 				queriesCompleted.Add(Query.In("activityId", activityIds.ToBsonArray()));
 				queriesTotal.Add(Query.In("activityId", activityIds.ToBsonArray()));
+			}
+
+			// A given feed filter counts only the tasks delivered to it.
+			if (deliveredActivityIds != null)
+			{
+				queriesCompleted.Add(Query.In("activityId", deliveredActivityIds.ToBsonArray()));
+				queriesTotal.Add(Query.In("activityId", deliveredActivityIds.ToBsonArray()));
 			}
 
 			var activitiesCompleted = Activities.Count(Query.And(queriesCompleted.ToArray()));

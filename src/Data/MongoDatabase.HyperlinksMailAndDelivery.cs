@@ -138,11 +138,12 @@ namespace Pulse.Data
 
         /// <summary>
         /// Finds the hyperlink that holds this thumbnail inside its thumbnails array. If no
-        /// hyperlink matches, indexing the null document throws.
+        /// hyperlink matches, the result is null.
         /// </summary>
         public HyperlinkThumbnailRow GetHyperlinkThumbnail(Guid id)
         {
             var hyperlink = Hyperlinks.FindOne(Query.EQ("thumbnails.thumbnailId", id));
+            if (hyperlink == null) return null;
 
             var thumbnail = hyperlink["thumbnails"].AsBsonArray.OfType<BsonDocument>().First(x => x["thumbnailId"].AsGuid == id);
 
@@ -156,7 +157,7 @@ namespace Pulse.Data
                 return null;
             }
 
-            return new HyperlinkThumbnailRow(document["thumbnailId"].AsGuid, hyperlinkId, document["fileId"].AsGuid, document["sourceUrl"].AsString, document["height"].AsInt32, document["width"].AsInt32);
+            return new HyperlinkThumbnailRow(document["thumbnailId"].AsGuid, hyperlinkId, document["fileId"].AsGuid, document.ContainsNotNull("sourceUrl") ? document["sourceUrl"].AsString : null, document["width"].AsInt32, document["height"].AsInt32);
         }
 
         public List<HyperlinkThumbnailRow> ListHyperlinkThumbnails(Guid hyperlinkId)
@@ -248,6 +249,10 @@ namespace Pulse.Data
                     thumb["thumbnailId"] = x.Id;
                     // The thumbnail id and its file id are both the FileRow's own id.
                     thumb["fileId"] = x.Id;
+                    // The file has no image size, so the thumbnail's is stored as 0 by 0.
+                    thumb["sourceUrl"] = optional(x.Url);
+                    thumb["height"] = 0;
+                    thumb["width"] = 0;
 
                     thumbs.Add(thumb);
 

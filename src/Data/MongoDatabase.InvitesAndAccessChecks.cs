@@ -322,11 +322,12 @@ namespace Pulse.Data {
         }
 
         public void DeleteAllListFeedFilterMember(Guid feedFilterId) {
-            // No SafeMode is passed, so a missing filter gives no error. Without the Multi flag,
-            // at most one matching list is changed.
+            // No SafeMode is passed, so a missing filter gives no error. The Multi flag removes the
+            // filter from every list that holds it.
             Lists.Update(
                 Query.EQ("feedFilters.feedFilterId", feedFilterId),
-                Update.Pull("feedFilters", Query.EQ("feedFilterId", feedFilterId))
+                Update.Pull("feedFilters", Query.EQ("feedFilterId", feedFilterId)),
+                UpdateFlags.Multi
             );
         }
 
@@ -411,10 +412,11 @@ namespace Pulse.Data {
         }
 
         public void ClearListChildren(Guid listId) {
-            // Without the Multi flag, only one child list loses its parent link per call.
+            // The Multi flag clears the parent link of every child list.
             Lists.Update(
-                Query.EQ("parentListId", listId),
-                Update.Unset("parentListId")
+                Query.EQ("listParentId", listId),
+                Update.Unset("listParentId"),
+                UpdateFlags.Multi
             );
         }
 

@@ -317,7 +317,7 @@ namespace Pulse.Data
             var queryList = new List<QueryComplete> {
             Query.EQ("deleted", false),
             Query.EQ("accountLinks.externalSystem", externalSystem),
-            Query.Matches("accountLinks.externalSystemKey", new BsonRegularExpression(keyPattern, "/i"))
+            Query.Matches("accountLinks.externalSystemKey", new BsonRegularExpression(keyPattern, "i"))
         };
 
             if (!includeDisabled)
@@ -399,7 +399,7 @@ namespace Pulse.Data
             this.Groups.Update(Query.EQ("groupId", group.Id), Update
                 .Set("name", group.Name)
                 .Set("canViewPublicContent", group.CanViewPublicContent)
-                .Set("description", group.Description));
+                .Set("description", optional(group.Description)));
         }
 
         public void CreateGroupLink(GroupLinkRow row)
@@ -435,7 +435,7 @@ namespace Pulse.Data
         public void UpdateSetting(SettingRow row)
         {
             var result = this.Settings.Update(Query.EQ("settingId", row.Id), Update
-                             .Set("value", row.Value)
+                             .Set("value", optional(row.Value))
                              .Set("modifiedUtc", row.ModifiedUtc)
                              .Set("version", row.Version)
                              , SafeMode.True);

@@ -15,7 +15,7 @@ namespace Pulse.Data {
 		#region update section
 
 		public void UpdateSystem(SystemRow system) {
-			Accounts.Update(Query.EQ("accountId", system.AccountId), Update.Set("name", system.Name).Set("description", system.Description));
+			Accounts.Update(Query.EQ("accountId", system.AccountId), Update.Set("name", system.Name).Set("description", optional(system.Description)));
 		}
 
 		public void DisableAccount(Guid accountId) {
@@ -328,7 +328,7 @@ namespace Pulse.Data {
 			if (includeAnonymous.HasValue && !includeAnonymous.Value)
 				queries.Add(Query.NE("groupId", DatabaseConstants.GroupIds.Anonymous));
 			
-			var query = Query.And(queries.ToArray());
+			var query = queries.Count == 0 ? null : Query.And(queries.ToArray());
 			var cursor = Groups.Find(query);
 
 			return cursor.Select(x => getGroupRow(x)).ToList();

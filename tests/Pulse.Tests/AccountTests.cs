@@ -87,6 +87,7 @@ namespace Pulse.Tests
             var sales = accounts.CreateGroup("Sales", "The sales team");
             Assert.Throws<DuplicateActionPulseException>(() => accounts.CreateGroup("Sales", "again"));
             Assert.Equal(sales.Id, accounts.GetGroupByName("SALES").Id);
+            Assert.Contains(sales.Id, accounts.FindGroups("").Select(x => x.Id));
 
             accounts.AddAccountToGroup(bob, sales);
             Assert.True(accounts.IsInGroup(bob, sales));
@@ -119,6 +120,10 @@ namespace Pulse.Tests
             int total;
             Assert.Contains(crm.Id, accounts.ListSystems(out total).Select(x => x.Id));
             Assert.Equal(new[] { crm.Id }, accounts.FindSystems("cr", out total).Select(x => x.Id));
+            var erp = accounts.CreateSystem("ERP", null);
+            erp.Name = "ERP 2";
+            accounts.Update(erp);
+            Assert.Equal(erp.Id, accounts.GetSystemByName("ERP 2").Id);
             Backend.Current.Feeds.SubscribeToFeedFilter(Backend.Current.Feeds.GetPrimaryAccountFeedFilter(crm).FeedFilterId);
             Assert.Equal(new[] { crm.Id }, ((MongoDatabase)Backend.Current.Database).ListSystemFollowingByAccountId(ann.Id).Select(x => ((SystemRow)x.Account).AccountId));
 

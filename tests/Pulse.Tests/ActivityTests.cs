@@ -123,6 +123,8 @@ namespace Pulse.Tests
             Assert.Equal(bob.Id, done.CompletedBy.Id);
             Assert.True(done.ActivityAssignments.Single().Accepted);
             Assert.Equal(100, activities.GetTaskCompletionPercentage(bob.Id));
+            Assert.Equal(100, activities.GetTaskCompletionPercentage(bob.Id, feedFilterId: Backend.Current.Feeds.GetPrimaryAccountFeedFilter(ann).FeedFilterId));
+            Assert.Equal(0, activities.GetTaskCompletionPercentage(bob.Id, feedFilterId: Backend.Current.Feeds.GetPrimaryAccountFeedFilter(bob).FeedFilterId));
             Assert.Empty(activities.ListDueTasks(DateTime.UtcNow).Activities);
         }
 

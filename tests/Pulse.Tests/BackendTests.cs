@@ -64,6 +64,7 @@ namespace Pulse.Tests
             settings.IncomingMailTaskFrequency = TimeSpan.FromMinutes(5);
             settings.MessageArchiveTaskFrequency = TimeSpan.FromDays(1);
             settings.ScheduledTaskRunCleanupFrequency = TimeSpan.FromHours(2);
+            settings.UserProfileUrl = "http://people.localhost";
             store.Update(settings, Backend.Current.Feeds);
 
             var scheduler = Backend.Current.Scheduler;
@@ -74,11 +75,13 @@ namespace Pulse.Tests
             settings = store.GetSettings();
             settings.IncomingMailTaskFrequency = TimeSpan.FromMinutes(10);
             settings.MessageArchiveTaskFrequency = TimeSpan.Zero;
+            settings.UserProfileUrl = null;
             store.Update(settings, Backend.Current.Feeds);
 
             Assert.Equal(TimeSpan.FromMinutes(10), scheduler.GetTasks((int)PulseTaskType.IncomingMailPoll).Single().Period);
             Assert.Empty(scheduler.GetTasks((int)PulseTaskType.ArchiveMessages));
             Assert.Equal(TimeSpan.FromMinutes(10), store.GetSettings().IncomingMailTaskFrequency);
+            Assert.Null(store.GetSettings().UserProfileUrl);
         }
 
         [Fact]

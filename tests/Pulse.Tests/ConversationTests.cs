@@ -18,6 +18,7 @@ namespace Pulse.Tests
             var cy = TestBackend.CreateUser("Cy", "Moor");
 
             TestBackend.SignIn(ann);
+            Assert.Null(feeds.GetConversation(new Account[] { ann, bob }));
             var conversation = feeds.GetConversation(new Account[] { ann, bob }, true);
             Assert.Equal(conversation.Id, feeds.GetConversation(new Account[] { bob, ann }).Id);
             var hello = feeds.CreateDirectMessage(conversation.Id, "Hello Bob", new Guid[0], "Pulse");
@@ -71,6 +72,7 @@ namespace Pulse.Tests
 
             TestBackend.SignIn(bob);
             feeds.SubscribeToPage(page);
+            Assert.Null(feeds.GetConversationByPage(page.Id));
             var chat = feeds.GetConversationByPage(page.Id, true);
             Assert.Equal(page.Id, chat.PageId);
             feeds.CreateDirectMessage(chat.Id, "Agenda?", new Guid[0], "Pulse");

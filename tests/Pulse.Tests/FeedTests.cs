@@ -256,6 +256,11 @@ namespace Pulse.Tests
             Assert.Equal(plants.Id, feeds.GetListParent(trees).Id);
             Assert.Equal(new[] { trees.Id }, feeds.ListListChildren(plants).Select(x => x.Id));
             Assert.Throws<ValidationPulseException>(() => feeds.SetListParent(plants, trees));
+            var herbs = feeds.CreateList("Herbs", "", new List<Guid>(), new List<string>(), new List<Activity>());
+            feeds.SetListChildren(plants, trees, herbs);
+            feeds.SetListChildren(plants, herbs);
+            Assert.Equal(new[] { herbs.Id }, feeds.ListListChildren(plants).Select(x => x.Id));
+            feeds.DeleteList(herbs);
 
             int total;
             Assert.Equal(new[] { "Plants", "Trees" }, feeds.ListLists(out total).Select(x => x.Name).OrderBy(x => x));
@@ -266,6 +271,9 @@ namespace Pulse.Tests
             var oak = Backend.Current.Activities.ShareText("An old oak");
             var reading = feeds.CreateList("Reading", "", new List<Guid>(), new List<string>(), new List<Activity> { Backend.Current.Activities.GetActivityFull(oak) });
             Assert.Equal(new[] { oak }, feeds.GetList(reading.Id).Activities);
+            var flowers = feeds.CreateList("Flowers", "", new List<Guid> { feeds.GetPrimaryPageFeedFilter(garden).FeedFilterId }, new List<string>(), new List<Activity>());
+            Backend.Current.Database.DeleteAllListFeedFilterMember(feeds.GetPrimaryPageFeedFilter(garden).FeedFilterId);
+            Assert.Empty(feeds.GetList(plants.Id).Feeds.Concat(feeds.GetList(flowers.Id).Feeds));
             Assert.Null(feeds.GetListFollowerStats(Guid.NewGuid()));
         }
 

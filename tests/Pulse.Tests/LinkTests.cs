@@ -47,9 +47,16 @@ namespace Pulse.Tests
 
             var thumbnailUrl = _url + "spring.png";
             Assert.Null(((ShareLinkActivity)activities.GetActivityFull(activities.ShareLink("Again", _url, thumbnailUrl))).ThumbnailId);
-            var thumbnail = new Pulse.Data.HyperlinkThumbnailRow(Guid.NewGuid(), Backend.Current.Database.IndexHyperlink(_url), Guid.NewGuid(), thumbnailUrl, 20, 20);
+            var thumbnail = new Pulse.Data.HyperlinkThumbnailRow(Guid.NewGuid(), Backend.Current.Database.IndexHyperlink(_url), Guid.NewGuid(), thumbnailUrl, 30, 20);
             Backend.Current.Database.CreateHyperlinkThumbnail(thumbnail);
             Assert.Equal(thumbnail.Id, ((ShareLinkActivity)activities.GetActivityFull(activities.ShareLink("Once more", _url, thumbnailUrl))).ThumbnailId);
+            Assert.Equal(30, Backend.Current.Database.GetHyperlinkThumbnail(thumbnail.Id).Width);
+
+            string fileName, contentType;
+            Assert.Null(Backend.Current.Feeds.GetThumbnailFile(Guid.NewGuid(), out fileName, out contentType));
+            var file = new Pulse.Data.FileRow(Guid.NewGuid(), "spring.png", "image/png", ann.Id, new byte[] { 1, 2 }, null);
+            Backend.Current.Database.UpdateHyperlinkMetadata(thumbnail.HyperlinkId, "Spring", "Bulbs", new[] { file });
+            Assert.Equal(file.Data, Backend.Current.Feeds.GetThumbnailFile(file.Id, out fileName, out contentType));
         }
     }
 }
