@@ -242,7 +242,7 @@ namespace Pulse.Data
         {
             // The title, text and html are replaced and the words indexed anew. Deleted activities count as not found.
             var words = new Pulse.Text.WordParser().Parse(text + " " + title);
-            var result = Activities.Update(Query.And(Query.EQ("activityId", id), Query.EQ("deleted", false)), Update.Set("title", title).Set("text", text).Set("html", html).Set("keywords", keywords(words)), SafeMode.True);
+            var result = Activities.Update(Query.And(Query.EQ("activityId", id), Query.EQ("deleted", false)), Update.Set("title", optional(title)).Set("text", text).Set("html", optional(html)).Set("keywords", keywords(words)), SafeMode.True);
             if (result.DocumentsAffected < 1)
                 throw new ItemNotFoundException();
         }

@@ -110,9 +110,9 @@ namespace Pulse.Data
             var link = new BsonDocument();
 
             link["hyperlinkId"] = row.Id;
-            link["title"] = row.Title;
+            link["title"] = optional(row.Title);
             link["linkUrl"] = row.LinkUrl;
-            link["description"] = row.Description;
+            link["description"] = optional(row.Description);
             link["createdUtc"] = row.CreatedUtc;
 
             Hyperlinks.Insert(link);
@@ -237,8 +237,8 @@ namespace Pulse.Data
                     throw new ItemNotFoundException();
                 }
 
-                doc["title"] = title;
-                doc["description"] = description;
+                doc["title"] = optional(title);
+                doc["description"] = optional(description);
 
                 var thumbs = new BsonArray();
 

@@ -91,6 +91,10 @@ namespace Pulse.Tests
 
             TestBackend.SignIn(ann);
             var read = (QuestionActivity)activities.GetActivityFull(question);
+            read.Text = "Where is the printer now?";
+            activities.UpdateActivity(read);
+            read = (QuestionActivity)activities.GetActivityFull(question);
+            Assert.Equal("Where is the printer now?", read.Text);
             Assert.Equal(1, read.Answers.Single(x => x.Id == answer).TotalVotes);
             Assert.Equal(new[] { question }, activities.GetUnansweredQuestionActivityIds().Concat(activities.GetQuestionActivityIds()).Distinct());
             Assert.Empty(activities.GetUnansweredQuestionActivityIds());
