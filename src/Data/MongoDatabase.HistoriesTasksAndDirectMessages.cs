@@ -388,10 +388,10 @@ namespace Pulse.Data
 			string tagIds = "")
 		{
 			// get the relevant feed for the account
-			IEnumerable<Guid> deliveredActivityIds = null;
+			BsonArray deliveredActivityIds = null;
 			if (feedFilterId != null)
 			{
-				deliveredActivityIds = getDeliveredActivityIdsByFeedFilterId(feedFilterId.Value);
+				deliveredActivityIds = getDeliveredActivityIdsByFeedFilterId(feedFilterId.Value).ToBsonArray();
 			}
 			else
 			{
@@ -431,8 +431,8 @@ namespace Pulse.Data
 			// A given feed filter counts only the tasks delivered to it.
 			if (deliveredActivityIds != null)
 			{
-				queriesCompleted.Add(Query.In("activityId", deliveredActivityIds.ToBsonArray()));
-				queriesTotal.Add(Query.In("activityId", deliveredActivityIds.ToBsonArray()));
+				queriesCompleted.Add(Query.In("activityId", deliveredActivityIds));
+				queriesTotal.Add(Query.In("activityId", deliveredActivityIds));
 			}
 
 			var activitiesCompleted = Activities.Count(Query.And(queriesCompleted.ToArray()));

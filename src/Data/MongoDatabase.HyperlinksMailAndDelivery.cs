@@ -157,7 +157,7 @@ namespace Pulse.Data
                 return null;
             }
 
-            return new HyperlinkThumbnailRow(document["thumbnailId"].AsGuid, hyperlinkId, document["fileId"].AsGuid, document.ContainsNotNull("sourceUrl") ? document["sourceUrl"].AsString : null, document["width"].AsInt32, document["height"].AsInt32);
+            return new HyperlinkThumbnailRow(document["thumbnailId"].AsGuid, hyperlinkId, document["fileId"].AsGuid, optionalString(document, "sourceUrl"), document["width"].AsInt32, document["height"].AsInt32);
         }
 
         public List<HyperlinkThumbnailRow> ListHyperlinkThumbnails(Guid hyperlinkId)
